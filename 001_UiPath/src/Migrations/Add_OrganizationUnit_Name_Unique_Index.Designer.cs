@@ -1,0 +1,27 @@
+namespace UiPath.Migrations
+{
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+
+    [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
+    public sealed partial class Add_OrganizationUnit_Name_Unique_Index : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(Add_OrganizationUnit_Name_Unique_Index));
+
+        string IMigrationMetadata.Id
+        {
+            get { return "201710311353410_Add_OrganizationUnit_Name_Unique_Index"; }
+        }
+
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}

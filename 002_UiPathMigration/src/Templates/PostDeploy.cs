@@ -1,0 +1,44 @@
+using System.CodeDom.Compiler;
+
+namespace UiPath.Migration.Templates
+{
+	[GeneratedCode("Microsoft.VisualStudio.TextTemplating", "15.0.0.0")]
+	public class PostDeploy:PostDeployBase
+	{
+		public virtual string TransformText()
+		{
+			this.Write(@"
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using UiPath.Migration.Parameters;
+
+namespace UiPath.Migration.Migrations
+{
+	[MigrationTimestamp(""");
+			this.Write("$(MigrationTimestamp)");
+			this.Write("\")]\r\n\tpublic sealed class ");
+			this.Write("$(MigrationName)");
+			this.Write(@"_PostDeploy : PostDeployEnvironmentMigration
+	{
+		public ");
+			this.Write("$(MigrationName)");
+			this.Write(@"_PostDeploy(EnvironmentParameters environmentParameters)
+			: base(environmentParameters)
+		{
+        
+		}
+
+		public override void Run()
+		{
+	
+		}
+	}
+}
+");
+			return this.GenerationEnvironment.ToString();
+		}
+	}
+}

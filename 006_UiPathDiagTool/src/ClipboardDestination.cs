@@ -1,0 +1,12 @@
+using UiPath.DiagTool.DestinationRenderer;
+
+namespace UiPath.DiagTool
+{
+    /// <summary>
+    /// Destination that always asks for GitHub-flavoured markdown, the format pasted into issues.
+    /// </summary>
+    internal class ClipboardDestination : IDestination
+    {
+        public DestinationFormat Format { get; } = DestinationFormat.Github;
+    }
+}

@@ -1,0 +1,36 @@
+using Abp.Dependency;
+using Quartz;
+using Quartz.Listener;
+
+namespace UiPath.Abp.Quartz.Listeners
+{
+    public class SchedulerListener : SchedulerListenerSupport, ITransientDependency
+    {
+        /// <summary>
+        /// Runs on scheduler threads, so every exception is swallowed to keep a logging failure
+        /// from reaching Quartz.
+        /// </summary>
+        public override void SchedulerError(string msg, SchedulerException cause)
+        {
+            Castle.Core.Logging.ILogger logger = null;
+
+            try
+            {
+                // The cause is appended only when present, giving "msg - exception text".
+                var errorMsg = cause == null ? $"{msg}" : $"{msg} - {cause}";
+
+                logger = IocManager.Instance.Resolve<Castle.Core.Logging.ILogger>();
+
+                logger?.Error(errorMsg);
+            }
+            catch
+            {
+                //ignored
+            }
+            finally
+            {
+                IocManager.Instance.Release(logger);
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace UiPath.Application.Attributes
+{
+    /// <summary>
+    /// Masking the marked value in log
+    /// </summary>
+    public class LogMaskAttribute : Attribute
+    {
+    }
+}

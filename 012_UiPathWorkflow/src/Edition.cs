@@ -1,0 +1,8 @@
+namespace UiPath.Workflow
+{
+    public enum Edition
+    {
+        Community,
+        Enterprise
+    }
+}

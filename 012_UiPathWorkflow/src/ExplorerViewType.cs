@@ -1,0 +1,11 @@
+namespace UiPath.Workflow
+{
+    public enum ExplorerViewType
+    {
+        ShowAllFilesAndSubfolders,
+
+        ShowOnlyWorkflowsAndSubfolders,
+
+        ShowOnlyWorkflows
+    }
+}

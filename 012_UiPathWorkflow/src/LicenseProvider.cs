@@ -1,0 +1,9 @@
+namespace UiPath.Workflow
+{
+    public enum LicenseProvider
+    {
+        External,
+
+        Orchestrator
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+
+namespace UiPath.Workflow.Search.Interfaces
+{
+    public interface ISearchService
+    {
+        event EventHandler<EventArgs> LocationAdded;
+        event EventHandler<EventArgs> LocationRemoved;
+
+        void AddLocation<TLocation>(TLocation location, string category) where TLocation : ISearchLocation;
+        void RemoveLocation<TLocation>(TLocation location) where TLocation : ISearchLocation;
+
+        /// <summary>
+        /// Results are keyed by location; only locations in the given categories with at least one
+        /// hit are included.
+        /// </summary>
+        IDictionary<ISearchLocation, IEnumerable<ISearchResult>> Search(string searchText, string[] locationCategories, SearchOptions searchOptions = SearchOptions.None);
+        /// <summary>
+        /// Locations are grouped by the category given when they were added.
+        /// </summary>
+        IDictionary<string, IEnumerable<ISearchLocation>> GetSearchLocations();
+    }
+}

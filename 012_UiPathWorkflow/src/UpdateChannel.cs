@@ -1,0 +1,11 @@
+namespace UiPath.Workflow
+{
+    public enum UpdateChannel
+    {
+        Stable,
+
+        Beta,
+        
+        Test
+    }
+}

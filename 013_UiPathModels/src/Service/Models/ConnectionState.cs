@@ -1,0 +1,12 @@
+namespace UiPath.Models.Service.Models
+{
+    /// <summary>
+    /// Pending is 0, the value of an unassigned ConnectionState.
+    /// </summary>
+    public enum ConnectionState
+    {
+        Pending,
+        Connected,
+        Disconnected
+    }
+}

@@ -1,0 +1,17 @@
+namespace UiPath.Project.SourceControl
+{
+    /// <summary>
+    /// The kind of project operation reported in ProjectUpdated.
+    /// </summary>
+    public enum OperationType
+    {
+        Add,
+        Remove,
+        Move,
+        Edit,
+        Commit,
+        Undo,
+        Get,
+        Refresh
+    }
+}

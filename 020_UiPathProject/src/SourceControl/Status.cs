@@ -1,0 +1,18 @@
+namespace UiPath.Project.SourceControl
+{
+    /// <summary>
+    /// Enum representing the available modification states for source control.
+    /// </summary>
+    public enum Status
+    {
+        /// <summary>
+        /// The item is not tracked by source control.
+        /// </summary>
+        Not_Included,
+        Unmodified,
+        Added,
+        Edited,
+        Deleted,
+        Renamed
+    }
+}
