@@ -1,3 +1,5 @@
+using System.Text;
+using System.Windows.Forms;
 using UiPath.DiagTool.DestinationRenderer;
 
 namespace UiPath.DiagTool
@@ -8,5 +10,10 @@ namespace UiPath.DiagTool
     internal class ClipboardDestination : IDestination
     {
         public DestinationFormat Format { get; } = DestinationFormat.Github;
+
+        public void Send(byte[] data)
+        {
+            Clipboard.SetText(Encoding.UTF8.GetString(data));
+        }
     }
 }
