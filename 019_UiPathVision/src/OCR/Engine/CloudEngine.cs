@@ -1,4 +1,3 @@
-using Microsoft.ProjectOxford.Vision;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -3,6 +3,7 @@ using System;
 using NLog;
 
 using UiPath.Vision.Engines;
+using UiPath.Vision.Core.Shared.OCR.Engine;
 
 namespace UiPath.Vision.OCR.Engine
 {

@@ -74,6 +74,87 @@ namespace UiPath.Vision.OCR.Preprocess
             Image = bitmap;
         }
 
+        /// <summary>
+        /// Straightens text lines on an 8-bit image: tries angles of up to 10 degrees either way in
+        /// half-degree steps, keeps the one whose row profile of dark pixels is sharpest and rotates
+        /// the image back by it, filling uncovered corners with white.
+        /// </summary>
+        public override void Deskew()
+        {
+            if (!this.IsValid() || Image.PixelFormat != PixelFormat.Format8bppIndexed)
+            {
+                throw new Exception("Invalid image format");
+            }
+
+            var source = this.Image.LockBits(Rectangle.FromLTRB(0, 0, Image.Width, Image.Height), ImageLockMode.ReadOnly, Image.PixelFormat);
+            var pixels = new byte[source.Stride * source.Height];
+            Marshal.Copy(source.Scan0, pixels, 0, pixels.Length);
+            Image.UnlockBits(source);
+
+            int width = Image.Width, height = Image.Height, diagonal = (int)Math.Sqrt(width * width + height * height) + 1;
+            double bestAngle = 0, bestScore = -1;
+
+            for (int step = -20; step <= 20; step++)
+            {
+                var angle = step * 0.5 * Math.PI / 180;
+                double sin = Math.Sin(angle), cos = Math.Cos(angle);
+                var rows = new int[3 * diagonal];
+
+                for (int y = 0; y < height; y++)
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        if (pixels[y * source.Stride + x] < 128)
+                        {
+                            rows[(int)Math.Round(y * cos - x * sin) + diagonal]++;
+                        }
+                    }
+                }
+
+                // The sum of squared row counts peaks when whole text lines fall on few rows; ties keep
+                // the smaller angle, so an already straight image stays as it is.
+                double score = 0;
+                foreach (var count in rows)
+                {
+                    score += (double)count * count;
+                }
+                if (score > bestScore || (score == bestScore && Math.Abs(angle) < Math.Abs(bestAngle)))
+                {
+                    bestScore = score;
+                    bestAngle = angle;
+                }
+            }
+
+            if (bestAngle == 0)
+            {
+                return;
+            }
+
+            var bitmap = new Bitmap(width, height, PixelFormat.Format8bppIndexed);
+            var data = bitmap.LockBits(Rectangle.FromLTRB(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+            var rotated = new byte[data.Stride * height];
+            double s = Math.Sin(bestAngle), c = Math.Cos(bestAngle), cx = width / 2.0, cy = height / 2.0;
+
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    // Each output pixel takes the source pixel it came from before the skew.
+                    var sx = (int)Math.Round(cx + (x - cx) * c - (y - cy) * s);
+                    var sy = (int)Math.Round(cy + (x - cx) * s + (y - cy) * c);
+                    rotated[y * data.Stride + x] = (sx >= 0 && sx < width && sy >= 0 && sy < height)
+                        ? pixels[sy * source.Stride + sx]
+                        : (byte)255;
+                }
+            }
+
+            Marshal.Copy(rotated, 0, data.Scan0, rotated.Length);
+            bitmap.UnlockBits(data);
+            bitmap.Palette = Image.Palette;
+            Image.Dispose();
+            Image = bitmap;
+        }
+
         public override void Grayscale()
         {
             // Bytes per pixel; 8-bit and 1-bit formats give 1 or 0 and are returned unchanged.
