@@ -11,6 +11,12 @@ namespace UiPath.Models
         SkipRDPRights,
         ResolutionWidth,
         ResolutionHeight,
-        ResolutionDepth
+        ResolutionDepth,
+        LogLevel,
+        DisableSaveLogInServer,
+        IsProvisionMode,
+        RetryNumber,
+        RetryInterval,
+        RobotLogSize
     }
 }

@@ -11,6 +11,16 @@ namespace UiPath.Models
         Cancelling,
         Cancelled,
         Error,
-        Finished
+        Finished,
+        Pending,
+        Loading,
+        Running,
+        Stopping,
+        Canceled,
+        Faulted,
+        Successful,
+        Stopped,
+        Killed,
+        Completed
     }
 }

@@ -11,6 +11,9 @@ namespace UiPath.Models
         Warning,
         Error,
         Critical,
-        Off
+        Off,
+        Fatal,
+        Warn,
+        Info
     }
 }

@@ -16,6 +16,8 @@ namespace UiPath.Models
         LoginToConsole,
         ResolutionWidth,
         ResolutionHeight,
-        ResolutionDepth
+        ResolutionDepth,
+        ServerUrl,
+        ServerNugetUrl
     }
 }

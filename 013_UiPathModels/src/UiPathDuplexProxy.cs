@@ -7,7 +7,6 @@ using System.Timers;
 using System.Activities;
 using System.ServiceModel.Description;
 using System.Threading.Tasks;
-using UiPath.RobotApp.Proxy;
 using UiPath.Shared;
 using UiPath.WCFWrapper;
 

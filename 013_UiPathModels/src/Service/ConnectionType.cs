@@ -7,6 +7,9 @@ namespace UiPath.Models.Service
     {
         Undefined,
         LicenseKey,
-        ConnectionString
+        ConnectionString,
+        None,
+        StaticProvision,
+        DynamicProvision
     }
 }

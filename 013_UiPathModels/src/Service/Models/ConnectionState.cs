@@ -7,6 +7,8 @@ namespace UiPath.Models.Service.Models
     {
         Pending,
         Connected,
-        Disconnected
+        Disconnected,
+        Trying,
+        Updating
     }
 }
