@@ -1,0 +1,28 @@
+using System.Configuration;
+
+namespace UiPath.Core
+{
+    /// <summary>
+    /// Server switches read from the application's appSettings.
+    /// </summary>
+    public static class ConfigurationReader
+    {
+        public static string ReadKey(string key) => ConfigurationManager.AppSettings[key];
+
+        private static bool ReadBool(string key, bool defaultValue) =>
+            bool.TryParse(ReadKey(key), out var value) ? value : defaultValue;
+
+        /// <summary>
+        /// Tags every database command with the calling method (see the data layer's command interceptor).
+        /// </summary>
+        public static bool IsEFQueryDecoratorsEnabled => ReadBool("EF.QueryDecorators.Enabled", false);
+
+        public static bool IsOrganizationUnitEnabled => ReadBool("OrganizationUnit.Enabled", false);
+
+        public static bool AreHDRobotsEnabled => ReadBool("HDRobots.Enabled", false);
+
+        public static string HelpUrl => ReadKey("HelpUrl");
+
+        public static string MixpanelKey => ReadKey("MixpanelKey");
+    }
+}

@@ -1,0 +1,151 @@
+namespace UiPath.Core.Enums
+{
+    public enum RobotState
+    {
+        Available = 0,
+        Busy = 1,
+        Disconnected = 2,
+        Unknown = 3,
+        NotResponding = 4,
+        Executing = 5,
+        Idle = 6,
+        Stopped = 7
+    }
+
+    public enum JobState
+    {
+        Pending = 0,
+        Running = 1,
+        Stopping = 2,
+        Terminating = 3,
+        Faulted = 4,
+        Successful = 5,
+        Stopped = 6,
+        Canceled = 7
+    }
+
+    public enum RobotType
+    {
+        NonProduction = 0,
+        Attended = 1,
+        Unattended = 2,
+        Development = 3,
+        AttendedProd = 4
+    }
+
+    public enum EnvironmentType
+    {
+        Dev = 0,
+        Test = 1,
+        Prod = 2
+    }
+
+    public enum StartStrategies
+    {
+        All = 0,
+        Specific = -1,
+        OnlyOne = 1
+    }
+
+    public enum StopStrategy
+    {
+        SoftStop = 1,
+        Kill = 2
+    }
+
+    public enum JobSource
+    {
+        Manual = 0,
+        Schedule = 1,
+        Agent = 2
+    }
+
+    public enum LogLevel
+    {
+        Trace = 0,
+        Debug = 1,
+        Info = 2,
+        Warn = 3,
+        Error = 4,
+        Fatal = 5
+    }
+
+    /// <summary>
+    /// Holds the names of every part that audits: the entry actions the data layer records
+    /// (Added, Modified, Deleted, Unchanged) and the operations the web API names.
+    /// </summary>
+    public enum AuditAction
+    {
+        None = 0,
+        Added,
+        Modified,
+        Deleted,
+        Unchanged,
+        Create,
+        Update,
+        Delete,
+        Add,
+        Insert,
+        Edit,
+        Created,
+        Updated,
+        AddedRemoved,
+        Associate,
+        ChangePassword,
+        PasswordChanged,
+        ChangeStatus,
+        StatusChanged,
+        Execute,
+        Start,
+        Stop,
+        Import,
+        Imported,
+        Upload,
+        Uploaded,
+        RegisterTenant,
+        RemoveUsersFromRole,
+        SettingSchedulesEnabled,
+        UsersUpdated
+    }
+
+    public enum AuditComponent
+    {
+        None = 0,
+        Asset,
+        Assets,
+        Comment,
+        Config,
+        Environment,
+        Environments,
+        Job,
+        Jobs,
+        License,
+        OrganizationUnit,
+        Package,
+        Process,
+        Processes,
+        ProcessSchedule,
+        ProcessSchedules,
+        Queue,
+        QueueTransaction,
+        Releases,
+        Robot,
+        Robots,
+        Role,
+        Roles,
+        Schedule,
+        Settings,
+        Tenant,
+        Tenants,
+        User,
+        Users,
+        UserOrganizationUnit,
+        UserOu,
+        UserRole
+    }
+
+    public enum AuditVersion
+    {
+        Version1 = 1
+    }
+}

@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities;
+using Abp.Domain.Entities.Auditing;
+
+namespace UiPath.Core.Model.Assets
+{
+    public enum AssetValueScope
+    {
+        Global = 0,
+        PerRobot = 1
+    }
+
+    public enum AssetValueType
+    {
+        DBConnectionString = 0,
+        HttpConnectionString = 1,
+        Text = 2,
+        Bool = 3,
+        Integer = 4,
+        Credential = 5,
+        WindowsCredential = 6,
+        KeyValueList = 7
+    }
+
+    [Table("Assets")]
+    public class UiAsset : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
+    {
+        [Required]
+        [StringLength(128)]
+        public virtual string Name { get; set; }
+
+        public virtual bool CanBeDeleted { get; set; }
+
+        public virtual AssetValueScope ValueScope { get; set; }
+
+        public virtual AssetValueType ValueType { get; set; }
+
+        public virtual ICollection<UiAssetValue> AssetValues { get; set; }
+
+        public virtual int TenantId { get; set; }
+
+        public virtual long OrganizationUnitId { get; set; }
+    }
+
+    /// <summary>
+    /// A value of an asset, global or for one robot; credentials are kept as an encrypted JSON
+    /// <see cref="UiEncryptedCredential"/>.
+    /// </summary>
+    [Table("AssetValues")]
+    public class UiAssetValue : FullAuditedEntity<long>
+    {
+        public virtual long AssetId { get; set; }
+
+        public virtual long? RobotId { get; set; }
+
+        [ForeignKey(nameof(RobotId))]
+        public virtual UiRobot Robot { get; set; }
+
+        public virtual long? ReleaseId { get; set; }
+
+        [ForeignKey(nameof(ReleaseId))]
+        public virtual UiRelease Release { get; set; }
+
+        public virtual string Value { get; set; }
+
+        [NotMapped]
+        public virtual UiEncryptedCredential Credential { get; set; }
+    }
+
+    public class UiEncryptedCredential
+    {
+        public string Username { get; set; }
+
+        /// <summary>
+        /// Encrypted (see <see cref="Extensions.EncryptionExtensions.Protect"/>).
+        /// </summary>
+        public string Password { get; set; }
+    }
+}

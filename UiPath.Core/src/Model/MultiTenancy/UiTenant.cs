@@ -1,0 +1,9 @@
+using Abp.MultiTenancy;
+using UiPath.Core.Model.Users;
+
+namespace UiPath.Core.Model.MultiTenancy
+{
+    public class UiTenant : AbpTenant<UiUser>
+    {
+    }
+}

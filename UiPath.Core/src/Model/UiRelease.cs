@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities;
+using Abp.Domain.Entities.Auditing;
+
+namespace UiPath.Core.Model
+{
+    /// <summary>
+    /// A process (package) released to an environment, with the versions it has had.
+    /// </summary>
+    [Table("Releases")]
+    public class UiRelease : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
+    {
+        [StringLength(255)]
+        public virtual string Key { get; set; }
+
+        /// <summary>
+        /// The package id of the process.
+        /// </summary>
+        [Required]
+        [StringLength(128)]
+        public virtual string ProcessKey { get; set; }
+
+        [StringLength(128)]
+        public virtual string Name { get; set; }
+
+        [StringLength(500)]
+        public virtual string Description { get; set; }
+
+        public virtual long EnvironmentId { get; set; }
+
+        [ForeignKey(nameof(EnvironmentId))]
+        public virtual UiEnvironment Environment { get; set; }
+
+        public virtual bool IsProcessDeleted { get; set; }
+
+        [InverseProperty(nameof(UiReleaseVersion.Release))]
+        public virtual ICollection<UiReleaseVersion> Versions { get; set; }
+
+        public virtual int TenantId { get; set; }
+
+        public virtual long OrganizationUnitId { get; set; }
+    }
+
+    [Table("ReleaseVersions")]
+    public class UiReleaseVersion : CreationAuditedEntity<long>
+    {
+        public virtual long ReleaseId { get; set; }
+
+        [ForeignKey(nameof(ReleaseId))]
+        public virtual UiRelease Release { get; set; }
+
+        [Required]
+        [StringLength(128)]
+        public virtual string VersionNumber { get; set; }
+    }
+}

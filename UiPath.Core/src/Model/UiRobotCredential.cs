@@ -1,0 +1,16 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using Abp.Domain.Entities;
+
+namespace UiPath.Core.Model
+{
+    /// <summary>
+    /// The encrypted Windows password of a robot.
+    /// </summary>
+    [Table("RobotCredentials")]
+    public class UiRobotCredential : Entity<long>
+    {
+        public virtual long RobotId { get; set; }
+
+        public virtual string Password { get; set; }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using Abp.Authorization.Users;
+using Abp.Timing;
+using Microsoft.AspNet.Identity;
+
+namespace UiPath.Core.Model.Users
+{
+    public class UiUser : AbpUser<UiUser>
+    {
+        public virtual DateTime LastPasswordChangeDate { get; set; }
+
+        /// <summary>
+        /// The "admin" user of a new tenant, with the password hashed. An empty name or surname
+        /// becomes "admin".
+        /// </summary>
+        public static UiUser CreateTenantAdminUser(int tenantId, string emailAddress, string password, string name, string surname)
+        {
+            return new UiUser
+            {
+                TenantId = tenantId,
+                UserName = AdminUserName,
+                Name = string.IsNullOrEmpty(name) ? AdminUserName : name,
+                Surname = string.IsNullOrEmpty(surname) ? AdminUserName : surname,
+                EmailAddress = emailAddress,
+                IsEmailConfirmed = true,
+                Password = new PasswordHasher().HashPassword(password),
+                LastPasswordChangeDate = Clock.Now
+            };
+        }
+    }
+}
