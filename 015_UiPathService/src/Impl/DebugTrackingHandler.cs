@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using UiPath.Service.Messages.Remote;
-using UiPath.Service.Messages.Executor;
+using static UiPath.Service.Messages.Remote;
+using static UiPath.Service.Messages.Executor;
 using UiPath.Models;
 using UiPath.Shared;
 

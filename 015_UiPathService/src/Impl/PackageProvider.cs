@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using UiPath.Models;
 using UiPath.Project.Deploy;
 using UiPath.Service.Core;
-using UiPath.Service.Messages.Remote;
+using static UiPath.Service.Messages.Remote;
 
 namespace UiPath.Service.Impl
 {

@@ -173,7 +173,7 @@ namespace UiPath.Service.Messages
 
         public class CancelJobMsg : ClientValueMessage<Guid>
         {
-            public CancelJobMsg(Guid messageData, WindowsIdentity identity) : base(messageData, identity)
+            public CancelJobMsg(Guid messageData, WindowsIdentity identity = null) : base(messageData, identity)
             {
                 // A cancel kills the job unless the caller switches Strategy to SoftStop.
                 this.Strategy = StopStrategy.Kill;
@@ -196,7 +196,7 @@ namespace UiPath.Service.Messages
 
         public class QueryJobMsg : ClientValueMessage<Guid>, IResponseMessage<JobStatus>
         {
-            public QueryJobMsg(Guid messageData, WindowsIdentity identity) : base(messageData, identity)
+            public QueryJobMsg(Guid messageData, WindowsIdentity identity = null) : base(messageData, identity)
             {
             }
 

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
 
-using UiPath.Service.Messages.Robot;
-using UiPath.Service.Messages.Remote;
-using UiPath.Service.Messages.Execution;
+using static UiPath.Service.Messages.Robot;
+using static UiPath.Service.Messages.Remote;
+using static UiPath.Service.Messages.Execution;
 
 using UiPath.Models;
 using UiPath.Core;
@@ -347,7 +347,7 @@ namespace UiPath.Service.Orchestrator
 
         private async Task DeleteRobot(RobotStatus rbtSts)
         {
-            if (rbtSts.RobotState != RobotRunningState.NotRunning)
+            if (rbtSts.RobotState != RobotState.Available)
             {
                 // stop processes if running
                 try

@@ -273,5 +273,50 @@ namespace UiPath.Service.Properties {
                 return ResourceManager.GetString("ServiceNotFound", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The current user needs administrator rights to change this setting..
+        /// </summary>
+        public static string AdministratorRightsNeeded {
+            get {
+                return ResourceManager.GetString("AdministratorRightsNeeded", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No credentials were found for the user of this job..
+        /// </summary>
+        public static string CredentialsNeeded {
+            get {
+                return ResourceManager.GetString("CredentialsNeeded", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The job is for user {0} but the stored credentials are for user {1}..
+        /// </summary>
+        public static string DifferentUsername {
+            get {
+                return ResourceManager.GetString("DifferentUsername", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The robot license does not grant the {0} permission..
+        /// </summary>
+        public static string PermissionMissing {
+            get {
+                return ResourceManager.GetString("PermissionMissing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Server licensing is not available: the robot is not connected to a server that hands out licenses..
+        /// </summary>
+        public static string ServerLicensingNotAvailable {
+            get {
+                return ResourceManager.GetString("ServerLicensingNotAvailable", resourceCulture);
+            }
+        }
     }
 }

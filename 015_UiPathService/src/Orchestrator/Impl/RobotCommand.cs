@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UiPath.Models;
 using UiPath.Service.Core;
-using UiPath.Service.Messages.Remote;
+using static UiPath.Service.Messages.Remote;
 using UiPath.Service.Orchestrator.Interfaces;
 using UiPath.Service.Orchestrator.Models;
 using UiPath.Shared;

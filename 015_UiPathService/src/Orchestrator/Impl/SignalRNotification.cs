@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using UiPath.Models;
 using UiPath.Service.Core;
-using UiPath.Service.Messages.Remote;
+using static UiPath.Service.Messages.Remote;
 using UiPath.Service.Orchestrator.Interfaces;
 using UiPath.Shared;
 

@@ -167,7 +167,7 @@ namespace UiPath.Service.Orchestrator.Logging
 
                             // remove processed logs from local storage
                             var ids = robotMessage.Select(logData => logData.Id).Select(x => (BsonValue)x).ToArray();
-                            logs.Delete(Query.In("_id", new BsonArray(ids)));
+                            logs.DeleteMany(Query.In("_id", new BsonArray(ids)));
                         }
                         catch (Exception ignored)
                         {
@@ -234,7 +234,7 @@ namespace UiPath.Service.Orchestrator.Logging
                     return;
 
                 lock (_syncShrinkDb)
-                    _queueDb.Shrink();
+                    _queueDb.Rebuild();
             }
             catch (Exception e)
             {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using UiPath.Service.Core;
-using UiPath.Service.Messages.Robot;
+using static UiPath.Service.Messages.Robot;
 using UiPath.Service.Orchestrator.Core;
 using UiPath.Service.Orchestrator.Models;
 using UiPath.Service.Utils;

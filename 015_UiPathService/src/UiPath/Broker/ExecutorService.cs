@@ -2,7 +2,7 @@ using UiPath.Core;
 using UiPath.Models;
 using UiPath.Models.Service;
 using UiPath.Service.Core;
-using UiPath.Service.Messages.Executor;
+using static UiPath.Service.Messages.Executor;
 using UiPath.Shared;
 using System;
 using System.Activities;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using UiPath.NuGetHotFix;
+using NuGet;
 using UiPath.Service.Core;
 using static UiPath.Service.Messages.Remote;
 
