@@ -64,7 +64,16 @@ namespace UiPath.Models
             // Impersonation level lets the service act as the calling Windows user.
             channelFactory.Credentials.Windows.AllowedImpersonationLevel = TokenImpersonationLevel.Impersonation;
 
-            CreateInnerChannel(false);
+            // Mono's duplex channel connects when it is created; with no service the proxy is
+            // left without a channel, as the base proxy's Initialize does.
+            try
+            {
+                CreateInnerChannel(false);
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError(ex.ToString());
+            }
 
             // The timer is only wired here; it is started by StartJob and stopped by
             // OnJobCompleted.

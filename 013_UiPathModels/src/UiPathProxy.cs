@@ -191,8 +191,19 @@ namespace UiPath.Models
         public void CheckAvailability()
         {
             // Create a new Proxy if the old one was aborted - mainly needed by Studio at the moment
-            if ((Channel as ICommunicationObject).State != CommunicationState.Opened)
-                CreateInnerChannel(true);
+            // On Mono creating a duplex channel connects, so it fails with no service; IsAlive
+            // below then reports the service as not available.
+            if ((Channel as ICommunicationObject)?.State != CommunicationState.Opened)
+            {
+                try
+                {
+                    CreateInnerChannel(true);
+                }
+                catch (Exception ex)
+                {
+                    Trace.TraceError(ex.ToString());
+                }
+            }
 
             // Local channel is not strictly needed, still better log an informative message than a weird one if it fails
             // But most importantly, find the global channel if the local one fails

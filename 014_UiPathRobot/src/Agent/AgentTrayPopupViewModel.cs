@@ -12,7 +12,6 @@ using UiPath.Configuration;
 using UiPath.Models;
 using UiPath.Models.Service;
 using UiPath.Robot.Properties;
-using UiPath.Service.Commands;
 using UiPath.Service.Utils;
 using UiPath.Shared.Utilities;
 
@@ -110,7 +109,7 @@ namespace UiPath.Robot.Agent
             Task.Run(() =>
             {
                 var user = new UserIdentity(Environment.UserName, Environment.UserDomainName);
-                var credential = CredentialsHelper.RequestCredential(Resources.CredentialTitle, Resources.CredentialDescription, user.Name);
+                var credential = Settings.CredentialsHelper.RequestCredential(Resources.CredentialTitle, Resources.CredentialDescription, user.Name);
                 if(credential == null)
                 {
                     return;

@@ -3,7 +3,6 @@ using System.Windows;
 using UiPath.Models.Service;
 using UiPath.Models.Service.Models;
 using UiPath.Service;
-using UiPath.Service.Commands;
 
 namespace UiPath.Robot.Agent
 {

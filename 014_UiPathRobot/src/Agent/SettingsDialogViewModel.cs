@@ -8,7 +8,6 @@ using System.Windows.Input;
 using UiPath.Models;
 using UiPath.Models.Service.Impl;
 using UiPath.Service.Utils;
-using UiPath.Shared.Models;
 
 namespace UiPath.Robot.Agent
 {
