@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Threading;
@@ -12,7 +13,7 @@ namespace UiPath.Vision.Host.Service
     internal static class ServiceCtrl
     {
         private static ServiceHost _serviceHost;
-        private static Mutex _sMutexSync;
+        private static FileStream _sMutexSync;
 
         public static void Start()
         {
@@ -22,7 +23,8 @@ namespace UiPath.Vision.Host.Service
             _serviceHost = CreateServiceHost(typeof(IHostService), typeof(HostService), endPointAddress);
             _serviceHost.Open();
 
-            _sMutexSync = new Mutex(false, ServiceConfig.GetSyncMutexName(processId));
+            _sMutexSync = new FileStream(ServiceConfig.GetSyncFilePath(processId), FileMode.Create, FileAccess.Write,
+                FileShare.Read | FileShare.Delete, 1, FileOptions.DeleteOnClose);
         }
 
         private static ServiceHost CreateServiceHost(Type contractType, Type implementationType,
@@ -31,15 +33,13 @@ namespace UiPath.Vision.Host.Service
             var serviceHost = new ServiceHost(implementationType);
 
             serviceHost.AddServiceEndpoint(contractType,
-                new NetNamedPipeBinding(NetNamedPipeSecurityMode.None) { MaxBufferSize = Int32.MaxValue, MaxReceivedMessageSize = Int32.MaxValue }, endPointAddress);
+                new NetTcpBinding(SecurityMode.None) { MaxBufferSize = Int32.MaxValue, MaxReceivedMessageSize = Int32.MaxValue }, endPointAddress);
 
             var smb = serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>() ?? new ServiceMetadataBehavior();
             serviceHost.Description.Behaviors.Add(smb);
 
-            serviceHost.AddServiceEndpoint(
-                "IMetadataExchange",
-                MetadataExchangeBindings.CreateMexNamedPipeBinding(),
-                endPointAddress + @"/mex");
+            // No metadata exchange endpoint: under Mono a second TCP endpoint cannot share the
+            // service's port, and clients build their channel from the contract.
 
             return serviceHost;
         }

@@ -39,7 +39,7 @@ namespace UiPath.Vision.Hosting
 
             var process = Process.Start(processPath);
 
-            // Readiness means the host has created a mutex named after its process id; timing out
+            // Readiness means the host has created a sync file named after its process id; timing out
             // throws, but the started process is left running.
             if (!WaitForHostService(timeout, process.Id))
             {
@@ -59,19 +59,16 @@ namespace UiPath.Vision.Hosting
                 timeout = ServiceConfig.DefaultStartTimeoutMs;
             }
 
-            var name = ServiceConfig.GetSyncMutexName(hostProcessId);
+            var name = ServiceConfig.GetSyncFilePath(hostProcessId);
             try
             {
                 var sw = Stopwatch.StartNew();
 
                 do
                 {
-                    Mutex mutex;
-                    // Polls every 10 ms; only the mutex's existence matters, so the handle is
-                    // closed at once.
-                    if (Mutex.TryOpenExisting(name, out mutex))
+                    // Polls every 10 ms; only the file's existence matters.
+                    if (File.Exists(name))
                     {
-                        mutex.Close();
                         return true;
                     }
 

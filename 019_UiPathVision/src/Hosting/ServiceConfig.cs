@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.ServiceModel;
 
 namespace UiPath.Vision.Hosting
@@ -12,10 +13,12 @@ namespace UiPath.Vision.Hosting
         }
 
         /// <summary>
-        /// The contract name and host process id make the pipe address unique for each host
-        /// process.
+        /// The contract name and host process id make the address unique for each host process; the
+        /// port, on the loopback address, is derived from the process id as well.
         /// </summary>
-        private const string ServiceHostEndpointAddressPrefix = "net.pipe://localhost/UiPath.Vision.Host/BrokerService_{0}_{1}";
+        private const string ServiceHostEndpointAddressPrefix = "net.tcp://127.0.0.1:{2}/UiPath.Vision.Host/BrokerService_{0}_{1}";
+        private const int ServiceHostBasePort = 20000;
+        private const int ServiceHostPortRange = 40000;
         private const string SyncMutexPrefix = "UiPath.Vision_BrokerService_Mutex_";
         public const string ServiceHostProcess = "UiPath.Vision.Host{0}.exe";
         /// <summary>
@@ -36,9 +39,18 @@ namespace UiPath.Vision.Hosting
             return SyncMutexPrefix + processId;
         }
 
+        /// <summary>
+        /// The host keeps this file, named like its sync mutex, while its service is open; named
+        /// mutexes are not shared between processes under Mono, files are.
+        /// </summary>
+        public static string GetSyncFilePath(int processId)
+        {
+            return Path.Combine(Path.GetTempPath(), GetSyncMutexName(processId));
+        }
+
         public static string GetServiceHostEndPointAddress(Type contractType, int processId)
         {
-            return string.Format(ServiceHostEndpointAddressPrefix, contractType.Name, processId);
+            return string.Format(ServiceHostEndpointAddressPrefix, contractType.Name, processId, ServiceHostBasePort + processId % ServiceHostPortRange);
         }
     }
 }

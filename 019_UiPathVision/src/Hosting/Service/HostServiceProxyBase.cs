@@ -5,7 +5,7 @@ using System.ServiceModel;
 namespace UiPath.Vision.Hosting.Service
 {
     /// <summary>
-    /// Owns a WCF named-pipe channel and replaces it with a new one whenever it faults.
+    /// Owns a WCF TCP channel and replaces it with a new one whenever it faults.
     /// </summary>
     internal abstract class HostServiceProxyBase<T> : IDisposable
     {
@@ -24,7 +24,7 @@ namespace UiPath.Vision.Hosting.Service
         protected void Initialize()
         {
             // Sends and receives may each take up to 10 minutes before WCF times out.
-            var binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+            var binding = new NetTcpBinding(SecurityMode.None)
             {
                 ReceiveTimeout = ServiceConfig.CommunicationTimeout,
                 SendTimeout = ServiceConfig.CommunicationTimeout

@@ -1,0 +1,103 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UiPath.Vision.OCR.Preprocess;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace UiPath.Vision.Tests
+{
+    public class PreprocessTests
+    {
+        /// <summary>Gray levels of an 8-bit indexed image, row by row.</summary>
+        private static byte[,] Pixels(Bitmap image)
+        {
+            Assert.Equal(PixelFormat.Format8bppIndexed, image.PixelFormat);
+            var data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadOnly, image.PixelFormat);
+            var bytes = new byte[data.Stride * image.Height];
+            Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
+            image.UnlockBits(data);
+            var result = new byte[image.Height, image.Width];
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++)
+                    result[y, x] = bytes[y * data.Stride + x];
+            return result;
+        }
+
+        /// <summary>The most dark pixels found on any one row.</summary>
+        private static int LongestDarkRow(Bitmap image)
+        {
+            var p = Pixels(image);
+            return Enumerable.Range(0, p.GetLength(0)).Max(y => Enumerable.Range(0, p.GetLength(1)).Count(x => p[y, x] < 128));
+        }
+
+        [Fact(Timeout = 60000)]
+        public async Task LegacyDeskewStraightensTiltedLines()
+        {
+            await Task.Run(() =>
+            {
+                var tilted = new Bitmap(300, 200);
+                using (var g = Graphics.FromImage(tilted))
+                {
+                    g.Clear(Color.White);
+                    g.TranslateTransform(150, 100);
+                    g.RotateTransform(4);
+                    for (int y = -60; y <= 60; y += 30)
+                        g.FillRectangle(Brushes.Black, -100, y, 200, 4);
+                }
+
+                var processor = ImageEngine.Legacy.GetProcessor();
+                processor.Attach(tilted);
+                processor.Apply(new IAlgorithm[] { new GenericAlgorithm(AlgorithmType.Grayscale) });
+                var before = processor.Detach();
+                Assert.InRange(LongestDarkRow(before), 0, 120);
+
+                processor.Attach(before);
+                processor.Apply(new GenericAlgorithm(AlgorithmType.Deskew));
+                using (var straight = processor.Detach())
+                    Assert.InRange(LongestDarkRow(straight), 190, 210);
+            });
+        }
+
+        [Fact]
+        public void LegacyStepsNeedTheirInputFormatAndAFailedStepDoesNotStopTheRest()
+        {
+            var processor = ImageEngine.Legacy.GetProcessor();
+            processor.Attach(Pictures.Text("Ab"));
+            // Binarize needs the 8-bit image Grayscale makes, so it fails here; Grayscale still runs.
+            processor.Apply(new IAlgorithm[] { new BinarizeAlgorithm(), new GenericAlgorithm(AlgorithmType.Grayscale), new BinarizeAlgorithm(128) });
+            using (var result = processor.Detach())
+                Assert.Equal(PixelFormat.Format1bppIndexed, result.PixelFormat);
+
+            Assert.Throws<Exception>(() => new GenericAlgorithm(AlgorithmType.Scale).Apply(processor));
+        }
+
+        [Fact]
+        public void ScaleOfOneLeavesTheImageAloneAndOthersResizeIt()
+        {
+            var legacy = ImageEngine.Legacy.GetProcessor();
+            var image = Pictures.Text("Ab", 40, 30);
+            legacy.Attach(image);
+            legacy.Apply(new ScaleAlgorithm(1.0));
+            Assert.Same(image, legacy.Detach());
+
+            // The legacy scaler takes whole factors of 1 to 5 on gray images only.
+            legacy.Attach(image);
+            legacy.Apply(new IAlgorithm[] { new GenericAlgorithm(AlgorithmType.Grayscale), new ScaleAlgorithm(2.5) });
+            Assert.Equal(new Size(80, 60), legacy.Detach().Size);
+
+            var opencv = (OpenCVPreprocessor)ImageEngine.OpenCV.GetProcessor();
+            opencv.Attach(Pictures.Text("Ab", 40, 30));
+            opencv.Apply(new IAlgorithm[] { new ScaleAlgorithm(1.5), new BinarizeAlgorithm(128) });
+            using (var scaled = opencv.Detach())
+            {
+                Assert.Equal(new Size(60, 45), scaled.Size);
+                Assert.All(Pixels(scaled).Cast<byte>(), b => Assert.True(b == 0 || b == 255));
+            }
+            opencv.Dispose();
+        }
+    }
+}
