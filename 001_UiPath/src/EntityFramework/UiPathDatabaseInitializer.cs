@@ -17,6 +17,12 @@ namespace UiPath.EntityFramework
 
         public override void InitializeDatabase(UiPathDbContext context)
         {
+            if (context.Database.Connection is System.Data.SQLite.SQLiteConnection)
+            {
+                SqliteDatabase.CreateIfNew(context);
+                return;
+            }
+
             // CREATE DATABASE cannot run against the missing database itself, so this connects to
             // master with the same credentials instead.
             if (!context.Database.Exists())

@@ -73,6 +73,10 @@ namespace UiPath.EntityFramework
 
         public virtual IDbSet<UiRobotCredential> RobotCredentials { get; set; }
 
+        public virtual IDbSet<UiAuditLog> UiAuditLogs { get; set; }
+
+        public virtual IDbSet<UiAuditLogEntity> UiAuditLogEntities { get; set; }
+
         #endregion
 
         public UiPathDbContext() : base("Default")
@@ -435,6 +439,16 @@ namespace UiPath.EntityFramework
         }
 
         public IAuditorProvider AuditorProvider { get; set; }
+
+        public override int SaveChanges()
+        {
+            return SaveChangesForAudit(_ => Task.FromResult(base.SaveChanges()), CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        public override Task<int> SaveChangesAsync(CancellationToken cancellationToken)
+        {
+            return SaveChangesForAudit(token => base.SaveChangesAsync(token), cancellationToken);
+        }
 
         /// <summary>
         /// Runs the save while collecting audit rows for the current auditor. With no auditor, or

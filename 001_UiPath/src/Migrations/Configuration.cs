@@ -35,6 +35,11 @@ namespace UiPath.Migrations
             CommandTimeout = 900;
         }
 
+        /// <summary>
+        /// The seed of a database made without migrations (SQLite).
+        /// </summary>
+        internal void SeedDatabase(UiPathDbContext context) => Seed(context);
+
         protected override void Seed(UiPathDbContext context)
         {
             // Filters are turned off so seed lookups also see soft-deleted and cross-tenant rows,

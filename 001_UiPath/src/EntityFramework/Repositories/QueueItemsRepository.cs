@@ -149,6 +149,15 @@ namespace UiPath.EntityFramework.Repositories
 		}	
 
 		/// <summary>
+		/// The item, with its robot and queue when details are asked for; throws NotFoundException
+		/// when no item has the id.
+		/// </summary>
+		public Task<UiQueueItem> GetAsync(long id, bool includeDetails)
+		{
+			return GetAsync(id, includeDetails ? new[] { nameof(UiQueueItem.Robot), nameof(UiQueueItem.Metadata) } : null, true);
+		}
+
+		/// <summary>
 		/// Creates a new attempt that shares the key and links to the old item, with the retry
 		/// count raised by one, and saves it at once.
 		/// </summary>

@@ -1,0 +1,1 @@
+-- The overall (Biweekly) report rows are built by the queue statistics job (CalculateAllReports).

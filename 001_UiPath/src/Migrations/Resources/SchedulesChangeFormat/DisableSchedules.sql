@@ -1,0 +1,1 @@
+UPDATE ProcessSchedules SET Enabled = 0
