@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Windows;
 using Topshelf.HostConfigurators;
 using UiPath.Robot.Agent;
@@ -28,7 +29,8 @@ namespace UiPath.Robot
                 return 0;
             }
 
-            var commandLine = string.Join(" ", args.Select(arg => arg.Any(char.IsWhiteSpace) ? "\"" + arg + "\"" : arg));
+            // the command line as typed: a value with spaces in quotes, as in -file:"C:\My Project\Main.xaml"
+            var commandLine = string.Join(" ", args.Select(arg => arg.Any(char.IsWhiteSpace) ? Regex.Replace(arg, "^([-/]+\\w+[:=])?(.*)$", "$1\"$2\"") : arg));
             if (!TopSelfToBootstrap.ConfigureCommandLine(bootstrapManager, new HostConfiguratorImpl(), commandLine))
             {
                 return 1;
