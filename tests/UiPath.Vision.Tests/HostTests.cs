@@ -48,7 +48,7 @@ namespace UiPath.Vision.Tests
         {
             await Task.Run(() =>
             {
-                var client = new HostClient(ServiceConfig.ProcessorArchitecture.AnyProcessor);
+                var client = new HostClient();
                 var pid = client.StartHostService(30000);
                 var host = Process.GetProcessById(pid);
                 try
