@@ -151,11 +151,13 @@ namespace Abp.EntityFramework
             entity.TenantId = currentTenantId.Value;
         }
 
+        /// <summary>Only a single-tenant application stamps its one tenant on IMayHaveTenant entities.</summary>
         protected virtual void CheckAndSetMayHaveTenantIdProperty(object entityAsObj)
         {
-            if (MultiTenancyConfig?.IsEnabled == false) return;
             if (!(entityAsObj is IMayHaveTenant entity) || entity.TenantId != null) return;
-            entity.TenantId = GetCurrentTenantIdOrNull();
+            if (MultiTenancyConfig?.IsEnabled ?? true) return;
+            var currentTenantId = GetCurrentTenantIdOrNull();
+            if (currentTenantId != null) entity.TenantId = currentTenantId;
         }
 
         protected virtual void SetCreationAuditProperties(object entityAsObj, long? userId)

@@ -157,6 +157,7 @@ namespace Abp.Domain.Uow
     {
         private static readonly AsyncLocal<LocalUowWrapper> AsyncLocalUow = new AsyncLocal<LocalUowWrapper>();
 
+        [DoNotWire]
         public IUnitOfWork Current
         {
             get => GetCurrentUow();
@@ -330,7 +331,7 @@ namespace Abp.Domain.Uow
     public abstract class UnitOfWorkBase : IUnitOfWork
     {
         public string Id { get; }
-        public IUnitOfWork Outer { get; set; }
+        [DoNotWire] public IUnitOfWork Outer { get; set; }
         public event EventHandler Completed;
         public event EventHandler<UnitOfWorkFailedEventArgs> Failed;
         public event EventHandler Disposed;
