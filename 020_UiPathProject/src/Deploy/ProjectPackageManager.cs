@@ -18,7 +18,7 @@ namespace UiPath.Project.Deploy
         /// <summary>
         /// Renamed from lib.  We must respect NuGet target naming https://docs.microsoft.com/en-us/nuget/create-packages/creating-a-package#libraries-and-dependencies
         /// </summary>
-        private const string LibFolderName = @"lib\net45";
+        private static readonly string LibFolderName = Path.Combine("lib", "net45");
 
         public static ProjectPackageManager Instance { get; } = new ProjectPackageManager();
 
@@ -74,7 +74,7 @@ namespace UiPath.Project.Deploy
             // Copies every project file into the lib\net45 folder of the package, leaving out the
             // .screenshots folder.
             objPackageBuilder.PopulateFiles(project.ProjectDirectory,
-                new[] { new ManifestFile { Source = @"**", Target = LibFolderName, Exclude = ".screenshots\\**" } });
+                new[] { new ManifestFile { Source = @"**", Target = LibFolderName, Exclude = Path.Combine(".screenshots", "**") } });
 
             foreach (var d in project.Dependencies)
             {
@@ -94,6 +94,7 @@ namespace UiPath.Project.Deploy
             }
             // A fixed name per id, so packing the same project again replaces the earlier file in
             // the temp folder.
+            Directory.CreateDirectory(UserConfiguration.NugetTempFolder);
             var packageFileName = Path.Combine(UserConfiguration.NugetTempFolder, objPackageBuilder.Id + ".nupkg");
             if (File.Exists(packageFileName))
             {

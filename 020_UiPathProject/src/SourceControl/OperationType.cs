@@ -12,6 +12,15 @@ namespace UiPath.Project.SourceControl
         Commit,
         Undo,
         Get,
-        Refresh
+        Refresh,
+        Delete,
+        Connect,
+        CheckIn,
+        ClearChanges,
+        Update,
+        New,
+        ServerFiles,
+        UndoChanges,
+        ServerChanges
     }
 }

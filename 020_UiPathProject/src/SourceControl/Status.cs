@@ -13,6 +13,11 @@ namespace UiPath.Project.SourceControl
         Added,
         Edited,
         Deleted,
-        Renamed
+        Renamed,
+        Modified,
+        Conflicted,
+        None,
+        CheckedIn,
+        LockedForEdit
     }
 }
