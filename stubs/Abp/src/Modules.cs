@@ -342,6 +342,9 @@ namespace Abp
             IocManager.AddConventionalRegistrar(new BasicConventionalRegistrar());
             UnitOfWorkRegistrar.Initialize(IocManager);
             Events.Bus.EventBusInstaller.Install(IocManager);
+            Configuration.Settings.Providers.Add(typeof(LocalizationSettingProvider));
+            Configuration.Settings.Providers.Add(typeof(Net.Mail.EmailSettingProvider));
+            Configuration.Settings.Providers.Add(typeof(Timing.TimingSettingProvider));
             Configuration.UnitOfWork.RegisterFilter(AbpDataFilters.SoftDelete, true);
             Configuration.UnitOfWork.RegisterFilter(AbpDataFilters.MustHaveTenant, true);
             Configuration.UnitOfWork.RegisterFilter(AbpDataFilters.MayHaveTenant, true);
