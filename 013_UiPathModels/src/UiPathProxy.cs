@@ -191,9 +191,11 @@ namespace UiPath.Models
         public void CheckAvailability()
         {
             // Create a new Proxy if the old one was aborted - mainly needed by Studio at the moment
-            // On Mono creating a duplex channel connects, so it fails with no service; IsAlive
-            // below then reports the service as not available.
-            if ((Channel as ICommunicationObject)?.State != CommunicationState.Opened)
+            // On Mono creating a duplex channel connects (so it fails with no service; IsAlive below
+            // then reports it) and a created channel opens on its first call: it is kept, since a
+            // second connection would wait behind its silent first one at the service.
+            var state = (Channel as ICommunicationObject)?.State;
+            if (state != CommunicationState.Opened && state != CommunicationState.Created)
             {
                 try
                 {

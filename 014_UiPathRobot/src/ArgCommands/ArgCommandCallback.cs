@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using System.ServiceProcess;
 using System.Threading;
@@ -88,10 +89,7 @@ namespace UiPath.Robot.ArgCommands
                     connectionInfo = new ConnectionInfoLicenceKey(argCommand.LicenseKey, argCommand.UiPathServerUrl);
                 else
                 {
-                    // --connect alone opens the Settings dialog
-                    if (Application.Current == null)
-                        new Application();
-                    SettingsDialog.ShowSingle();
+                    ShowSettingsDialog();
                     return true;
                 }
 
@@ -99,6 +97,18 @@ namespace UiPath.Robot.ArgCommands
                 DoAction_WriteMessage("Connected to server");
                 return true;
             });
+        }
+
+        /// <summary>
+        /// --connect alone opens the Settings dialog. A method of its own, so that the other
+        /// commands run where WPF is absent.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ShowSettingsDialog()
+        {
+            if (Application.Current == null)
+                new Application();
+            SettingsDialog.ShowSingle();
         }
 
         public bool DoAction_Service(ArgCommandService argCommand)
