@@ -264,6 +264,7 @@ namespace Abp.Configuration.Startup
             Modules = new ModuleConfigurations(this);
             UnitOfWork = iocManager.Resolve<IUnitOfWorkDefaultOptions>();
             BackgroundJobs = new BackgroundJobConfiguration(this);
+            iocManager.IocContainer.Register(Component.For<IBackgroundJobConfiguration>().Instance(BackgroundJobs));
             MultiTenancy = iocManager.Resolve<IMultiTenancyConfig>();
             Localization = iocManager.Resolve<ILocalizationConfiguration>();
         }
