@@ -26,7 +26,7 @@ namespace UiPath.Project
             return Status.Modified;
         }
 
-        public static Status ConvertFrom(SvnStatus status)
+        public static Status ConvertFrom(this SvnStatus status)
         {
             switch (status)
             {
