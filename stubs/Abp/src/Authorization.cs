@@ -199,3 +199,39 @@ namespace Abp.Authorization
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
     public class AbpAllowAnonymousAttribute : Attribute { }
 }
+
+namespace Abp.Authorization
+{
+    public interface IAuthorizationHelper
+    {
+        Task AuthorizeAsync(IEnumerable<IAbpAuthorizeAttribute> authorizeAttributes);
+        Task AuthorizeAsync(System.Reflection.MethodInfo methodInfo, Type type);
+    }
+
+    /// <summary>Checks the [AbpAuthorize]-style attributes of a method and its class against the session's user.</summary>
+    public class AuthorizationHelper : IAuthorizationHelper, ITransientDependency
+    {
+        public Runtime.Session.IAbpSession AbpSession { get; set; } = Runtime.Session.NullAbpSession.Instance;
+        public IPermissionChecker PermissionChecker { get; set; } = NullPermissionChecker.Instance;
+        private readonly Configuration.Startup.IAuthorizationConfiguration _authConfiguration;
+
+        public AuthorizationHelper(Configuration.Startup.IAbpStartupConfiguration configuration) { _authConfiguration = configuration.Authorization; }
+
+        public virtual async Task AuthorizeAsync(IEnumerable<IAbpAuthorizeAttribute> authorizeAttributes)
+        {
+            if (!_authConfiguration.IsEnabled) return;
+            if (!AbpSession.UserId.HasValue) throw new AbpAuthorizationException("Current user did not login to the application!");
+            foreach (var authorizeAttribute in authorizeAttributes)
+                await PermissionChecker.AuthorizeAsync(authorizeAttribute.RequireAllPermissions, authorizeAttribute.Permissions);
+        }
+
+        public virtual async Task AuthorizeAsync(System.Reflection.MethodInfo methodInfo, Type type)
+        {
+            if (!_authConfiguration.IsEnabled) return;
+            if (methodInfo.IsDefined(typeof(AbpAllowAnonymousAttribute), true) || type.IsDefined(typeof(AbpAllowAnonymousAttribute), true)) return;
+            var authorizeAttributes = type.GetCustomAttributes(true).Concat(methodInfo.GetCustomAttributes(true)).OfType<IAbpAuthorizeAttribute>().ToArray();
+            if (!authorizeAttributes.Any()) return;
+            await AuthorizeAsync(authorizeAttributes);
+        }
+    }
+}
