@@ -109,6 +109,28 @@ namespace Abp.Web
     [DependsOn(typeof(AbpKernelModule))]
     public class AbpWebModule : AbpModule
     {
+        /// <summary>The "AbpWeb" texts of the error responses.</summary>
+        public override void PreInitialize()
+        {
+            Configuration.Localization.Sources.Add(new Localization.Sources.DictionaryBasedLocalizationSource("AbpWeb",
+                new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>>
+                {
+                    ["en"] = new System.Collections.Generic.Dictionary<string, string>
+                    {
+                        ["DefaultError"] = "An error has occurred!",
+                        ["DefaultErrorDetail"] = "Error detail not sent by server.",
+                        ["DefaultError401"] = "You are not authenticated!",
+                        ["DefaultErrorDetail401"] = "You should be authenticated (sign in) in order to perform this operation.",
+                        ["DefaultError403"] = "You are not authorized!",
+                        ["DefaultErrorDetail403"] = "You are not allowed to perform this operation.",
+                        ["DefaultError404"] = "Resource not found!",
+                        ["DefaultErrorDetail404"] = "The resource requested could not be found on the server.",
+                        ["InternalServerError"] = "An internal error occurred during your request!",
+                        ["ValidationError"] = "Your request is not valid!"
+                    }
+                }));
+        }
+
         public override void Initialize() => IocManager.RegisterAssemblyByConvention(typeof(AbpWebModule).Assembly);
     }
 }
