@@ -1,0 +1,31 @@
+using System.Activities;
+using System.Activities.Statements;
+using System.Collections.Generic;
+using Caliburn.Micro;
+using UiPath.Studio.Workflow.Wizards.Recording;
+
+namespace UiPath.Studio.Workflow.Wizards.ViewModels
+{
+    /// <summary>
+    /// The recorder window's model: the activities recorded for one profile, returned as one
+    /// sequence. The recording driver (UI automation) is not in these sources, so nothing is ever
+    /// recorded here and the result is null.
+    /// </summary>
+    public class MainWizardViewModel : PropertyChangedBase
+    {
+        public MainWizardViewModel(RecordingProfile profile) => Profile = profile;
+
+        public RecordingProfile Profile { get; }
+
+        public List<Activity> RecordedActivities { get; } = new List<Activity>();
+
+        public Activity GetResult()
+        {
+            if (RecordedActivities.Count == 0)
+                return null;
+            var sequence = new Sequence { DisplayName = $"{Profile} recording" };
+            RecordedActivities.ForEach(sequence.Activities.Add);
+            return sequence;
+        }
+    }
+}
