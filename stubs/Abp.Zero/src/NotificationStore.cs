@@ -106,11 +106,13 @@ namespace Abp.Notifications
         [UnitOfWork]
         public virtual Task<List<UserNotificationInfoWithNotificationInfo>> GetUserNotificationsWithNotificationsAsync(UserIdentifier user, UserNotificationState? state = null, int skipCount = 0, int maxResultCount = int.MaxValue)
         {
+            var hasState = state.HasValue;
+            var stateValue = state ?? default(UserNotificationState);
             using (_unitOfWorkManager.Current.SetTenantId(user.TenantId))
             {
                 var query = from userNotificationInfo in _userNotificationRepository.GetAll()
                             join tenantNotificationInfo in _tenantNotificationRepository.GetAll() on userNotificationInfo.TenantNotificationId equals tenantNotificationInfo.Id
-                            where userNotificationInfo.UserId == user.UserId && (state == null || userNotificationInfo.State == state.Value)
+                            where userNotificationInfo.UserId == user.UserId && (!hasState || userNotificationInfo.State == stateValue)
                             orderby tenantNotificationInfo.CreationTime descending
                             select new { userNotificationInfo, tenantNotificationInfo };
                 var list = query.Skip(skipCount).Take(maxResultCount).ToList();
@@ -121,8 +123,10 @@ namespace Abp.Notifications
         [UnitOfWork]
         public virtual async Task<int> GetUserNotificationCountAsync(UserIdentifier user, UserNotificationState? state = null)
         {
+            var hasState = state.HasValue;
+            var stateValue = state ?? default(UserNotificationState);
             using (_unitOfWorkManager.Current.SetTenantId(user.TenantId))
-                return await _userNotificationRepository.CountAsync(un => un.UserId == user.UserId && (state == null || un.State == state.Value));
+                return await _userNotificationRepository.CountAsync(un => un.UserId == user.UserId && (!hasState || un.State == stateValue));
         }
 
         [UnitOfWork]
