@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UiPath.Core;
+using UiPath.SelectorEditor.Models;
 
 namespace UiPath.SelectorEditor
 {

@@ -9,6 +9,7 @@ using Catel.MVVM;
 using Catel.MVVM.Views;
 using Catel.Windows.Controls;
 using UiPath.Core;
+using UiPath.SelectorEditor.Models;
 using Button = System.Windows.Controls.Button;
 using TextBox = ActiproSoftware.Windows.Controls.Ribbon.Controls.TextBox;
 

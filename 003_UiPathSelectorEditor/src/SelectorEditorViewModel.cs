@@ -8,6 +8,7 @@ using System.Activities.Presentation.Model;
 using System.Windows;
 using System.Windows.Input;
 using UiPath.SelectorEditor.LocalizationResources;
+using UiPath.SelectorEditor.Models;
 
 namespace UiPath.SelectorEditor
 {

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using Catel.Data;
 using Catel.MVVM;
 using UiPath.Core;
+using UiPath.SelectorEditor.Models;
 
 namespace UiPath.SelectorEditor
 {

@@ -683,7 +683,7 @@ namespace UiPath.SelectorEditor
     public class DesktopNodeViewModel : NodeViewModel
     {
         public DesktopNodeViewModel()
-            : base(UiElement: null)
+            : base(uiElement: null)
         {
             _displayName = UiPath.SelectorEditor.LocalizationResources.strings.DesktopNodeViewModel_DisplayName;
         }

@@ -10,6 +10,7 @@ using Catel.IoC;
 using Catel.MVVM;
 using Catel.Windows;
 using UiPath.Core;
+using UiPath.SelectorEditor.Models;
 using UiPath.SelectorEditor.LocalizationResources;
 
 namespace UiPath.SelectorEditor

@@ -4,6 +4,12 @@ using System.Collections.Generic;
 
 namespace Catel.IoC
 {
+    public enum RegistrationType
+    {
+        Singleton,
+        Transient
+    }
+
     /// <summary>
     /// The process-wide service container: registered instances, registered types (created once),
     /// and concrete types resolved without registration, as Catel does.
@@ -12,6 +18,7 @@ namespace Catel.IoC
     {
         private readonly Dictionary<Type, Func<object>> _registrations = new Dictionary<Type, Func<object>>();
         private readonly Dictionary<Type, object> _instances = new Dictionary<Type, object>();
+        private readonly HashSet<Type> _transient = new HashSet<Type>();
 
         public static ServiceLocator Default { get; } = new ServiceLocator();
 
@@ -20,12 +27,15 @@ namespace Catel.IoC
             lock (_instances) _instances[typeof(T)] = instance;
         }
 
-        public void RegisterType<TService, TImplementation>() where TImplementation : TService
+        public void RegisterType<TService, TImplementation>(RegistrationType registrationType = RegistrationType.Singleton, bool registerIfAlreadyRegistered = true) where TImplementation : TService
         {
+            if (!registerIfAlreadyRegistered && IsTypeRegistered<TService>())
+                return;
             lock (_instances)
             {
                 _instances.Remove(typeof(TService));
                 _registrations[typeof(TService)] = () => Activator.CreateInstance(typeof(TImplementation));
+                if (registrationType == RegistrationType.Transient) _transient.Add(typeof(TService)); else _transient.Remove(typeof(TService));
             }
         }
 
@@ -43,9 +53,13 @@ namespace Catel.IoC
                 if (_instances.TryGetValue(type, out var instance))
                     return instance;
                 if (_registrations.TryGetValue(type, out var create))
-                    return _instances[type] = create();
+                    return _transient.Contains(type) ? create() : _instances[type] = create();
                 if (!type.IsAbstract && !type.IsInterface)
                     return _instances[type] = Activator.CreateInstance(type);
+                // Default services: an interface IName resolves to the class Name beside it.
+                var defaultType = type.IsInterface ? type.Assembly.GetType(type.Namespace + "." + type.Name.Substring(1)) : null;
+                if (defaultType != null && type.IsAssignableFrom(defaultType))
+                    return _instances[type] = Activator.CreateInstance(defaultType);
             }
             throw new InvalidOperationException($"The type '{type.FullName}' is not registered.");
         }
