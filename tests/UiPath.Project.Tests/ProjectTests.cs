@@ -154,6 +154,26 @@ namespace UiPath.Project.Tests
             }
         }
 
+        [Fact]
+        public void ActivityPackages_NameTheAssemblyOfAXamlNamespace_WhenAnInstalledPackageHoldsIt()
+        {
+            var builder = new NuGet.PackageBuilder { Id = "Acme.Activities", Version = new NuGet.SemanticVersion("1.2.0"), Description = "d", Authors = { "a" } };
+            var dll = Path.Combine(_dir, "Acme.Activities.dll");
+            File.WriteAllText(dll, "");
+            builder.PopulateFiles(_dir, new[] { new NuGet.ManifestFile { Source = "Acme.Activities.dll", Target = Path.Combine("lib", "net45") } });
+            var packageFolder = Path.Combine(_dir, "activities", "Acme.Activities.1.2.0");
+            Directory.CreateDirectory(Path.Combine(packageFolder, "lib", "net45"));
+            using (var file = File.Create(Path.Combine(packageFolder, "Acme.Activities.1.2.0.nupkg")))
+                builder.Save(file);
+            File.Copy(dll, Path.Combine(packageFolder, "lib", "net45", "Acme.Activities.dll"));
+
+            var manager = new ActivityPackageManager(Path.Combine(_dir, "activities"));
+            Assert.Equal(Path.Combine(packageFolder, "lib", "net45", "Acme.Activities.dll"),
+                manager.FindAssembly("clr-namespace:Acme.Activities;assembly=Acme.Activities", "Click"));
+            Assert.Null(manager.FindAssembly("clr-namespace:Acme.Activities;assembly=Other", "Click"));
+            Assert.Null(manager.FindAssembly("http://schemas.example/activities", "Click"));
+        }
+
         private class Feed : INuGetUrlProvider
         {
             public Feed(string url) => NuGetServerUrl = url;
