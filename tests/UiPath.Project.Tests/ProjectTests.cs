@@ -106,6 +106,9 @@ namespace UiPath.Project.Tests
             var moved = (ProjectItemMovedEventArgs)events[1];
             Assert.Equal((OperationType.Move, file), (moved.OperationType, moved.OldItem));
             Assert.Throws<IOException>(() => fs.MoveItem(Path.Combine(_dir, "B.xaml"), _dir));
+            fs.DeleteItem(Path.Combine(_dir, "B.xaml"));
+            Assert.Empty(fs.GetItems());
+            Assert.Equal(OperationType.Remove, events[2].OperationType);
         }
 
         [Fact]
