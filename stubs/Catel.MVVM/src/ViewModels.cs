@@ -72,7 +72,6 @@ namespace Catel.MVVM
     public interface IViewModelLocator
     {
         void Register(Type viewType, Type viewModelType);
-        Type ResolveViewModel(Type viewType);
     }
 
     public class ViewModelLocator : IViewModelLocator
@@ -80,10 +79,6 @@ namespace Catel.MVVM
         private readonly Dictionary<Type, Type> _viewModels = new Dictionary<Type, Type>();
 
         public void Register(Type viewType, Type viewModelType) => _viewModels[viewType] = viewModelType;
-
-        public Type ResolveViewModel(Type viewType) =>
-            _viewModels.TryGetValue(viewType, out var viewModelType) ? viewModelType
-                : viewType.Assembly.GetType(viewType.FullName + "Model");
     }
 }
 
@@ -166,10 +161,5 @@ namespace Catel.MVVM.Views
         public static void AutoDetectViewPropertiesToSubscribe(Type viewType)
         {
         }
-    }
-
-    public interface IView
-    {
-        object DataContext { get; set; }
     }
 }
