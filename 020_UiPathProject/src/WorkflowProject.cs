@@ -23,11 +23,6 @@ namespace UiPath.Project
 
         public string ProjectFile => Path.Combine(ProjectDirectory, Resources.ProjectFileName);
 
-        public WorkflowProject(string projectDirectory) : this(projectDirectory, new JObject())
-        {
-            Name = Path.GetFileName(projectDirectory.TrimEnd('\\', '/'));
-        }
-
         private WorkflowProject(string projectDirectory, JObject json)
         {
             ProjectDirectory = projectDirectory;

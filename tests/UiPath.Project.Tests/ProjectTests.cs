@@ -46,7 +46,7 @@ namespace UiPath.Project.Tests
             Assert.Equal("2.1.0", read.Dependencies.Single(d => d.Key == "UiPath.Excel").Value);
             Assert.Equal("Main.xaml", (string)JObject.Parse(File.ReadAllText(project.ProjectFile))["main"]);
 
-            var unversioned = new WorkflowProject(Path.Combine(_dir, "New"));
+            var unversioned = NewProject("New", "{ 'name': 'New' }");
             unversioned.UpdateProjectVersion();
             Assert.Equal(("New", "1.0.0"), (unversioned.Name, unversioned.ProjectVersion));
         }
