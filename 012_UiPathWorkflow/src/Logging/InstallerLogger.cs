@@ -12,6 +12,12 @@ namespace UiPath.Workflow.Logging
     {
         public LogLevel Level { get; set; }
 
+        public void Write(System.Exception exception, string message, LogLevel logLevel) => Write(message + " " + exception, logLevel);
+
+        public void Write(string message, System.Type type, LogLevel logLevel) => Write(message, logLevel);
+
+        public void Write(System.Exception exception, string message, System.Type type, LogLevel logLevel) => Write(message + " " + exception, logLevel);
+
         public void Write(string message, LogLevel logLevel)
         {
             // Messages below the configured Level are dropped; the enum order of LogLevel decides
