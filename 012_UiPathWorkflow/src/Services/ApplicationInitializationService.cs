@@ -8,7 +8,7 @@ using Catel.Logging;
 using Catel.MVVM;
 using Catel.Services;
 using Catel.Threading;
-using Catel.Windows.Input;
+using InputGesture = Catel.Windows.Input.InputGesture;
 using Catel.Windows.Threading;
 using Exceptionless;
 using Orchestra.Services;

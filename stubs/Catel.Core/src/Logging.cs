@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace Catel.Logging
@@ -27,6 +28,25 @@ namespace Catel.Logging
             public void Info(string message) => Write(LogEvent.Info, message);
             public void Warning(string message) => Write(LogEvent.Warning, message);
             public void Error(string message) => Write(LogEvent.Error, message);
+            public Type TargetType => null;
+            public object Tag { get; set; }
+        }
+
+        private static readonly List<ILogListener> Listeners = new List<ILogListener>();
+
+        public static void AddListener(ILogListener listener)
+        {
+            lock (Listeners) Listeners.Add(listener);
+        }
+
+        public static void RemoveListener(ILogListener listener)
+        {
+            lock (Listeners) Listeners.Remove(listener);
+        }
+
+        public static IEnumerable<ILogListener> GetListeners()
+        {
+            lock (Listeners) return Listeners.ToArray();
         }
     }
 
@@ -68,9 +88,79 @@ namespace Catel.Logging
             Message = message;
         }
 
+        public LogMessageEventArgs(ILog log, string message, LogEvent logEvent, object extraData, LogData logData, DateTime time)
+            : this(log?.TargetType?.FullName, logEvent, message)
+        {
+            Log = log;
+            ExtraData = extraData;
+            LogData = logData;
+            Time = time;
+        }
+
         public string Logger { get; }
         public LogEvent LogEvent { get; }
         public string Message { get; }
+        public ILog Log { get; }
+        public object ExtraData { get; }
+        public LogData LogData { get; }
+        public DateTime Time { get; } = DateTime.Now;
+    }
+
+    public class LogData : Dictionary<string, object>
+    {
+    }
+
+    /// <summary>A logger for a type; its messages reach the listeners LogManager holds.</summary>
+    public class Log : ILog
+    {
+        public Log(Type targetType) => TargetType = targetType;
+
+        public Type TargetType { get; }
+        public object Tag { get; set; }
+
+        private void Write(LogEvent logEvent, string message)
+        {
+            foreach (var listener in LogManager.GetListeners().OfType<LogListenerBase>())
+                listener.RaiseLogMessage(this, message, logEvent, null, null, DateTime.Now);
+        }
+
+        public void Debug(string message) => Write(LogEvent.Debug, message);
+        public void Info(string message) => Write(LogEvent.Info, message);
+        public void Warning(string message) => Write(LogEvent.Warning, message);
+        public void Error(string message) => Write(LogEvent.Error, message);
+    }
+
+    public interface ILogListener
+    {
+        bool IgnoreCatelLogging { get; set; }
+        event EventHandler<LogMessageEventArgs> LogMessage;
+    }
+
+    /// <summary>A listener raising LogMessage for each message it does not ignore.</summary>
+    public abstract class LogListenerBase : ILogListener
+    {
+        protected LogListenerBase(bool resolvePublicStatics = false)
+        {
+        }
+
+        public bool IgnoreCatelLogging { get; set; }
+
+        public event EventHandler<LogMessageEventArgs> LogMessage;
+
+        protected virtual bool ShouldIgnoreLogMessage(ILog log, string message, LogEvent logEvent, object extraData, LogData logData, DateTime time) => false;
+
+        public void RaiseLogMessage(ILog log, string message, LogEvent logEvent, object extraData, LogData logData, DateTime time)
+        {
+            if (ShouldIgnoreLogMessage(log, message, logEvent, extraData, logData, time))
+                return;
+            var e = new LogMessageEventArgs(log, message, logEvent, extraData, logData, time);
+            Write(e);
+            LogMessage?.Invoke(this, e);
+        }
+
+        protected virtual void Write(LogMessageEventArgs e)
+        {
+        }
     }
 
     public interface ILog
@@ -79,5 +169,7 @@ namespace Catel.Logging
         void Info(string message);
         void Warning(string message);
         void Error(string message);
+        Type TargetType { get; }
+        object Tag { get; set; }
     }
 }

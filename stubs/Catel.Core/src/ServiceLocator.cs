@@ -14,7 +14,7 @@ namespace Catel.IoC
     /// The process-wide service container: registered instances, registered types (created once),
     /// and concrete types resolved without registration, as Catel does.
     /// </summary>
-    public class ServiceLocator
+    public class ServiceLocator : IServiceLocator
     {
         private readonly Dictionary<Type, Func<object>> _registrations = new Dictionary<Type, Func<object>>();
         private readonly Dictionary<Type, object> _instances = new Dictionary<Type, object>();
@@ -34,7 +34,7 @@ namespace Catel.IoC
             lock (_instances)
             {
                 _instances.Remove(typeof(TService));
-                _registrations[typeof(TService)] = () => Activator.CreateInstance(typeof(TImplementation));
+                _registrations[typeof(TService)] = () => TypeFactory.Default.CreateInstance(typeof(TImplementation));
                 if (registrationType == RegistrationType.Transient) _transient.Add(typeof(TService)); else _transient.Remove(typeof(TService));
             }
         }
@@ -48,6 +48,8 @@ namespace Catel.IoC
 
         public object ResolveType(Type type)
         {
+            if (type == typeof(IServiceLocator))
+                return this;
             lock (_instances)
             {
                 if (_instances.TryGetValue(type, out var instance))
@@ -55,11 +57,11 @@ namespace Catel.IoC
                 if (_registrations.TryGetValue(type, out var create))
                     return _transient.Contains(type) ? create() : _instances[type] = create();
                 if (!type.IsAbstract && !type.IsInterface)
-                    return _instances[type] = Activator.CreateInstance(type);
+                    return _instances[type] = TypeFactory.Default.CreateInstance(type);
                 // Default services: an interface IName resolves to the class Name beside it.
                 var defaultType = type.IsInterface ? type.Assembly.GetType(type.Namespace + "." + type.Name.Substring(1)) : null;
                 if (defaultType != null && type.IsAssignableFrom(defaultType))
-                    return _instances[type] = Activator.CreateInstance(defaultType);
+                    return _instances[type] = TypeFactory.Default.CreateInstance(defaultType);
             }
             throw new InvalidOperationException($"The type '{type.FullName}' is not registered.");
         }

@@ -15,7 +15,7 @@ namespace Catel.MVVM
         string Title { get; }
     }
 
-    public abstract class ViewModelBase : ModelBase, IViewModel
+    public abstract partial class ViewModelBase : ModelBase, IViewModel
     {
         public virtual string Title { get; protected set; }
     }
