@@ -7,7 +7,7 @@ namespace UiPath.Core.Licensing
         ReceivesBackground
     }
 
-    public static class License
+    public static partial class License
     {
         /// <summary>
         /// Reads the licence again; there is none to read.
