@@ -22,6 +22,9 @@ namespace UiPath.Project
         public IDictionary<string, string> Dependencies { get; private set; } = new Dictionary<string, string>();
 
         public string ProjectFile => Path.Combine(ProjectDirectory, Resources.ProjectFileName);
+        public string ProjectFilePath => ProjectFile;
+        public string MainWorkflow => (string)_json["main"];
+        public string ScreenshotsFolder => Path.Combine(ProjectDirectory, ".screenshots");
 
         private WorkflowProject(string projectDirectory, JObject json)
         {

@@ -5,6 +5,9 @@ namespace UiPath.Studio.Workflow.Wizards.Recording
     /// </summary>
     public enum RecordingProfile
     {
-        Citrix
+        Citrix,
+        Web,
+        Basic,
+        Desktop
     }
 }

@@ -21,6 +21,17 @@ namespace UiPath.Project.SourceControl
         New,
         ServerFiles,
         UndoChanges,
-        ServerChanges
+        ServerChanges,
+        UndoCheckOut,
+        Recycle,
+        AfterAdd,
+        AfterRemove,
+        AfterMove,
+        AfterUpdate,
+        AfterUndoChanges,
+        AfterResolve,
+        AfterDelete,
+        AfterCheckout,
+        AfterCheckin
     }
 }

@@ -18,6 +18,8 @@ namespace UiPath.Project.SourceControl
         Conflicted,
         None,
         CheckedIn,
-        LockedForEdit
+        LockedForEdit,
+        Clean,
+        Unknown
     }
 }
