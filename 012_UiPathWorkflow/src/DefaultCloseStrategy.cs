@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Caliburn.Micro;
 
-namespace UiPath.Workflow
+namespace UiPath.Workflow.Utilities
 {
     /// <summary>
     /// Asks each item in turn whether it may close, stopping at the first refusal.
@@ -18,6 +18,13 @@ namespace UiPath.Workflow
             _closeConductedItemsWhenConductorCannotClose = closeConductedItemsWhenConductorCannotClose;
         }
 
+        public System.Threading.Tasks.Task<ICloseResult<T>> ExecuteAsync(IEnumerable<T> toClose, System.Threading.CancellationToken cancellationToken = default)
+        {
+            var result = new System.Threading.Tasks.TaskCompletionSource<ICloseResult<T>>();
+            Execute(toClose, (canClose, closeable) => result.SetResult(new CloseResult<T>(canClose, closeable)));
+            return result.Task;
+        }
+
         public void Execute(IEnumerable<T> toClose, Action<bool, IEnumerable<T>> callback)
         {
             _finalResult = true;
@@ -26,6 +33,8 @@ namespace UiPath.Workflow
             // evaluated.
             Evaluate(true, toClose.GetEnumerator(), callback);
         }
+
+        private static async void CanClose(IGuardClose guard, Action<bool> callback) => callback(await guard.CanCloseAsync());
 
         private void Evaluate(bool result, IEnumerator<T> enumerator, Action<bool, IEnumerable<T>> callback)
         {
@@ -47,7 +56,7 @@ namespace UiPath.Workflow
             {
                 // CanClose may answer asynchronously, so the recursion continues from its callback
                 // rather than a loop.
-                guard.CanClose(canClose =>
+                CanClose(guard, canClose =>
                 {
                     if (canClose)
                     {

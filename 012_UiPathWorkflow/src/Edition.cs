@@ -3,6 +3,7 @@ namespace UiPath.Workflow
     public enum Edition
     {
         Community,
-        Enterprise
+        Enterprise,
+        Registered
     }
 }

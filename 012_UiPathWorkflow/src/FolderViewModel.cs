@@ -145,7 +145,7 @@ namespace UiPath.Workflow
 			{
 				var files = Directory.GetFiles(Path).Where(file => (File.GetAttributes(file) & FileAttributes.Hidden) != (FileAttributes.Hidden));
 				// Any view other than All keeps only files with the workflow extension.
-				if (_viewOptions.ViewType != ExplorerViewType.All)
+				if (_viewOptions.ViewType != ExplorerViewType.ShowAllFilesAndSubfolders)
 				{
 					files = files.Where(x => System.IO.Path.GetExtension(x) == Resources.WorkflowExtension);
 				}

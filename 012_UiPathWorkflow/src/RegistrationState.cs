@@ -15,6 +15,8 @@ namespace UiPath.Workflow
 
         MaintenanceExpired,
 
-        Licensed
+        Licensed,
+
+        Activated
     }
 }

@@ -2,8 +2,8 @@ namespace UiPath.Workflow
 {
     using Catel.IoC;
     using Catel.MVVM;
-    using Catel.Runtime.Serialization.Binary;
-    using Catel.Runtime.Serialization.Json;
+    //TMPUSING using Catel.Runtime.Serialization.Binary;
+    //TMPUSING using Catel.Runtime.Serialization.Json;
     using Caliburn.Micro;
     using Microsoft.Win32;
     using Orc.NuGetExplorer;
@@ -27,8 +27,8 @@ namespace UiPath.Workflow
     using System.Windows.Input;
     using System.Windows.Threading;
     using UiPath.Configuration;
-    using UiPath.Workflow.Activities;
-    using UiPath.Workflow.Contracts;
+    //TMPUSING using UiPath.Workflow.Activities;
+    //TMPUSING using UiPath.Workflow.Contracts;
     using UiPath.Workflow.Documentation;
     using UiPath.Workflow.Properties;
     using UiPath.Workflow.Search;
@@ -503,7 +503,7 @@ namespace UiPath.Workflow
         /// All four handlers are detached and the service reference is dropped; OnViewLoaded would
         /// then throw on the null service.
         /// </summary>
-        protected override void OnDeactivate(bool close)
+        protected override async System.Threading.Tasks.Task OnDeactivateAsync(bool close, System.Threading.CancellationToken cancellationToken)
         {
             if (_activityRepositoryService != null)
             {
@@ -513,7 +513,7 @@ namespace UiPath.Workflow
                 _activityRepositoryService.PackagesUpdatedChanged -= ActivityRepositoryService_PackagesUpdated;
                 _activityRepositoryService = null;
             }
-            base.OnDeactivate(close);
+            await base.OnDeactivateAsync(close, cancellationToken);
         }
 
         protected override void OnViewLoaded(object view)

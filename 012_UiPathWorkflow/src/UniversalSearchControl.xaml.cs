@@ -9,7 +9,7 @@ using UiPath.Workflow.Search.Interfaces;
 
 #pragma warning disable 1591
 
-namespace UiPath.Workflow
+namespace UiPath.Workflow.Views
 {
     /// <summary>
     ///     Interaction logic for UniversalSearchControl.xaml

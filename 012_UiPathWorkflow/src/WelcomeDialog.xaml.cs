@@ -9,6 +9,7 @@ using ActiproSoftware.Windows.Controls.Wizard;
 using Ookii.Dialogs.Wpf;
 using UiPath.Core.Licensing;
 using UiPath.Core.Licensing.EnumExtensions;
+using License = UiPath.Core.Licensing.License;
 using UiPath.Workflow.Services.Interfaces;
 using Resources = UiPath.Workflow.Properties.Resources;
 

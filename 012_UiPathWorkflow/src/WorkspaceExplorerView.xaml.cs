@@ -15,7 +15,7 @@ using UiPath.Project.SourceControl;
 using UiPath.Workflow.Properties;
 using UiPath.Workflow.Search;
 using UiPath.Workflow.TreePanels.Workspace;
-using UiPath.Workflow.UI.Extensions;
+//TMPUSING using UiPath.Workflow.UI.Extensions;
 using UiPath.Workflow.Utilities;
 using UiPath.Workflow.ViewModels;
 

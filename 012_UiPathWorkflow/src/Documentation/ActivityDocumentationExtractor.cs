@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using OfficeOpenXml;
-using UiPath.Workflow.Store;
+//TMPUSING using UiPath.Workflow.Store;
 using UiPath.Workflow.ViewModels;
 using UiPath.Workflow.Utilities;
 

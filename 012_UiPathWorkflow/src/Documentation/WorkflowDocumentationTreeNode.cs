@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
-using UiPath.Core.Workflow;
+//TMPUSING using UiPath.Core.Workflow;
 using UiPath.Workflow.Designer.Extensions;
 using UiPath.Workflow.Utilities;
 using OfficeOpenXml;

@@ -198,9 +198,9 @@ namespace UiPath.Workflow.Properties {
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("External")]
         [global::System.Configuration.SettingsProvider(typeof(Configuration.UserSettingsProvider))]
-        public global::UiPath.LicenseManagement.Common.Licensing.LicenseProvider LicenseProvider {
+        public global::UiPath.Workflow.LicenseProvider LicenseProvider {
             get {
-                return ((global::UiPath.LicenseManagement.Common.Licensing.LicenseProvider)(this["LicenseProvider"]));
+                return ((global::UiPath.Workflow.LicenseProvider)(this["LicenseProvider"]));
             }
             set {
                 this["LicenseProvider"] = value;

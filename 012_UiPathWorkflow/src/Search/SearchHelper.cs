@@ -17,7 +17,7 @@ namespace UiPath.Workflow.Search
                 potentialResult = potentialResult.ToLower();
             }
 
-            if ((option & SearchOptions.UseRegex) > 0)
+            if ((option & SearchOptions.UseRegularExpression) > 0)
             {
                 // An invalid pattern throws ArgumentException to the caller.
                 var regex = new Regex(searchText);
@@ -26,7 +26,7 @@ namespace UiPath.Workflow.Search
             }
            
             // MatchWholeWords compares the entire string, so "Log" does not match "Log Message".
-            if ((option & SearchOptions.MatchWholeWords) > 0)
+            if ((option & SearchOptions.MatchWholeWord) > 0)
                 return potentialResult.Equals(searchText);
 
             return potentialResult.Contains(searchText);

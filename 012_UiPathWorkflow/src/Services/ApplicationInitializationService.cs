@@ -9,7 +9,7 @@ using Catel.MVVM;
 using Catel.Services;
 using Catel.Threading;
 using InputGesture = Catel.Windows.Input.InputGesture;
-using Catel.Windows.Threading;
+//TMPUSING using Catel.Windows.Threading;
 using Exceptionless;
 using Orchestra.Services;
 using System;
@@ -22,10 +22,10 @@ using System.Windows;
 using System.Windows.Input;
 using UiPath.Core;
 using UiPath.Core.Licensing;
-using UiPath.Studio;
-using UiPath.Studio.Analytics;
-using UiPath.Studio.Contracts;
-using UiPath.Studio.UpdateSystem.Enums;
+//TMPUSING using UiPath.Studio;
+//TMPUSING using UiPath.Studio.Analytics;
+//TMPUSING using UiPath.Studio.Contracts;
+//TMPUSING using UiPath.Studio.UpdateSystem.Enums;
 using UiPath.Workflow.Services.Interfaces;
 using UiPath.Workflow.Views;
 
@@ -177,7 +177,7 @@ namespace UiPath.Workflow.Services
         private static async Task CheckLicense()
         {
             bool isLicensed;
-            if (Properties.Settings.Default.LicenseProvider == LicenseProviderType.Local)
+            if (Properties.Settings.Default.LicenseProvider == LicenseProvider.External)
             {
                 await ShowLicenseDialogIfNeeded(null);
                 // With a local provider, the activation state after the dialog closes decides

@@ -20,6 +20,7 @@ using UiPath.Workflow.Properties;
 using UiPath.Workflow.Search.Interfaces;
 using UiPath.Workflow.Services;
 using UiPath.Workflow.Wizards;
+using UiPath.Studio.Workflow.Wizards.Recording;
 using System.Activities.Presentation.Model;
 using System.Activities;
 using System.Activities.Expressions;
@@ -203,7 +204,7 @@ namespace UiPath.Workflow.ViewModels
             {
                 // Each document is deactivated and removed from Items before its own Close, so the
                 // conductor never activates a document that is about to close.
-                wsDocument.Deactivate(true);
+                wsDocument.DeactivateAsync(true);
                 Items.Remove(wsDocument);
                 (wsDocument as WorkflowViewModel).Close();
             }
@@ -475,7 +476,7 @@ namespace UiPath.Workflow.ViewModels
                 }).ToList();
                 foreach (var wsDocument in projWorkflows)
                 {
-                    wsDocument.Deactivate(true);
+                    wsDocument.DeactivateAsync(true);
                     Items.Remove(wsDocument);
                 }
             }
@@ -1476,7 +1477,7 @@ namespace UiPath.Workflow.ViewModels
                             return;
                         }
 
-                        ScreenExtensions.CloseItem(this, content);
+                        ScreenExtensions.CloseItemAsync(this, content);
                         wfModel?.Close();
                         
                         args.Cancel = Items.Contains(content);
@@ -2072,7 +2073,7 @@ namespace UiPath.Workflow.ViewModels
 
             var canClose = true;
 
-            CloseStrategy.Execute(workspaceDocuments, (canCloseDocuments, results) => canClose = canCloseDocuments);
+            ((Utilities.DefaultCloseStrategy<IScreen>)CloseStrategy).Execute(workspaceDocuments, (canCloseDocuments, results) => canClose = canCloseDocuments);
 
             return canClose;
         }

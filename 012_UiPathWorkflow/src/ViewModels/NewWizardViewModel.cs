@@ -67,7 +67,7 @@ namespace UiPath.Workflow.ViewModels
                     // later stores the parent of this as the default path.
                     CurrentTemplate.RootPath = Path.Combine(CurrentTemplate.RootPath, CurrentTemplate.Name);
                 }
-                TryClose(true);
+                TryCloseAsync(true);
             }
             catch (Exception exception)
             {
@@ -106,7 +106,7 @@ namespace UiPath.Workflow.ViewModels
             else if (e.Key == Key.Escape)
             {
                 e.Handled = true;
-                TryClose(false);
+                TryCloseAsync(false);
             }
         }
         #endregion

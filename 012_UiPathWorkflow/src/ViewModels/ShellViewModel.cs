@@ -437,7 +437,9 @@ namespace UiPath.Workflow.ViewModels
         }
         #endregion
 
-        public override void CanClose(Action<bool> callback)
+        public override System.Threading.Tasks.Task<bool> CanCloseAsync(System.Threading.CancellationToken cancellationToken = default) { var result = new System.Threading.Tasks.TaskCompletionSource<bool>(); CanClose(result.SetResult); return result.Task; }
+
+        public void CanClose(Action<bool> callback)
         {
             try
             {
@@ -460,7 +462,7 @@ namespace UiPath.Workflow.ViewModels
                     {
                         // The main view model decides and invokes the callback itself, for example
                         // after asking to save.
-                        MainViewModel.CanClose(callback);
+                        callback(MainViewModel.CanCloseAsync().GetAwaiter().GetResult());
                     }
                 }
             }
@@ -488,7 +490,7 @@ namespace UiPath.Workflow.ViewModels
                     MainViewModel.SaveLayout(UserConfiguration.LayoutFile);
                     MainViewModel.Toolbox.Save();
                 }
-                OnDeactivate(true);
+                OnDeactivateAsync(true, System.Threading.CancellationToken.None);
             }
             catch (Exception e)
             {

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Caliburn.Micro;
 using UiPath.Workflow.Properties;
 using UiPath.Workflow.Wizards;
+using UiPath.Studio.Workflow.Wizards.Recording;
 
 namespace UiPath.Workflow.ViewModels
 {
@@ -47,7 +48,7 @@ namespace UiPath.Workflow.ViewModels
                         param =>
                         {
                             SaveRecording();
-                            TryClose();
+                            TryCloseAsync();
                         }
                         , param => RecordingStarted);
                 }
@@ -111,7 +112,7 @@ namespace UiPath.Workflow.ViewModels
             // keep prompt.
             if (action == "StopRecording")
             {
-                TryClose();
+                TryCloseAsync();
                 return;
             }
             // The wizard window is minimized while a step is recorded so it does not cover the
@@ -156,7 +157,7 @@ namespace UiPath.Workflow.ViewModels
         {
             if (e.Key == Key.Escape)
             {
-                TryClose();
+                TryCloseAsync();
             }
         }
 
@@ -174,7 +175,9 @@ namespace UiPath.Workflow.ViewModels
         /// With no recording in progress the window closes without asking. Yes saves then closes,
         /// No discards and closes, Cancel keeps it open.
         /// </summary>
-        public override void CanClose(Action<bool> callback)
+        public override System.Threading.Tasks.Task<bool> CanCloseAsync(System.Threading.CancellationToken cancellationToken = default) { var result = new System.Threading.Tasks.TaskCompletionSource<bool>(); CanClose(result.SetResult); return result.Task; }
+
+        public void CanClose(Action<bool> callback)
         {
             if (!RecordingStarted)
             {

@@ -14,13 +14,13 @@ using System.Security.Policy;
 using System.Windows;
 using System.Windows.Input;
 using Catel.IoC;
-using Catel.Messaging;
+//TMPUSING using Catel.Messaging;
 using Microsoft.Win32;
 using OfficeOpenXml;
 using Orchestra.Services;
-using UiPath.Studio.Activities.Api;
-using UiPath.Workflow.Activities;
-using UiPath.Workflow.Controls;
+//TMPUSING using UiPath.Studio.Activities.Api;
+//TMPUSING using UiPath.Workflow.Activities;
+//TMPUSING using UiPath.Workflow.Controls;
 using UiPath.Workflow.Designer;
 using UiPath.Workflow.Documentation;
 using UiPath.Workflow.ExpressionEditor;
@@ -381,7 +381,9 @@ namespace UiPath.Workflow.ViewModels
             FilePath = workflowPath;
         }
 
-        public override void CanClose(Action<bool> callback)
+        public override System.Threading.Tasks.Task<bool> CanCloseAsync(System.Threading.CancellationToken cancellationToken = default) { var result = new System.Threading.Tasks.TaskCompletionSource<bool>(); CanClose(result.SetResult); return result.Task; }
+
+        public void CanClose(Action<bool> callback)
         {
             var result = true;
             if (IsModified)

@@ -7,6 +7,7 @@ namespace ActiproSoftware.Windows.Controls.Ribbon
 {
     public class Ribbon : ItemsControl
     {
+        public Controls.Tab SelectedTab { get; set; }
     }
 
     public class RibbonWindow : Window
@@ -44,11 +45,13 @@ namespace ActiproSoftware.Windows.Controls.Ribbon.Input
     {
         bool? IsChecked { get; set; }
         object Tag { get; set; }
+        bool Handled { get; set; }
     }
 
     public class CheckableCommandParameter : ICheckableCommandParameter
     {
         public bool? IsChecked { get; set; }
         public object Tag { get; set; }
+        public bool Handled { get; set; }
     }
 }

@@ -38,6 +38,11 @@ namespace ActiproSoftware.Windows.Themes
 {
     public enum ThemeName { Generic, Aero, Luna, Office2010Blue, Metro, MetroLight, MetroDark, VisualStudio2013, HighContrastBlack, HighContrastWhite }
 
+    /// <summary>The catalog of the shared themes; its assembly holds their resources.</summary>
+    public class SharedThemeCatalog
+    {
+    }
+
     public static class ThemeManager
     {
         public static bool AreNativeThemesEnabled { get; set; }

@@ -72,6 +72,30 @@ namespace Catel.Reflection
     public static class TypeCache
     {
         public static List<Func<Assembly, bool>> ShouldIgnoreAssemblyEvaluators { get; } = new List<Func<Assembly, bool>>();
+
+        private static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>();
+
+        /// <summary>Registers the types of the loaded assemblies (or of one) that no evaluator ignores.</summary>
+        public static void InitializeTypes(Assembly assembly = null, bool forceFullInitialization = false)
+        {
+            foreach (var candidate in assembly != null ? new[] { assembly } : AppDomain.CurrentDomain.GetAssemblies())
+            {
+                if (candidate.IsDynamic || ShouldIgnoreAssemblyEvaluators.Exists(ignore => ignore(candidate)))
+                    continue;
+                Type[] types;
+                try { types = candidate.GetTypes(); }
+                catch (ReflectionTypeLoadException e) { types = e.Types; }
+                lock (Types)
+                    foreach (var type in types)
+                        if (type?.FullName != null)
+                            Types[type.FullName] = type;
+            }
+        }
+
+        public static Type GetType(string fullName)
+        {
+            lock (Types) return Types.TryGetValue(fullName, out var type) ? type : null;
+        }
     }
 }
 

@@ -18,6 +18,7 @@ namespace Catel.Data
         public string Name { get; }
         public Type Type { get; }
         public object DefaultValue { get; }
+        public EventHandler<AdvancedPropertyChangedEventArgs> PropertyChangedEventHandler { get; internal set; }
     }
 
     public class AdvancedPropertyChangedEventArgs : PropertyChangedEventArgs
@@ -44,6 +45,11 @@ namespace Catel.Data
         public static PropertyData RegisterProperty(string name, Type type, object defaultValue = null) =>
             new PropertyData(name, type, defaultValue);
 
+        /// <summary>A property whose handler runs (with the model as sender) each time its value changes.</summary>
+        public static PropertyData RegisterProperty(string name, Type type, object defaultValue, EventHandler<AdvancedPropertyChangedEventArgs> propertyChangedEventHandler,
+            bool includeInSerialization = true, bool includeInBackup = true, bool isModelBaseProperty = false) =>
+            new PropertyData(name, type, defaultValue) { PropertyChangedEventHandler = propertyChangedEventHandler };
+
         protected T GetValue<T>(PropertyData property) =>
             _values.TryGetValue(property.Name, out var value) ? (T)value : (T)property.DefaultValue;
 
@@ -52,7 +58,11 @@ namespace Catel.Data
             var oldValue = _values.TryGetValue(property.Name, out var old) ? old : property.DefaultValue;
             _values[property.Name] = value;
             if (!Equals(oldValue, value))
-                RaisePropertyChanged(this, new AdvancedPropertyChangedEventArgs(this, property.Name, oldValue, value));
+            {
+                var e = new AdvancedPropertyChangedEventArgs(this, property.Name, oldValue, value);
+                property.PropertyChangedEventHandler?.Invoke(this, e);
+                RaisePropertyChanged(this, e);
+            }
         }
 
         protected void RaisePropertyChanged<T>(System.Linq.Expressions.Expression<Func<T>> property) =>

@@ -124,8 +124,21 @@ namespace Catel.Windows
         Custom
     }
 
+    public enum DataWindowDefaultButton { OK, Apply, Close, None }
+
+    public enum InfoBarMessageControlGenerationMode { None, Inline, Overlay }
+
     public class DataWindow : Window
     {
+        public DataWindow(DataWindowMode mode, IEnumerable<DataWindowButton> additionalButtons, DataWindowDefaultButton defaultButton = DataWindowDefaultButton.OK,
+            bool setOwnerAndFocus = true, InfoBarMessageControlGenerationMode infoBarMessageControlGenerationMode = InfoBarMessageControlGenerationMode.Inline)
+            : this(mode)
+        {
+            DefaultButton = defaultButton;
+        }
+
+        public DataWindowDefaultButton DefaultButton { get; }
+
         public DataWindow() : this(DataWindowMode.OkCancel) { }
 
         public DataWindow(DataWindowMode mode) => Mode = mode;
@@ -137,6 +150,12 @@ namespace Catel.Windows
         }
 
         public DataWindowMode Mode { get; }
+    }
+
+    public class DataWindowButton
+    {
+        public DataWindowButton(string text) => Text = text;
+        public string Text { get; }
     }
 
     public static class ApplicationExtensions
