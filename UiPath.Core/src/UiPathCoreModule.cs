@@ -10,6 +10,14 @@ namespace UiPath.Core
     [DependsOn(typeof(AbpZeroCoreModule))]
     public class UiPathCoreModule : AbpModule
     {
+        /// <summary>
+        /// The server hosts tenants: host rows have no tenant.
+        /// </summary>
+        public override void PreInitialize()
+        {
+            Configuration.MultiTenancy.IsEnabled = true;
+        }
+
         public override void Initialize()
         {
             IocManager.RegisterAssemblyByConvention(Assembly.GetExecutingAssembly());

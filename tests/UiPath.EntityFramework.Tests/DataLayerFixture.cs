@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Abp;
 using Abp.Dependency;
 using Abp.Domain.Uow;
@@ -55,17 +56,24 @@ namespace UiPath.EntityFramework.Tests
 
         public long OrganizationUnitId { get; }
 
-        /// <summary>
-        /// The default tenant's admin signed in, working in the given unit (null: none chosen).
-        /// </summary>
-        public IDisposable SignIn(long? organizationUnitId)
-        {
-            var session = Session(TenantId, AdminUserId);
-            var unit = CurrentUnitOfWork.SetOrganizationUnitId(organizationUnitId);
-            return new Abp.DisposeAction(() => { unit.Dispose(); session.Dispose(); });
-        }
-
         public T Resolve<T>() => Bootstrapper.IocManager.Resolve<T>();
+
+        /// <summary>
+        /// Runs the work in its own completed unit of work, as the default tenant's admin working in
+        /// the given unit (the default one unless told; null: none chosen), as one request of the
+        /// server would.
+        /// </summary>
+        public async Task<T> InUnitAsync<T>(Func<Task<T>> work, bool inDefaultUnit = true)
+        {
+            using (Session(TenantId, AdminUserId))
+            using (var uow = Begin())
+            using (CurrentUnitOfWork.SetOrganizationUnitId(inDefaultUnit ? OrganizationUnitId : (long?)null))
+            {
+                var result = await work();
+                await uow.CompleteAsync();
+                return result;
+            }
+        }
 
         public IUnitOfWorkCompleteHandle Begin() => Resolve<IUnitOfWorkManager>().Begin();
 

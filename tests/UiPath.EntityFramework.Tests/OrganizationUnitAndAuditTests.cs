@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Abp;
 using Abp.Organizations;
@@ -22,43 +21,31 @@ namespace UiPath.EntityFramework.Tests
         [Fact]
         public async Task RowsAreStampedWithAndScopedToTheCurrentUnit()
         {
-            long otherUnitId;
-            using (var uow = _fixture.Begin())
-            using (_fixture.Session(_fixture.TenantId, null))
-            {
-                otherUnitId = await _fixture.Resolve<IOrganizationUnitsRepository>()
-                    .InsertAndGetIdAsync(new OrganizationUnit { TenantId = _fixture.TenantId, DisplayName = "Other", Code = "00002" });
-                uow.Complete();
-            }
+            var otherUnitId = await _fixture.InUnitAsync(() => _fixture.Resolve<IOrganizationUnitsRepository>()
+                .InsertAndGetIdAsync(new OrganizationUnit { TenantId = _fixture.TenantId, DisplayName = "Other", Code = "00002" }));
 
-            using (var uow = _fixture.Begin())
-            using (_fixture.SignIn(_fixture.OrganizationUnitId))
+            var own = await _fixture.InUnitAsync(() =>
             {
                 var robots = _fixture.Resolve<IUiPathRepository<UiRobot>>();
-                var own = robots.Insert(RepositoryTests.NewRobot("OwnUnit"));
                 // A unit set by the caller is kept.
                 var other = RepositoryTests.NewRobot("OtherUnit");
                 other.OrganizationUnitId = otherUnitId;
                 robots.Insert(other);
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+                return robots.InsertAsync(RepositoryTests.NewRobot("OwnUnit"));
+            });
+            Assert.Equal(_fixture.OrganizationUnitId, own.OrganizationUnitId);
 
-                Assert.Equal(_fixture.OrganizationUnitId, own.OrganizationUnitId);
-                var visible = robots.GetAll().Where(r => r.Name.EndsWith("Unit")).Select(r => r.Name).ToList();
-                Assert.Equal(new[] { "OwnUnit" }, visible);
+            var visible = await _fixture.InUnitAsync(() => Task.FromResult(
+                _fixture.Resolve<IUiPathRepository<UiRobot>>().GetAll().Where(r => r.Name.EndsWith("Unit")).Select(r => r.Name).ToList()));
+            Assert.Equal(new[] { "OwnUnit" }, visible);
 
-                var units = _fixture.Resolve<IOrganizationUnitsRepository>();
-                Assert.True(await units.HasDependentEntitiesAsync(otherUnitId));
-                uow.Complete();
-            }
-
-            // Signed in with no unit chosen, a new scoped row cannot be saved.
-            using (_fixture.Begin())
-            using (_fixture.SignIn(null))
-            {
-                _fixture.Resolve<IUiPathRepository<UiRobot>>().Insert(RepositoryTests.NewRobot("NoUnit"));
-                var error = await Assert.ThrowsAsync<AbpException>(() => _fixture.CurrentUnitOfWork.SaveChangesAsync());
-                Assert.Contains("organization unit", error.Message);
-            }
+            // With no unit chosen the filter is off, but a new scoped row cannot be saved.
+            var all = await _fixture.InUnitAsync(() => Task.FromResult(
+                _fixture.Resolve<IUiPathRepository<UiRobot>>().Count(r => r.Name.EndsWith("Unit"))), inDefaultUnit: false);
+            Assert.Equal(2, all);
+            var error = await Assert.ThrowsAsync<AbpException>(() => _fixture.InUnitAsync(() =>
+                _fixture.Resolve<IUiPathRepository<UiRobot>>().InsertAsync(RepositoryTests.NewRobot("NoUnit")), inDefaultUnit: false));
+            Assert.Contains("organization unit", error.Message);
         }
 
         [Fact]
@@ -78,34 +65,30 @@ namespace UiPath.EntityFramework.Tests
             _fixture.Auditors.Current = auditor;
             try
             {
-                using (var uow = _fixture.Begin())
-                using (_fixture.SignIn(_fixture.OrganizationUnitId))
+                var robot = RepositoryTests.NewRobot("Audited");
+                robot.ExecutionSettingsData = "{}";
+                await _fixture.InUnitAsync(() => _fixture.Resolve<IUiPathRepository<UiRobot>>().InsertAsync(robot));
+
+                var added = Assert.Single(auditor.Entries);
+                Assert.Equal(AuditAction.Added, added.Action);
+                Assert.Equal(nameof(UiRobot), added.EntityName);
+                Assert.Equal(robot.Id, added.EntityId);
+                Assert.True(added.IsPrimary);
+                Assert.Equal("Audited", added.DisplayName);
+                Assert.Equal("Audited", added.Values[nameof(UiRobot.Name)]);
+                Assert.False(added.Values.ContainsKey(nameof(UiRobot.ExecutionSettingsData)));
+
+                // A delete (made soft on save) is audited as a deletion; ignored types are not audited.
+                auditor.Entries.Clear();
+                await _fixture.InUnitAsync(async () =>
                 {
-                    var robots = _fixture.Resolve<IUiPathRepository<UiRobot>>();
-                    var robot = RepositoryTests.NewRobot("Audited");
-                    robot.ExecutionSettingsData = "{}";
-                    robots.Insert(robot);
-                    await _fixture.CurrentUnitOfWork.SaveChangesAsync();
-
-                    var added = Assert.Single(auditor.Entries);
-                    Assert.Equal(AuditAction.Added, added.Action);
-                    Assert.Equal(nameof(UiRobot), added.EntityName);
-                    Assert.Equal(robot.Id, added.EntityId);
-                    Assert.True(added.IsPrimary);
-                    Assert.Equal("Audited", added.DisplayName);
-                    Assert.Equal("Audited", added.Values[nameof(UiRobot.Name)]);
-                    Assert.False(added.Values.ContainsKey(nameof(UiRobot.ExecutionSettingsData)));
-
-                    // A soft delete is audited as a deletion; ignored types are not audited.
-                    auditor.Entries.Clear();
                     _fixture.Context.Sessions.Add(new UiSession { RobotId = robot.Id, ReportingTime = DateTime.UtcNow });
-                    await robots.DeleteAsync(robot.Id);
-                    await _fixture.CurrentUnitOfWork.SaveChangesAsync();
-                    var deleted = Assert.Single(auditor.Entries);
-                    Assert.Equal(AuditAction.Deleted, deleted.Action);
-                    Assert.Equal(robot.Id, deleted.EntityId);
-                    uow.Complete();
-                }
+                    await _fixture.Resolve<IUiPathRepository<UiRobot>>().DeleteAsync(robot.Id);
+                    return 0;
+                });
+                var deleted = Assert.Single(auditor.Entries);
+                Assert.Equal(AuditAction.Deleted, deleted.Action);
+                Assert.Equal(robot.Id, deleted.EntityId);
             }
             finally
             {

@@ -19,50 +19,48 @@ namespace UiPath.EntityFramework.Tests
         [Fact]
         public async Task ResubmittedItemIsTheNextAttemptOfTheSameTransaction()
         {
-            using (var uow = _fixture.Begin())
-            using (_fixture.SignIn(_fixture.OrganizationUnitId))
+            var failed = await _fixture.InUnitAsync(async () =>
             {
                 var queue = _fixture.Context.QueueDefinitions.Add(new UiQueueDefinition { Name = "Orders", MaxNumberOfRetries = 2 });
                 await _fixture.CurrentUnitOfWork.SaveChangesAsync();
-
-                var items = _fixture.Resolve<IQueueItemsRepository>();
-                var failed = await items.InsertAsync(new UiQueueItem
+                return await _fixture.Resolve<IQueueItemsRepository>().InsertAsync(new UiQueueItem
                 {
                     QueueDefinitionId = queue.Id, Key = Guid.NewGuid(), Reference = "order-1", SpecificData = "{\"a\":1}",
                     Status = ProcessingStatus.Failed, Priority = QueueItemPriority.High, DueDate = DateTime.UtcNow.AddDays(1),
                     SecondsInPreviousAttempts = 12, ProcessingExceptionType = ProcessingExceptionType.ApplicationException
                 });
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+            });
 
-                var retry = await items.ResubmitItem(failed, jobId: 7);
+            var retry = await _fixture.InUnitAsync(() => _fixture.Resolve<IQueueItemsRepository>().ResubmitItem(failed, jobId: 7));
+            Assert.NotEqual(failed.Id, retry.Id);
+            Assert.Equal(failed.Id, retry.AncestorId);
+            Assert.Equal(1, retry.RetryNumber);
+            Assert.Equal(ProcessingStatus.New, retry.Status);
+            Assert.True(retry.HasDueDate);
+            Assert.Equal(7, retry.CreatorJobId);
+            Assert.Equal(_fixture.OrganizationUnitId, retry.OrganizationUnitId);
 
-                Assert.NotEqual(failed.Id, retry.Id);
-                Assert.Equal(failed.Id, retry.AncestorId);
-                Assert.Equal(1, retry.RetryNumber);
-                Assert.Equal(ProcessingStatus.New, retry.Status);
-                Assert.True(retry.HasDueDate);
-                Assert.Equal(7, retry.CreatorJobId);
-                Assert.Equal(_fixture.OrganizationUnitId, retry.OrganizationUnitId);
-
-                var history = (await items.GetAncestorsAsync(retry.Id)).Select(i => i.Id).OrderBy(i => i).ToList();
-                Assert.Equal(new[] { failed.Id, retry.Id }, history);
-                uow.Complete();
-            }
+            var history = await _fixture.InUnitAsync(async () =>
+                (await _fixture.Resolve<IQueueItemsRepository>().GetAncestorsAsync(retry.Id)).Select(i => i.Id).OrderBy(i => i).ToList());
+            Assert.Equal(new[] { failed.Id, retry.Id }, history);
         }
 
         [Fact]
         public async Task HeartbeatReadsTheRobotSessionAndJob()
         {
-            using (var uow = _fixture.Begin())
-            using (_fixture.SignIn(_fixture.OrganizationUnitId))
+            var (robot, job) = await _fixture.InUnitAsync(async () =>
             {
                 var context = _fixture.Context;
-                var robot = context.Robots.Add(RepositoryTests.NewRobot("Beating"));
+                var newRobot = context.Robots.Add(RepositoryTests.NewRobot("Beating"));
                 var release = context.Releases.Add(new UiRelease { Name = "Beat", ProcessKey = "BeatProcess", Environment = new UiEnvironment { Name = "BeatEnv" } });
-                context.Sessions.Add(new UiSession { Robot = robot, State = RobotState.Available, ReportingTime = DateTime.UtcNow.AddHours(-1), IsUnresponsive = true });
-                var job = context.Jobs.Add(new UiJob { Key = Guid.NewGuid(), Robot = robot, Release = release, State = JobState.Pending });
+                context.Sessions.Add(new UiSession { Robot = newRobot, State = RobotState.Available, ReportingTime = DateTime.UtcNow.AddHours(-1), IsUnresponsive = true });
+                var newJob = context.Jobs.Add(new UiJob { Key = Guid.NewGuid(), Robot = newRobot, Release = release, State = JobState.Pending });
                 await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+                return (newRobot, newJob);
+            });
 
+            await _fixture.InUnitAsync(async () =>
+            {
                 var heartbeats = _fixture.Resolve<IHeartbeatRepository>();
                 var data = await heartbeats.GetHeartbeatDataAsync(robot.Key, job.Key);
                 Assert.Equal(robot.Id, data.RobotId);
@@ -72,12 +70,11 @@ namespace UiPath.EntityFramework.Tests
                 Assert.Equal(JobState.Pending, data.JobState);
                 Assert.Equal("BeatProcess", data.ProcessKey);
 
-                // No job with the key: the robot's data comes without job columns.
-                var withoutJob = await heartbeats.GetHeartbeatDataAsync(robot.Key, Guid.NewGuid());
-                Assert.Null(withoutJob.JobId);
+                // No job with the key: the robot's data comes without job columns; no robot: null.
+                Assert.Null((await heartbeats.GetHeartbeatDataAsync(robot.Key, Guid.NewGuid())).JobId);
                 Assert.Null(await heartbeats.GetHeartbeatDataAsync(Guid.NewGuid().ToString("D"), job.Key));
-                uow.Complete();
-            }
+                return 0;
+            });
         }
     }
 }

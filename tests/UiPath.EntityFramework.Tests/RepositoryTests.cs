@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Abp.Authorization;
 using Abp.Authorization.Users;
-using Abp.Domain.Uow;
 using UiPath.Core.Exceptions;
 using UiPath.Core.Interfaces.Repositories;
 using UiPath.Core.Model;
@@ -22,123 +21,125 @@ namespace UiPath.EntityFramework.Tests
         internal static UiRobot NewRobot(string name) =>
             new UiRobot { Name = name, Key = Guid.NewGuid().ToString("D"), MachineName = "M-" + name, Username = "u" };
 
+        private T Repository<T>() => _fixture.Resolve<T>();
+
         [Fact]
         public async Task GenericRepositoryReadsWritesAndThrowsNotFound()
         {
-            using (var uow = _fixture.Begin())
-            using (_fixture.SignIn(_fixture.OrganizationUnitId))
-            {
-                var repository = _fixture.Resolve<IUiPathRepository<UiEnvironment>>();
-                var id = await repository.InsertAndGetIdAsync(new UiEnvironment { Name = "Generic", Description = "first" });
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+            var id = await _fixture.InUnitAsync(() =>
+                Repository<IUiPathRepository<UiEnvironment>>().InsertAndGetIdAsync(new UiEnvironment { Name = "Generic", Description = "first" }));
 
-                var stored = repository.Get(id, null);
-                Assert.Equal(_fixture.TenantId, stored.TenantId);
-                Assert.Equal(_fixture.OrganizationUnitId, stored.OrganizationUnitId);
+            var stored = await _fixture.InUnitAsync(async () =>
+            {
+                var repository = Repository<IUiPathRepository<UiEnvironment>>();
                 Assert.Equal("first", (await repository.FirstOrDefaultAsync(e => e.Name == "Generic")).Description);
                 Assert.Equal(1, await repository.CountAsync(e => e.Name == "Generic"));
                 Assert.Equal(new[] { id }, await repository.FindIdsAsync(e => e.Name == "Generic", null, true));
+                return repository.Get(id, null);
+            });
+            Assert.Equal(_fixture.TenantId, stored.TenantId);
+            Assert.Equal(_fixture.OrganizationUnitId, stored.OrganizationUnitId);
 
-                stored.Description = "second";
-                await repository.UpdateAsync(stored);
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+            stored.Description = "second";
+            await _fixture.InUnitAsync(() => Repository<IUiPathRepository<UiEnvironment>>().UpdateAsync(stored));
+            await _fixture.InUnitAsync(async () =>
+            {
+                var repository = Repository<IUiPathRepository<UiEnvironment>>();
                 Assert.Equal("second", (await repository.GetAsync(id, new[] { nameof(UiEnvironment.Robots) }, true)).Description);
-
                 await repository.DeleteAsync(id);
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+                return 0;
+            });
+            await _fixture.InUnitAsync(async () =>
+            {
+                var repository = Repository<IUiPathRepository<UiEnvironment>>();
                 Assert.Throws<NotFoundException>(() => repository.Get(id, null));
                 await Assert.ThrowsAsync<NotFoundException>(() => repository.GetAsync(id, null, true));
-                uow.Complete();
-            }
+                return 0;
+            });
         }
 
         [Fact]
         public async Task ScheduleIsSavedWithItsRobots()
         {
-            using (var uow = _fixture.Begin())
-            using (_fixture.SignIn(_fixture.OrganizationUnitId))
+            var (first, second, releaseId) = await _fixture.InUnitAsync(async () =>
             {
-                var robots = _fixture.Resolve<IUiPathRepository<UiRobot>>();
-                var first = robots.Insert(NewRobot("Sched1"));
-                var second = robots.Insert(NewRobot("Sched2"));
+                var robots = Repository<IUiPathRepository<UiRobot>>();
                 var release = _fixture.Context.Releases.Add(new UiRelease { Name = "R", ProcessKey = "P", Environment = new UiEnvironment { Name = "SchedEnv" } });
+                var result = (robots.Insert(NewRobot("Sched1")), robots.Insert(NewRobot("Sched2")), release);
                 await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+                return (result.Item1, result.Item2, release.Id);
+            });
 
-                // The robots come in detached, as from a request: they are linked, not inserted again.
-                var schedules = _fixture.Resolve<IUiPathRepository<UiProcessSchedule>>();
-                var schedule = await schedules.InsertAsync(new UiProcessSchedule
-                {
-                    Name = "Nightly", ReleaseId = release.Id, StartProcessCron = "0 0 0 ? * *",
-                    ExecutorRobots = new List<UiRobot> { new UiRobot { Id = first.Id, Name = first.Name, Key = first.Key } }
-                });
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+            // The robots come detached, as in a request: they are linked, not inserted again.
+            var schedule = await _fixture.InUnitAsync(() => Repository<IUiPathRepository<UiProcessSchedule>>().InsertAsync(new UiProcessSchedule
+            {
+                Name = "Nightly", ReleaseId = releaseId, StartProcessCron = "0 0 0 ? * *",
+                ExecutorRobots = new List<UiRobot> { new UiRobot { Id = first.Id, Name = first.Name, Key = first.Key } }
+            }));
+            await _fixture.InUnitAsync(() => Repository<IUiPathRepository<UiProcessSchedule>>().UpdateAsync(new UiProcessSchedule
+            {
+                Id = schedule.Id, Name = "Nightly", ReleaseId = releaseId, StartProcessCron = "0 0 1 ? * *",
+                TenantId = schedule.TenantId, OrganizationUnitId = schedule.OrganizationUnitId, CreationTime = schedule.CreationTime,
+                ExecutorRobots = new List<UiRobot> { new UiRobot { Id = second.Id } }
+            }));
 
-                await schedules.UpdateAsync(new UiProcessSchedule
-                {
-                    Id = schedule.Id, Name = "Nightly", ReleaseId = release.Id, StartProcessCron = "0 0 1 ? * *",
-                    TenantId = schedule.TenantId, OrganizationUnitId = schedule.OrganizationUnitId,
-                    ExecutorRobots = new List<UiRobot> { new UiRobot { Id = second.Id } }
-                });
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
-
-                var stored = schedules.Get(schedule.Id, new[] { nameof(UiProcessSchedule.ExecutorRobots) });
+            await _fixture.InUnitAsync(async () =>
+            {
+                var stored = await Repository<IUiPathRepository<UiProcessSchedule>>().GetAsync(schedule.Id, new[] { nameof(UiProcessSchedule.ExecutorRobots) }, true);
                 Assert.Equal("0 0 1 ? * *", stored.StartProcessCron);
                 Assert.Equal(new[] { second.Id }, stored.ExecutorRobots.Select(r => r.Id));
-                Assert.Equal(2, robots.Count(r => r.Name.StartsWith("Sched")));
-                uow.Complete();
-            }
+                Assert.Equal(2, Repository<IUiPathRepository<UiRobot>>().Count(r => r.Name.StartsWith("Sched")));
+                return 0;
+            });
         }
 
         [Fact]
         public async Task ReleaseVersionsFollowTheSavedRelease()
         {
-            using (var uow = _fixture.Begin())
-            using (_fixture.SignIn(_fixture.OrganizationUnitId))
+            var release = await _fixture.InUnitAsync(() => Repository<IReleasesRepository>().InsertAsync(new UiRelease
             {
-                var releases = _fixture.Resolve<IReleasesRepository>();
-                var release = await releases.InsertAsync(new UiRelease
-                {
-                    Name = "Invoices", ProcessKey = "Invoices", Environment = new UiEnvironment { Name = "RelEnv" },
-                    Versions = new List<UiReleaseVersion> { new UiReleaseVersion { VersionNumber = "1.0.1" }, new UiReleaseVersion { VersionNumber = "1.0.2" } }
-                });
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
+                Name = "Invoices", ProcessKey = "Invoices", Environment = new UiEnvironment { Name = "RelEnv" },
+                Versions = new List<UiReleaseVersion> { new UiReleaseVersion { VersionNumber = "1.0.1" }, new UiReleaseVersion { VersionNumber = "1.0.2" } }
+            }));
+            var kept = release.Versions.Single(v => v.VersionNumber == "1.0.2");
 
-                var incoming = releases.Get(release.Id, new[] { nameof(UiRelease.Versions) });
-                incoming.Description = "kept";
-                incoming.Versions = incoming.Versions.Where(v => v.VersionNumber == "1.0.2").ToList();
-                await releases.UpdateAsync(incoming);
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
-
-                var stored = releases.Get(release.Id, new[] { nameof(UiRelease.Versions) });
+            await _fixture.InUnitAsync(() => Repository<IReleasesRepository>().UpdateAsync(new UiRelease
+            {
+                Id = release.Id, Name = "Invoices", ProcessKey = "Invoices", Description = "kept", EnvironmentId = release.EnvironmentId,
+                TenantId = release.TenantId, OrganizationUnitId = release.OrganizationUnitId, CreationTime = release.CreationTime,
+                Versions = new List<UiReleaseVersion> { new UiReleaseVersion { Id = kept.Id, ReleaseId = release.Id, VersionNumber = "1.0.2" } }
+            }));
+            await _fixture.InUnitAsync(async () =>
+            {
+                var stored = await Repository<IReleasesRepository>().GetAsync(release.Id, new[] { nameof(UiRelease.Versions) }, true);
                 Assert.Equal("kept", stored.Description);
                 Assert.Equal(new[] { "1.0.2" }, stored.Versions.Select(v => v.VersionNumber));
-
-                await releases.RemoveInactiveVersions("Invoices", "1.0.2");
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
-                Assert.Empty(releases.Get(release.Id, new[] { nameof(UiRelease.Versions) }).Versions);
-                uow.Complete();
-            }
+                await Repository<IReleasesRepository>().RemoveInactiveVersions("Invoices", "1.0.2");
+                return 0;
+            });
+            await _fixture.InUnitAsync(async () =>
+            {
+                Assert.Empty((await Repository<IReleasesRepository>().GetAsync(release.Id, new[] { nameof(UiRelease.Versions) }, true)).Versions);
+                return 0;
+            });
         }
 
         [Fact]
         public async Task OnlyFailedAndPeopleLoginAttemptsAreStored()
         {
-            using (var uow = _fixture.Begin())
-            using (_fixture.Session(_fixture.TenantId, null))
+            var robotName = $"key@{UiPath.Authorization.UiPathAuthorizationProvider.RobotProvider}";
+            await _fixture.InUnitAsync(async () =>
             {
-                var attempts = _fixture.Resolve<IUiPathRepository<UserLoginAttempt>>();
-                var robotName = $"key@{UiPath.Authorization.UiPathAuthorizationProvider.RobotProvider}";
+                var attempts = Repository<IUiPathRepository<UserLoginAttempt>>();
                 Assert.Null(await attempts.InsertAsync(new UserLoginAttempt { UserId = 5, UserNameOrEmailAddress = robotName, Result = AbpLoginResultType.Success }));
                 Assert.Null(await attempts.InsertAsync(new UserLoginAttempt { UserNameOrEmailAddress = "nobody", Result = AbpLoginResultType.Success }));
                 Assert.NotNull(await attempts.InsertAsync(new UserLoginAttempt { UserNameOrEmailAddress = robotName, Result = AbpLoginResultType.InvalidPassword }));
                 Assert.NotNull(await attempts.InsertAsync(new UserLoginAttempt { UserId = _fixture.AdminUserId, UserNameOrEmailAddress = "admin", Result = AbpLoginResultType.Success }));
-                await _fixture.CurrentUnitOfWork.SaveChangesAsync();
-
-                var stored = attempts.GetAll().Where(a => a.TenantId == _fixture.TenantId).ToList();
-                Assert.Equal(2, stored.Count);
-                Assert.Contains(stored, a => a.Result == AbpLoginResultType.InvalidPassword);
-                uow.Complete();
-            }
+                return 0;
+            });
+            var stored = await _fixture.InUnitAsync(() => Task.FromResult(Repository<IUiPathRepository<UserLoginAttempt>>().GetAll().ToList()));
+            Assert.Equal(2, stored.Count);
+            Assert.Contains(stored, a => a.Result == AbpLoginResultType.InvalidPassword);
         }
     }
 }

@@ -12,17 +12,17 @@ namespace UiPath.Core.Model
     {
         [Required]
         [StringLength(100)]
-        public virtual string Name { get; set; }
+        public string Name { get; set; }
 
         [StringLength(500)]
-        public virtual string Description { get; set; }
+        public string Description { get; set; }
 
-        public virtual EnvironmentType Type { get; set; }
+        public EnvironmentType Type { get; set; }
 
         public virtual ICollection<UiRobot> Robots { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

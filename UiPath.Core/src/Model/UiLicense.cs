@@ -12,8 +12,8 @@ namespace UiPath.Core.Model
     public class UiLicense : FullAuditedEntity<long>, IMayHaveTenant
     {
         [Required]
-        public virtual string EncryptedLicenseInfo { get; set; }
+        public string EncryptedLicenseInfo { get; set; }
 
-        public virtual int? TenantId { get; set; }
+        public int? TenantId { get; set; }
     }
 }

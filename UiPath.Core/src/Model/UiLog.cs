@@ -11,24 +11,24 @@ namespace UiPath.Core.Model
     [Table("Logs")]
     public class UiLog : Entity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
-        public virtual LogLevel Level { get; set; }
+        public LogLevel Level { get; set; }
 
-        public virtual string WindowsIdentity { get; set; }
+        public string WindowsIdentity { get; set; }
 
-        public virtual string ProcessName { get; set; }
+        public string ProcessName { get; set; }
 
-        public virtual DateTime TimeStamp { get; set; }
+        public DateTime TimeStamp { get; set; }
 
-        public virtual string Message { get; set; }
+        public string Message { get; set; }
 
-        public virtual Guid? JobKey { get; set; }
+        public Guid? JobKey { get; set; }
 
-        public virtual string RawMessage { get; set; }
+        public string RawMessage { get; set; }
 
-        public virtual string RobotName { get; set; }
+        public string RobotName { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

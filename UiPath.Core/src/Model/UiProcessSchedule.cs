@@ -11,47 +11,47 @@ namespace UiPath.Core.Model
     [Table("ProcessSchedules")]
     public class UiProcessSchedule : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
-        public virtual bool Enabled { get; set; }
+        public bool Enabled { get; set; }
 
         [Required]
         [MaxLength(255)]
-        public virtual string Name { get; set; }
+        public string Name { get; set; }
 
-        public virtual long ReleaseId { get; set; }
+        public long ReleaseId { get; set; }
 
         [ForeignKey(nameof(ReleaseId))]
         public virtual UiRelease Release { get; set; }
 
-        public virtual string StartProcessCron { get; set; }
+        public string StartProcessCron { get; set; }
 
-        public virtual string StartProcessCronDetails { get; set; }
+        public string StartProcessCronDetails { get; set; }
 
-        public virtual DateTime? StartProcessNextOccurrence { get; set; }
+        public DateTime? StartProcessNextOccurrence { get; set; }
 
         /// <summary>
         /// A <see cref="StartStrategies"/> value, or the number of robots to start on.
         /// </summary>
-        public virtual int StartStrategy { get; set; }
+        public int StartStrategy { get; set; }
 
         /// <summary>
         /// The robots of a schedule that starts on specific robots.
         /// </summary>
         public virtual ICollection<UiRobot> ExecutorRobots { get; set; }
 
-        public virtual string StopProcessExpression { get; set; }
+        public string StopProcessExpression { get; set; }
 
-        public virtual StopStrategy? StopStrategy { get; set; }
+        public StopStrategy? StopStrategy { get; set; }
 
         /// <summary>
         /// The key of the scheduler's job that starts this schedule.
         /// </summary>
-        public virtual string ExternalJobKey { get; set; }
+        public string ExternalJobKey { get; set; }
 
         [MaxLength(80)]
-        public virtual string TimeZoneId { get; set; }
+        public string TimeZoneId { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

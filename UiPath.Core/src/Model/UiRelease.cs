@@ -13,46 +13,49 @@ namespace UiPath.Core.Model
     public class UiRelease : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
         [StringLength(255)]
-        public virtual string Key { get; set; }
+        public string Key { get; set; }
 
         /// <summary>
         /// The package id of the process.
         /// </summary>
         [Required]
         [StringLength(128)]
-        public virtual string ProcessKey { get; set; }
+        public string ProcessKey { get; set; }
 
         [StringLength(128)]
-        public virtual string Name { get; set; }
+        public string Name { get; set; }
 
         [StringLength(500)]
-        public virtual string Description { get; set; }
+        public string Description { get; set; }
 
-        public virtual long EnvironmentId { get; set; }
+        public long EnvironmentId { get; set; }
 
         [ForeignKey(nameof(EnvironmentId))]
         public virtual UiEnvironment Environment { get; set; }
 
-        public virtual bool IsProcessDeleted { get; set; }
+        public bool IsProcessDeleted { get; set; }
 
         [InverseProperty(nameof(UiReleaseVersion.Release))]
         public virtual ICollection<UiReleaseVersion> Versions { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 
     [Table("ReleaseVersions")]
     public class UiReleaseVersion : CreationAuditedEntity<long>
     {
-        public virtual long ReleaseId { get; set; }
+        /// <summary>
+        /// Null once the version is taken off its release.
+        /// </summary>
+        public long? ReleaseId { get; set; }
 
         [ForeignKey(nameof(ReleaseId))]
         public virtual UiRelease Release { get; set; }
 
         [Required]
         [StringLength(128)]
-        public virtual string VersionNumber { get; set; }
+        public string VersionNumber { get; set; }
     }
 }

@@ -15,32 +15,32 @@ namespace UiPath.Core.Model
         /// </summary>
         [Required]
         [StringLength(255)]
-        public virtual string Key { get; set; }
+        public string Key { get; set; }
 
         [Required]
         [StringLength(19)]
-        public virtual string Name { get; set; }
+        public string Name { get; set; }
 
         [StringLength(50)]
-        public virtual string MachineName { get; set; }
+        public string MachineName { get; set; }
 
         [StringLength(100)]
-        public virtual string Username { get; set; }
+        public string Username { get; set; }
 
         [StringLength(500)]
-        public virtual string Description { get; set; }
+        public string Description { get; set; }
 
-        public virtual RobotType Type { get; set; }
+        public RobotType Type { get; set; }
 
         /// <summary>
         /// The robot's execution settings as JSON.
         /// </summary>
-        public virtual string ExecutionSettingsData { get; set; }
+        public string ExecutionSettingsData { get; set; }
 
         public virtual ICollection<UiEnvironment> Environments { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

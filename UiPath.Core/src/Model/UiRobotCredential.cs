@@ -9,8 +9,8 @@ namespace UiPath.Core.Model
     [Table("RobotCredentials")]
     public class UiRobotCredential : Entity<long>
     {
-        public virtual long RobotId { get; set; }
+        public long RobotId { get; set; }
 
-        public virtual string Password { get; set; }
+        public string Password { get; set; }
     }
 }

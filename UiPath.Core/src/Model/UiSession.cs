@@ -12,26 +12,26 @@ namespace UiPath.Core.Model
     [Table("Sessions")]
     public class UiSession : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
-        public virtual long RobotId { get; set; }
+        public long RobotId { get; set; }
 
         [ForeignKey(nameof(RobotId))]
         public virtual UiRobot Robot { get; set; }
 
-        public virtual RobotState State { get; set; }
+        public RobotState State { get; set; }
 
-        public virtual long? JobId { get; set; }
+        public long? JobId { get; set; }
 
         [ForeignKey(nameof(JobId))]
         public virtual UiJob Job { get; set; }
 
-        public virtual DateTime ReportingTime { get; set; }
+        public DateTime ReportingTime { get; set; }
 
-        public virtual string Info { get; set; }
+        public string Info { get; set; }
 
-        public virtual bool IsUnresponsive { get; set; }
+        public bool IsUnresponsive { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

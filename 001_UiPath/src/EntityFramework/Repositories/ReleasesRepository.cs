@@ -26,7 +26,7 @@ namespace UiPath.EntityFramework.Repositories
         public override UiRelease Update(UiRelease newRelease)
         {
             var dbRelease = Table.Include(release => release.Versions).FirstOrDefault(a => a.Id == newRelease.Id);
-            base.UpdateAsync(newRelease);
+            UpdatePrimitiveValues(newRelease, dbRelease);
             AddRemoveNavigationProperties(newRelease, newRelease.Versions, dbRelease, dbRelease.Versions);
             return newRelease;
         }
@@ -34,7 +34,7 @@ namespace UiPath.EntityFramework.Repositories
         public override async Task<UiRelease> UpdateAsync(UiRelease newRelease)
         {
             var dbRelease = await Table.Include(release => release.Versions).FirstOrDefaultAsync(a => a.Id == newRelease.Id);
-            await base.UpdateAsync(newRelease);
+            UpdatePrimitiveValues(newRelease, dbRelease);
             AddRemoveNavigationProperties(newRelease, newRelease.Versions, dbRelease, dbRelease.Versions);
 
             return newRelease;

@@ -11,9 +11,10 @@ namespace UiPath.Migrations.Factory
             // building its own from configuration.
             Database.SetInitializer(new UiPathDatabaseInitializer(true));
 
-            // Creating the context triggers the initializer.
-            using (Create())
+            // Initializing the context's database runs the initializer.
+            using (var context = Create())
             {
+                context.Database.Initialize(false);
             }
         }
     }

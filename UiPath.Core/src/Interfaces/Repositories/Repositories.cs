@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp.Authorization.Users;
+using Abp.Dependency;
 using Abp.Organizations;
 using UiPath.Core.Model;
 using UiPath.Core.Model.Heartbeat;
@@ -40,7 +41,7 @@ namespace UiPath.Core.Interfaces.Repositories
         Task CalculateAllReports();
     }
 
-    public interface IHeartbeatRepository
+    public interface IHeartbeatRepository : ITransientDependency
     {
         Task<HeartbeatData> GetHeartbeatDataAsync(string robotKey, Guid jobKey);
 

@@ -29,19 +29,19 @@ namespace UiPath.Core.Model.Assets
     {
         [Required]
         [StringLength(128)]
-        public virtual string Name { get; set; }
+        public string Name { get; set; }
 
-        public virtual bool CanBeDeleted { get; set; }
+        public bool CanBeDeleted { get; set; }
 
-        public virtual AssetValueScope ValueScope { get; set; }
+        public AssetValueScope ValueScope { get; set; }
 
-        public virtual AssetValueType ValueType { get; set; }
+        public AssetValueType ValueType { get; set; }
 
         public virtual ICollection<UiAssetValue> AssetValues { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 
     /// <summary>
@@ -51,19 +51,19 @@ namespace UiPath.Core.Model.Assets
     [Table("AssetValues")]
     public class UiAssetValue : FullAuditedEntity<long>
     {
-        public virtual long AssetId { get; set; }
+        public long AssetId { get; set; }
 
-        public virtual long? RobotId { get; set; }
+        public long? RobotId { get; set; }
 
         [ForeignKey(nameof(RobotId))]
         public virtual UiRobot Robot { get; set; }
 
-        public virtual long? ReleaseId { get; set; }
+        public long? ReleaseId { get; set; }
 
         [ForeignKey(nameof(ReleaseId))]
         public virtual UiRelease Release { get; set; }
 
-        public virtual string Value { get; set; }
+        public string Value { get; set; }
 
         [NotMapped]
         public virtual UiEncryptedCredential Credential { get; set; }

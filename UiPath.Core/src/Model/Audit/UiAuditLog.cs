@@ -14,17 +14,18 @@ namespace UiPath.Core.Model.Audit
     /// An audited operation, kept with the framework's audit log rows and told apart from them by
     /// the component, action and entities it adds.
     /// </summary>
+    [Table("AuditLogs")]
     public class UiAuditLog : AuditLog
     {
-        public virtual AuditComponent Component { get; set; }
+        public AuditComponent Component { get; set; }
 
-        public virtual AuditAction Action { get; set; }
+        public AuditAction Action { get; set; }
 
-        public virtual string DisplayName { get; set; }
+        public string DisplayName { get; set; }
 
-        public virtual long? EntityId { get; set; }
+        public long? EntityId { get; set; }
 
-        public virtual AuditVersion Version { get; set; }
+        public AuditVersion Version { get; set; }
 
         [ForeignKey(nameof(UiAuditLogEntity.AuditLogId))]
         public virtual ICollection<UiAuditLogEntity> Entities { get; set; }
@@ -61,16 +62,16 @@ namespace UiPath.Core.Model.Audit
     [Table("AuditLogEntities")]
     public class UiAuditLogEntity : Entity<long>
     {
-        public virtual long AuditLogId { get; set; }
+        public long AuditLogId { get; set; }
 
-        public virtual long? EntityId { get; set; }
+        public long? EntityId { get; set; }
 
         [MaxLength(256)]
-        public virtual string EntityName { get; set; }
+        public string EntityName { get; set; }
 
-        public virtual AuditAction Action { get; set; }
+        public AuditAction Action { get; set; }
 
-        public virtual string CustomData { get; set; }
+        public string CustomData { get; set; }
 
         public static UiAuditLogEntity CreateFromAuditorEntry(AuditorEntry entry, long auditLogId)
         {

@@ -10,14 +10,14 @@ namespace UiPath.Core.Model.License
     [Table("RobotLicenses")]
     public class UiRobotLicense : Entity<long>, IMustHaveTenant
     {
-        public virtual long RobotId { get; set; }
+        public long RobotId { get; set; }
 
         [ForeignKey(nameof(RobotId))]
         public virtual UiRobot Robot { get; set; }
 
-        public virtual DateTime Timestamp { get; set; }
+        public DateTime Timestamp { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
     }
 
     /// <summary>
@@ -26,12 +26,12 @@ namespace UiPath.Core.Model.License
     [Table("RobotLicenseLogs")]
     public class UiRobotLicenseLog : Entity<long>, IMustHaveTenant
     {
-        public virtual long RobotId { get; set; }
+        public long RobotId { get; set; }
 
-        public virtual DateTime StartDate { get; set; }
+        public DateTime StartDate { get; set; }
 
-        public virtual DateTime? EndDate { get; set; }
+        public DateTime? EndDate { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
     }
 }

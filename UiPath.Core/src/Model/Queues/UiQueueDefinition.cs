@@ -10,19 +10,19 @@ namespace UiPath.Core.Model.Queues
     {
         [Required]
         [StringLength(128)]
-        public virtual string Name { get; set; }
+        public string Name { get; set; }
 
         [StringLength(500)]
-        public virtual string Description { get; set; }
+        public string Description { get; set; }
 
-        public virtual int MaxNumberOfRetries { get; set; }
+        public int MaxNumberOfRetries { get; set; }
 
-        public virtual bool AcceptAutomaticallyRetry { get; set; }
+        public bool AcceptAutomaticallyRetry { get; set; }
 
-        public virtual bool EnforceUniqueReference { get; set; }
+        public bool EnforceUniqueReference { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

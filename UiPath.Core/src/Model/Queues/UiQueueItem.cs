@@ -14,73 +14,73 @@ namespace UiPath.Core.Model.Queues
     [Table("QueueItems")]
     public class UiQueueItem : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
-        public virtual long QueueDefinitionId { get; set; }
+        public long QueueDefinitionId { get; set; }
 
         [ForeignKey(nameof(QueueDefinitionId))]
         public virtual UiQueueDefinition Metadata { get; set; }
 
-        public virtual ProcessingStatus Status { get; set; }
+        public ProcessingStatus Status { get; set; }
 
-        public virtual ReviewStatus ReviewStatus { get; set; }
+        public ReviewStatus ReviewStatus { get; set; }
 
-        public virtual long? ReviewerUserId { get; set; }
+        public long? ReviewerUserId { get; set; }
 
         [ForeignKey(nameof(ReviewerUserId))]
         public virtual UiUser ReviewerUser { get; set; }
 
-        public virtual Guid Key { get; set; }
+        public Guid Key { get; set; }
 
         [StringLength(128)]
-        public virtual string Reference { get; set; }
+        public string Reference { get; set; }
 
-        public virtual ProcessingExceptionType? ProcessingExceptionType { get; set; }
+        public ProcessingExceptionType? ProcessingExceptionType { get; set; }
 
-        public virtual string ProcessingExceptionReason { get; set; }
+        public string ProcessingExceptionReason { get; set; }
 
-        public virtual string ProcessingExceptionDetails { get; set; }
+        public string ProcessingExceptionDetails { get; set; }
 
-        public virtual string ProcessingExceptionAssociatedImageFilePath { get; set; }
+        public string ProcessingExceptionAssociatedImageFilePath { get; set; }
 
-        public virtual DateTime? ProcessingExceptionCreationTime { get; set; }
+        public DateTime? ProcessingExceptionCreationTime { get; set; }
 
-        public virtual DateTime? DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
 
-        public virtual bool HasDueDate { get; set; }
+        public bool HasDueDate { get; set; }
 
-        public virtual QueueItemPriority Priority { get; set; }
+        public QueueItemPriority Priority { get; set; }
 
-        public virtual DateTime? DeferDate { get; set; }
+        public DateTime? DeferDate { get; set; }
 
-        public virtual DateTime? StartProcessing { get; set; }
+        public DateTime? StartProcessing { get; set; }
 
-        public virtual DateTime? EndProcessing { get; set; }
+        public DateTime? EndProcessing { get; set; }
 
-        public virtual int SecondsInPreviousAttempts { get; set; }
+        public int SecondsInPreviousAttempts { get; set; }
 
-        public virtual long? AncestorId { get; set; }
+        public long? AncestorId { get; set; }
 
-        public virtual int RetryNumber { get; set; }
+        public int RetryNumber { get; set; }
 
         /// <summary>
         /// The item's content as JSON.
         /// </summary>
-        public virtual string SpecificData { get; set; }
+        public string SpecificData { get; set; }
 
-        public virtual string Output { get; set; }
+        public string Output { get; set; }
 
-        public virtual string Progress { get; set; }
+        public string Progress { get; set; }
 
-        public virtual long? RobotId { get; set; }
+        public long? RobotId { get; set; }
 
         [ForeignKey(nameof(RobotId))]
         public virtual UiRobot Robot { get; set; }
 
-        public virtual long? CreatorJobId { get; set; }
+        public long? CreatorJobId { get; set; }
 
-        public virtual long? ExecutorJobId { get; set; }
+        public long? ExecutorJobId { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

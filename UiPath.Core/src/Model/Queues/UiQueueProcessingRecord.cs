@@ -12,32 +12,32 @@ namespace UiPath.Core.Model.Queues
     [Table("QueueProcessingRecords")]
     public class UiQueueProcessingRecord : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
-        public virtual long QueueDefinitionId { get; set; }
+        public long QueueDefinitionId { get; set; }
 
-        public virtual DateTime ProcessingTime { get; set; }
+        public DateTime ProcessingTime { get; set; }
 
-        public virtual ReportingUnit ReportType { get; set; }
+        public ReportingUnit ReportType { get; set; }
 
-        public virtual int NumberOfRemainingTransactions { get; set; }
+        public int NumberOfRemainingTransactions { get; set; }
 
-        public virtual int NumberOfInProgressTransactions { get; set; }
+        public int NumberOfInProgressTransactions { get; set; }
 
-        public virtual int NumberOfApplicationExceptions { get; set; }
+        public int NumberOfApplicationExceptions { get; set; }
 
-        public virtual int NumberOfBusinessExceptions { get; set; }
+        public int NumberOfBusinessExceptions { get; set; }
 
-        public virtual int NumberOfSuccessfulTransactions { get; set; }
+        public int NumberOfSuccessfulTransactions { get; set; }
 
-        public virtual int NumberOfRetriedItems { get; set; }
+        public int NumberOfRetriedItems { get; set; }
 
-        public virtual decimal ApplicationExceptionsProcessingTime { get; set; }
+        public decimal ApplicationExceptionsProcessingTime { get; set; }
 
-        public virtual decimal BusinessExceptionsProcessingTime { get; set; }
+        public decimal BusinessExceptionsProcessingTime { get; set; }
 
-        public virtual decimal SuccessfulTransactionsProcessingTime { get; set; }
+        public decimal SuccessfulTransactionsProcessingTime { get; set; }
 
-        public virtual int TenantId { get; set; }
+        public int TenantId { get; set; }
 
-        public virtual long OrganizationUnitId { get; set; }
+        public long OrganizationUnitId { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace UiPath.Core.Model.Users
 {
     public class UiUser : AbpUser<UiUser>
     {
-        public virtual DateTime LastPasswordChangeDate { get; set; }
+        public DateTime LastPasswordChangeDate { get; set; }
 
         /// <summary>
         /// The "admin" user of a new tenant, with the password hashed. An empty name or surname
