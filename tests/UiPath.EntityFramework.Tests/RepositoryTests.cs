@@ -131,10 +131,10 @@ namespace UiPath.EntityFramework.Tests
             await _fixture.InUnitAsync(async () =>
             {
                 var attempts = Repository<IUiPathRepository<UserLoginAttempt>>();
-                Assert.Null(await attempts.InsertAsync(new UserLoginAttempt { UserId = 5, UserNameOrEmailAddress = robotName, Result = AbpLoginResultType.Success }));
-                Assert.Null(await attempts.InsertAsync(new UserLoginAttempt { UserNameOrEmailAddress = "nobody", Result = AbpLoginResultType.Success }));
-                Assert.NotNull(await attempts.InsertAsync(new UserLoginAttempt { UserNameOrEmailAddress = robotName, Result = AbpLoginResultType.InvalidPassword }));
-                Assert.NotNull(await attempts.InsertAsync(new UserLoginAttempt { UserId = _fixture.AdminUserId, UserNameOrEmailAddress = "admin", Result = AbpLoginResultType.Success }));
+                Assert.Null(await attempts.InsertAsync(new UserLoginAttempt { TenantId = _fixture.TenantId, UserId = 5, UserNameOrEmailAddress = robotName, Result = AbpLoginResultType.Success }));
+                Assert.Null(await attempts.InsertAsync(new UserLoginAttempt { TenantId = _fixture.TenantId, UserNameOrEmailAddress = "nobody", Result = AbpLoginResultType.Success }));
+                Assert.NotNull(await attempts.InsertAsync(new UserLoginAttempt { TenantId = _fixture.TenantId, UserNameOrEmailAddress = robotName, Result = AbpLoginResultType.InvalidPassword }));
+                Assert.NotNull(await attempts.InsertAsync(new UserLoginAttempt { TenantId = _fixture.TenantId, UserId = _fixture.AdminUserId, UserNameOrEmailAddress = "admin", Result = AbpLoginResultType.Success }));
                 return 0;
             });
             var stored = await _fixture.InUnitAsync(() => Task.FromResult(Repository<IUiPathRepository<UserLoginAttempt>>().GetAll().ToList()));
