@@ -45,13 +45,23 @@ namespace UiPath.Service
         {
             _settings = settings;
             _jobLicenses = licenseManager;
-            _executorPath = executorPath ?? Path.Combine(Path.GetDirectoryName(typeof(RobotService).Assembly.Location), "UiPath.Executor.exe");
+            _executorPath = executorPath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UiPath.Executor.exe");
         }
 
         internal IMessageDispatcher Dispatcher => _dispatcher;
 
+        /// <summary>
+        /// The executors' endpoint is on the port after the clients' one, since Mono's net.tcp
+        /// cannot share a port between two services.
+        /// </summary>
         public static ServiceEndpoint ExecutorEndpoint()
-            => ServiceFactory.Instance.RetrieveServiceEndpoint(false, typeof(IExecutorContract), ExecutorEndpointName, ExecutorServiceName);
+        {
+            var endpoint = ServiceFactory.Instance.RetrieveServiceEndpoint(false, typeof(IExecutorContract), ExecutorEndpointName, ExecutorServiceName);
+            var address = new UriBuilder(endpoint.Address.Uri);
+            address.Port++;
+            endpoint.Address = new EndpointAddress(address.Uri);
+            return endpoint;
+        }
 
         public void Start()
         {
@@ -73,10 +83,21 @@ namespace UiPath.Service
             new PackageProvider(_dispatcher, installer, nuget);
 
             _remoteHost = new ServiceHost(new UiPathRemote(_dispatcher, installer));
-            _remoteHost.AddServiceEndpoint(ServiceFactory.Instance.RetrieveServiceEndpoint(false, typeof(IUiPathRemoteDuplexContract), "DefaultDuplexEndpoint", "UiPath.Broker.UiPathRemote"));
-            _remoteHost.AddServiceEndpoint(ServiceFactory.Instance.RetrieveServiceEndpoint(false, typeof(IUiPathRemoteContract), "StandardClient", "UiPath.Broker.UiPathRemote"));
+            var duplex = ServiceFactory.Instance.RetrieveServiceEndpoint(false, typeof(IUiPathRemoteDuplexContract), "DefaultDuplexEndpoint", "UiPath.Broker.UiPathRemote");
+            var standard = ServiceFactory.Instance.RetrieveServiceEndpoint(false, typeof(IUiPathRemoteContract), "StandardClient", "UiPath.Broker.UiPathRemote");
+            // Mono's net.tcp binds its port once per listen address, so both endpoints share one.
+            duplex.ListenUri = standard.ListenUri = new Uri(duplex.Address.Uri, ".");
+            standard.Binding = duplex.Binding;
+            _remoteHost.AddServiceEndpoint(duplex);
+            _remoteHost.AddServiceEndpoint(standard);
             _executorHost = new ServiceHost(new ExecutorService(_dispatcher));
             _executorHost.AddServiceEndpoint(ExecutorEndpoint());
+            // Mono sends a plain FaultException as an internal error unless details are included;
+            // the services throw only FaultException, whose reason is what the client reports.
+            foreach (var host in new[] { _remoteHost, _executorHost })
+            {
+                host.Description.Behaviors.Find<ServiceBehaviorAttribute>().IncludeExceptionDetailInFaults = true;
+            }
             _remoteHost.Open();
             _executorHost.Open();
             Trace.TraceInformation("Robot service listening on " + ServiceFactory.ServiceUrl);

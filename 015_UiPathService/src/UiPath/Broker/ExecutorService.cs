@@ -156,13 +156,15 @@ namespace UiPath.Broker
 
         /// <summary>
         /// Reads the caller's Windows identity from the current WCF context, so it must run on the
-        /// call thread; unlike UiPathRemote, a missing security context throws here.
+        /// call thread; a binding without security (net.tcp on Mono, whose context then throws) gives
+        /// no identity.
         /// </summary>
         private TMessage CreateClientMessage<TMessage, TValue>(Func<TValue, WindowsIdentity, TMessage> ctor, TValue val)
         {
             try
             {
-                var wi = OperationContext.Current.ServiceSecurityContext.WindowsIdentity;
+                WindowsIdentity wi = null;
+                try { wi = OperationContext.Current.ServiceSecurityContext?.WindowsIdentity; } catch (NullReferenceException) { }
                 return ctor(val, wi);
             }
             catch (Exception e)
