@@ -32,5 +32,10 @@ namespace UiPath.Workflow.Wizards
       // Caliburn.Micro defaults.
       return _windowManager.ShowDialog(rootModel, null, null);
     }
+
+    public bool? ShowDialog(object rootModel, object context, System.Collections.Generic.IDictionary<string, object> settings)
+    {
+      return _windowManager.ShowDialog(rootModel, context, settings);
+    }
   }
 }

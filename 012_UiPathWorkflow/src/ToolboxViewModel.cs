@@ -2,8 +2,6 @@ namespace UiPath.Workflow
 {
     using Catel.IoC;
     using Catel.MVVM;
-    //TMPUSING using Catel.Runtime.Serialization.Binary;
-    //TMPUSING using Catel.Runtime.Serialization.Json;
     using Caliburn.Micro;
     using Microsoft.Win32;
     using Orc.NuGetExplorer;
@@ -27,8 +25,6 @@ namespace UiPath.Workflow
     using System.Windows.Input;
     using System.Windows.Threading;
     using UiPath.Configuration;
-    //TMPUSING using UiPath.Workflow.Activities;
-    //TMPUSING using UiPath.Workflow.Contracts;
     using UiPath.Workflow.Documentation;
     using UiPath.Workflow.Properties;
     using UiPath.Workflow.Search;

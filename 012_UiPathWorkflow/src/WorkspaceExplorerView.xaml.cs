@@ -15,7 +15,6 @@ using UiPath.Project.SourceControl;
 using UiPath.Workflow.Properties;
 using UiPath.Workflow.Search;
 using UiPath.Workflow.TreePanels.Workspace;
-//TMPUSING using UiPath.Workflow.UI.Extensions;
 using UiPath.Workflow.Utilities;
 using UiPath.Workflow.ViewModels;
 

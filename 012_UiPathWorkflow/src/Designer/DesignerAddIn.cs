@@ -39,7 +39,7 @@ using UiPath.Workflow.ExpressionEditor;
 using UiPath.Workflow.ExpressionEditor.Completion;
 using UiPath.Workflow.ViewModels;
 using Exceptionless;
-//TMPUSING using UiPath.Core.Analytics;
+using UiPath.Core.Analytics;
 
 namespace UiPath.Workflow.Designer
 {

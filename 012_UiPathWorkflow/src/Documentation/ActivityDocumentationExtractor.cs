@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using OfficeOpenXml;
-//TMPUSING using UiPath.Workflow.Store;
 using UiPath.Workflow.ViewModels;
 using UiPath.Workflow.Utilities;
 

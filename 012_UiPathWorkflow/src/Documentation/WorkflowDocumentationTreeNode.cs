@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
-//TMPUSING using UiPath.Core.Workflow;
 using UiPath.Workflow.Designer.Extensions;
 using UiPath.Workflow.Utilities;
 using OfficeOpenXml;

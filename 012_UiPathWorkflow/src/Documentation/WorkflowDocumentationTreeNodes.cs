@@ -10,7 +10,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.CSharp.RuntimeBinder;
 using OfficeOpenXml;
-//TMPUSING using UiPath.Core.Workflow;
 using UiPath.Workflow.Designer.Extensions;
 using UiPath.Workflow.Utilities;
 using Binder = Microsoft.CSharp.RuntimeBinder.Binder;

@@ -49,5 +49,12 @@ namespace UiPath.Workflow.Services
             _proxy?.AcquireServerLicense(myPID);
             IsLicensed = true;
         }
+
+        /// <summary>The robot service acquires the licence for this process; the e-mail is not part of its request.</summary>
+        public bool AcquireLicense(string email)
+        {
+            AcquireLicense();
+            return IsLicensed;
+        }
     }
 }

@@ -102,7 +102,7 @@ namespace UiPath.Workflow.Utilities
         /// Replaces any sheet whose name matches case-insensitively, so the returned sheet is
         /// always new and empty.
         /// </summary>
-        public static ExcelWorksheet AddSheet(ExcelWorkbook workbook, string sheetName)
+        public static ExcelWorksheet AddSheet(this ExcelWorkbook workbook, string sheetName)
         {
             var existingSheet = workbook.Worksheets.Where(sheet => sheet.Name.ToLowerInvariant() == sheetName.ToLowerInvariant()).FirstOrDefault();
             if (existingSheet != null)

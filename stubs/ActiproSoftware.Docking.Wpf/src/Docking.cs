@@ -26,7 +26,14 @@ namespace ActiproSoftware.Windows.Controls.Docking
 
         public void Close() => IsOpen = false;
 
-        public void Activate() => Focus();
+        public void Activate() => Activate(true);
+
+        public void Activate(bool focus)
+        {
+            IsOpen = true;
+            if (focus)
+                Focus();
+        }
     }
 
     public class DocumentWindow : DockingWindow

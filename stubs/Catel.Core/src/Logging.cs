@@ -69,6 +69,22 @@ namespace Catel.Logging
 
 namespace Catel.Reflection
 {
+    public static class AssemblyExtensions
+    {
+        public static string Title(this Assembly assembly) =>
+            assembly.GetCustomAttribute<AssemblyTitleAttribute>()?.Title ?? assembly.GetName().Name;
+
+        public static string Copyright(this Assembly assembly) =>
+            assembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright;
+    }
+
+    public static class AssemblyHelper
+    {
+        /// <summary>The program's assembly; under a test host (no entry assembly), the calling one.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static Assembly GetEntryAssembly() => Assembly.GetEntryAssembly() ?? Assembly.GetCallingAssembly();
+    }
+
     public static class TypeCache
     {
         public static List<Func<Assembly, bool>> ShouldIgnoreAssemblyEvaluators { get; } = new List<Func<Assembly, bool>>();

@@ -169,6 +169,8 @@ namespace Catel.Windows.Controls
 {
     public class UserControl : System.Windows.Controls.UserControl
     {
+        public Catel.MVVM.IViewModel ViewModel => DataContext as Catel.MVVM.IViewModel;
+
     }
 }
 

@@ -6,5 +6,6 @@ namespace UiPath.Workflow.Services.Interfaces
         bool IsLicensed { get; }
         void Initialize();
         void AcquireLicense();
+        bool AcquireLicense(string email);
     }
 }
