@@ -24,5 +24,23 @@ namespace UiPath.Core
         public static string HelpUrl => ReadKey("HelpUrl");
 
         public static string MixpanelKey => ReadKey("MixpanelKey");
+
+        /// <summary>
+        /// Minutes a sign-in cookie lasts.
+        /// </summary>
+        public static int AuthCookieExpire => int.TryParse(ReadKey("Auth.Cookie.Expire"), out var minutes) ? minutes : 30;
+
+        public static WindowsAuthSettings WindowsAuthSettings => new WindowsAuthSettings
+        {
+            Enabled = ReadBool("WindowsAuth.Enabled", false),
+            Domain = ReadKey("WindowsAuth.Domain")
+        };
+    }
+
+    public class WindowsAuthSettings
+    {
+        public bool Enabled { get; set; }
+
+        public string Domain { get; set; }
     }
 }
