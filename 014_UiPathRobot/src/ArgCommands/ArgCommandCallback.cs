@@ -111,11 +111,21 @@ namespace UiPath.Robot.ArgCommands
             SettingsDialog.ShowSingle();
         }
 
+        /// <summary>
+        /// Hosts the robot service in this process until Ctrl+C or the process is stopped.
+        /// </summary>
         public bool DoAction_Service(ArgCommandService argCommand)
         {
-            // Hosting the robot service (015) in this process comes with the robot service issue.
-            DoAction_WriteMessage("UiPath Robot service is not available in this build.");
-            return false;
+            var service = new UiPath.Service.RobotService();
+            service.Start();
+            DoAction_WriteMessage("UiPath Robot service started on " + ServiceFactory.ServiceUrl + " (Ctrl+C stops it)");
+            var stop = new ManualResetEventSlim();
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => stop.Set();
+            stop.Wait();
+            service.Stop();
+            DoAction_WriteMessage("UiPath Robot service stopped");
+            return true;
         }
 
         public bool DoAction_Restart(ArgCommandRestart argCommand)
