@@ -7,6 +7,7 @@ using UiPath.Core.Audit;
 using UiPath.Core.Enums;
 using UiPath.Core.Interfaces.Repositories;
 using UiPath.Core.Model;
+using UiPath.Core.Model.Audit;
 using Xunit;
 
 namespace UiPath.EntityFramework.Tests
@@ -60,7 +61,7 @@ namespace UiPath.EntityFramework.Tests
             };
             configuration.Types[typeof(UiRobot)] = new AuditorTypeConfigurator(typeof(UiRobot), nameof(UiRobot.ExecutionSettingsData));
             configuration.IgnoredTypes.Add(typeof(UiSession));
-            var auditor = new RecordingAuditor(new AuditorInfo { Component = AuditComponent.Robots, Action = AuditAction.Create }, configuration);
+            var auditor = new RecordingAuditor(new AuditorInfo { Component = AuditComponent.Robots, Action = AuditAction.Create, TenantId = _fixture.TenantId }, configuration);
 
             _fixture.Auditors.Current = auditor;
             try
@@ -89,6 +90,20 @@ namespace UiPath.EntityFramework.Tests
                 var deleted = Assert.Single(auditor.Entries);
                 Assert.Equal(AuditAction.Deleted, deleted.Action);
                 Assert.Equal(robot.Id, deleted.EntityId);
+
+                // The trail as the audit store writes it: the operation, then its entries in bulk.
+                _fixture.Auditors.Current = null;
+                var stored = await _fixture.InUnitAsync(async () =>
+                {
+                    var logId = await _fixture.Resolve<IUiPathRepository<UiAuditLog>>().InsertAndGetIdAsync(UiAuditLog.CreateFromAuditorInfo(auditor.Info));
+                    _fixture.Resolve<IUiPathRepository<UiAuditLogEntity>>().BulkInsert(new[] { added, deleted }.Select(e => UiAuditLogEntity.CreateFromAuditorEntry(e, logId)));
+                    return logId;
+                });
+                var trail = await _fixture.InUnitAsync(() => Task.FromResult(
+                    _fixture.Resolve<IUiPathRepository<UiAuditLog>>().Get(stored, new[] { nameof(UiAuditLog.Entities) })));
+                Assert.Equal(AuditComponent.Robots, trail.Component);
+                Assert.Equal(new[] { AuditAction.Added, AuditAction.Deleted }, trail.Entities.OrderBy(e => e.Id).Select(e => e.Action).ToArray());
+                Assert.Contains("\"Name\":\"Audited\"", trail.Entities.First().CustomData);
             }
             finally
             {
