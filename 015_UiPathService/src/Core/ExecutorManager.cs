@@ -49,7 +49,14 @@ namespace UiPath.Service.Core
             {
                 var exitCode = SafeExitCode();
                 Closed?.Invoke(this);
-                _dispatcher.RunOnProcessingThread(() => Events?.ExecutorClosed(this, exitCode));
+                try
+                {
+                    _dispatcher.RunOnProcessingThread(() => Events?.ExecutorClosed(this, exitCode));
+                }
+                catch (NotSupportedException)
+                {
+                    // The service has stopped; nobody follows the job any more.
+                }
             };
             _process.Start();
             ProcessId = _process.Id;

@@ -175,6 +175,10 @@ namespace UiPath.Service.Core
                 }
             }
 
+            // The robot's execution settings, overridden by the job's own.
+            var executionSettings = new SettingsDictionary(_settings.GetExecutionSettings());
+            executionSettings.MergeWith(model.ExecutionSettings);
+            model.ExecutionSettings = executionSettings;
             var job = new Job(model, robot, parent, msg.Callbacks);
             job.SetTargetEventHandler(this);
             _jobs[job.Id] = job;
