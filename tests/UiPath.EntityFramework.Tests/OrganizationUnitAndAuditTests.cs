@@ -40,6 +40,14 @@ namespace UiPath.EntityFramework.Tests
                 _fixture.Resolve<IUiPathRepository<UiRobot>>().GetAll().Where(r => r.Name.EndsWith("Unit")).Select(r => r.Name).ToList()));
             Assert.Equal(new[] { "OwnUnit" }, visible);
 
+            // Work with no one signed in (background jobs) sees every unit's rows.
+            using (_fixture.Session(_fixture.TenantId, null))
+            using (var uow = _fixture.Begin())
+            {
+                Assert.Equal(2, _fixture.Resolve<IUiPathRepository<UiRobot>>().Count(r => r.Name.EndsWith("Unit")));
+                uow.Complete();
+            }
+
             // With no unit chosen the filter is off, but a new scoped row cannot be saved.
             var all = await _fixture.InUnitAsync(() => Task.FromResult(
                 _fixture.Resolve<IUiPathRepository<UiRobot>>().Count(r => r.Name.EndsWith("Unit"))), inDefaultUnit: false);
