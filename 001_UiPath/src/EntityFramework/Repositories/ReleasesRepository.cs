@@ -19,7 +19,7 @@ namespace UiPath.EntityFramework.Repositories
         }
 
         /// <summary>
-        /// The stored release is loaded with its versions before the base update, so the tracked
+        /// The stored release is loaded with its versions and takes the incoming values, so the tracked
         /// collection can be compared by Id with the incoming one. The release must exist, because
         /// dbRelease.Versions is read without a null check.
         /// </summary>
