@@ -19,7 +19,7 @@ namespace UiPath.EntityFramework.Tests
         public RepositoryTests(DataLayerFixture fixture) => _fixture = fixture;
 
         internal static UiRobot NewRobot(string name) =>
-            new UiRobot { Name = name, Key = Guid.NewGuid().ToString("D"), MachineName = "M-" + name, Username = "u" };
+            new UiRobot { Name = name, Key = Guid.NewGuid().ToString("D"), MachineName = "M-" + name, UserName = "u" };
 
         private T Repository<T>() => _fixture.Resolve<T>();
 

@@ -419,6 +419,11 @@ CREATE TABLE [ReleaseVersions] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [ReleaseId] integer,
     [VersionNumber] nvarchar NOT NULL,
+    [IsDeleted] bit NOT NULL,
+    [DeleterUserId] integer,
+    [DeletionTime] datetime,
+    [LastModificationTime] datetime,
+    [LastModifierUserId] integer,
     [CreationTime] datetime NOT NULL,
     [CreatorUserId] integer
 );
@@ -447,7 +452,7 @@ CREATE TABLE [Robots] (
     [Key] nvarchar NOT NULL,
     [Name] nvarchar NOT NULL,
     [MachineName] nvarchar,
-    [Username] nvarchar,
+    [UserName] nvarchar,
     [Description] nvarchar,
     [Type] int NOT NULL,
     [ExecutionSettingsData] nvarchar,

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Abp.Domain.Entities;
@@ -38,13 +39,20 @@ namespace UiPath.Core.Model
         [InverseProperty(nameof(UiReleaseVersion.Release))]
         public virtual ICollection<UiReleaseVersion> Versions { get; set; }
 
+        /// <summary>
+        /// The version released last: the newest of the loaded versions that is not deleted.
+        /// </summary>
+        [NotMapped]
+        public UiReleaseVersion CurrentVersion =>
+            Versions?.Where(v => !v.IsDeleted).OrderByDescending(v => v.CreationTime).ThenByDescending(v => v.Id).FirstOrDefault();
+
         public int TenantId { get; set; }
 
         public long OrganizationUnitId { get; set; }
     }
 
     [Table("ReleaseVersions")]
-    public class UiReleaseVersion : CreationAuditedEntity<long>
+    public class UiReleaseVersion : FullAuditedEntity<long>
     {
         /// <summary>
         /// Null once the version is taken off its release.
@@ -57,5 +65,11 @@ namespace UiPath.Core.Model
         [Required]
         [StringLength(128)]
         public string VersionNumber { get; set; }
+
+        /// <summary>
+        /// Whether the package feed has no newer version; filled from the feed, not stored.
+        /// </summary>
+        [NotMapped]
+        public bool IsLatestVersion { get; set; }
     }
 }

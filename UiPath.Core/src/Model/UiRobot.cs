@@ -25,7 +25,7 @@ namespace UiPath.Core.Model
         public string MachineName { get; set; }
 
         [StringLength(100)]
-        public string Username { get; set; }
+        public string UserName { get; set; }
 
         [StringLength(500)]
         public string Description { get; set; }
