@@ -46,6 +46,22 @@ namespace UiPath.EntityFramework.Tests
         }
 
         [Fact]
+        public async Task QueueUpdateChangesOnlyTheDescription()
+        {
+            var queue = await _fixture.InUnitAsync(() => _fixture.Resolve<IQueueDefinitionsRepository>()
+                .InsertAsync(new UiQueueDefinition { Name = "Invoices", Description = "old", MaxNumberOfRetries = 1 }));
+
+            await _fixture.InUnitAsync(() => _fixture.Resolve<IQueueDefinitionsRepository>().UpdateAsync(new UiQueueDefinition
+            {
+                Id = queue.Id, Name = "Renamed", Description = "new", MaxNumberOfRetries = 5,
+                TenantId = queue.TenantId, OrganizationUnitId = queue.OrganizationUnitId
+            }));
+
+            var stored = await _fixture.InUnitAsync(() => _fixture.Resolve<IQueueDefinitionsRepository>().GetAsync(queue.Id));
+            Assert.Equal(("Invoices", "new", 1), (stored.Name, stored.Description, stored.MaxNumberOfRetries));
+        }
+
+        [Fact]
         public async Task HeartbeatReadsTheRobotSessionAndJob()
         {
             var (robot, job) = await _fixture.InUnitAsync(async () =>
