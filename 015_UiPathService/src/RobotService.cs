@@ -73,14 +73,14 @@ namespace UiPath.Service
             var jobLicenses = _jobLicenses ?? licenses;
             var robots = new RobotManager(_dispatcher, jobLicenses, _settings);
             var executors = new ExecutorManager(_dispatcher, _executorPath);
-            var jobs = new JobManager(_dispatcher, robots, jobLicenses, executors, new CredentialStore(), _settings);
+            var nuget = new NugetManager(_dispatcher);
+            var installer = new NugetProjectInstaller(nuget);
+            new PackageProvider(_dispatcher, installer, nuget);
+            var jobs = new JobManager(_dispatcher, robots, jobLicenses, executors, new CredentialStore(), _settings, installer);
             robots.Jobs = jobs;
             new DebugTrackingHandler(_dispatcher, jobs);
             new SettingsHandler(_dispatcher, _settings);
             new OrchestratorConnection(_dispatcher, licenses, _settings, Path.Combine(MachineConfiguration.ProductFolder, "LogQueue.db"));
-            var nuget = new NugetManager(_dispatcher);
-            var installer = new NugetProjectInstaller(nuget);
-            new PackageProvider(_dispatcher, installer, nuget);
 
             _remoteHost = new ServiceHost(new UiPathRemote(_dispatcher, installer));
             var duplex = ServiceFactory.Instance.RetrieveServiceEndpoint(false, typeof(IUiPathRemoteDuplexContract), "DefaultDuplexEndpoint", "UiPath.Broker.UiPathRemote");

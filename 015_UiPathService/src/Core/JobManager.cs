@@ -97,11 +97,12 @@ namespace UiPath.Service.Core
         private readonly IExecutorFactory _executorFactory;
         private readonly ICredentialStore _credentialStore;
         private readonly IRobotReadOnlySettings _settings;
+        private readonly IProjectInstaller _projectInstaller;
         private readonly Dictionary<Guid, Job> _jobs = new Dictionary<Guid, Job>();
         private readonly Dictionary<Guid, JobStatus> _statuses = new Dictionary<Guid, JobStatus>();
 
         public JobManager(IMessageDispatcher dispatcher, IRobotProvider robots, ILicenseManager licenseManager,
-            IExecutorFactory executorFactory, ICredentialStore credentialStore, IRobotReadOnlySettings settings)
+            IExecutorFactory executorFactory, ICredentialStore credentialStore, IRobotReadOnlySettings settings, IProjectInstaller projectInstaller)
         {
             _dispatcher = dispatcher;
             _robots = robots;
@@ -109,6 +110,7 @@ namespace UiPath.Service.Core
             _executorFactory = executorFactory;
             _credentialStore = credentialStore;
             _settings = settings;
+            _projectInstaller = projectInstaller;
             dispatcher.RegisterHandler(this);
         }
 
@@ -171,6 +173,22 @@ namespace UiPath.Service.Core
                 catch
                 {
                     _robots.ReturnToPool(robot);
+                    throw;
+                }
+            }
+
+            // A job given as a package (as the server starts them) runs from its installed project.
+            if (model.WorkflowFile != null && model.WorkflowFile.IsNugetPackage && model.WorkflowFile.Directory == null)
+            {
+                try
+                {
+                    var installed = await _projectInstaller.Install(new InstallProjectCommand(model.WorkflowFile.PackageId, model.WorkflowFile.PackageVersion));
+                    model.WorkflowFile = installed.NugetPackage;
+                }
+                catch
+                {
+                    if (parent == null)
+                        _robots.ReturnToPool(robot);
                     throw;
                 }
             }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using NuGet;
 using UiPath.Configuration;
 using UiPath.Models;
 using UiPath.Project.Deploy;
@@ -61,7 +62,15 @@ namespace UiPath.Service.Impl
 
         public string RootFolder { get; }
 
-        public string GetPackageFolder(string packageId, string packageVersion) => Path.Combine(RootFolder, $"{packageId}.{packageVersion}");
+        /// <summary>
+        /// The folder of the installed package (its own version string names it, so 1.0.2.0 finds
+        /// 1.0.2), or where it would go.
+        /// </summary>
+        public string GetPackageFolder(string packageId, string packageVersion)
+        {
+            var installed = Directory.Exists(RootFolder) ? new LocalPackageRepository(RootFolder).FindPackage(packageId, SemanticVersion.Parse(packageVersion)) : null;
+            return installed != null ? new DefaultPackagePathResolver(RootFolder).GetInstallPath(installed) : Path.Combine(RootFolder, $"{packageId}.{packageVersion}");
+        }
 
         public async Task<ProjectItems> Install(InstallProjectCommand installCommand)
         {

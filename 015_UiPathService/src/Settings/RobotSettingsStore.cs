@@ -33,8 +33,11 @@ namespace UiPath.Service.Settings
 
         [JsonProperty, SettingRights]
         public string NuGetApiKey { get; set; }
+        /// <summary>
+        /// The processes feed; a folder beside the settings until set.
+        /// </summary>
         [JsonProperty, SettingRights]
-        public string NuGetServerUrl { get; set; }
+        public string NuGetServerUrl { get; set; } = Path.Combine(MachineConfiguration.ProductFolder, "Packages");
         [JsonProperty, SettingRights]
         public string ActivitiesFeed { get; set; }
         [JsonProperty, SettingRights]
@@ -85,7 +88,8 @@ namespace UiPath.Service.Settings
                 {
                     if (File.Exists(_path))
                     {
-                        JsonConvert.PopulateObject(File.ReadAllText(_path), this);
+                        // A setting left empty in the file keeps its default.
+                        JsonConvert.PopulateObject(File.ReadAllText(_path), this, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
                     }
                 }
                 catch (Exception ex)
@@ -113,8 +117,16 @@ namespace UiPath.Service.Settings
             }
         }
 
+        /// <summary>
+        /// ServerUrl and ServerNugetUrl are the older names of UiPathServerUrl and NuGetServerUrl.
+        /// </summary>
         private System.Reflection.PropertyInfo GetProperty(SettingsName settingName)
-            => GetType().GetProperty(settingName.ToString()) ?? throw new NotSupportedException($"Unknown setting {settingName}");
+        {
+            var name = settingName == SettingsName.ServerUrl ? nameof(UiPathServerUrl)
+                : settingName == SettingsName.ServerNugetUrl ? nameof(NuGetServerUrl)
+                : settingName.ToString();
+            return GetType().GetProperty(name) ?? throw new NotSupportedException($"Unknown setting {settingName}");
+        }
     }
 
     /// <summary>

@@ -3,7 +3,7 @@
 // service with the executor id on its command line, it connects back through ExecutorService,
 // reads its job, reports one tracking record (where a debug job waits to be resumed or stopped)
 // and the job's completion. It cannot run the
-// workflow: a job whose workflow file is missing faults, any other completes and hands its input
+// workflow: a job whose workflow file (or installed package folder) is missing faults, any other completes and hands its input
 // arguments back as its output.
 using System;
 using System.Activities;
@@ -54,10 +54,10 @@ namespace UiPath.Executor
                     return 1;
                 }
 
-                var file = job.WorkflowFile?.FullPath;
+                var file = job.WorkflowFile?.FullPath ?? job.WorkflowFile?.Directory;
                 service.OnLogMessage(executorId, $"{job.ProjectName ?? Path.GetFileNameWithoutExtension(file)} execution started");
                 var result = new InvokeCompletedArgs { Token = executorId, WorkflowFile = file, ProcessName = job.ProjectName };
-                if (file != null && !File.Exists(file))
+                if (file != null && !File.Exists(file) && !Directory.Exists(file))
                 {
                     result.State = ActivityInstanceState.Faulted;
                     result.Error = new FileNotFoundException("Workflow file not found", file);
