@@ -83,7 +83,12 @@ namespace Abp.EntityFramework.Repositories
             return entity;
         }
 
-        public override Task<TEntity> UpdateAsync(TEntity entity) => Task.FromResult(Update(entity));
+        public override Task<TEntity> UpdateAsync(TEntity entity)
+        {
+            AttachIfNot(entity);
+            Context.Entry(entity).State = EntityState.Modified;
+            return Task.FromResult(entity);
+        }
 
         public override void Delete(TEntity entity)
         {
