@@ -47,14 +47,37 @@ namespace UiPath.Service.Tests
         public ServiceHostFixture()
         {
             Directory.CreateDirectory(Folder);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, $"net.tcp://127.0.0.1:{port}/");
+            Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, $"net.tcp://127.0.0.1:{FreePorts()}/");
             Service = new RobotService(new RobotSettings(SettingsPath), Licenses, null);
             Service.Start();
             Proxy = ServiceFactory.Instance.GetDuplexProxy();
+        }
+
+        /// <summary>
+        /// A free port whose next one (the executors' endpoint) is free too.
+        /// </summary>
+        private static int FreePorts()
+        {
+            while (true)
+            {
+                var first = new TcpListener(IPAddress.Loopback, 0);
+                first.Start();
+                var port = ((IPEndPoint)first.LocalEndpoint).Port;
+                try
+                {
+                    var next = new TcpListener(IPAddress.Loopback, port + 1);
+                    next.Start();
+                    next.Stop();
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+                finally
+                {
+                    first.Stop();
+                }
+            }
         }
 
         public string SettingsPath => Path.Combine(Folder, "UiPath.settings");
