@@ -125,6 +125,31 @@ namespace UiPath.EntityFramework.Tests
         }
 
         [Fact]
+        public async Task CommandsAreTaggedWithTheirCaller()
+        {
+            var recorder = new CommandRecorder();
+            System.Data.Entity.Infrastructure.Interception.DbInterception.Add(recorder);
+            try
+            {
+                await _fixture.InUnitAsync(() => Repository<IUiPathRepository<UiRobot>>().CountAsync());
+            }
+            finally
+            {
+                System.Data.Entity.Infrastructure.Interception.DbInterception.Remove(recorder);
+            }
+
+            Assert.Contains(recorder.Commands, c => c.StartsWith("/* ") && c.Contains("*/ SELECT"));
+        }
+
+        private class CommandRecorder : System.Data.Entity.Infrastructure.Interception.DbCommandInterceptor
+        {
+            public List<string> Commands { get; } = new List<string>();
+
+            public override void ReaderExecuting(System.Data.Common.DbCommand command, System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext<System.Data.Common.DbDataReader> interceptionContext)
+                => Commands.Add(command.CommandText);
+        }
+
+        [Fact]
         public async Task OnlyFailedAndPeopleLoginAttemptsAreStored()
         {
             var robotName = $"key@{UiPath.Authorization.UiPathAuthorizationProvider.RobotProvider}";
