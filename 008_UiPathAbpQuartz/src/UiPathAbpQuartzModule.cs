@@ -1,12 +1,14 @@
 using System.Reflection;
 using Abp;
 using Abp.BackgroundJobs;
+using Abp.Dependency;
 using Abp.Modules;
 using Abp.Quartz;
 using Abp.Quartz.Quartz;
 using Abp.Quartz.Quartz.Configuration;
 using Abp.Threading.BackgroundWorkers;
 using Quartz;
+using UiPath.Core;
 using UiPath.Core.Interfaces;
 
 namespace UiPath.Abp.Quartz

@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 using Abp.Dependency;
 using Quartz;
 using Quartz.Listener;
@@ -10,7 +12,7 @@ namespace UiPath.Abp.Quartz.Listeners
         /// Runs on scheduler threads, so every exception is swallowed to keep a logging failure
         /// from reaching Quartz.
         /// </summary>
-        public override void SchedulerError(string msg, SchedulerException cause)
+        public override Task SchedulerError(string msg, SchedulerException cause, CancellationToken cancellationToken = default(CancellationToken))
         {
             Castle.Core.Logging.ILogger logger = null;
 
@@ -31,6 +33,7 @@ namespace UiPath.Abp.Quartz.Listeners
             {
                 IocManager.Instance.Release(logger);
             }
+            return Task.FromResult(0);
         }
     }
 }

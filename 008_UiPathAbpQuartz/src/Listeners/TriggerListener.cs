@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Abp.Dependency;
 using Abp.Domain.Repositories;
@@ -21,8 +22,8 @@ namespace UiPath.Abp.Quartz.Listeners
     {
         public override string Name => "Orchestrator trigger listener";
 
-        public override void TriggerComplete(ITrigger trigger, IJobExecutionContext context,
-            SchedulerInstruction triggerInstructionCode)
+        public override Task TriggerComplete(ITrigger trigger, IJobExecutionContext context,
+            SchedulerInstruction triggerInstructionCode, CancellationToken cancellationToken = default(CancellationToken))
         {
             ILogger logger = null;
             try
@@ -41,9 +42,10 @@ namespace UiPath.Abp.Quartz.Listeners
             {
                 IocManager.Instance.Release(logger);
             }
+            return Task.FromResult(0);
         }
 
-        public override void TriggerFired(ITrigger trigger, IJobExecutionContext context)
+        public override Task TriggerFired(ITrigger trigger, IJobExecutionContext context, CancellationToken cancellationToken = default(CancellationToken))
         {
             ILogger logger = null;
             try
@@ -60,6 +62,7 @@ namespace UiPath.Abp.Quartz.Listeners
             {
                 IocManager.Instance.Release(logger);
             }
+            return Task.FromResult(0);
         }
 
         /// <summary>
@@ -67,7 +70,7 @@ namespace UiPath.Abp.Quartz.Listeners
         /// session.
         /// </summary>
         [UnitOfWork]
-        public override void TriggerMisfired(ITrigger trigger)
+        public override Task TriggerMisfired(ITrigger trigger, CancellationToken cancellationToken = default(CancellationToken))
         {
             ILogger logger = null;
             ProcessSchedulesManager schedulesManager = null;
@@ -131,6 +134,7 @@ namespace UiPath.Abp.Quartz.Listeners
                 IocManager.Instance.Release(schedulesManager);
                 IocManager.Instance.Release(logger);
             }
+            return Task.FromResult(0);
         }
 
         private UiProcessSchedule GetSchedule(ITrigger trigger, ProcessSchedulesManager schedulesManager)

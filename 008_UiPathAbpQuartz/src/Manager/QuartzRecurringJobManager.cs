@@ -98,7 +98,7 @@ namespace UiPath.Abp.Quartz.Manager
         {
             // Delete and re-add is not atomic. If AddJob then fails, the old job is already gone
             // and the key is left unscheduled.
-            bool success = _scheduler.DeleteJob(new JobKey(jobKey));
+            bool success = _scheduler.DeleteJob(new JobKey(jobKey)).GetAwaiter().GetResult();
             if (!success)
             {
                 throw new UserFriendlyException("Could not update Quartz job");
@@ -124,13 +124,13 @@ namespace UiPath.Abp.Quartz.Manager
             {
                 try
                 {
-                    var triggers = _scheduler.GetTriggersOfJob(new JobKey(keyCronPair.JobKey));
+                    var triggers = _scheduler.GetTriggersOfJob(new JobKey(keyCronPair.JobKey)).GetAwaiter().GetResult().ToList();
                     // Jobs with no triggers are skipped silently.
                     if (triggers.Any())
                     {
                         TriggerKey triggerKey = triggers[0].Key;
                         string description = triggers[0].Description;
-                        _scheduler.RescheduleJob(triggerKey, BuildCronTrigger(keyCronPair.CronExpression, timeZone, description));
+                        _scheduler.RescheduleJob(triggerKey, BuildCronTrigger(keyCronPair.CronExpression, timeZone, description)).GetAwaiter().GetResult();
                     }
                 }
                 catch (Exception ex)
@@ -143,9 +143,9 @@ namespace UiPath.Abp.Quartz.Manager
         {
             var triggerKey = new JobKey(jobKey);
             // A missing job counts as already deleted, so deleting twice does not throw.
-            if (_scheduler.CheckExists(triggerKey))
+            if (_scheduler.CheckExists(triggerKey).GetAwaiter().GetResult())
             {
-                bool success = _scheduler.DeleteJob(triggerKey);
+                bool success = _scheduler.DeleteJob(triggerKey).GetAwaiter().GetResult();
                 if (!success)
                 {
                     throw new UserFriendlyException("Could not delete Quartz job");
@@ -158,9 +158,9 @@ namespace UiPath.Abp.Quartz.Manager
         {
             // Keys are filtered to existing jobs first, so an unknown key does not make DeleteJobs
             // report failure. An empty list reaches DeleteJobs too.
-            var triggers = strJobKeys.Where(j => _scheduler.CheckExists(new JobKey(j)))
+            var triggers = strJobKeys.Where(j => _scheduler.CheckExists(new JobKey(j)).GetAwaiter().GetResult())
                 .Select(j => new JobKey(j)).ToList();
-            bool success = _scheduler.DeleteJobs(triggers);
+            bool success = _scheduler.DeleteJobs(triggers).GetAwaiter().GetResult();
             if (!success)
             {
                 throw new UserFriendlyException("Could not delete Quartz job");
@@ -211,7 +211,7 @@ namespace UiPath.Abp.Quartz.Manager
                         .WithIdentity(systemJobDescriptor.Id, OrchestratorSystemGroupName)
                         .Build();
 
-                    _scheduler.ScheduleJob(jobDetail, quartzTrigger);
+                    _scheduler.ScheduleJob(jobDetail, quartzTrigger).GetAwaiter().GetResult();
                 }
                 catch (Exception e)
                 {
@@ -237,7 +237,7 @@ namespace UiPath.Abp.Quartz.Manager
                     .SetJobData(jobData)
                     .Build();
                 
-                _scheduler.ScheduleJob(jobDetail, trigger);
+                _scheduler.ScheduleJob(jobDetail, trigger).GetAwaiter().GetResult();
 
                 // Returns null on any failure, including a duplicate key; the callers turn null
                 // into their own errors.
@@ -258,7 +258,7 @@ namespace UiPath.Abp.Quartz.Manager
             {
                 // A cheap query that hits the job store, so a missing schema shows up here as a
                 // JobPersistenceException.
-                _scheduler.GetJobGroupNames();
+                _scheduler.GetJobGroupNames().GetAwaiter().GetResult();
                 successfulInstantiation = true;
             }
             catch (JobPersistenceException ex)
@@ -353,7 +353,7 @@ namespace UiPath.Abp.Quartz.Manager
         {
             try
             {
-                var triggerKeys = _scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals(OrchestratorSystemGroupName));
+                var triggerKeys = _scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals(OrchestratorSystemGroupName)).GetAwaiter().GetResult();
                 foreach (var existingTriggerKey in triggerKeys)
                 {
                     SafeDeleteTrigger(existingTriggerKey);
@@ -369,7 +369,7 @@ namespace UiPath.Abp.Quartz.Manager
         {
             try
             {
-                var unscheduled = _scheduler.UnscheduleJob(existingTriggerKey);
+                var unscheduled = _scheduler.UnscheduleJob(existingTriggerKey).GetAwaiter().GetResult();
                 if (!unscheduled)
                 {
                     Logger.DebugFormat(LogTmpl.CantDeleteJob, existingTriggerKey.Name);
