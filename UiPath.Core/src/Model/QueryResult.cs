@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace UiPath.Core.Model.Query
+namespace UiPath.Core.Model
 {
     /// <summary>
     /// One page of a query and the number of entities the whole query matches.
