@@ -45,9 +45,9 @@ namespace UiPath.Application.Interfaces
         /// <summary>
         /// Each item carries a version, and the per-item outcome comes back in the response.
         /// </summary>
-        Task<BulkOperationResponseDto<long>> UpdateStatusBulkAsync(IEnumerable<LongVersionedEntity> queueItems, Core.Model.Queues.ProcessingStatus status);
+        Task<BulkOperationResponseDto<long>> UpdateStatusBulkAsync(IEnumerable<LongVersionedEntity> queueItems, Core.Model.ProcessingStatus status);
 
-        Task<BulkOperationResponseDto<long>> UpdateReviewStatusBulkAsync(IEnumerable<LongVersionedEntity> queueItems, Core.Model.Queues.Enums.ReviewStatus reviewStatus);
+        Task<BulkOperationResponseDto<long>> UpdateReviewStatusBulkAsync(IEnumerable<LongVersionedEntity> queueItems, Core.Model.ReviewStatus reviewStatus);
 
         Task<BulkOperationResponseDto<long>> UpdateReviewerBulkAsync(IEnumerable<LongVersionedEntity> queueItems, long? reviewerUserId);
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData.Query;
 using AutoMapper.QueryableExtensions;
 using Abp.Application.Services.Dto;
 using UiPath.Application.Dto;

@@ -21,7 +21,7 @@ using UiPath.Core.Exceptions;
 using UiPath.Core.Model;
 using UiPath.Core.Model.Queues;
 using UiPath.Core.Model.Query;
-using UiPath.Core.Model.Queues.Enums;
+using UiPath.Core.Model;
 using UiPath.Core.Services;
 using UiPath.Core.Services.Queues;
 using UiPath.Core.Services.Alerts;
@@ -392,7 +392,7 @@ namespace UiPath.Application.Services
 
 		public Task<BulkOperationResponseDto<long>> UpdateReviewStatusBulkAsync(
 			IEnumerable<LongVersionedEntity> entities, 
-			Core.Model.Queues.Enums.ReviewStatus reviewStatus)
+			Core.Model.ReviewStatus reviewStatus)
 		{
 			return UpdateBulkAsync(
 				entities,
@@ -405,7 +405,7 @@ namespace UiPath.Application.Services
 				{
 					// Resubmission runs only for items saved successfully, and only when they are
 					// rejected for reprocessing.
-					if (reviewStatus == Core.Model.Queues.Enums.ReviewStatus.RejectedForReprocessing)
+					if (reviewStatus == Core.Model.ReviewStatus.RejectedForReprocessing)
 					{
 						await ResubmitItemsAsync(items);
 					}

@@ -4,7 +4,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData.Query;
 using Abp.Application.Services.Dto;
 using Abp.Authorization;
 using Abp.Domain.Uow;

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using Abp.Application.Services.Dto;
+using UiPath.Core.Model.Assets;
+
+namespace UiPath.Application.Dto.Assets
+{
+    public class AssetRobotValueDto : EntityDto<long>
+    {
+        public long RobotId { get; set; }
+
+        public string RobotName { get; set; }
+
+        public string KeyTrail { get; set; }
+
+        public AssetValueType ValueType { get; set; }
+
+        public string Value { get; set; }
+
+        public string StringValue { get; set; }
+
+        public bool BoolValue { get; set; }
+
+        public int IntValue { get; set; }
+
+        public string CredentialUsername { get; set; }
+
+        public string CredentialPassword { get; set; }
+    }
+}
