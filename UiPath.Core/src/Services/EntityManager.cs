@@ -49,6 +49,11 @@ namespace UiPath.Core.Services
             return await Repository.GetAsync(id, null, false);
         }
 
+        public virtual Task<TEntity> GetInstanceAsync(long id, string[] navigationProperties, bool allowNoTracking)
+        {
+            return Repository.GetAsync(id, navigationProperties, allowNoTracking);
+        }
+
         public virtual Task<TEntity> GetAsync(long id, string[] navigationProperties, bool allowNoTracking = true)
         {
             return Repository.GetAsync(id, navigationProperties, allowNoTracking);
