@@ -44,7 +44,7 @@ namespace Abp.IdentityFramework
         public AbpIdentityResult() : base(true) { }
         public AbpIdentityResult(IEnumerable<string> errors) : base(errors) { }
         public AbpIdentityResult(params string[] errors) : base(errors) { }
-        public static AbpIdentityResult Failed(params string[] errors) => new AbpIdentityResult(errors);
+        public new static AbpIdentityResult Failed(params string[] errors) => new AbpIdentityResult(errors);
     }
 }
 
