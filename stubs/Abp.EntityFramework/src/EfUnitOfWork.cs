@@ -120,10 +120,11 @@ namespace Abp.EntityFramework
                     dbContext.Database.CommandTimeout = Convert.ToInt32(Options.Timeout.Value.TotalSeconds);
                 ApplyCurrentFilters(dbContext);
                 ActiveDbContexts[dbContextKey] = dbContext;
+                // With no isolation level asked for, read committed: SQLite then begins a deferred
+                // transaction that takes the write lock only when it first writes.
                 if (Options.IsTransactional == true)
-                    _transactions[dbContext] = Options.IsolationLevel.HasValue
-                        ? dbContext.Database.BeginTransaction(ToDataIsolationLevel(Options.IsolationLevel.Value))
-                        : dbContext.Database.BeginTransaction();
+                    _transactions[dbContext] = dbContext.Database.BeginTransaction(
+                        ToDataIsolationLevel(Options.IsolationLevel ?? System.Transactions.IsolationLevel.ReadCommitted));
             }
 
             return (TDbContext)dbContext;
