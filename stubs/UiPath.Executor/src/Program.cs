@@ -84,7 +84,8 @@ namespace UiPath.Executor
 
                 service.OnLogMessage(executorId, $"{job.ProjectName ?? Path.GetFileNameWithoutExtension(file)} execution ended: {result.State}");
                 service.JobCompleted(JsonParser.SerializeObject(result));
-                ((ICommunicationObject)service).Close();
+                // Closing a duplex session waits for the service on Mono; the process ends anyway.
+                ((ICommunicationObject)service).Abort();
                 return 0;
             }
             catch (Exception ex)
