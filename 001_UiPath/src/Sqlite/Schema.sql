@@ -450,6 +450,7 @@ CREATE INDEX [IX_RobotId_RobotLicenses] ON [RobotLicenses] ([RobotId]);
 CREATE TABLE [Robots] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [Key] nvarchar NOT NULL,
+    [LicenseKey] nvarchar,
     [Name] nvarchar NOT NULL,
     [MachineName] nvarchar,
     [UserName] nvarchar,

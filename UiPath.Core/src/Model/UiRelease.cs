@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel.DataAnnotations;
@@ -13,8 +14,7 @@ namespace UiPath.Core.Model
     [Table("Releases")]
     public class UiRelease : FullAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
-        [StringLength(255)]
-        public string Key { get; set; }
+        public Guid Key { get; set; }
 
         /// <summary>
         /// The package id of the process.

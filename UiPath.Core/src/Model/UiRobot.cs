@@ -17,6 +17,12 @@ namespace UiPath.Core.Model
         [StringLength(255)]
         public string Key { get; set; }
 
+        /// <summary>
+        /// The machine's licence key: the robots of one machine share it.
+        /// </summary>
+        [StringLength(255)]
+        public string LicenseKey { get; set; }
+
         [Required]
         [StringLength(19)]
         public string Name { get; set; }
