@@ -368,6 +368,10 @@ namespace Abp.Domain.Uow
                 var index = _filters.FindIndex(f => f.FilterName == filterOverride.FilterName);
                 if (index >= 0) _filters[index] = filterOverride;
             }
+            // The host (no tenant) sees every tenant's rows, unless the options say otherwise.
+            var mustHaveTenant = _filters.FindIndex(f => f.FilterName == AbpDataFilters.MustHaveTenant);
+            if (AbpSession.TenantId == null && mustHaveTenant >= 0 && options.FilterOverrides.All(f => f.FilterName != AbpDataFilters.MustHaveTenant))
+                _filters[mustHaveTenant] = new DataFilterConfiguration(_filters[mustHaveTenant], false);
             SetTenantId(AbpSession.TenantId, false);
             BeginUow();
         }
