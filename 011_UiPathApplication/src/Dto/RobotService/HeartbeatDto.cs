@@ -15,7 +15,7 @@ namespace UiPath.Application.Dto.RobotService
 
         public JobState JobState { get; set; }
 
-        public Guid JobKey { get; set; }
+        public string JobKey { get; set; }
 
         public string Info { get; set; }
     }
