@@ -1,6 +1,9 @@
 using System.Reflection;
 using Abp.Modules;
 using Abp.Zero;
+using Castle.Core.Logging;
+using Castle.MicroKernel.Registration;
+using UiPath.Core.Logging;
 
 namespace UiPath.Core
 {
@@ -21,6 +24,7 @@ namespace UiPath.Core
         public override void Initialize()
         {
             IocManager.RegisterAssemblyByConvention(Assembly.GetExecutingAssembly());
+            IocManager.IocContainer.Register(Component.For<ILogger, IUiPathLogger>().ImplementedBy<UiPathLogger>().LifestyleSingleton());
         }
     }
 }
