@@ -21,6 +21,7 @@ CREATE TABLE [AssetValues] (
     [AssetId] integer NOT NULL,
     [RobotId] integer,
     [ReleaseId] integer,
+    [ValueType] int NOT NULL DEFAULT 0,
     [Value] nvarchar,
     [IsDeleted] bit NOT NULL,
     [DeleterUserId] integer,

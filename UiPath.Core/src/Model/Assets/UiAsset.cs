@@ -21,7 +21,10 @@ namespace UiPath.Core.Model.Assets
         Integer = 4,
         Credential = 5,
         WindowsCredential = 6,
-        KeyValueList = 7
+        KeyValueList = 7,
+        ConnectionString = 8,
+        Secure = 9,
+        External = 10
     }
 
     [Table("Assets")]
@@ -49,8 +52,25 @@ namespace UiPath.Core.Model.Assets
     /// <see cref="UiEncryptedCredential"/>.
     /// </summary>
     [Table("AssetValues")]
-    public class UiAssetValue : FullAuditedEntity<long>
+    public class UiAssetValue : FullAuditedEntity<long>, UiPath.Core.Interfaces.Model.IStringValue
     {
+        /// <summary>
+        /// The asset's type, copied on each of its values.
+        /// </summary>
+        public AssetValueType ValueType { get; set; }
+
+        /// <summary>
+        /// A key-value list asset's pairs, kept as JSON in Value.
+        /// </summary>
+        [NotMapped]
+        public IList<KeyValuePair<string, string>> KeyValueList
+        {
+            get => ValueType == AssetValueType.KeyValueList && !string.IsNullOrEmpty(Value)
+                ? Newtonsoft.Json.JsonConvert.DeserializeObject<List<KeyValuePair<string, string>>>(Value)
+                : new List<KeyValuePair<string, string>>();
+            set => Value = Newtonsoft.Json.JsonConvert.SerializeObject(value ?? new List<KeyValuePair<string, string>>());
+        }
+
         public long AssetId { get; set; }
 
         public long? RobotId { get; set; }
