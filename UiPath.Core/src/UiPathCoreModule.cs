@@ -19,6 +19,7 @@ namespace UiPath.Core
         public override void PreInitialize()
         {
             Configuration.MultiTenancy.IsEnabled = true;
+            Configuration.Settings.Providers.Add(typeof(Settings.UiPathSettingProvider));
         }
 
         public override void Initialize()
