@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using System.DirectoryServices.AccountManagement;
 using Abp.Collections.Extensions;
+using UiPath.Core;
 using Abp.IO.Extensions;
 using Abp.Modules;
 using Abp.Threading;

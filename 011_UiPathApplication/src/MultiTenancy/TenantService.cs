@@ -16,7 +16,6 @@ using UiPath.Core.Helpers;
 using UiPath.Core.Model;
 using UiPath.Core.Model.Authorization.Roles;
 using UiPath.Core.Model.MultiTenancy;
-using UiPath.Core.Model.Settings;
 using UiPath.Core.Model.Users;
 using UiPath.Core.Services;
 using UiPath.Core.Services.Authorization.Roles;

@@ -1,7 +1,6 @@
 using Abp.Application.Services;
 using Abp.Notifications;
 using AutoMapper.QueryableExtensions;
-using CsvHelper.TypeConversion;
 using System;
 using System.Collections.Generic;
 using System.Linq;

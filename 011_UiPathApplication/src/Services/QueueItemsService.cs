@@ -26,7 +26,6 @@ using UiPath.Core.Services;
 using UiPath.Core.Services.Queues;
 using UiPath.Core.Services.Alerts;
 using UiPath.Core.Services.Users;
-using UiPath.Core.Configuration;
 using UiPath.Core.Extensions;
 using UiPath.Core.Alerts.Model;
 

@@ -9,6 +9,7 @@ namespace UiPath.Application.Services
     using System.Security.Principal;
     using System.Threading.Tasks;
     using System.Web;
+    using Abp.Application.Services.Dto;
 
     using Abp.Authorization.Users;
     using Abp.Runtime.Caching;
@@ -33,7 +34,6 @@ namespace UiPath.Application.Services
     using Dto.Robots;
     using Interfaces;
 
-    using Microsoft.Owin.Security;
 
     using Resources;
 

@@ -4,6 +4,7 @@ using Abp.Application.Services.Dto;
 using UiPath.Core.Model;
 using UiPath.Core.Model.Queues;
 using UiPath.Application.Dto;
+using UiPath.Core.Users.Dto;
 
 namespace UiPath.Application.Dto.Queues
 {

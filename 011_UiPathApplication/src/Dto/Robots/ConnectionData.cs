@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using UiPath.Application.Dto;
+using UiPath.Core.Settings;
 
-namespace UiPath.Application.Dto.RobotService
+namespace UiPath.Application.Dto.Robots
 {
     /// <summary>
     /// What a connecting robot receives about itself.
