@@ -1,7 +1,7 @@
-namespace UiPath.Core.Resources
+namespace UiPath.Application.Resources
 {
     /// <summary>
-    /// Texts shared by the server's parts (English). The audit components are formats of the user
+    /// The application services' texts (English). The audit components are formats of the user
     /// name, the action text and the entity's display name.
     /// </summary>
     public static class ResourcesCommon
