@@ -55,6 +55,31 @@ namespace Abp.Authorization
         public abstract void SetPermissions(IPermissionDefinitionContext context);
     }
 
+    /// <summary>The permissions the given providers define, without the startup configuration.</summary>
+    public static class PermissionFinder
+    {
+        public static IReadOnlyList<Permission> GetAllPermissions(params AuthorizationProvider[] authorizationProviders)
+        {
+            var context = new FinderContext();
+            foreach (var provider in authorizationProviders) provider.SetPermissions(context);
+            return context.Permissions.Values.ToList();
+        }
+
+        private class FinderContext : IPermissionDefinitionContext
+        {
+            public readonly Dictionary<string, Permission> Permissions = new Dictionary<string, Permission>();
+
+            public Permission CreatePermission(string name, ILocalizableString displayName = null, bool isGrantedByDefault = false, ILocalizableString description = null,
+                MultiTenancySides multiTenancySides = MultiTenancySides.Host | MultiTenancySides.Tenant)
+            {
+                if (Permissions.ContainsKey(name)) throw new AbpException("There is already a permission with name: " + name);
+                return Permissions[name] = new Permission(name, displayName, isGrantedByDefault, description, multiTenancySides);
+            }
+
+            public Permission GetPermissionOrNull(string name) => Permissions.TryGetValue(name, out var permission) ? permission : null;
+        }
+    }
+
     public interface IPermissionManager
     {
         Permission GetPermission(string name);
