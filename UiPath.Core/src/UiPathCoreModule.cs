@@ -20,6 +20,7 @@ namespace UiPath.Core
         {
             Configuration.MultiTenancy.IsEnabled = true;
             Configuration.Settings.Providers.Add(typeof(Settings.UiPathSettingProvider));
+            Configuration.Authorization.Providers.Add(typeof(UiPath.Authorization.UiPathAuthorizationProvider));
         }
 
         public override void Initialize()

@@ -359,6 +359,7 @@ CREATE TABLE [QueueItems] (
     [Progress] nvarchar,
     [RobotId] integer,
     [CreatorJobId] integer,
+    [RowVersion] blob,
     [ExecutorJobId] integer,
     [TenantId] int NOT NULL,
     [OrganizationUnitId] integer NOT NULL,
@@ -384,6 +385,7 @@ CREATE TABLE [QueueProcessingRecords] (
     [NumberOfBusinessExceptions] int NOT NULL,
     [NumberOfSuccessfulTransactions] int NOT NULL,
     [NumberOfRetriedItems] int NOT NULL,
+    [TotalNumberOfTransactions] int NOT NULL DEFAULT 0,
     [ApplicationExceptionsProcessingTime] decimal NOT NULL,
     [BusinessExceptionsProcessingTime] decimal NOT NULL,
     [SuccessfulTransactionsProcessingTime] decimal NOT NULL,
@@ -637,6 +639,7 @@ CREATE INDEX [IX_UserId_UserRoles] ON [UserRoles] ([UserId]);
 CREATE TABLE [Users] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [LastPasswordChangeDate] datetime NOT NULL,
+    [Type] int NOT NULL DEFAULT 0,
     [AuthenticationSource] nvarchar,
     [UserName] nvarchar NOT NULL,
     [TenantId] int,

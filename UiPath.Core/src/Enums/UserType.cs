@@ -5,7 +5,7 @@ namespace UiPath.Core.Enums
     /// </summary>
     public enum UserType
     {
-        User = 0,
+        Human = 0,
         Robot = 1
     }
 }

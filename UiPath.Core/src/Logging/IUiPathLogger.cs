@@ -13,5 +13,9 @@ namespace UiPath.Core.Logging
         /// none or unknown), the time now when none.
         /// </summary>
         void WriteLog(LogContextData context, string level, string message, DateTime? timeStamp);
+
+        void Warn(Exception exception);
+
+        void Error(Exception exception);
     }
 }

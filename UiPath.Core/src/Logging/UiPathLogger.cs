@@ -23,6 +23,16 @@ namespace UiPath.Core.Logging
             _iocResolver = iocResolver;
         }
 
+        public void Warn(Exception exception)
+        {
+            Warn(exception.Message, exception);
+        }
+
+        public void Error(Exception exception)
+        {
+            Error(exception.Message, exception);
+        }
+
         public void WriteLog(LogContextData context, string level, string message, DateTime? timeStamp)
         {
             if (!Enum.TryParse(level, true, out LogLevel logLevel))

@@ -43,6 +43,12 @@ namespace UiPath.Core.Model
         /// </summary>
         public string ExecutionSettingsData { get; set; }
 
+        /// <summary>
+        /// The robot's licence when it holds one (filled by the licence manager, not stored here).
+        /// </summary>
+        [NotMapped]
+        public UiPath.Core.Model.License.UiRobotLicense License { get; set; }
+
         public virtual ICollection<UiEnvironment> Environments { get; set; }
 
         public int TenantId { get; set; }

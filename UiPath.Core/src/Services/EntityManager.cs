@@ -42,16 +42,12 @@ namespace UiPath.Core.Services
         }
 
         /// <summary>
-        /// Throws NotFoundException when no entity has the id.
+        /// Throws NotFoundException when no entity has the id; untracked unless change tracking
+        /// is asked for.
         /// </summary>
-        public virtual async Task<TEntity> GetInstanceAsync(long id)
+        public virtual Task<TEntity> GetInstanceAsync(long id, string[] expandProperties = null, bool changeTracking = false, bool asNoTracking = true)
         {
-            return await Repository.GetAsync(id, null, false);
-        }
-
-        public virtual Task<TEntity> GetInstanceAsync(long id, string[] navigationProperties, bool allowNoTracking)
-        {
-            return Repository.GetAsync(id, navigationProperties, allowNoTracking);
+            return Repository.GetAsync(id, expandProperties, asNoTracking && !changeTracking);
         }
 
         public virtual Task<TEntity> GetAsync(long id, string[] navigationProperties, bool allowNoTracking = true)

@@ -27,6 +27,9 @@ namespace UiPath.Core.Model.Audit
 
         public AuditVersion Version { get; set; }
 
+        [ForeignKey(nameof(UserId))]
+        public virtual UiPath.Core.Model.Users.UiUser User { get; set; }
+
         [ForeignKey(nameof(UiAuditLogEntity.AuditLogId))]
         public virtual ICollection<UiAuditLogEntity> Entities { get; set; }
 

@@ -21,9 +21,12 @@ namespace UiPath.Core.Model.License
 
         public bool IsRegistered => !Unregistred;
 
-        public DateTime? ExpireDate { get; set; }
+        /// <summary>
+        /// Unix time in seconds.
+        /// </summary>
+        public long ExpireDate { get; set; }
 
-        public bool IsExpired => ExpireDate.HasValue && ExpireDate.Value < DateTime.UtcNow;
+        public bool IsExpired => ExpireDate < DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         public bool IsRobotLimitExceeded { get; set; }
     }

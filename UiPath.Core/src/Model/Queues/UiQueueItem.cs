@@ -75,6 +75,17 @@ namespace UiPath.Core.Model.Queues
         [ForeignKey(nameof(RobotId))]
         public virtual UiRobot Robot { get; set; }
 
+        /// <summary>
+        /// Changes with every save, so a client's stale copy can be told apart.
+        /// </summary>
+        public byte[] RowVersion { get; set; }
+
+        /// <summary>
+        /// The exception type's name, empty when the item has none.
+        /// </summary>
+        [NotMapped]
+        public string ExceptionType => ProcessingExceptionType?.ToString() ?? string.Empty;
+
         public long? CreatorJobId { get; set; }
 
         public long? ExecutorJobId { get; set; }

@@ -30,6 +30,11 @@ namespace UiPath.Core.Model.Queues
 
         public int NumberOfRetriedItems { get; set; }
 
+        public int TotalNumberOfTransactions { get; set; }
+
+        [ForeignKey(nameof(QueueDefinitionId))]
+        public virtual UiQueueDefinition UiQueueMetadata { get; set; }
+
         public decimal ApplicationExceptionsProcessingTime { get; set; }
 
         public decimal BusinessExceptionsProcessingTime { get; set; }

@@ -10,6 +10,16 @@ namespace UiPath.Core.Model.Users
         public DateTime LastPasswordChangeDate { get; set; }
 
         /// <summary>
+        /// A person, or the account a robot works under.
+        /// </summary>
+        public UiPath.Core.Enums.UserType Type { get; set; }
+
+        /// <summary>
+        /// The user name of a robot's account: the robot's name with ".robotAccount".
+        /// </summary>
+        public static string CreateRobotUsername(string robotName) => robotName + ".robotAccount";
+
+        /// <summary>
         /// The "admin" user of a new tenant, with the password hashed. An empty name or surname
         /// becomes "admin".
         /// </summary>

@@ -1,0 +1,18 @@
+using Abp.Configuration;
+using Abp.Threading;
+
+namespace UiPath.Core.Settings
+{
+    public static class TenantSettingExtensions
+    {
+        /// <summary>
+        /// The setting as the tenant sees it, the application's value without a tenant.
+        /// </summary>
+        public static string GetSettingValue(this ISettingManager settingManager, string name, int? tenantId)
+        {
+            return tenantId.HasValue
+                ? AsyncHelper.RunSync(() => settingManager.GetSettingValueForTenantAsync(name, tenantId.Value))
+                : AsyncHelper.RunSync(() => settingManager.GetSettingValueForApplicationAsync(name));
+        }
+    }
+}
