@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Abp.Domain.Repositories;
+using Abp.Runtime.Session;
 using System.Threading.Tasks;
 using Abp.Domain.Services;
 using Abp.Domain.Uow;
@@ -39,6 +43,46 @@ namespace UiPath.Core.Services.Alerts
                     DataTypeName = data.GetType().AssemblyQualifiedName
                 });
                 await uow.CompleteAsync();
+            }
+        }
+
+        public IRepository<TenantNotificationInfo, Guid> TenantNotificationRepository { get; set; }
+
+        public IRepository<UserNotificationInfo, Guid> UserNotificationRepository { get; set; }
+
+        public IAbpSession AbpSession { get; set; } = NullAbpSession.Instance;
+
+        /// <summary>
+        /// The alerts of the user's tenant, newest first.
+        /// </summary>
+        public IQueryable<TenantNotificationInfo> FindAllByUserId(long userId)
+        {
+            return TenantNotificationRepository.GetAll().OrderByDescending(n => n.CreationTime);
+        }
+
+        /// <summary>
+        /// The user's read state of the given alerts (none for an alert the user never opened).
+        /// </summary>
+        public IEnumerable<UserNotificationInfo> GetUserNotificationsByTenantNotificationIds(long userId, IEnumerable<Guid> tenantNotificationIds)
+        {
+            var ids = tenantNotificationIds.ToList();
+            return UserNotificationRepository.GetAll().Where(n => n.UserId == userId && ids.Contains(n.TenantNotificationId)).ToList();
+        }
+
+        /// <summary>
+        /// Marks the current user's alerts read.
+        /// </summary>
+        public async Task MarkAsRead(IEnumerable<Guid> tenantNotificationIds)
+        {
+            var userId = AbpSession.GetUserId();
+            var ids = tenantNotificationIds.ToList();
+            var existing = UserNotificationRepository.GetAll().Where(n => n.UserId == userId && ids.Contains(n.TenantNotificationId)).ToList();
+            foreach (var id in ids)
+            {
+                var userNotification = existing.FirstOrDefault(n => n.TenantNotificationId == id)
+                                       ?? new UserNotificationInfo { UserId = userId, TenantId = AbpSession.TenantId, TenantNotificationId = id };
+                userNotification.State = UserNotificationState.Read;
+                await UserNotificationRepository.InsertOrUpdateAsync(userNotification);
             }
         }
     }

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
 using UiPath.Core.Interfaces.Repositories;
 using UiPath.Core.Model.Assets;
 
@@ -19,7 +22,53 @@ namespace UiPath.Core.Services.Assets
         /// </summary>
         public UiAsset GetAssetByName(string name)
         {
-            return FindAll(new[] { "AssetValues", "AssetValues.Robot" }).FirstOrDefault(a => a.Name == name);
+            var asset = FindAll(new[] { "AssetValues", "AssetValues.Robot" }).FirstOrDefault(a => a.Name == name);
+            if (asset != null)
+            {
+                DeserializeComplexValues(asset);
+            }
+
+            return asset;
+        }
+
+        public override Task<UiAsset> CreateAsync(UiAsset entity)
+        {
+            SerializeComplexValues(entity);
+            return base.CreateAsync(entity);
+        }
+
+        public override Task UpdateAsync(UiAsset entity)
+        {
+            SerializeComplexValues(entity);
+            return base.UpdateAsync(entity);
+        }
+
+        /// <summary>
+        /// Credentials are kept as JSON in Value (the password already encrypted).
+        /// </summary>
+        private static void SerializeComplexValues(UiAsset asset)
+        {
+            foreach (var value in asset.AssetValues ?? new List<UiAssetValue>())
+            {
+                if (value.Credential != null)
+                {
+                    value.Value = JsonConvert.SerializeObject(value.Credential);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads the credentials the values keep as JSON in Value.
+        /// </summary>
+        public static void DeserializeComplexValues(UiAsset asset)
+        {
+            foreach (var value in asset.AssetValues ?? new List<UiAssetValue>())
+            {
+                if ((value.ValueType == AssetValueType.Credential || value.ValueType == AssetValueType.External) && !string.IsNullOrEmpty(value.Value))
+                {
+                    value.Credential = JsonConvert.DeserializeObject<UiEncryptedCredential>(value.Value);
+                }
+            }
         }
     }
 }
