@@ -1,7 +1,7 @@
 using Abp.Configuration;
 using Abp.Threading;
 
-namespace UiPath.Core.Settings
+namespace UiPath.Core.Extensions
 {
     public static class TenantSettingExtensions
     {

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Linq.Expressions;
 
-namespace UiPath.Core.Extensions
+namespace UiPath.Application.Extensions
 {
     public static class SortExtensions
     {
