@@ -40,5 +40,10 @@ namespace UiPath.Application.Dto
         public UserType? UserType { get; set; }
 
         public List<AuditLogEntityDto> Entities { get; set; }
+
+        /// <summary>
+        /// The entry as a sentence: who did what to which entity.
+        /// </summary>
+        public string OperationText { get; set; }
     }
 }

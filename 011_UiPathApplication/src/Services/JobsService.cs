@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp.AutoMapper;
+using Abp.Dependency;
 using Abp.Domain.Entities;
 using Abp.Timing;
 using AutoMapper.QueryableExtensions;

@@ -21,7 +21,6 @@ using UiPath.Core.Exceptions;
 using UiPath.Core.Model;
 using UiPath.Core.Model.Queues;
 using UiPath.Core.Model.Query;
-using UiPath.Core.Model;
 using UiPath.Core.Services;
 using UiPath.Core.Services.Queues;
 using UiPath.Core.Services.Alerts;
@@ -561,7 +560,7 @@ namespace UiPath.Application.Services
 
 		private static void ValidateDynamicProperties(IDictionary<string, object> dynamicProperties)
 		{
-			dynamicProperties.Keys.ForEach(key =>
+			dynamicProperties.Keys.ToList().ForEach(key =>
 			{
 				// Keys containing ':', '.' or '@' are rejected. The first such key throws and
 				// fails the whole request.

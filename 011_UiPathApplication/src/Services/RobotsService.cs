@@ -16,6 +16,7 @@ namespace UiPath.Application.Services
     using Abp.Timing;
 
     using AutoMapper;
+    using Microsoft.Owin.Security;
     using AutoMapper.QueryableExtensions;
 
     using Core.Exceptions;

@@ -6,7 +6,7 @@ using UiPath.Core.Model.Assets;
 
 namespace UiPath.Application.Dto.Assets
 {
-    public class AssetDto : EntityDto<long>
+    public class AssetDto : EntityDto<long>, UiPath.Application.Interfaces.IMultiTypeValue
     {
         [Required]
         [StringLength(128)]
@@ -30,8 +30,8 @@ namespace UiPath.Application.Dto.Assets
 
         public string CredentialPassword { get; set; }
 
-        public List<CustomKeyValuePair> KeyValueList { get; set; }
+        public ICollection<CustomKeyValuePair> KeyValueList { get; set; }
 
-        public List<AssetRobotValueDto> RobotValues { get; set; }
+        public ICollection<AssetRobotValueDto> RobotValues { get; set; }
     }
 }

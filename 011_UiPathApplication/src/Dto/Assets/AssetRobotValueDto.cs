@@ -5,7 +5,7 @@ using UiPath.Core.Model.Assets;
 
 namespace UiPath.Application.Dto.Assets
 {
-    public class AssetRobotValueDto : EntityDto<long>
+    public class AssetRobotValueDto : EntityDto<long>, UiPath.Application.Interfaces.IMultiTypeValue
     {
         public long RobotId { get; set; }
 
@@ -26,5 +26,7 @@ namespace UiPath.Application.Dto.Assets
         public string CredentialUsername { get; set; }
 
         public string CredentialPassword { get; set; }
+
+        public ICollection<CustomKeyValuePair> KeyValueList { get; set; }
     }
 }

@@ -5,7 +5,7 @@ using UiPath.Core.Model.Assets;
 
 namespace UiPath.Application.Dto.Assets
 {
-    public class RobotAssetDto : EntityDto<long>
+    public class RobotAssetDto : EntityDto<long>, UiPath.Application.Interfaces.IMultiTypeValue
     {
         public string Name { get; set; }
 
@@ -22,5 +22,7 @@ namespace UiPath.Application.Dto.Assets
         public string CredentialUsername { get; set; }
 
         public string CredentialPassword { get; set; }
+
+        public ICollection<CustomKeyValuePair> KeyValueList { get; set; }
     }
 }

@@ -283,8 +283,10 @@ namespace UiPath.Application.Dto.Factory
         {
             return AutoMapper.Mapper.Map<UiUser, UserDto>(user, opts =>
             {
-                opts.AfterMap((uiUser, userDto) =>
+                opts.AfterMap((source, destination) =>
                 {
+                    var uiUser = (UiUser)source;
+                    var userDto = (UserDto)destination;
                     if (uiUser == null)
                         return;
 

@@ -547,8 +547,8 @@ namespace UiPath.Application.Dto.Mappings
             this.CreateMap<JobDto, UiJob>()
                 .IncludeBase<EntityDto, IMustHaveTenant>()
                 .IncludeBase<EntityDto<long>, FullAuditedEntity<long>>()
-                .ForMember(s => s.RobotId, map => map.ResolveUsing(poco => poco.Robot.Id))
-                .ForMember(s => s.ReleaseId, map => map.ResolveUsing(poco => poco.Release.Id));
+                .ForMember(s => s.RobotId, map => map.MapFrom(poco => poco.Robot.Id))
+                .ForMember(s => s.ReleaseId, map => map.MapFrom(poco => poco.Release.Id));
 
             this.CreateMap<StartProcessDto, StartProcessArgs>();
 
@@ -562,7 +562,7 @@ namespace UiPath.Application.Dto.Mappings
         {
             this.CreateMap<UiProcess, ProcessDto>()
                 .ForMember(dest => dest.Published,
-                           map => map.ResolveUsing(pi => Clock.Normalize(pi.Published.DateTime)))
+                           map => map.MapFrom(pi => Clock.Normalize(pi.Published.DateTime)))
                 .ForMember(dest => dest.Key, map => map.MapFrom(pi => pi.Id + ":" + pi.Version));
 
             this.CreateMap<UiReleaseVersion, ReleaseVersionDto>(MemberList.None);
@@ -583,10 +583,10 @@ namespace UiPath.Application.Dto.Mappings
 
             this.CreateMap<ReleaseDto, UiRelease>(MemberList.None)
                 .ForMember(poco => poco.Environment,
-                            opt => opt.ResolveUsing(dto => new UiEnvironment { Id = dto.EnvironmentId }))
+                            opt => opt.MapFrom(dto => new UiEnvironment { Id = dto.EnvironmentId }))
                 .ForMember(poco => poco.Versions,
                             opt =>
-                            opt.ResolveUsing(
+                            opt.MapFrom(
                                 dto => new List<UiReleaseVersion>()));
 
             this.CreateMap<UiRelease, SimpleReleaseDto>(MemberList.None)

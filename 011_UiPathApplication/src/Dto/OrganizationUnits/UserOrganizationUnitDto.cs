@@ -11,5 +11,7 @@ namespace UiPath.Application.Dto.OrganizationUnits
         public long OrganizationUnitId { get; set; }
 
         public string OrganizationUnitName { get; set; }
+
+        public string UserName { get; set; }
     }
 }

@@ -7,6 +7,8 @@ namespace UiPath.Application.Dto.Queues
     {
         public bool Success { get; set; }
 
-        public IList<BulkItemDto<T>> FailedItems { get; set; }
+        public string Message { get; set; }
+
+        public IList<T> FailedItems { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace UiPath.Application.Dto.Queues
 
         public QueueItemPriority Priority { get; set; }
 
-        public Dictionary<string, object> SpecificContent { get; set; }
+        public QueueItemSpecificContent SpecificContent { get; set; }
 
         public DateTime? DeferDate { get; set; }
 

@@ -25,6 +25,10 @@ namespace UiPath.Application.Dto.Queues
 
         public int NumberOfRetriedItems { get; set; }
 
+        public int TotalNumberOfTransactions { get; set; }
+
+        public int TenantId { get; set; }
+
         public decimal ApplicationExceptionsProcessingTime { get; set; }
 
         public decimal BusinessExceptionsProcessingTime { get; set; }

@@ -32,6 +32,14 @@ namespace UiPath.Application.Dto.Queues
 
         public decimal SuccessfulTransactionsSeconds { get; set; }
 
+        public decimal ApplicationExceptionsProcessingTime { get; set; }
+
+        public decimal BusinessExceptionsProcessingTime { get; set; }
+
+        public decimal SuccessfulTransactionsProcessingTime { get; set; }
+
+        public decimal ProcessingMeanTime { get; set; }
+
         public decimal ApplicationExceptionsSeconds { get; set; }
 
         public decimal BusinessExceptionsSeconds { get; set; }

@@ -12,8 +12,10 @@ namespace UiPath.Application.Dto.Queues
 
         public QueueItemOutput Output { get; set; }
 
-        public string DeferDate { get; set; }
+        public DateTime? DeferDate { get; set; }
 
-        public string DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
+
+        public string Progress { get; set; }
     }
 }

@@ -11,6 +11,10 @@ namespace UiPath.Application.Dto.Robots
     {
         public string RobotKey { get; set; }
 
+        public string LicenseKey { get; set; }
+
+        public string OrchestratorUrl { get; set; }
+
         public string Username { get; set; }
 
         public string RobotName { get; set; }

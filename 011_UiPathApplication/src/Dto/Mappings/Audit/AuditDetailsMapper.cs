@@ -7,12 +7,12 @@ namespace UiPath.Application.Dto.Mappings.Audit
 {
     public static class AuditDetailsMapper
     {
-        public static TEntity ToEntity<TEntity>(string customData)
+        public static TEntity ToEntity<TEntity>(this string customData)
         {
             return JsonConvert.DeserializeObject<TEntity>(customData);
         }
 
-        public static TDto ToDto<TEntity, TDto>(string customData)
+        public static TDto ToDto<TEntity, TDto>(this string customData)
         {
             return ToDto<TEntity, TDto>(ToEntity<TEntity>(customData));
         }

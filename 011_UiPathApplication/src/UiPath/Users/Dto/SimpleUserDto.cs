@@ -39,7 +39,7 @@ namespace UiPath.Core.Users.Dto
 
         public DateTime CreationTime { get; set; }
 
-        public IList<string> LoginProviders { get; set; }
+        public IEnumerable<string> LoginProviders { get; set; }
 
         public List<string> RolesList { get; set; }
 
