@@ -5,8 +5,8 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Reflection;
 using System.Web.Http;
-using System.Web.OData.Extensions;
-using System.Web.OData.Routing.Conventions;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Routing.Conventions;
 using Abp.Auditing;
 using Abp.Collections.Extensions;
 using Abp.Configuration.Startup;
@@ -111,8 +111,8 @@ namespace UiPath.WebApi
 
             // Query options are bound from the query string. They are excluded from validation and
             // auditing so these are not run against the OData query object.
-            Configuration.Validation.IgnoredTypes.AddIfNotContains(typeof(System.Web.OData.Query.ODataQueryOptions));
-            Configuration.Auditing.IgnoredTypes.AddIfNotContains(typeof(System.Web.OData.Query.ODataQueryOptions));
+            Configuration.Validation.IgnoredTypes.AddIfNotContains(typeof(Microsoft.AspNet.OData.Query.ODataQueryOptions));
+            Configuration.Auditing.IgnoredTypes.AddIfNotContains(typeof(Microsoft.AspNet.OData.Query.ODataQueryOptions));
 
             httpConfig.Filters.Add(IocManager.Resolve<AuditExecutionFilter>());
 

@@ -1,5 +1,5 @@
 using System.ComponentModel.DataAnnotations;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using UiPath.Core.Exceptions;
 using UiPath.WebApi.Properties;
 

@@ -1,5 +1,5 @@
 using Microsoft.OData.UriParser;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using UiPath.Core.Model;
 
 namespace UiPath.WebApi.Extensions

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Web.Http.Description;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData.Query;
 using Swashbuckle.Swagger;
 
 #pragma warning disable 1591 

@@ -6,7 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Web;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using System.Web.Http.Filters;
 using Abp.Authorization;
 using Abp.Domain.Entities;

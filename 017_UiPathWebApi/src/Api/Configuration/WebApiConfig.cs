@@ -1,12 +1,10 @@
 using System.Web.Http;
 using System.Web.Http.Filters;
-using System.Web.OData.Extensions;
-using System.Web.OData.Routing;
-using System.Web.OData.Batch;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Routing;
+using Microsoft.AspNet.OData.Batch;
 using Microsoft.Web.Http;
 using Microsoft.Web.Http.Versioning;
-using Microsoft.Web.Http.Versioning.Conventions;
-using Microsoft.Web.Http.Routing;
 using System.Net.Http.Headers;
 using System;
 using System.Net.Http;

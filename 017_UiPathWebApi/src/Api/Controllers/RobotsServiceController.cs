@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using Abp.Domain.Uow;
 using UiPath.Application.Dto;
 using UiPath.Application.Dto.Robots;

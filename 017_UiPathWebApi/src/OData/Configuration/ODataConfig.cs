@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web.Http;
-using System.Web.OData.Builder;
+using Microsoft.AspNet.OData.Builder;
 using Abp.Application.Services.Dto;
 using UiPath.Application.Dto;
 using UiPath.Application.Dto.Alerts;

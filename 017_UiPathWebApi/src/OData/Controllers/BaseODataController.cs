@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
-using System.Web.OData;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
 using Abp.Application.Services.Dto;
 using Abp.Runtime.Session;
 using Castle.Core.Logging;

@@ -1,7 +1,7 @@
 using System.Web.Http;
 using System.Web.Http.Description;
-using System.Web.OData;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Query;
 using UiPath.Application.Dto.Permissions;
 using UiPath.Application.Interfaces;
 using UiPath.WebApi.Extensions;

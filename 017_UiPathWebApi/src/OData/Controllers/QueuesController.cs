@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Transactions;
 using System.Web.Http;
 using System.Web.Http.Description;
-using System.Web.OData;
+using Microsoft.AspNet.OData;
 using UiPath.Application.Dto.Queues;
 using UiPath.Application.Interfaces;
 using UiPath.Core.Enums;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.OData.Query;
+using Microsoft.AspNet.OData.Query;
 using Abp.Application.Services.Dto;
 using UiPath.Core.Model.Query;
 using UiPath.WebApi.Extensions;
