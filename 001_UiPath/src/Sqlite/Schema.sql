@@ -486,6 +486,7 @@ CREATE TABLE [Roles] (
     [DisplayName] nvarchar NOT NULL,
     [IsStatic] bit NOT NULL,
     [IsDefault] bit NOT NULL,
+    [Groups] nvarchar,
     [IsDeleted] bit NOT NULL,
     [DeleterUserId] integer,
     [DeletionTime] datetime,

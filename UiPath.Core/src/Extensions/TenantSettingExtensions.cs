@@ -14,5 +14,11 @@ namespace UiPath.Core.Extensions
                 ? AsyncHelper.RunSync(() => settingManager.GetSettingValueForTenantAsync(name, tenantId.Value))
                 : AsyncHelper.RunSync(() => settingManager.GetSettingValueForApplicationAsync(name));
         }
+
+        public static T GetSettingValue<T>(this ISettingManager settingManager, string name, int? tenantId)
+            where T : struct
+        {
+            return (T)System.Convert.ChangeType(settingManager.GetSettingValue(name, tenantId), typeof(T), System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 }

@@ -1,4 +1,6 @@
+using System.Linq;
 using Abp.Domain.Repositories;
+using UiPath.Core.Interfaces.Repositories;
 using Abp.MultiTenancy;
 using UiPath.Core.Model.MultiTenancy;
 using UiPath.Core.Model.Users;
@@ -10,9 +12,37 @@ namespace UiPath.Core.Services.MultiTenancy
     /// </summary>
     public class TenantManager : AbpTenantManager<UiTenant, UiUser>
     {
-        public TenantManager(IRepository<UiTenant> tenantRepository)
+        private readonly IUiTenantRepository _uiTenantRepository;
+
+        public TenantManager(IRepository<UiTenant> tenantRepository, IUiTenantRepository uiTenantRepository)
             : base(tenantRepository)
         {
+            _uiTenantRepository = uiTenantRepository;
+        }
+
+        public IQueryable<UiTenant> GetAll() => Tenants;
+
+        /// <summary>
+        /// Gives a new tenant the static roles with their permissions.
+        /// </summary>
+        public void AddRoles(int tenantId) => _uiTenantRepository.AddRoles(tenantId);
+
+        /// <summary>
+        /// The active tenant's own spelling of the name, or null for an unknown one.
+        /// </summary>
+        public string ResolveLoginTenancyName(string loginTenancyName)
+        {
+            return Tenants.Where(t => t.IsActive && t.TenancyName == loginTenancyName).Select(t => t.TenancyName).FirstOrDefault();
+        }
+
+        public int? ResolveTenantId(string tenancyName)
+        {
+            if (string.IsNullOrEmpty(tenancyName))
+            {
+                return null;
+            }
+
+            return Tenants.Where(t => t.TenancyName == tenancyName).Select(t => (int?)t.Id).FirstOrDefault();
         }
     }
 }

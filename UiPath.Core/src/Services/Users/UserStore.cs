@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Threading.Tasks;
 using Abp.Authorization.Roles;
 using Abp.Authorization.Users;
 using Abp.Domain.Repositories;
@@ -22,5 +24,9 @@ namespace UiPath.Core.Services.Users
             : base(userRepository, userLoginRepository, userRoleRepository, roleRepository, userPermissionSettingRepository, unitOfWorkManager)
         {
         }
+
+        public IQueryable<UiUser> GetAll() => Users;
+
+        public Task<UiUser> GetAsync(long id) => FindByIdAsync(id);
     }
 }

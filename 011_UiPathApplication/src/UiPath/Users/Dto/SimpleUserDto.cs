@@ -41,10 +41,12 @@ namespace UiPath.Core.Users.Dto
 
         public IEnumerable<string> LoginProviders { get; set; }
 
-        public List<string> RolesList { get; set; }
+        public IEnumerable<string> RolesList { get; set; }
 
-        public List<UserOrganizationUnitDto> OrganizationUnits { get; set; }
+        public IEnumerable<OrganizationUnitDto> OrganizationUnits { get; set; }
 
         public UserType Type { get; set; }
+
+        public string TenancyName { get; set; }
     }
 }

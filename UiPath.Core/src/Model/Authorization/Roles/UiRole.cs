@@ -5,6 +5,11 @@ namespace UiPath.Core.Model.Authorization.Roles
 {
     public class UiRole : AbpRole<UiUser>
     {
+        /// <summary>
+        /// The directory groups whose members get the role.
+        /// </summary>
+        public string Groups { get; set; }
+
         public UiRole()
         {
         }

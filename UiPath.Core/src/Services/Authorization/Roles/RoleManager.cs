@@ -1,4 +1,6 @@
+using System.Linq;
 using Abp.Authorization;
+using UiPath.Core.Exceptions;
 using Abp.Authorization.Roles;
 using Abp.Domain.Uow;
 using UiPath.Core.Model.Authorization.Roles;
@@ -14,6 +16,19 @@ namespace UiPath.Core.Services.Authorization.Roles
         public RoleManager(RoleStore store, IPermissionManager permissionManager, IUnitOfWorkManager unitOfWorkManager)
             : base(store, permissionManager, unitOfWorkManager)
         {
+        }
+
+        public IQueryable<UiRole> GetRoles() => Roles;
+
+        /// <summary>
+        /// Throws when a role of the tenant already has the name.
+        /// </summary>
+        public void CheckUniqueRoleName(string name)
+        {
+            if (Roles.Any(r => r.Name == name))
+            {
+                throw new BadRequestException($"The role name {name} is already taken.");
+            }
         }
     }
 }
