@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="UiPath.Web.WebApiApplication" Language="C#" %>

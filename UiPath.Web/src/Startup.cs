@@ -1,0 +1,23 @@
+using Abp.Dependency;
+using Abp.WebApi.Configuration;
+using Microsoft.Owin;
+using Owin;
+using UiPath.Api.Controllers;
+
+[assembly: OwinStartup(typeof(UiPath.Web.Startup))]
+
+namespace UiPath.Web
+{
+    /// <summary>
+    /// The OWIN pipeline: bearer tokens read with the options the account controller issues them with,
+    /// then the web API's configuration.
+    /// </summary>
+    public class Startup
+    {
+        public void Configuration(IAppBuilder app)
+        {
+            app.UseOAuthBearerAuthentication(AccountController.OAuthBearerOptions);
+            app.UseWebApi(IocManager.Instance.Resolve<IAbpWebApiConfiguration>().HttpConfiguration);
+        }
+    }
+}
