@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Web.Http.ExceptionHandling;
 using Castle.DynamicProxy;
-using UiPath.Core.Entity;
 
 namespace UiPath.WebApi.Attributes
 {

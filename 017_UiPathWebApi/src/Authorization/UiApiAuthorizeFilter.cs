@@ -20,7 +20,6 @@ using Microsoft.AspNet.Identity;
 using Microsoft.Owin.Security;
 using UiPath.Authorization;
 using UiPath.Core;
-using UiPath.Core.Authorization;
 using UiPath.Core.Services.Authorization;
 using UiPath.Core.Services.Users;
 using UiPath.Users;

@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.OData.UriParser;
 using Microsoft.AspNet.OData.Query;
 using Microsoft.AspNet.OData.Routing;
-using UiPath.Core.Entity;
 using UiPath.Core.Model;
 using UiPath.Core.Services;
 

@@ -9,7 +9,6 @@ using Microsoft.AspNet.OData.Routing;
 using Abp;
 using UiPath.Application.Dto.Alerts;
 using UiPath.Application.Interfaces;
-using UiPath.Core.Authorization;
 using UiPath.Core.Model;
 using UiPath.WebApi.Authorization;
 using UiPath.WebApi.Extensions;

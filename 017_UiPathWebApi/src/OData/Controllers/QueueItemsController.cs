@@ -13,7 +13,6 @@ using UiPath.Application.Dto.Queues;
 using UiPath.Application.Interfaces;
 using UiPath.Core.Enums;
 using UiPath.Core.Model.Queues;
-using UiPath.Core.Model.Queues.Enums;
 using UiPath.Core.Users.Dto;
 using UiPath.Users;
 using UiPath.WebApi.Attributes;

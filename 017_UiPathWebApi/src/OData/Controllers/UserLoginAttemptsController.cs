@@ -9,7 +9,6 @@ using Abp.Authorization;
 using Abp.Authorization.Users;
 using Abp.Localization;
 using Abp.Runtime.Session;
-using UiPath.Application.Dto.Users;
 using UiPath.Application.Dto.UserLoginAttempts;
 using UiPath.Application.Interfaces;
 using UiPath.WebApi.Authorization;
