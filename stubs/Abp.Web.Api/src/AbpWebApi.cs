@@ -51,6 +51,10 @@ namespace Abp.WebApi.Configuration
         public bool IsValidationEnabledForControllers { get; set; } = true;
     }
 
+}
+
+namespace Abp.Configuration.Startup
+{
     public static class AbpWebApiConfigurationExtensions
     {
         public static IAbpWebApiConfiguration AbpWebApi(this IModuleConfigurations configurations)
