@@ -7,10 +7,15 @@ namespace UiPath.Core.Exceptions
     /// The request was invalid: a message for the user and its details.
     /// </summary>
     [Serializable]
-    public class BadRequestException : UserFriendlyException
+    public class BadRequestException : BusinessFaultException
     {
         public BadRequestException(string message, string details = null)
             : base(message, details)
+        {
+        }
+
+        public BadRequestException(ErrorCode code, string message, string details = null)
+            : base(code, message, details)
         {
         }
     }

@@ -7,7 +7,7 @@ namespace UiPath.Core.Exceptions
     /// The request conflicts with the state of the data (a busy robot, a stale copy...).
     /// </summary>
     [Serializable]
-    public class BusinessConflictException : UserFriendlyException
+    public class BusinessConflictException : BusinessFaultException
     {
         public BusinessConflictException(string message, string details = null)
             : base(message, details)
@@ -15,7 +15,7 @@ namespace UiPath.Core.Exceptions
         }
 
         public BusinessConflictException(ErrorCode code, string message, string details = null)
-            : base((int)code, message, details)
+            : base(code, message, details)
         {
         }
 
@@ -23,11 +23,14 @@ namespace UiPath.Core.Exceptions
         /// The entities in conflict travel with the error.
         /// </summary>
         public BusinessConflictException(ErrorCode code, string message, object data)
-            : base((int)code, message)
+            : base(code, message)
         {
             ConflictData = data;
         }
 
         public object ConflictData { get; }
+
+        /// <summary>The ids of the entities in conflict, when those are what travel with the error.</summary>
+        public System.Collections.Generic.IEnumerable<long> ResourceIds => ConflictData as System.Collections.Generic.IEnumerable<long>;
     }
 }
