@@ -44,7 +44,8 @@ namespace UiPath.Core.Enums
     {
         All = 0,
         Specific = -1,
-        OnlyOne = 1
+        OnlyOne = 1,
+        ModernJobsCount = -2
     }
 
     public enum StopStrategy
