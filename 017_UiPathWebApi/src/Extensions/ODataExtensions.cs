@@ -134,7 +134,7 @@ namespace UiPath.WebApi.Extensions
         /// <typeparam name="TEntity">Generic type param</typeparam>
         /// <param name="inner">Query options from where the filter, sorting and expansions are extracted.</param>
         /// <returns>Set of properties used in expansion.</returns>
-        public static List<string> GetExpandProperties<TEntity>(ODataQueryOptions<TEntity> inner)
+        public static List<string> GetExpandProperties<TEntity>(this ODataQueryOptions<TEntity> inner)
         {
             var result = new List<string>();
 

@@ -79,7 +79,7 @@ namespace UiPath.WebApi.OData.Controllers
                 // ModernJobsCount strategy; every other strategy needs explicit targets.
                 if(startInfo.RobotIds == null || startInfo.RobotIds!= null && startInfo.RobotIds.Count() == 0)
                 {
-                    if(startInfo.Strategy!= StartStrategy.ModernJobsCount)
+                    if(startInfo.Strategy!= StartStrategies.ModernJobsCount)
                     {
                         return BadRequest(Resources.InvalidData);
                     }

@@ -13,6 +13,7 @@ using UiPath.Application.Dto.Queues;
 using UiPath.Application.Interfaces;
 using UiPath.Core.Enums;
 using UiPath.Core.Model.Queues;
+using UiPath.Core.Model;
 using UiPath.Core.Users.Dto;
 using UiPath.Users;
 using UiPath.WebApi.Attributes;
@@ -178,7 +179,7 @@ namespace UiPath.WebApi.OData.Controllers
             var userId = setReviewerBulkParameters.GetValue<long>("userId");
             // Throws when "queueItems" is absent, while a missing "userId" falls back to whatever
             // GetValue returns.
-            var queueItems = setReviewerBulkParameters.GetReference<IEnumerable<LongVersionedEntity>>("queueItems", raiseException: true);
+            var queueItems = setReviewerBulkParameters.GetReference<IEnumerable<LongVersionedEntity>>("queueItems", throwIfNull: true);
 
             // Argument validation
 
@@ -194,7 +195,7 @@ namespace UiPath.WebApi.OData.Controllers
         {
             // Get Parameters
 
-            var queueItems = unsetReviewerBulkParameters.GetReference<IEnumerable<LongVersionedEntity>>("queueItems", raiseException: true);
+            var queueItems = unsetReviewerBulkParameters.GetReference<IEnumerable<LongVersionedEntity>>("queueItems", throwIfNull: true);
 
             // Argument validation
 

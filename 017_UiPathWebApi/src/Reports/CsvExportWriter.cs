@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using Abp.Application.Services.Dto;
+
+namespace UiPath.Application.Reports
+{
+    /// <summary>
+    /// Writes DTOs as CSV (UTF-8): a header row of the public property names, then one row per DTO;
+    /// a column mapped with For takes its value from the given function.
+    /// </summary>
+    public class CsvExportWriter<TDto> : IExportWriter<TDto>
+        where TDto : EntityDto<long>
+    {
+        private readonly PropertyInfo[] _properties = typeof(TDto).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            .Where(p => p.GetIndexParameters().Length == 0).ToArray();
+        private readonly Dictionary<string, Func<TDto, object>> _mappings = new Dictionary<string, Func<TDto, object>>();
+        private StreamWriter _writer;
+
+        public Stream OutputStream { get; private set; }
+
+        public async Task Initialize(Stream stream)
+        {
+            OutputStream = stream;
+            _writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, true);
+            await WriteRow(_properties.Select(p => p.Name));
+        }
+
+        public async Task Append(IEnumerable<TDto> data)
+        {
+            foreach (var dto in data)
+                await WriteRow(_properties.Select(p => Format(_mappings.TryGetValue(p.Name, out var map) ? map(dto) : p.GetValue(dto))));
+            await _writer.FlushAsync();
+        }
+
+        public IExportWriter<TDto> For(Expression<Func<TDto, object>> expression, Func<TDto, object> func)
+        {
+            var body = expression.Body is UnaryExpression unary ? unary.Operand : expression.Body;
+            _mappings[((MemberExpression)body).Member.Name] = func;
+            return this;
+        }
+
+        private Task WriteRow(IEnumerable<string> values)
+            => _writer.WriteLineAsync(string.Join(",", values.Select(Escape)));
+
+        private static string Format(object value)
+            => value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+
+        private static string Escape(string value)
+            => value == null ? string.Empty
+                : value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
+    }
+}
