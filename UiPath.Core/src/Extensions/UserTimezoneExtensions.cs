@@ -2,7 +2,7 @@ using System;
 
 namespace UiPath.Core.Extensions
 {
-    public static class DateTimeExtensions
+    public static class UserTimezoneExtensions
     {
         /// <summary>
         /// A UTC time in the user's time zone (the "Abp.Timing.TimeZone" setting); unchanged when the
