@@ -108,6 +108,10 @@ namespace UiPath.Core.Services.Users
         public List<long> GetUserIdsByOrganizationUnitId(long organizationUnitId)
             => UserOrganizationUnitRepository.GetAll().Where(uou => uou.OrganizationUnitId == organizationUnitId).Select(uou => uou.UserId).ToList();
 
+        /// <summary>The ids of the organization units the user belongs to.</summary>
+        public List<long> GetOrganizationUnitsForUser(long userId)
+            => UserOrganizationUnitRepository.GetAll().Where(uou => uou.UserId == userId).Select(uou => uou.OrganizationUnitId).ToList();
+
         /// <summary>
         /// For each user, the ids of the organization units it belongs to.
         /// </summary>
