@@ -40,11 +40,11 @@ namespace UiPath.WebApi.OData.Controllers
             var queryOptionsExtracted = queryOptions.Extract<ProcessDto>();
 
             var result = _processesService.FindFiltered(
-                containsSearchString: queryOptionsExtracted.ContainsSearchString,
+                containsFilter: queryOptionsExtracted.ContainsSearchString,
                 sortExpression: queryOptionsExtracted.SortExpression,
-                sortAsc: queryOptionsExtracted.SortAscending,
+                ascending: queryOptionsExtracted.SortAscending,
                 skip: queryOptions.Skip?.Value ?? 0,
-                take: queryOptions.Top?.Value ?? 0
+                pageSize: queryOptions.Top?.Value ?? 0
             );
 
             PreserveOdataExpandMembers<ProcessDto, string>(queryOptions, result.Data);
