@@ -221,7 +221,7 @@ namespace UiPath.Application.Dto.Mappings
         private IMappingExpression<TDto, TEntity> RegisterRobotEntityCommonMappings<TDto, TEntity>(
             IMappingExpression<TDto, TEntity> expression
         ) where TDto : RobotDto where TEntity : UiRobot => expression
-            .IncludeBase<EntityDto, IMustHaveTenant>()
+            .ForMember(poco => poco.TenantId, opt => opt.Ignore())
             .IncludeBase<EntityDto<long>, FullAuditedEntity<long>>()
             .ForMember(r => r.Environments, opt => opt.Ignore())
             .ForMember(r => r.ExecutionSettingsData,
@@ -292,7 +292,7 @@ namespace UiPath.Application.Dto.Mappings
 
             // Robot membership is never changed through this DTO.
             this.CreateMap<EnvironmentDto, UiEnvironment>()
-                .IncludeBase<EntityDto, IMustHaveTenant>()
+                .ForMember(poco => poco.TenantId, opt => opt.Ignore())
                 .IncludeBase<EntityDto<long>, AuditedEntity<long>>()
                 .ForMember(dto => dto.Robots, opt => opt.Ignore());
         }
@@ -521,7 +521,7 @@ namespace UiPath.Application.Dto.Mappings
 
             //SessionDto -> UiSession
             this.CreateMap<SessionDto, UiSession>()
-                .IncludeBase<EntityDto, IMustHaveTenant>()
+                .ForMember(poco => poco.TenantId, opt => opt.Ignore())
                 .IncludeBase<EntityDto<long>, FullAuditedEntity<long>>()
                 .ForMember(s => s.RobotId, opt => opt.Ignore());
 
@@ -545,7 +545,7 @@ namespace UiPath.Application.Dto.Mappings
 
 
             this.CreateMap<JobDto, UiJob>()
-                .IncludeBase<EntityDto, IMustHaveTenant>()
+                .ForMember(poco => poco.TenantId, opt => opt.Ignore())
                 .IncludeBase<EntityDto<long>, FullAuditedEntity<long>>()
                 .ForMember(s => s.RobotId, map => map.MapFrom(poco => poco.Robot.Id))
                 .ForMember(s => s.ReleaseId, map => map.MapFrom(poco => poco.Release.Id));

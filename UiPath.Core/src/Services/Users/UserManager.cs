@@ -53,6 +53,23 @@ namespace UiPath.Core.Services.Users
         private readonly IRepository<RolePermissionSetting, long> _rolePermissionRepository;
         private readonly IRepository<UserPermissionSetting, long> _userPermissionRepository;
 
+        /// <summary>
+        /// A robot's account gets its name for names, an e-mail of the robot provider
+        /// ("name@Robot") and a random password nobody signs in with.
+        /// </summary>
+        public override Task<IdentityResult> CreateAsync(UiUser user)
+        {
+            if (user.Type == UserType.Robot)
+            {
+                user.Name = user.Name ?? user.UserName;
+                user.Surname = user.Surname ?? user.UserName;
+                user.EmailAddress = user.EmailAddress ?? user.UserName + "@" + UiPath.Authorization.UiPathAuthorizationProvider.RobotProvider;
+                user.Password = user.Password ?? new PasswordHasher().HashPassword(Guid.NewGuid().ToString());
+            }
+
+            return base.CreateAsync(user);
+        }
+
         public IQueryable<UiUser> GetAll() => Users;
 
         public UiUser GetUserById(long userId) => Users.FirstOrDefault(u => u.Id == userId);
