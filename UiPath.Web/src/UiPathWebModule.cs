@@ -1,7 +1,10 @@
+using Abp.Dependency;
 using Abp.Modules;
 using UiPath.Abp.Quartz;
 using UiPath.Abp.Quartz.Configuration;
 using UiPath.Application;
+using UiPath.Core.Audit;
+using UiPath.Core.Audit.Interfaces;
 using UiPath.WebApi;
 
 namespace UiPath.Web
@@ -19,6 +22,8 @@ namespace UiPath.Web
         public override void PreInitialize()
         {
             Configuration.BackgroundJobs.UseQuartzAsRecurringJobManager();
+            // No component registers its own audit configuration: every entity is audited in full.
+            IocManager.Register<IAuditorConfiguration, AuditorConfiguration>(DependencyLifeStyle.Singleton);
         }
     }
 }

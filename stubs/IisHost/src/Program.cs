@@ -52,7 +52,7 @@ namespace IisHost
             }
             catch (Exception ex)
             {
-                Console.Error.WriteLine("The site could not start: " + ex);
+                Console.Error.WriteLine("The site could not start: " + ex.Message);
                 return 1;
             }
             Console.WriteLine($"Site {site} started on http://127.0.0.1:{port}/ (Ctrl+C stops it)");

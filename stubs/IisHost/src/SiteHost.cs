@@ -26,7 +26,21 @@ namespace IisHost
 
         public override object InitializeLifetimeService() => null;
 
+        /// <summary>Starts the site; what went wrong is printed here, as the host's domain cannot load the site's exception types.</summary>
         public void Start(int port)
+        {
+            try
+            {
+                StartSite(port);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex);
+                throw new InvalidOperationException(ex.GetType().FullName + ": " + ex.Message);
+            }
+        }
+
+        private void StartSite(int port)
         {
             var site = AppDomain.CurrentDomain.BaseDirectory;
             var assemblies = Directory.GetFiles(Path.Combine(site, "bin"), "*.dll")
