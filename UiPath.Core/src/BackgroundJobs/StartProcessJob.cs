@@ -53,8 +53,6 @@ namespace UiPath.Core.BackgroundJobs
                     OrganizationUnitId = args.Release.OrganizationUnitId
                 };
                 job.Id = await _jobsRepository.InsertAndGetIdAsync(job);
-                job.Robot = robot;
-                job.Release = args.Release;
                 jobs.Add(job);
             }
 

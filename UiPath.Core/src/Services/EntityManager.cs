@@ -45,7 +45,7 @@ namespace UiPath.Core.Services
         /// Throws NotFoundException when no entity has the id; untracked unless change tracking
         /// is asked for.
         /// </summary>
-        public virtual Task<TEntity> GetInstanceAsync(long id, string[] expandProperties = null, bool changeTracking = false, bool asNoTracking = true)
+        public virtual Task<TEntity> GetInstanceAsync(long id, string[] expandProperties = null, bool asNoTracking = true, bool changeTracking = false)
         {
             return Repository.GetAsync(id, expandProperties, asNoTracking && !changeTracking);
         }
