@@ -38,11 +38,6 @@ namespace IisHost
                 ApplicationName = Path.GetFileName(site.TrimEnd('/'))
             };
             var domain = AppDomain.CreateDomain("site", null, setup);
-            domain.SetData(".appVPath", "/");
-            domain.SetData(".appPath", site.TrimEnd('/') + "/");
-            domain.SetData(".appId", setup.ApplicationName);
-            domain.SetData(".hostingVirtualPath", "/");
-            domain.SetData(".hostingInstallDir", Path.GetDirectoryName(typeof(object).Assembly.Location));
             domain.SetData("DataDirectory", data ?? Path.Combine(site, "App_Data"));
 
             var host = (SiteHost)domain.CreateInstanceFromAndUnwrap(typeof(SiteHost).Assembly.Location, typeof(SiteHost).FullName);

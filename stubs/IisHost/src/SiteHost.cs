@@ -42,6 +42,7 @@ namespace IisHost
 
         private void StartSite(int port)
         {
+            KeepDomainConfiguration();
             var site = AppDomain.CurrentDomain.BaseDirectory;
             var assemblies = Directory.GetFiles(Path.Combine(site, "bin"), "*.dll")
                 .Select(path => { try { return Assembly.Load(AssemblyName.GetAssemblyName(path)); } catch (BadImageFormatException) { return null; } })
@@ -70,6 +71,21 @@ namespace IisHost
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             _listener.Start();
             Task.Run(Listen);
+        }
+
+        /// <summary>
+        /// Mono's HttpRuntime, once started (by the first HttpContext), reads configuration through the
+        /// virtual paths of an ASP.NET host it does not have here. The site's web.config is already
+        /// the domain's configuration file, so the host starts the runtime and keeps that
+        /// configuration system, which reads the same file.
+        /// </summary>
+        private static void KeepDomainConfiguration()
+        {
+            var manager = typeof(System.Configuration.ConfigurationManager);
+            var configSystem = manager.GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
+            if (configSystem != null)
+                manager.GetMethod("ChangeConfigurationSystem", BindingFlags.Static | BindingFlags.NonPublic)?.Invoke(null, new[] { configSystem });
         }
 
         public void Stop()

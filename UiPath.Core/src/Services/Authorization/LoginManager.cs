@@ -32,8 +32,10 @@ namespace UiPath.Core.Services.Authorization
         /// <summary>
         /// No external authentication source is registered with the server, so
         /// <paramref name="tryExternalAuthentication"/> leaves the login to the users' own passwords.
+        /// The attempt is saved on a connection of its own while the login's unit of work is open; a
+        /// SQLite database takes one writer until commit, so this unit of work is not transactional.
         /// </summary>
-        [UnitOfWork]
+        [UnitOfWork(isTransactional: false)]
         public virtual Task<AbpLoginResult<UiTenant, UiUser>> LoginAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName, bool shouldLockout, bool tryExternalAuthentication)
             => LoginAsync(userNameOrEmailAddress, plainPassword, tenancyName, shouldLockout);
     }
