@@ -21,6 +21,7 @@ namespace UiPath.Core
             Configuration.MultiTenancy.IsEnabled = true;
             Configuration.Settings.Providers.Add(typeof(Settings.UiPathSettingProvider));
             Configuration.Authorization.Providers.Add(typeof(UiPath.Authorization.UiPathAuthorizationProvider));
+            Configuration.Localization.Sources.Add(Localization.UiPathLocalizationSource.Create());
         }
 
         public override void Initialize()

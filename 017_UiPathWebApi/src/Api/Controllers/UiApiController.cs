@@ -12,6 +12,7 @@ namespace UiPath.WebApi.Api.Controllers
     {
         public UiApiController()
         {
+            LocalizationSourceName = "UiPath";
         }
     }
 }
