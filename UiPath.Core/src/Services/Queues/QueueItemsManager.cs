@@ -20,6 +20,21 @@ namespace UiPath.Core.Services.Queues
             _queueItemsRepository = repository;
         }
 
+        /// <summary>
+        /// Every save gives the item a new row version.
+        /// </summary>
+        public override Task<UiQueueItem> CreateAsync(UiQueueItem entity)
+        {
+            entity.RowVersion = Guid.NewGuid().ToByteArray();
+            return base.CreateAsync(entity);
+        }
+
+        public override Task UpdateAsync(UiQueueItem entity)
+        {
+            entity.RowVersion = Guid.NewGuid().ToByteArray();
+            return base.UpdateAsync(entity);
+        }
+
         public Task<UiQueueItem> GetNextItemAsync(UiQueueDefinition queueDefinition, Guid robotKey, long? jobId)
         {
             return _queueItemsRepository.GetNextItemAsync(queueDefinition, robotKey, jobId);
