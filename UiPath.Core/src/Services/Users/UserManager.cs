@@ -126,7 +126,8 @@ namespace UiPath.Core.Services.Users
             => UserOrganizationUnitRepository.GetAll().Where(uou => uou.OrganizationUnitId == organizationUnitId).Select(uou => uou.UserId).ToList();
 
         /// <summary>The ids of the organization units the user belongs to.</summary>
-        public List<long> GetOrganizationUnitsForUser(long userId)
+        [UnitOfWork]
+        public virtual List<long> GetOrganizationUnitsForUser(long userId)
             => UserOrganizationUnitRepository.GetAll().Where(uou => uou.UserId == userId).Select(uou => uou.OrganizationUnitId).ToList();
 
         /// <summary>
