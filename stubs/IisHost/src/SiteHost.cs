@@ -160,6 +160,7 @@ namespace IisHost
                     ["owin.ResponseBody"] = responseBody,
                     ["owin.CallCancelled"] = CancellationToken.None,
                     ["server.RemoteIpAddress"] = request.RemoteEndPoint?.Address.ToString(),
+                    ["server.IsLocal"] = request.IsLocal,
                     ["System.Web.HttpContextBase"] = new HttpContextWrapper(httpContext)
                 };
 

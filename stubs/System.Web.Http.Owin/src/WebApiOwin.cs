@@ -65,9 +65,20 @@ namespace System.Web.Http.Owin
         {
             _context = context;
             Configuration = request.GetConfiguration();
-            IsLocal = true;
+            IsLocal = context.Environment.TryGetValue("server.IsLocal", out var isLocal) && isLocal is bool local && local;
             Url = new Routing.UrlHelper(request);
             VirtualPathRoot = "/";
+        }
+
+        /// <summary>As the configuration's policy says; Default and LocalOnly give details to local callers.</summary>
+        public override bool IncludeErrorDetail
+        {
+            get
+            {
+                var policy = Configuration?.IncludeErrorDetailPolicy ?? IncludeErrorDetailPolicy.Default;
+                return policy == IncludeErrorDetailPolicy.Always || (policy != IncludeErrorDetailPolicy.Never && IsLocal);
+            }
+            set { }
         }
 
         public override IPrincipal Principal
