@@ -25,5 +25,10 @@ namespace UiPath.Web
             // No component registers its own audit configuration: every entity is audited in full.
             IocManager.Register<IAuditorConfiguration, AuditorConfiguration>(DependencyLifeStyle.Singleton);
         }
+
+        public override void Initialize()
+        {
+            IocManager.RegisterAssemblyByConvention(typeof(UiPathWebModule).Assembly);
+        }
     }
 }
