@@ -41,7 +41,12 @@ namespace Abp.WebApi.OData
     [DependsOn(typeof(AbpWebApiModule))]
     public class AbpWebApiODataModule : AbpModule
     {
-        public override void PreInitialize() => IocManager.Register<IAbpWebApiODataModuleConfiguration, AbpWebApiODataModuleConfiguration>();
+        public override void PreInitialize()
+        {
+            IocManager.Register<IAbpWebApiODataModuleConfiguration, AbpWebApiODataModuleConfiguration>();
+            // Controllers come from the container: OData's own $metadata controller too.
+            IocManager.Register<Microsoft.AspNet.OData.MetadataController>(Dependency.DependencyLifeStyle.Transient);
+        }
 
         public override void Initialize() => IocManager.RegisterAssemblyByConvention(typeof(AbpWebApiODataModule).Assembly);
 
