@@ -47,6 +47,7 @@ namespace UiPath.Core.Services.Users
             _userRoleRepository = userRoleRepository;
             _rolePermissionRepository = rolePermissionRepository;
             _userPermissionRepository = userPermissionRepository;
+            PasswordValidator = new PasswordValidator { RequiredLength = 8, RequireDigit = true, RequireLowercase = true };
         }
 
         private readonly IRepository<UserRole, long> _userRoleRepository;
