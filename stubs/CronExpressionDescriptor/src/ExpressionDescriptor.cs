@@ -1,98 +1,87 @@
-// Stand-in for CronExpressionDescriptor's ExpressionDescriptor: describes a Quartz cron expression
-// (seconds minutes hours day-of-month month day-of-week [year]) in plain English.
+// Stand-in for CronExpressionDescriptor (ExpressionDescriptor.GetDescription): the Quartz cron
+// expression a schedule runs on ("sec min hour day-of-month month day-of-week [year]") in English.
 using System;
-using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace CronExpressionDescriptor
 {
     public static class ExpressionDescriptor
     {
-        private static readonly string[] s_days = { "Sunday", "Monday", "Tuesday", "Wednesday", "Thursday", "Friday", "Saturday" };
-        private static readonly string[] s_months = { "January", "February", "March", "April", "May", "June", "July", "August", "September", "October", "November", "December" };
+        private static readonly string[] Days = CultureInfo.InvariantCulture.DateTimeFormat.DayNames;
+        private static readonly string[] Months = CultureInfo.InvariantCulture.DateTimeFormat.MonthNames;
 
         public static string GetDescription(string expression)
         {
-            var parts = (expression ?? string.Empty).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 5)
-            {
-                parts = new[] { "0" }.Concat(parts).ToArray();
-            }
-
+            var parts = (expression ?? "").Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 6 || parts.Length > 7)
-            {
-                throw new FormatException($"Error: Expression has {parts.Length} parts. Exactly 5, 6, or 7 parts are allowed.");
-            }
+                throw new FormatException($"Error: Expression has {parts.Length} parts. Exactly 6 or 7 parts are required.");
+            var (sec, min, hour, dom, month, dow) = (parts[0], parts[1], parts[2], parts[3], parts[4], parts[5]);
 
-            string seconds = parts[0], minutes = parts[1], hours = parts[2], dayOfMonth = parts[3], month = parts[4], dayOfWeek = parts[5];
-            var text = new List<string> { Time(seconds, minutes, hours) };
-            if (dayOfMonth != "*" && dayOfMonth != "?")
-            {
-                text.Add(dayOfMonth.StartsWith("*/") ? $"every {dayOfMonth.Substring(2)} days" : dayOfMonth == "L" ? "on the last day of the month" : $"on day {dayOfMonth} of the month");
-            }
+            string time;
+            if (IsNumber(sec) && IsNumber(min) && IsNumber(hour))
+                time = "At " + Time(hour, min, sec == "0" ? null : sec);
+            else
+                time = string.Join(", ", new[] { Segment(sec, "second", "seconds past the minute"), Segment(min, "minute", "minutes past the hour"), Hours(hour) }
+                    .Where(s => s != null));
+            if (time.Length == 0)
+                time = "every hour";
 
-            if (dayOfWeek != "*" && dayOfWeek != "?")
-            {
-                text.Add("only on " + List(dayOfWeek, s_days, 1));
-            }
-
+            var text = time;
+            if (dom != "*" && dom != "?")
+                text += dom == "L" ? ", on the last day of the month" : $", on day {dom} of the month";
+            if (dow != "*" && dow != "?")
+                text += ", " + List(dow, DayName, " through ");
             if (month != "*" && month != "?")
-            {
-                text.Add("only in " + List(month, s_months, 1));
-            }
-
-            return string.Join(", ", text.Where(t => t.Length > 0));
+                text += ", only in " + List(month, MonthName, " through ");
+            if (parts.Length == 7 && parts[6] != "*" && parts[6] != "?")
+                text += ", only in " + parts[6];
+            return char.ToUpperInvariant(text[0]) + text.Substring(1);
         }
 
-        private static string Time(string seconds, string minutes, string hours)
+        private static bool IsNumber(string s) => int.TryParse(s, out _);
+
+        private static string Time(string hour, string min, string sec)
         {
-            if (IsNumber(seconds) && IsNumber(minutes) && IsNumber(hours))
-            {
-                var time = new DateTime(2000, 1, 1, int.Parse(hours), int.Parse(minutes), int.Parse(seconds));
-                return "At " + time.ToString(seconds == "0" ? "hh:mm tt" : "hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
-            }
-
-            var text = new List<string>();
-            text.Add(Unit(seconds, "second"));
-            text.Add(Unit(minutes, "minute"));
-            text.Add(Unit(hours, "hour"));
-            var described = text.Where(t => t.Length > 0).ToList();
-            return described.Count == 0 ? "Every second" : string.Join(", ", described);
+            var t = new DateTime(2000, 1, 1, int.Parse(hour), int.Parse(min), sec == null ? 0 : int.Parse(sec));
+            return t.ToString(sec == null ? "hh:mm tt" : "hh:mm:ss tt", CultureInfo.InvariantCulture);
         }
 
-        private static string Unit(string field, string unit)
+        /// <summary>Seconds or minutes: null when every value of a finer field covers it ("0" under a "*").</summary>
+        private static string Segment(string field, string unit, string past)
         {
-            if (field == "*")
-            {
-                return unit == "second" ? "Every second" : string.Empty;
-            }
-
-            if (field.StartsWith("*/") || field.StartsWith("0/"))
-            {
-                return $"Every {field.Substring(2)} {unit}s";
-            }
-
-            if (field.Contains("-"))
-            {
-                var range = field.Split('-');
-                return $"{unit}s {range[0]} through {range[1]}";
-            }
-
-            return field == "0" && unit != "hour" ? string.Empty : $"at {unit} {field}";
+            if (field == "*") return $"every {unit}";
+            var step = Step(field);
+            if (step != null) return $"every {step} {unit}s";
+            if (field == "0") return null;
+            return $"at {field} {past}";
         }
 
-        private static string List(string field, string[] names, int first)
+        private static string Hours(string field)
         {
-            string Name(string value) => int.TryParse(value, out var n) && n - first >= 0 && n - first < names.Length ? names[n - first] : value;
-            if (field.Contains("-"))
-            {
-                var range = field.Split('-');
-                return $"{Name(range[0])} through {Name(range[1])}";
-            }
-
-            return string.Join(" and ", field.Split(',').Select(Name));
+            if (field == "*") return null;
+            var step = Step(field);
+            if (step != null) return $"every {step} hours";
+            if (field.Contains("-")) { var r = field.Split('-'); return $"between {Time(r[0], "0", null)} and {Time(r[1], "59", null)}"; }
+            return "at " + string.Join(" and ", field.Split(',').Select(h => Time(h, "0", null)));
         }
 
-        private static bool IsNumber(string field) => field.All(char.IsDigit) && field.Length > 0;
+        private static string Step(string field)
+        {
+            var i = field.IndexOf('/');
+            return i < 0 ? null : field.Substring(i + 1);
+        }
+
+        private static string List(string field, Func<string, string> name, string through)
+            => string.Join(" and ", field.Split(',').Select(p => string.Join(through, p.Split('-').Select(name))));
+
+        private static string DayName(string d)
+        {
+            if (int.TryParse(d.TrimEnd('L'), out var n)) return Days[(n - 1 + 7) % 7];
+            return Days.First(x => x.StartsWith(d.Substring(0, 3), StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static string MonthName(string m)
+            => int.TryParse(m, out var n) ? Months[n - 1] : Months.First(x => x.StartsWith(m.Substring(0, 3), StringComparison.OrdinalIgnoreCase));
     }
 }
