@@ -119,7 +119,23 @@ namespace Swashbuckle.Swagger
 
         public IDictionary<string, Schema> Definitions { get; } = new SortedDictionary<string, Schema>();
 
+        private readonly HashSet<Type> _visiting = new HashSet<Type>();
+
+        /// <summary>A type met again inside its own schema (a sequence of itself) is an object there.</summary>
         public Schema GetOrRegister(Type type)
+        {
+            if (!_visiting.Add(type)) return new Schema { type = "object" };
+            try
+            {
+                return Create(type);
+            }
+            finally
+            {
+                _visiting.Remove(type);
+            }
+        }
+
+        private Schema Create(Type type)
         {
             type = Nullable.GetUnderlyingType(type) ?? type;
             if (type == typeof(string) || type == typeof(Guid) || type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan))
@@ -128,6 +144,7 @@ namespace Swashbuckle.Swagger
             if (type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(byte)) return new Schema { type = "integer", format = type == typeof(long) ? "int64" : "int32" };
             if (type == typeof(double) || type == typeof(float) || type == typeof(decimal)) return new Schema { type = "number", format = type.Name.ToLowerInvariant() };
             if (type == typeof(object) || typeof(System.Net.Http.HttpContent).IsAssignableFrom(type)) return new Schema { type = "object" };
+            var framework = type.Namespace != null && (type.Namespace.StartsWith("System") || type.Namespace.StartsWith("Microsoft"));
             if (type.IsEnum)
                 return _enumsAsStrings
                     ? new Schema { type = "string", @enum = Enum.GetNames(type).Cast<object>().ToList() }
@@ -138,6 +155,7 @@ namespace Swashbuckle.Swagger
             var enumerable = type.GetInterfaces().Concat(new[] { type }).FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
             if (enumerable != null) return new Schema { type = "array", items = GetOrRegister(enumerable.GetGenericArguments()[0]) };
 
+            if (framework) return new Schema { type = "object" };
             var id = type.IsGenericType ? type.Name.Split('`')[0] + "[" + string.Join(",", type.GetGenericArguments().Select(a => a.Name)) + "]" : type.Name;
             if (!Definitions.ContainsKey(id))
             {
