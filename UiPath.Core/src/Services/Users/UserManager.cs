@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.DirectoryServices.AccountManagement;
 using System.Linq;
 using System.Net;
 using System.Net.Mail;
@@ -189,43 +188,6 @@ namespace UiPath.Core.Services.Users
             {
                 await RemoveFromOrganizationUnitAsync(userId, organizationUnitId);
             }
-        }
-
-        /// <summary>
-        /// A user for a directory account: its names, e-mail and SID login, with the roles and
-        /// organization units given.
-        /// </summary>
-        public async Task<UiUser> CreateUserFromPrincipalAsync(UserPrincipal principal, IEnumerable<string> roles, IEnumerable<long> organizationUnitIds)
-        {
-            var user = new UiUser
-            {
-                TenantId = AbpSession.TenantId,
-                UserName = principal.SamAccountName,
-                Name = principal.GivenName ?? principal.SamAccountName,
-                Surname = principal.Surname ?? principal.SamAccountName,
-                EmailAddress = principal.EmailAddress ?? string.Empty,
-                IsActive = true,
-                IsEmailConfirmed = true,
-                Type = UserType.Human,
-                Password = new PasswordHasher().HashPassword(Guid.NewGuid().ToString()),
-                Logins = new List<UserLogin> { new UserLogin { TenantId = AbpSession.TenantId, LoginProvider = UiPath.Authorization.UiPathAuthorizationProvider.WindowsProvider, ProviderKey = principal.Sid.Value } },
-                Roles = new List<UserRole>()
-            };
-            CheckErrors(await CreateAsync(user));
-            CheckErrors(await SetRoles(user, (roles ?? new string[0]).ToArray()));
-            await SetOrganizationUnitsAsync(user, (organizationUnitIds ?? new long[0]).ToArray());
-            return user;
-        }
-
-        /// <summary>
-        /// Takes the directory account's names and e-mail over.
-        /// </summary>
-        public Task<IdentityResult> UpdateUserFromPrincialAsync(UiUser user, UserPrincipal principal)
-        {
-            user.Name = principal.GivenName ?? user.Name;
-            user.Surname = principal.Surname ?? user.Surname;
-            user.EmailAddress = principal.EmailAddress ?? user.EmailAddress;
-            return UpdateAsync(user);
         }
 
         public Task SendResetPasswordEmail(UiUser user, string resetPasswordUrl)
