@@ -540,6 +540,7 @@ namespace Abp.Domain.Uow
         public UnitOfWorkAttribute(bool isTransactional, int timeout) { IsTransactional = isTransactional; Timeout = TimeSpan.FromMilliseconds(timeout); }
         public UnitOfWorkAttribute(IsolationLevel isolationLevel) { IsTransactional = true; IsolationLevel = isolationLevel; }
         public UnitOfWorkAttribute(TransactionScopeOption scope) { IsTransactional = true; Scope = scope; }
+        public UnitOfWorkAttribute(TransactionScopeOption scope, bool isTransactional) { Scope = scope; IsTransactional = isTransactional; }
 
         internal UnitOfWorkOptions CreateOptions() => new UnitOfWorkOptions { IsTransactional = IsTransactional, IsolationLevel = IsolationLevel, Timeout = Timeout, Scope = Scope };
 

@@ -33,9 +33,10 @@ namespace UiPath.Core.Services.Authorization
         /// No external authentication source is registered with the server, so
         /// <paramref name="tryExternalAuthentication"/> leaves the login to the users' own passwords.
         /// The attempt is saved on a connection of its own while the login's unit of work is open; a
-        /// SQLite database takes one writer until commit, so this unit of work is not transactional.
+        /// SQLite database takes one writer until commit, so the login has a unit of work of its own
+        /// that is not transactional.
         /// </summary>
-        [UnitOfWork(isTransactional: false)]
+        [UnitOfWork(System.Transactions.TransactionScopeOption.RequiresNew, false)]
         public virtual Task<AbpLoginResult<UiTenant, UiUser>> LoginAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName, bool shouldLockout, bool tryExternalAuthentication)
             => LoginAsync(userNameOrEmailAddress, plainPassword, tenancyName, shouldLockout);
     }
