@@ -1,4 +1,5 @@
 using Abp.Dependency;
+using Abp.Configuration.Startup;
 using Abp.Modules;
 using UiPath.Abp.Quartz;
 using UiPath.Abp.Quartz.Configuration;
@@ -29,6 +30,12 @@ namespace UiPath.Web
         public override void Initialize()
         {
             IocManager.RegisterAssemblyByConvention(typeof(UiPathWebModule).Assembly);
+        }
+
+        /// <summary>After the web API's own filters: the action's unit of work exists when the unit is set on it.</summary>
+        public override void PostInitialize()
+        {
+            Configuration.Modules.AbpWebApi().HttpConfiguration.Filters.Add(IocManager.Resolve<OrganizationUnitUowFilter>());
         }
     }
 }
