@@ -28,6 +28,7 @@ namespace UiPath.Core
         {
             IocManager.RegisterAssemblyByConvention(Assembly.GetExecutingAssembly());
             IocManager.IocContainer.Register(Component.For<ILogger, IUiPathLogger>().ImplementedBy<UiPathLogger>().LifestyleSingleton());
+            IocManager.IocContainer.Register(Component.For(typeof(Services.EntityManager<>)).LifestyleTransient());
         }
     }
 }
