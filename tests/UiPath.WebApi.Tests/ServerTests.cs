@@ -1,0 +1,116 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace UiPath.WebApi.Tests
+{
+    [Collection(ServerCollection.Name)]
+    public class ServerTests
+    {
+        private readonly ServerFixture _server;
+
+        public ServerTests(ServerFixture server) { _server = server; }
+
+        [Fact]
+        public async Task SeededAdminsLogInAndTheTokenCarriesTheirPermissions()
+        {
+            var hostToken = await _server.LogInAsync(tenancyName: null, password: "3edcVFR$");
+            Assert.False(string.IsNullOrEmpty(hostToken));
+
+            var token = await _server.LogInAsync();
+            var (status, body) = await _server.GetAsync("odata/Users/UiPath.Server.Configuration.OData.GetCurrentPermissions()", token);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("Robots.View", body["Permissions"].Values<string>());
+        }
+
+        [Fact]
+        public async Task WrongPasswordOrMissingFieldsAreRefusedWith400()
+        {
+            var (status, body) = await _server.PostAsync("api/Account/Authenticate", new { tenancyName = "Default", usernameOrEmailAddress = "admin", password = "wrong" });
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("Login failed!", (string)body["message"]);
+
+            (status, _) = await _server.PostAsync("api/Account/Authenticate", new { usernameOrEmailAddress = "admin" });
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+        }
+
+        [Fact]
+        public async Task QueueDefinitionsAndAssetsAreCreatedAndListedInTheCallersUnit()
+        {
+            var token = await _server.LogInAsync();
+            var name = "Invoices" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var (status, created) = await _server.PostAsync("odata/QueueDefinitions", new { Name = name, Description = "incoming", MaxNumberOfRetries = 1, AcceptAutomaticallyRetry = true }, token);
+            Assert.Equal(HttpStatusCode.Created, status);
+
+            var (_, list) = await _server.GetAsync($"odata/QueueDefinitions?$filter=Name eq '{name}'", token);
+            Assert.Equal((long)created["Id"], (long)list["value"].Single()["Id"]);
+
+            (status, _) = await _server.PostAsync("odata/Assets", new { Name = "Key" + name, ValueScope = "Global", ValueType = "Text", StringValue = "abc" }, token);
+            Assert.Equal(HttpStatusCode.Created, status);
+            var (_, assets) = await _server.GetAsync("odata/Assets", token);
+            Assert.Contains(assets["value"], a => (string)a["Name"] == "Key" + name && (string)a["StringValue"] == "abc");
+        }
+
+        [Theory]
+        [InlineData("odata/Robots")]
+        [InlineData("odata/Processes")]
+        [InlineData("odata/Environments")]
+        public async Task ODataSetsAnswerWithTheirCount(string url)
+        {
+            var (status, body) = await _server.GetAsync(url, await _server.LogInAsync());
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.NotNull(body["@odata.count"]);
+        }
+
+        [Fact]
+        public async Task MetadataIsServedWithoutSignIn()
+        {
+            var (status, body) = await _server.GetAsync("odata/$metadata");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Contains("EntitySet Name=\"Robots\"", (string)body);
+        }
+
+        [Fact]
+        public async Task RobotServiceEndpointsAnswerTheRobot()
+        {
+            var (status, _) = await _server.PostAsync("api/robotsservice/SubmitHeartbeat", new object[0]);
+            Assert.Equal(HttpStatusCode.OK, status);
+
+            var (_, mappings) = await _server.GetAsync("api/robotsservice/GetRobotMappings?licenseKey='unknown'&machineName='m1'");
+            Assert.Empty(mappings);
+
+            (status, _) = await _server.GetAsync("api/robotsservice/GetAssociatedProcesses?robotKey=");
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+
+            (status, _) = await _server.PostAsync("api/robotsservice/AcquireLicense", new { RobotKey = Guid.NewGuid().ToString() });
+            Assert.Equal(HttpStatusCode.NotFound, status);
+        }
+
+        [Fact]
+        public async Task CallsWithoutOrWithABadTokenAreRefusedWith401()
+        {
+            var (status, body) = await _server.GetAsync("odata/Robots");
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+            Assert.True((bool)body["unAuthorizedRequest"]);
+
+            (status, _) = await _server.GetAsync("odata/Robots", "not-a-token");
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+        }
+
+        [Fact]
+        public async Task UnknownEntityIs404AndUnsupportedApiVersionIs400()
+        {
+            var token = await _server.LogInAsync();
+            var (status, _) = await _server.GetAsync("odata/Robots(999999)", token);
+            Assert.Equal(HttpStatusCode.NotFound, status);
+
+            var (versionStatus, body) = await _server.SendAsync(HttpMethod.Get, "odata/Robots", token: token, apiVersion: "9.0");
+            Assert.Equal(HttpStatusCode.BadRequest, versionStatus);
+            Assert.Equal("UnsupportedApiVersion", (string)body["error"]["code"]);
+        }
+    }
+}
