@@ -16,7 +16,6 @@ namespace UiPath.Application.Services
     using Abp.Timing;
 
     using AutoMapper;
-    using Microsoft.Owin.Security;
     using AutoMapper.QueryableExtensions;
 
     using Core.Exceptions;
@@ -35,6 +34,7 @@ namespace UiPath.Application.Services
     using Dto.Robots;
     using Interfaces;
 
+    using Microsoft.Owin.Security;
 
     using Resources;
 
