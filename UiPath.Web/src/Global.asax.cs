@@ -1,5 +1,11 @@
 using System;
+using System.Configuration;
+using System.Data.SQLite;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Abp.Web;
+using UiPath.Abp.Quartz;
+using UiPath.Core.Resources;
 using UiPath.Migrations.Factory;
 
 namespace UiPath.Web
@@ -12,8 +18,34 @@ namespace UiPath.Web
     {
         protected override void Application_Start(object sender, EventArgs e)
         {
+            CreateSchedulerTablesOnSqlite();
             base.Application_Start(sender, e);
             new UiPathDbContextFactory().InitializeDatabase();
+        }
+
+        /// <summary>
+        /// The scheduler makes its tables itself on SQL Server only; on SQLite they are made here,
+        /// from the same script, when the database has none.
+        /// </summary>
+        private static void CreateSchedulerTablesOnSqlite()
+        {
+            var connectionString = ConfigurationManager.ConnectionStrings["Default"];
+            if (connectionString?.ProviderName != "System.Data.SQLite.EF6") return;
+
+            using (var connection = new SQLiteConnection(connectionString.ConnectionString))
+            {
+                connection.Open();
+                using (var exists = new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @name", connection))
+                {
+                    exists.Parameters.AddWithValue("@name", "QRTZ_JOB_DETAILS");
+                    if (Convert.ToInt64(exists.ExecuteScalar()) > 0) return;
+                }
+
+                var script = ResourceUtils.GetTextEmbeddedResource("UiPath.Abp.Quartz.Database.create_database.sql", typeof(UiPathAbpQuartzModule).Assembly);
+                foreach (var batch in Regex.Split(script, "^GO", RegexOptions.Multiline).Where(b => b.Trim().Length > 0))
+                    using (var command = new SQLiteCommand(batch, connection))
+                        command.ExecuteNonQuery();
+            }
         }
     }
 }
