@@ -38,7 +38,9 @@ namespace IisHost
                 ApplicationName = Path.GetFileName(site.TrimEnd('/'))
             };
             var domain = AppDomain.CreateDomain("site", null, setup);
-            domain.SetData("DataDirectory", data ?? Path.Combine(site, "App_Data"));
+            data = data ?? Path.Combine(site, "App_Data");
+            Directory.CreateDirectory(data);
+            domain.SetData("DataDirectory", data);
 
             var host = (SiteHost)domain.CreateInstanceFromAndUnwrap(typeof(SiteHost).Assembly.Location, typeof(SiteHost).FullName);
             try
