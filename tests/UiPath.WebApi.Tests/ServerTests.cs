@@ -67,6 +67,16 @@ namespace UiPath.WebApi.Tests
         }
 
         [Fact]
+        public async Task NoRobotIsProvisionedWithoutALicence()
+        {
+            var (status, body) = await _server.PostAsync("odata/Robots",
+                new { Name = "r1", MachineName = "m1", Username = "domain\\robot", Type = "Unattended", LicenseKey = Guid.NewGuid().ToString() },
+                await _server.LogInAsync());
+            Assert.Equal(HttpStatusCode.Conflict, status);
+            Assert.Equal("Unregistered error.", (string)body["message"]);
+        }
+
+        [Fact]
         public async Task MetadataIsServedWithoutSignIn()
         {
             var (status, body) = await _server.GetAsync("odata/$metadata");
