@@ -62,6 +62,55 @@ namespace UiPath.Vision.Tests
             });
         }
 
+        [Fact(Timeout = 60000)]
+        public async Task DefaultProcessorDeskewsRemovesRuledLinesAndSharpens()
+        {
+            await Task.Run(() =>
+            {
+                var processor = ImageProcessorProvider.Default.GetProcessor();
+                var tilted = new Bitmap(300, 200);
+                using (var g = Graphics.FromImage(tilted))
+                {
+                    g.Clear(Color.White);
+                    g.TranslateTransform(150, 100);
+                    g.RotateTransform(4);
+                    for (int y = -60; y <= 60; y += 30)
+                        g.FillRectangle(Brushes.Black, -100, y, 200, 4);
+                }
+                processor.Attach(tilted);
+                processor.Apply(new GenericAlgorithm(AlgorithmType.Deskew));
+                using (var straight = processor.Detach())
+                    Assert.InRange(LongestDarkRow(straight), 190, 210);
+
+                // A form: a ruled line under the text goes, the text stays.
+                var form = Pictures.Text("Ab");
+                using (var g = Graphics.FromImage(form))
+                    g.FillRectangle(Brushes.Black, 0, 60, form.Width, 2);
+                processor.Attach(form);
+                processor.Apply(new GenericAlgorithm(AlgorithmType.RemoveLines));
+                using (var clean = processor.Detach())
+                {
+                    Assert.InRange(LongestDarkRow(clean), 1, 60);
+                    Assert.True(Pixels(clean)[61, 200] > 128);
+                }
+
+                // A step from gray 100 to 200: each side of the edge moves away from the other.
+                var step = new Bitmap(20, 20);
+                using (var g = Graphics.FromImage(step))
+                {
+                    g.Clear(Color.FromArgb(100, 100, 100));
+                    g.FillRectangle(new SolidBrush(Color.FromArgb(200, 200, 200)), 10, 0, 10, 20);
+                }
+                processor.Attach(step);
+                processor.Apply(new GenericAlgorithm(AlgorithmType.Sharpen));
+                using (var sharp = processor.Detach())
+                {
+                    var p = Pixels(sharp);
+                    Assert.True(p[10, 9] < 90 && p[10, 10] > 210 && Math.Abs(p[10, 3] - 100) < 5);
+                }
+            });
+        }
+
         [Fact]
         public void LegacyStepsNeedTheirInputFormatAndAFailedStepDoesNotStopTheRest()
         {

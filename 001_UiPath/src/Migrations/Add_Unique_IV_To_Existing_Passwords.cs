@@ -69,7 +69,7 @@ namespace UiPath.Migrations
             // Rows are loaded before any update is queued; an empty or null result skips both
             // re-encryption and the update loop.
             var robotPasswords = GetRobotPasswords();
-            if (robotPasswords.Any())
+            if (robotPasswords?.Any() == true)
             {
                 // Converts from the fixed IV to the per-value IV; Down runs the same steps with
                 // the two types swapped.
@@ -78,7 +78,7 @@ namespace UiPath.Migrations
             }
 
             var credentialAssetPasswords = GetCredentialAssetPasswords();
-            if (credentialAssetPasswords.Any())
+            if (credentialAssetPasswords?.Any() == true)
             {
                 ReEncrypt(credentialAssetPasswords, EncryptionType.StaticIV, EncryptionType.EmbededIV);
                 UpdateCredentialAssetPasswords(credentialAssetPasswords);
@@ -88,14 +88,14 @@ namespace UiPath.Migrations
         public override void Down()
         {
             var robotPasswords = GetRobotPasswords();
-            if (robotPasswords.Any())
+            if (robotPasswords?.Any() == true)
             {
                 ReEncrypt(robotPasswords, EncryptionType.EmbededIV, EncryptionType.StaticIV);
                 UpdateRobotPasswords(robotPasswords);
             }
 
             var credentialAssetPasswords = GetCredentialAssetPasswords();
-            if (credentialAssetPasswords.Any())
+            if (credentialAssetPasswords?.Any() == true)
             {
                 ReEncrypt(credentialAssetPasswords, EncryptionType.EmbededIV, EncryptionType.StaticIV);
                 UpdateCredentialAssetPasswords(credentialAssetPasswords);

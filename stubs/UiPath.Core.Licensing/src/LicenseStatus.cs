@@ -25,8 +25,8 @@ namespace UiPath.Core.Licensing
         public static bool Activated => false;
         public static bool Registered => false;
         public static bool InMaintenance => false;
-        public static bool LicenseExpired => false;
-        public static bool TrialExpired => false;
+        public static bool LicenseExpired => true;
+        public static bool TrialExpired => true;
         public static int DaysLeft => 0;
         public static string DeviceId => string.Empty;
         public static string Email => string.Empty;
