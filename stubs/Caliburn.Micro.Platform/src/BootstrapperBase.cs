@@ -1,6 +1,6 @@
 // Stands in for Caliburn.Micro's platform bootstrapper (Caliburn.Micro.Platform, not served):
-// hooks the WPF application's start and exit and adds the application's assembly to the
-// assemblies searched for views.
+// sets the WPF platform provider, hooks the WPF application's start and exit and adds the
+// application's assembly to the assemblies searched for views.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -22,6 +22,7 @@ namespace Caliburn.Micro
             if (_isInitialized)
                 return;
             _isInitialized = true;
+            PlatformProvider.Current = new XamlPlatformProvider();
             foreach (var assembly in SelectAssemblies())
                 if (!AssemblySource.Instance.Contains(assembly))
                     AssemblySource.Instance.Add(assembly);

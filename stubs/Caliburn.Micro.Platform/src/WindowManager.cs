@@ -1,8 +1,8 @@
 // Stands in for Caliburn.Micro's platform part (Caliburn.Micro.Platform, not served): WPF windows
-// for view models, the view found by name ("...ViewModel" -> "...View") in AssemblySource.
-using System;
+// for view models, the view found by name ("...ViewModel" -> "...View") in AssemblySource and
+// attached to its model; the model is activated while its window is shown, and asked before the
+// window closes.
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 
 namespace Caliburn.Micro
@@ -20,12 +20,14 @@ namespace Caliburn.Micro
 
         protected virtual Window CreateWindow(object rootModel)
         {
-            var viewName = rootModel.GetType().FullName.Replace("ViewModel", "View");
-            var viewType = AssemblySource.Instance.Select(a => a.GetType(viewName)).FirstOrDefault(t => t != null)
-                ?? throw new InvalidOperationException($"No view '{viewName}' for {rootModel.GetType().FullName}.");
-            var view = Activator.CreateInstance(viewType);
+            var view = View.LocateForModel(rootModel);
             var window = view as Window ?? new Window { Content = view, SizeToContent = SizeToContent.WidthAndHeight };
-            window.DataContext = rootModel;
+            View.Bind(rootModel, window);
+            (rootModel as IActivate)?.ActivateAsync();
+            if (rootModel is IGuardClose guard)
+                window.Closing += (s, e) => e.Cancel = e.Cancel || !guard.CanCloseAsync().GetAwaiter().GetResult();
+            if (rootModel is IDeactivate deactivate)
+                window.Closed += (s, e) => deactivate.DeactivateAsync(true);
             return window;
         }
     }

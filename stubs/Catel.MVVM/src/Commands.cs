@@ -2,6 +2,7 @@
 // view-to-view-model mappings (Catel is not served for net48).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -36,11 +37,45 @@ namespace Catel.MVVM
 
     /// <summary>
     /// Application-wide commands by name: each one runs every command registered to it (when it
-    /// can) and can run while any of them can.
+    /// can) and can run while any of them can. A command's key gesture runs it from the main
+    /// window, which is bound once the application is activated with one.
     /// </summary>
     public class CommandManager : ICommandManager
     {
         private readonly Dictionary<string, CompositeCommand> _commands = new Dictionary<string, CompositeCommand>();
+        private Window _mainWindow;
+
+        public CommandManager()
+        {
+            if (Application.Current != null)
+                Application.Current.Activated += OnApplicationActivated;
+        }
+
+        private void OnApplicationActivated(object sender, EventArgs e)
+        {
+            var mainWindow = Application.Current.MainWindow;
+            if (mainWindow == _mainWindow)
+                return;
+            if (_mainWindow != null)
+                _mainWindow.KeyDown -= OnKeyDown;
+            _mainWindow = mainWindow;
+            if (_mainWindow != null)
+                _mainWindow.KeyDown += OnKeyDown;
+        }
+
+        private void OnKeyDown(object sender, KeyEventArgs e)
+        {
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            CompositeCommand[] commands;
+            lock (_commands)
+                commands = _commands.Values.Where(c => c.InputGesture != null && c.InputGesture.Key == key && c.InputGesture.Modifiers == Keyboard.Modifiers).ToArray();
+            foreach (var command in commands)
+                if (!e.Handled && command.CanExecute(null))
+                {
+                    command.Execute(null);
+                    e.Handled = true;
+                }
+        }
 
         public void CreateCommand(string commandName, InputGesture inputGesture = null)
         {
