@@ -1,3 +1,5 @@
+// Stands in for the maker's activity contracts package (UiPath.Activities.Contracts, not in these
+// sources): the wizards an activity package exports to the studio.
 using System.Activities;
 using System.Collections.Generic;
 

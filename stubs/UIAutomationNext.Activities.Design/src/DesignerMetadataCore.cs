@@ -1,3 +1,5 @@
+// Stands in for the maker's UI automation designers package (UIAutomationNext.Activities.Design, not
+// in these sources): the studio profile and view the designers are registered for.
 namespace UIAutomationCore
 {
     /// <summary>

@@ -1,3 +1,6 @@
+// Stands in for the UI automation driver of the maker's activities package (UiPath.Core.Activities,
+// not in these sources): attaching to a selector or indicating fails, searches find nothing, no
+// selector repair is found.
 using System;
 using System.Collections.Generic;
 using System.Drawing;

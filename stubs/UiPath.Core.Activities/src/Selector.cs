@@ -1,3 +1,5 @@
+// Stands in for the selectors of the maker's UI automation activities package (UiPath.Core.Activities,
+// namespace UiPath.Core; not in these sources): selectors, their tags and attributes, as text.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,5 @@
+// Stands in for the maker's core activities package (UiPath.Core.Activities, not in these sources):
+// the Comment Out and Invoke Workflow File activities, Setup and the analytics provider.
 using System;
 using System.Activities;
 using System.Activities.XamlIntegration;
