@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.Data.SQLite;
 using System.Linq;
@@ -25,14 +26,15 @@ namespace UiPath.Web
 
         /// <summary>
         /// The scheduler makes its tables itself on SQL Server only; on SQLite they are made here,
-        /// from the same script, when the database has none.
+        /// from the same script, when the database the quartz section names has none.
         /// </summary>
         private static void CreateSchedulerTablesOnSqlite()
         {
-            var connectionString = ConfigurationManager.ConnectionStrings["Default"];
-            if (connectionString?.ProviderName != "System.Data.SQLite.EF6") return;
+            var quartz = (NameValueCollection)ConfigurationManager.GetSection("quartz");
+            var dataSource = "quartz.dataSource." + quartz?["quartz.jobStore.dataSource"];
+            if (quartz?[dataSource + ".provider"] != "SQLite") return;
 
-            using (var connection = new SQLiteConnection(connectionString.ConnectionString))
+            using (var connection = new SQLiteConnection(quartz[dataSource + ".connectionString"]))
             {
                 connection.Open();
                 using (var exists = new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = @name", connection))

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UiPath.Core.Model.Assets;
+using UiPath.Core.Services.Assets;
 
 namespace UiPath.Application.Extensions
 {
@@ -30,7 +31,7 @@ namespace UiPath.Application.Extensions
         }
 
         /// <summary>
-        /// Runs the query; each asset keeps only its values that are not deleted.
+        /// Runs the query; each asset keeps only its values that are not deleted, their credentials read.
         /// </summary>
         public static List<UiAsset> ToAssetsList(this IQueryable<UiAsset> query)
         {
@@ -38,6 +39,7 @@ namespace UiPath.Application.Extensions
             foreach (var asset in assets.Where(a => a.AssetValues != null))
             {
                 asset.AssetValues = asset.AssetValues.Where(v => !v.IsDeleted).ToList();
+                AssetsManager.DeserializeComplexValues(asset);
             }
 
             return assets;

@@ -7,7 +7,7 @@ namespace UiPath.Core.NuGetServer
 {
     /// <summary>
     /// Feeds served by this server: the packages folder is the appSetting "NuGet.Packages.Path"
-    /// (default "NuGetPackages" beside the application), the feeds are under the server's URL.
+    /// (default "NuGetPackages" in the application's data folder), the feeds are under the server's URL.
     /// </summary>
     public class NuGetRepositoryManager : INuGetRepositoryManager, ISingletonDependency
     {
@@ -16,7 +16,7 @@ namespace UiPath.Core.NuGetServer
             get
             {
                 var path = ConfigurationReader.ReadKey("NuGet.Packages.Path");
-                return string.IsNullOrEmpty(path) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NuGetPackages") : path;
+                return string.IsNullOrEmpty(path) ? Path.Combine((string)AppDomain.CurrentDomain.GetData("DataDirectory") ?? AppDomain.CurrentDomain.BaseDirectory, "NuGetPackages") : path;
             }
         }
 

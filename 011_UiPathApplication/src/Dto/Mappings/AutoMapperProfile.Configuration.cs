@@ -568,17 +568,19 @@ namespace UiPath.Application.Dto.Mappings
             this.CreateMap<UiReleaseVersion, ReleaseVersionDto>(MemberList.None);
             this.CreateMap<ReleaseVersionDto, UiReleaseVersion>(MemberList.None);
 
+            // The current version is computed from the loaded versions, which LINQ to Entities
+            // cannot project: its members are mapped in memory, projected only when expanded.
             this.CreateMap<UiRelease, ReleaseDto>(MemberList.None)
                 .ForMember(dto => dto.ProcessVersion, 
-                    opt => opt.MapFrom(pco => pco.CurrentVersion.VersionNumber))
+                    opt => { opt.MapFrom(pco => pco.CurrentVersion.VersionNumber); opt.ExplicitExpansion(); })
                 .ForMember(dto => dto.IsLatestVersion, 
-                    opt => opt.MapFrom(pco => pco.CurrentVersion.IsLatestVersion))
+                    opt => { opt.MapFrom(pco => pco.CurrentVersion.IsLatestVersion); opt.ExplicitExpansion(); })
                 .ForMember(dto => dto.Environment, 
                     opt => opt.MapFrom(pco => pco.Environment))
                 .ForMember(dto => dto.ReleaseVersions, 
                     opt => opt.MapFrom(pco => pco.Versions))
                 .ForMember(dto => dto.CurrentVersion, 
-                    opt => opt.MapFrom(pco => pco.CurrentVersion))
+                    opt => { opt.MapFrom(pco => pco.CurrentVersion); opt.ExplicitExpansion(); })
                 ;
 
             this.CreateMap<ReleaseDto, UiRelease>(MemberList.None)

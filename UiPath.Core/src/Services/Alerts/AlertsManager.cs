@@ -8,6 +8,8 @@ using Abp.Domain.Services;
 using Abp.Domain.Uow;
 using Abp.Notifications;
 using Newtonsoft.Json;
+using UiPath.Core.Alerts.Model;
+using UiPath.Core.Services.Users;
 
 namespace UiPath.Core.Services.Alerts
 {
@@ -18,16 +20,18 @@ namespace UiPath.Core.Services.Alerts
     {
         private readonly INotificationStore _notificationStore;
         private readonly IUnitOfWorkManager _unitOfWorkManager;
+        private readonly UserManager _userManager;
 
-        public AlertsManager(INotificationStore notificationStore, IUnitOfWorkManager unitOfWorkManager)
+        public AlertsManager(INotificationStore notificationStore, IUnitOfWorkManager unitOfWorkManager, UserManager userManager)
         {
             _notificationStore = notificationStore;
             _unitOfWorkManager = unitOfWorkManager;
+            _userManager = userManager;
         }
 
         /// <summary>
-        /// Stores the alert for the tenant, in its own unit of work so a caller outside one (a
-        /// scheduler thread) can publish too.
+        /// Stores the alert for the tenant, unread for each of its users who may view alerts, in its
+        /// own unit of work so a caller outside one (a scheduler thread) can publish too.
         /// </summary>
         public async Task PublishAsync(NotificationData data, int tenantId, long organizationUnitId)
         {
@@ -35,13 +39,19 @@ namespace UiPath.Core.Services.Alerts
             using (_unitOfWorkManager.Current.SetTenantId(tenantId))
             {
                 data["OrganizationUnitId"] = organizationUnitId;
-                await _notificationStore.InsertTenantNotificationAsync(new TenantNotificationInfo
+                var notification = new TenantNotificationInfo
                 {
                     TenantId = tenantId,
                     NotificationName = data.GetType().Name,
                     Data = JsonConvert.SerializeObject(data),
-                    DataTypeName = data.GetType().AssemblyQualifiedName
-                });
+                    DataTypeName = data.GetType().AssemblyQualifiedName,
+                    Severity = (data as ProcessNotificationData)?.Severity ?? NotificationSeverity.Info
+                };
+                await _notificationStore.InsertTenantNotificationAsync(notification);
+                foreach (var userId in _userManager.GetUsersWithPermission("Alerts.View").Select(u => u.Id).ToList())
+                {
+                    await _notificationStore.InsertUserNotificationAsync(new UserNotificationInfo { TenantId = tenantId, UserId = userId, TenantNotificationId = notification.Id });
+                }
                 await uow.CompleteAsync();
             }
         }
@@ -70,7 +80,7 @@ namespace UiPath.Core.Services.Alerts
         }
 
         /// <summary>
-        /// Marks the current user's alerts read.
+        /// Marks the current user's alerts read, adding the user's row of an alert that has none.
         /// </summary>
         public async Task MarkAsRead(IEnumerable<Guid> tenantNotificationIds)
         {
@@ -79,11 +89,17 @@ namespace UiPath.Core.Services.Alerts
             var existing = UserNotificationRepository.GetAll().Where(n => n.UserId == userId && ids.Contains(n.TenantNotificationId)).ToList();
             foreach (var id in ids)
             {
-                var userNotification = existing.FirstOrDefault(n => n.TenantNotificationId == id)
-                                       ?? new UserNotificationInfo { UserId = userId, TenantId = AbpSession.TenantId, TenantNotificationId = id };
+                var userNotification = existing.FirstOrDefault(n => n.TenantNotificationId == id);
+                if (userNotification == null)
+                {
+                    await UserNotificationRepository.InsertAsync(new UserNotificationInfo { UserId = userId, TenantId = AbpSession.TenantId, TenantNotificationId = id, State = UserNotificationState.Read });
+                    continue;
+                }
                 userNotification.State = UserNotificationState.Read;
-                await UserNotificationRepository.InsertOrUpdateAsync(userNotification);
+                await UserNotificationRepository.UpdateAsync(userNotification);
             }
+            // Saved, as the notification store saves, so the unread count read next is current.
+            await _unitOfWorkManager.Current.SaveChangesAsync();
         }
     }
 }

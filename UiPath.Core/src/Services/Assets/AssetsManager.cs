@@ -31,6 +31,16 @@ namespace UiPath.Core.Services.Assets
             return asset;
         }
 
+        /// <summary>
+        /// The asset with its credentials read (see <see cref="DeserializeComplexValues"/>).
+        /// </summary>
+        public override async Task<UiAsset> GetInstanceAsync(long id, string[] expandProperties = null, bool asNoTracking = true, bool changeTracking = false)
+        {
+            var asset = await base.GetInstanceAsync(id, expandProperties, asNoTracking, changeTracking);
+            DeserializeComplexValues(asset);
+            return asset;
+        }
+
         public override Task<UiAsset> CreateAsync(UiAsset entity)
         {
             SerializeComplexValues(entity);

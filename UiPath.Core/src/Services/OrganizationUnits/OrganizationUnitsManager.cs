@@ -1,3 +1,5 @@
+using System.Data.Entity;
+using System.Linq;
 using System.Threading.Tasks;
 using Abp.Organizations;
 using UiPath.Core.Exceptions;
@@ -16,6 +18,17 @@ namespace UiPath.Core.Services.OrganizationUnits
             : base(repository)
         {
             _organizationUnitsRepository = repository;
+        }
+
+        /// <summary>
+        /// As ABP's organization unit manager: the code follows the last sibling's, or is the parent's first child's.
+        /// </summary>
+        public override async Task<OrganizationUnit> CreateAsync(OrganizationUnit entity)
+        {
+            var lastSibling = await FindAll().Where(ou => ou.ParentId == entity.ParentId).OrderByDescending(ou => ou.Code).FirstOrDefaultAsync();
+            var parentCode = entity.ParentId == null ? null : (await GetInstanceAsync(entity.ParentId.Value)).Code;
+            entity.Code = lastSibling != null ? OrganizationUnit.CalculateNextCode(lastSibling.Code) : OrganizationUnit.AppendCode(parentCode, OrganizationUnit.CreateCode(1));
+            return await base.CreateAsync(entity);
         }
 
         public override async Task DeleteAsync(long id)
