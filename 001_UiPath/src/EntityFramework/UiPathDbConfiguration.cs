@@ -2,7 +2,12 @@ using System.Configuration;
 using System.Data.Common;
 using System.Data.Entity;
 using System.Data.Entity.Core.Common;
+using System.Data.Entity.Core.Common.CommandTrees;
+using System.Data.Entity.Core.Common.CommandTrees.ExpressionBuilder;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Infrastructure;
+using System.Data.Entity.Infrastructure.Interception;
+using System.Linq;
 using System.Data.SQLite;
 using System.Data.SQLite.EF6;
 
@@ -26,6 +31,7 @@ namespace UiPath.EntityFramework
             SetProviderServices(SqliteProviderName, sqliteServices);
             SetProviderFactoryResolver(new ProviderFactoryResolver());
             SetDefaultConnectionFactory(new ConnectionFactory());
+            AddInterceptor(new SqliteTextCastInterceptor());
         }
 
         public static bool IsSqlite(string providerName) =>
@@ -38,6 +44,30 @@ namespace UiPath.EntityFramework
         {
             public DbProviderFactory ResolveProviderFactory(DbConnection connection) =>
                 connection is SQLiteConnection ? SQLiteFactory.Instance : DbProviderFactories.GetFactory(connection);
+        }
+
+        /// <summary>
+        /// SQLite's SQL generator writes no CAST, so a number cast to text (a number mapped to a
+        /// string member) would be read back as a number: the cast is appended to '' instead.
+        /// </summary>
+        private class SqliteTextCastInterceptor : IDbCommandTreeInterceptor
+        {
+            public void TreeCreated(DbCommandTreeInterceptionContext interceptionContext)
+            {
+                if (interceptionContext.Result is DbQueryCommandTree tree && interceptionContext.DbContexts.Any(c => c.Database.Connection is SQLiteConnection))
+                    interceptionContext.Result = new DbQueryCommandTree(tree.MetadataWorkspace, tree.DataSpace, tree.Query.Accept(new TextCastVisitor()), true, tree.UseDatabaseNullSemantics);
+            }
+        }
+
+        private class TextCastVisitor : DefaultExpressionVisitor
+        {
+            public override DbExpression Visit(DbCastExpression expression)
+            {
+                var cast = base.Visit(expression);
+                return (expression.ResultType.EdmType as PrimitiveType)?.PrimitiveTypeKind == PrimitiveTypeKind.String
+                    && (expression.Argument.ResultType.EdmType as PrimitiveType)?.PrimitiveTypeKind != PrimitiveTypeKind.String
+                    ? cast.Concat(DbExpression.FromString(string.Empty)) : cast;
+            }
         }
 
         private class ConnectionFactory : IDbConnectionFactory

@@ -444,12 +444,10 @@ CREATE TABLE [RobotLicenseLogs] (
     [TenantId] int NOT NULL
 );
 CREATE TABLE [RobotLicenses] (
-    [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
-    [RobotId] integer NOT NULL,
+    [RobotId] integer PRIMARY KEY NOT NULL,
     [Timestamp] datetime NOT NULL,
     [TenantId] int NOT NULL
 );
-CREATE INDEX [IX_RobotId_RobotLicenses] ON [RobotLicenses] ([RobotId]);
 CREATE TABLE [Robots] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [Key] nvarchar NOT NULL,

@@ -44,10 +44,9 @@ namespace UiPath.Core.Model
         public string ExecutionSettingsData { get; set; }
 
         /// <summary>
-        /// The robot's licence when it holds one (filled by the licence manager, not stored here).
+        /// The robot's licence when it holds one.
         /// </summary>
-        [NotMapped]
-        public UiPath.Core.Model.License.UiRobotLicense License { get; set; }
+        public virtual UiPath.Core.Model.License.UiRobotLicense License { get; set; }
 
         public virtual ICollection<UiEnvironment> Environments { get; set; }
 

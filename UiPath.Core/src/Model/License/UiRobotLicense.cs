@@ -1,15 +1,20 @@
 using System;
+using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Abp.Domain.Entities;
 
 namespace UiPath.Core.Model.License
 {
     /// <summary>
-    /// A license seat taken by a connected robot.
+    /// A license seat taken by a connected robot: one at most per robot, keyed by the robot's id.
     /// </summary>
     [Table("RobotLicenses")]
     public class UiRobotLicense : Entity<long>, IMustHaveTenant
     {
+        [NotMapped]
+        public override long Id { get => RobotId; set => RobotId = value; }
+
+        [Key]
         public long RobotId { get; set; }
 
         [ForeignKey(nameof(RobotId))]
