@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -23,12 +24,15 @@ namespace UiPath.WebApi.Tests
 
         public HttpClient Client { get; } = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
+        /// <summary>The server's data folder (IisHost's -data).</summary>
+        public string Data { get; }
+
         public ServerFixture()
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "UiPath.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             var configuration = AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-            var data = Path.Combine(Path.GetTempPath(), "uipath-webapi-tests-" + Guid.NewGuid().ToString("N"));
+            var data = Data = Path.Combine(Path.GetTempPath(), "uipath-webapi-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(data);
             var port = FreePort();
 
@@ -81,6 +85,18 @@ namespace UiPath.WebApi.Tests
         public Task<(HttpStatusCode Status, JToken Body)> GetAsync(string url, string token = null) => SendAsync(HttpMethod.Get, url, null, token);
 
         public Task<(HttpStatusCode Status, JToken Body)> PostAsync(string url, object body, string token = null) => SendAsync(HttpMethod.Post, url, body, token);
+
+        /// <summary>The first value of a query on a SQLite file of the server's data folder.</summary>
+        public object QueryData(string file, string sql, object parameter)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(Data, file)))
+            using (var command = new SQLiteCommand(sql, connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("@p", parameter);
+                return command.ExecuteScalar();
+            }
+        }
 
         /// <summary>The bearer token of a sign-in through the account endpoint.</summary>
         public async Task<string> LogInAsync(string tenancyName = "Default", string user = "admin", string password = "890iop")
