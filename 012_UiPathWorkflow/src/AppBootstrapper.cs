@@ -102,6 +102,7 @@ namespace UiPath.Workflow
             serviceLocator.RegisterType<ISystemInfoService, SystemInfoService>();
             serviceLocator.RegisterType<IUpdateService, UpdateService>();
             serviceLocator.RegisterType<IOrchestratorLicensingService, OrchestratorLicensingService>();
+            NuGetUrlProvider.Instance = new RobotNuGetUrlProvider();
 
             // Resolving the update service runs its constructor, which handles the install, update
             // and uninstall events, and may exit the process for those.

@@ -3,25 +3,38 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using ActiproSoftware.Windows.Controls.SyntaxEditor.IntelliPrompt.Implementation;
 using Catel.Logging;
+using UiPath.Core;
+using UiPath.Core.Licensing;
+using UiPath.Core.Licensing.EnumExtensions;
 using UiPath.Models;
 using UiPath.Project;
 using UiPath.Project.SourceControl;
+using UiPath.Service;
+using UiPath.Service.Settings;
+using UiPath.Studio.Workflow.Wizards.Recording;
 using UiPath.Workflow.Configuration;
 using UiPath.Workflow.Execution;
 using UiPath.Workflow.ExpressionEditor;
 using UiPath.Workflow.Logging;
+using UiPath.Workflow.Properties;
 using UiPath.Workflow.Search;
 using UiPath.Workflow.Services;
+using UiPath.Workflow.Utilities;
 using Xunit;
 
 namespace UiPath.Workflow.Tests
 {
     /// <summary>
     /// The studio's jobs that run without WPF (absent from Mono): search, projects, settings,
-    /// output logs, expression snippets, licensing and running through the robot client.
+    /// output logs, expression snippets, licensing and running through the robot client, new
+    /// projects, import, publish and recording.
     /// </summary>
     public class StudioTests : IDisposable
     {
@@ -198,10 +211,35 @@ namespace UiPath.Workflow.Tests
 
         private static void WithoutRobotService(Action test)
         {
-            // Nothing listens there, and no UiRobot.exe is beside the tests to start a service.
-            Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, "net.tcp://127.0.0.1:9/");
+            // The address answers but is no robot service: the service the client starts from
+            // beside the tests (UiRobot.exe) cannot listen there, and ends.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() => { try { while (true) listener.AcceptTcpClient().Close(); } catch (SocketException) { } }) { IsBackground = true }.Start();
+            Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, $"net.tcp://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
             try { test(); }
-            finally { Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, null); }
+            finally { Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, null); listener.Stop(); }
+        }
+
+        /// <summary>
+        /// The robot service in the test process on a free port, its settings in the test folder.
+        /// Mono keeps a stopped service's sessions open, so the studio's shared client is then
+        /// aborted, as it would see a service process end.
+        /// </summary>
+        private void WithRobotService(Action test)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, $"net.tcp://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/");
+            listener.Stop();
+            var service = new RobotService(new RobotSettings(Path.Combine(_dir, "UiPath.settings")), null, null);
+            try { service.Start(); test(); }
+            finally
+            {
+                service.Stop();
+                typeof(UiPathProxy).GetMethod("Abort", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ServiceFactory.Instance.GetDuplexProxy(null), null);
+                Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, null);
+            }
         }
 
         [Fact]
@@ -227,5 +265,76 @@ namespace UiPath.Workflow.Tests
             Assert.ThrowsAny<Exception>(() => runner.Run(Path.Combine(_dir, "Main.xaml"), "Invoices"));
             Assert.False(started || runner.IsRunning);
         });
+
+        [Fact]
+        public void Activation_the_robot_service_refuses_gives_the_dialog_false_and_its_error() => WithRobotService(() =>
+        {
+            var orchestrator = new OrchestratorLicensingService();
+            orchestrator.Initialize();
+
+            Assert.True(orchestrator.CanAcquire);
+            Assert.False(orchestrator.AcquireLicense("robot@example.com"));
+            var values = new object[] { (int)License.LastError, License.GetLastErrorDescription(), License.LicenseStatus.FriendlyName(), License.DeviceId, Environment.MachineName, Environment.UserName };
+            var error = string.Format(Resources.ErrorActivation, values);
+            Assert.All(values, v => Assert.Contains(v.ToString(), error));
+        });
+
+        [Fact]
+        public void A_new_project_is_made_from_each_template_the_new_project_dialog_offers()
+        {
+            foreach (var (type, root) in new[] { ("BlankProject", "Sequence"), ("FlowchartProject", "Flowchart"), ("AgentProcessProject", "Sequence"), ("BusinessProcessProject", "Sequence") })
+            {
+                var template = ProjectTemplateFactory.GetProjectTemplate(type);
+                template.Name = type;
+                template.RootPath = Path.Combine(_dir, type);
+
+                var project = ProjectManager.Create(template);
+
+                Assert.Equal(type, WorkflowProject.Load(template.RootPath).Name);
+                Assert.Contains($"<{root} ", File.ReadAllText(Path.Combine(template.RootPath, project.MainWorkflow)));
+            }
+        }
+
+        [Fact]
+        public void Importing_a_workflow_brings_the_screenshots_it_uses_from_its_project()
+        {
+            var other = ProjectManager.CreateProject(Path.Combine(_dir, "Other"));
+            var flow = Path.Combine(other.ProjectDirectory, "Flow.xaml");
+            File.WriteAllText(flow, "<Activity><Click InformativeScreenshot=\"a1\" /></Activity>");
+            Directory.CreateDirectory(other.ScreenshotsFolder);
+            File.WriteAllText(Path.Combine(other.ScreenshotsFolder, "a1.png"), "");
+            File.WriteAllText(Path.Combine(other.ScreenshotsFolder, "unused.png"), "");
+            ProjectManager.Open(ProjectManager.CreateProject(Path.Combine(_dir, "Invoices")));
+
+            ScreenshotsHelper.ImportScreenshots(new[] { flow });
+
+            Assert.Equal(new[] { "a1.png" }, Directory.GetFiles(ProjectManager.CurrentProject.ScreenshotsFolder).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void Publishing_pushes_the_project_into_the_folder_feed_of_the_robot_settings() => WithRobotService(() =>
+        {
+            var feed = Path.Combine(_dir, "feed");
+            Directory.CreateDirectory(feed);
+            ServiceFactory.Instance.GetDuplexProxy(null).SetSettingValue(SettingsName.NuGetServerUrl, feed);
+            NuGetUrlProvider.Instance = new RobotNuGetUrlProvider();
+            var project = ProjectManager.CreateProject(Path.Combine(_dir, "Invoices"));
+            project.Description = "Invoices";
+            ProjectManager.Open(project);
+
+            var package = ProjectManager.Publish(10000);
+
+            Assert.Equal("Publish success: Invoices 1.0.0.0", string.Format(Resources.PublishSuccess, package.Id, package.Version));
+            Assert.Equal(new[] { "Invoices.1.0.0.nupkg" }, Directory.GetFiles(feed).Select(Path.GetFileName));
+        });
+
+        [Fact]
+        public void A_recording_step_reaches_the_ui_automation_driver_with_its_action()
+        {
+            RecordingManager.Instance.InitRecordingManager(RecordingProfile.Web);
+
+            Assert.Throws<ElementNotFoundException>(() => RecordingManager.Instance.ProcessWizard("Click"));
+            Assert.False(RecordingManager.Instance.IsRecording());
+        }
     }
 }

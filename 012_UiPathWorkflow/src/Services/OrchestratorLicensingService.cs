@@ -50,10 +50,17 @@ namespace UiPath.Workflow.Services
             IsLicensed = true;
         }
 
-        /// <summary>The robot service acquires the licence for this process; the e-mail is not part of its request.</summary>
+        /// <summary>The robot service acquires the licence for this process; the e-mail is not part of its request. A refusal gives false.</summary>
         public bool AcquireLicense(string email)
         {
-            AcquireLicense();
+            try
+            {
+                AcquireLicense();
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError("Orchestrator Licensing Service error " + ex);
+            }
             return IsLicensed;
         }
     }

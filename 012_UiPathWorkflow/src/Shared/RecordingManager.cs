@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UiPath.Activities.Contracts;
 using UiPath.Core;
+using UiPath.Core.Activities;
 using UiPath.Studio.Workflow.Wizards.Recording;
 using UiPath.Studio.Workflow.Wizards.ViewModels;
 using UiPath.Workflow.Wizards.ExportedWizards;
@@ -29,8 +30,18 @@ namespace UiPath.Workflow
         {
             if (_recording == null)
                 throw new InvalidOperationException("No recording was started.");
-            var element = UiElement.SelectNode(SelectorStrategy.Default);
-            element.Dispose();
+            using (var element = UiElement.SelectNode(SelectorStrategy.Default))
+                _recording.RecordedActivities.Add(CreateStepActivity(action, element));
+        }
+
+        /// <summary>The activity of the activities assembly the action names (e.g. Click), aimed at the element.</summary>
+        private static Activity CreateStepActivity(string action, UiElement element)
+        {
+            var type = typeof(CommentOut).Assembly.GetType($"{typeof(CommentOut).Namespace}.{action}", true);
+            var activity = ActivityHelper.CreateActivityOfType(type);
+            activity.DisplayName = $"{action} '{element.GetFriendlyName()}'";
+            type.GetProperty("Selector")?.SetValue(activity, new InArgument<string>(element.Selector.ToString()));
+            return activity;
         }
 
         /// <summary>What was recorded, as one sequence; the recording then ends.</summary>
