@@ -7,9 +7,8 @@ using UiPath.Studio.Workflow.Wizards.Recording;
 namespace UiPath.Studio.Workflow.Wizards.ViewModels
 {
     /// <summary>
-    /// The recorder window's model: the activities recorded for one profile, returned as one
-    /// sequence. The recording driver (UI automation) is not in these sources, so nothing is ever
-    /// recorded here and the result is null.
+    /// The recorder window's model: the activities recorded for one profile (the studio's
+    /// recording manager adds one per step), returned as one sequence; null when none was.
     /// </summary>
     public class MainWizardViewModel : PropertyChangedBase
     {
