@@ -143,6 +143,7 @@ namespace Abp.Authorization.Users
             if (userRole != null) await _userRoleRepository.DeleteAsync(userRole);
         }
 
+        [UnitOfWork]
         public virtual Task<IList<string>> GetRolesAsync(TUser user)
         {
             var query = from userRole in _userRoleRepository.GetAll()
