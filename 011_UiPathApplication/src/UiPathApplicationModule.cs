@@ -11,6 +11,7 @@ using UiPath.Application.Audit;
 using UiPath.Application.Dto.Mappings.Audit;
 using UiPath.Application.Dto.Mappings;
 using UiPath.Application.Interfaces;
+using UiPath.Application.Services;
 using Castle.MicroKernel.Registration;
 using Newtonsoft.Json;
 
@@ -38,6 +39,14 @@ namespace UiPath.Application
                     .For<IAuditStore>()
                     .ImplementedBy<AuditDatabaseStore>()
                     .Named("AuditDatabaseStore")
+                    .IsDefault()
+                    .LifestyleSingleton());
+
+            IocManager.IocContainer.Register(
+                Component
+                    .For<IStatusService>()
+                    .ImplementedBy<DatabaseStatusService>()
+                    .Named("DatabaseStatusService")
                     .IsDefault()
                     .LifestyleSingleton());
 

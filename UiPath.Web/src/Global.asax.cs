@@ -3,8 +3,10 @@ using System.Configuration;
 using System.Data.SQLite;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Abp.Dependency;
 using Abp.Web;
 using UiPath.Abp.Quartz;
+using UiPath.Core.Audit.Interfaces;
 using UiPath.Core.Resources;
 using UiPath.Migrations.Factory;
 
@@ -21,6 +23,12 @@ namespace UiPath.Web
             CreateSchedulerTablesOnSqlite();
             base.Application_Start(sender, e);
             new UiPathDbContextFactory().InitializeDatabase();
+        }
+
+        /// <summary>The request's audited action (its auditor lives in the request's items) is stored as the request ends.</summary>
+        protected void Application_EndRequest(object sender, EventArgs e)
+        {
+            IocManager.Instance.Resolve<IAuditorProvider>().Current?.Commit();
         }
 
         /// <summary>

@@ -1,11 +1,12 @@
-using Abp.Dependency;
 using Abp.Configuration.Startup;
 using Abp.Modules;
+using Castle.MicroKernel.Registration;
 using UiPath.Abp.Quartz;
 using UiPath.Abp.Quartz.Configuration;
 using UiPath.Application;
 using UiPath.Core.Audit;
 using UiPath.Core.Audit.Interfaces;
+using UiPath.Core.Model.Audit;
 using UiPath.WebApi;
 
 namespace UiPath.Web
@@ -23,8 +24,10 @@ namespace UiPath.Web
         public override void PreInitialize()
         {
             Configuration.BackgroundJobs.UseQuartzAsRecurringJobManager();
-            // No component registers its own audit configuration: every entity is audited in full.
-            IocManager.Register<IAuditorConfiguration, AuditorConfiguration>(DependencyLifeStyle.Singleton);
+            // No component registers its own audit configuration: every entity is audited in full, but
+            // the audit trail's own row, saved as the request ends while its auditor is still current.
+            IocManager.IocContainer.Register(Component.For<IAuditorConfiguration>()
+                .Instance(new AuditorConfiguration { IgnoredTypes = { typeof(UiAuditLog) } }));
         }
 
         public override void Initialize()

@@ -1,6 +1,6 @@
 // Stand-in for ASP.NET Boilerplate (Abp.Web.dll and Abp.Web.Common.dll): the AJAX response
 // envelope and error info (Abp.Web.Models), the client info read from the current HTTP request,
-// and the web module.
+// the web module and its session (the request's user).
 using System;
 using System.Net;
 using System.Web;
@@ -131,6 +131,27 @@ namespace Abp.Web
                 }));
         }
 
-        public override void Initialize() => IocManager.RegisterAssemblyByConvention(typeof(AbpWebModule).Assembly);
+        /// <summary>The session of a web application reads the request's user.</summary>
+        public override void Initialize()
+        {
+            IocManager.RegisterAssemblyByConvention(typeof(AbpWebModule).Assembly);
+            IocManager.IocContainer.Register(Castle.MicroKernel.Registration.Component.For<Runtime.Session.IAbpSession>()
+                .ImplementedBy<Runtime.Session.HttpContextAbpSession>().Named("HttpContextAbpSession").IsDefault().LifestyleSingleton());
+        }
+    }
+}
+
+namespace Abp.Runtime.Session
+{
+    /// <summary>
+    /// The claims of the request's user (HttpContext.User, which goes with the request's work to other
+    /// threads; Mono's Thread.CurrentPrincipal stays on its thread), else of the thread's principal.
+    /// </summary>
+    public class HttpContextAbpSession : ClaimsAbpSession
+    {
+        public HttpContextAbpSession(Configuration.Startup.IMultiTenancyConfig multiTenancy) : base(multiTenancy) { }
+
+        protected override System.Security.Claims.ClaimsPrincipal Principal
+            => HttpContext.Current?.User as System.Security.Claims.ClaimsPrincipal ?? base.Principal;
     }
 }

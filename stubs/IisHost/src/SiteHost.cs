@@ -1,5 +1,5 @@
 // Stands in for IIS and ASP.NET's hosting: the application's start and end, and the request loop
-// that gives each request its HttpContext and runs the OWIN pipeline.
+// that gives each request its HttpContext, runs the OWIN pipeline and then the application's EndRequest.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -169,6 +169,7 @@ namespace IisHost
                 // here it flows with the logical call context of the request.
                 CallContext.LogicalSetData("c", httpContext);
                 await _pipeline(environment);
+                if (_application != null) Invoke(_application, "Application_EndRequest");
 
                 var owinResponse = new OwinContext(environment).Response;
                 response.StatusCode = owinResponse.StatusCode;
