@@ -10,13 +10,14 @@ namespace UiPath.Web
 {
     /// <summary>
     /// The OWIN pipeline: bearer tokens read with the options the account controller issues them with,
-    /// then the web API's configuration.
+    /// robots signed in by their key, then the web API's configuration.
     /// </summary>
     public class Startup
     {
         public void Configuration(IAppBuilder app)
         {
             app.UseOAuthBearerAuthentication(AccountController.OAuthBearerOptions);
+            app.Use(RobotAuthentication.Authenticate);
             app.UseWebApi(IocManager.Instance.Resolve<IAbpWebApiConfiguration>().HttpConfiguration);
         }
     }

@@ -5,6 +5,7 @@ using Abp.Configuration;
 using Abp.Configuration.Startup;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
+using Microsoft.AspNet.Identity;
 using UiPath.Core.Model.Authorization.Roles;
 using UiPath.Core.Model.MultiTenancy;
 using UiPath.Core.Model.Users;
@@ -39,5 +40,10 @@ namespace UiPath.Core.Services.Authorization
         [UnitOfWork(System.Transactions.TransactionScopeOption.RequiresNew, false)]
         public virtual Task<AbpLoginResult<UiTenant, UiUser>> LoginAsync(string userNameOrEmailAddress, string plainPassword, string tenancyName, bool shouldLockout, bool tryExternalAuthentication)
             => LoginAsync(userNameOrEmailAddress, plainPassword, tenancyName, shouldLockout);
+
+        /// <summary>An external login (a robot's key) saves its attempt the same way.</summary>
+        [UnitOfWork(System.Transactions.TransactionScopeOption.RequiresNew, false)]
+        public override Task<AbpLoginResult<UiTenant, UiUser>> LoginAsync(UserLoginInfo login, string tenancyName = null)
+            => base.LoginAsync(login, tenancyName);
     }
 }
