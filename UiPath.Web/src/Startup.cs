@@ -17,7 +17,7 @@ namespace UiPath.Web
         public void Configuration(IAppBuilder app)
         {
             app.UseOAuthBearerAuthentication(AccountController.OAuthBearerOptions);
-            app.Use(RobotAuthentication.Authenticate);
+            app.Use((context, next) => RobotAuthentication.Authenticate(context, next));
             app.UseWebApi(IocManager.Instance.Resolve<IAbpWebApiConfiguration>().HttpConfiguration);
         }
     }
