@@ -156,7 +156,7 @@ namespace UiPath.WebApi
                     // When several actions map to the same path and method, only the first is
                     // documented.
                     c.ResolveConflictingActions(apiDescriptions => apiDescriptions.First());
-                    c.CustomProvider(defaultProvider => new ODataSwaggerProvider(defaultProvider, c, GlobalConfiguration.Configuration)
+                    c.CustomProvider(defaultProvider => new ODataSwaggerProvider(defaultProvider, c, Configuration.Modules.AbpWebApi().HttpConfiguration)
                         .Configure(odataConfig => odataConfig.IncludeNavigationProperties()));
                     c.DescribeAllEnumsAsStrings(false);
                     c.DocumentFilter<FilterRoutesDocumentFilter>();

@@ -15,7 +15,7 @@ CREATE TABLE [Assets] (
     [CreationTime] datetime NOT NULL,
     [CreatorUserId] integer
 );
-CREATE UNIQUE INDEX [IX_Name_Assets] ON [Assets] ([Name], [TenantId], [DeletionTime], [OrganizationUnitId]);
+CREATE UNIQUE INDEX [IX_Name_Assets] ON [Assets] ([Name], [TenantId], [OrganizationUnitId]) WHERE [DeletionTime] IS NULL;
 CREATE TABLE [AssetValues] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [AssetId] integer NOT NULL,
@@ -106,7 +106,7 @@ CREATE TABLE [Environments] (
     [CreationTime] datetime NOT NULL,
     [CreatorUserId] integer
 );
-CREATE UNIQUE INDEX [IX_Name_Environments] ON [Environments] ([Name], [TenantId], [DeletionTime], [OrganizationUnitId]);
+CREATE UNIQUE INDEX [IX_Name_Environments] ON [Environments] ([Name], [TenantId], [OrganizationUnitId]) WHERE [DeletionTime] IS NULL;
 CREATE TABLE [Features] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [TenantId] int,
@@ -237,7 +237,7 @@ CREATE TABLE [OrganizationUnits] (
     [CreationTime] datetime NOT NULL,
     [CreatorUserId] integer
 );
-CREATE UNIQUE INDEX [IX_OrganizationUnitDisplayName_OrganizationUnits] ON [OrganizationUnits] ([DisplayName], [TenantId], [DeletionTime]);
+CREATE UNIQUE INDEX [IX_OrganizationUnitDisplayName_OrganizationUnits] ON [OrganizationUnits] ([DisplayName], [TenantId]) WHERE [DeletionTime] IS NULL;
 CREATE INDEX [IX_ParentId_OrganizationUnits] ON [OrganizationUnits] ([ParentId]);
 CREATE TABLE [Permissions] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
@@ -300,7 +300,7 @@ CREATE TABLE [QueueDefinitions] (
     [CreationTime] datetime NOT NULL,
     [CreatorUserId] integer
 );
-CREATE UNIQUE INDEX [IX_QueueDefinition_QueueDefinitions] ON [QueueDefinitions] ([Name], [TenantId], [DeletionTime], [OrganizationUnitId]);
+CREATE UNIQUE INDEX [IX_QueueDefinition_QueueDefinitions] ON [QueueDefinitions] ([Name], [TenantId], [OrganizationUnitId]) WHERE [DeletionTime] IS NULL;
 CREATE TABLE [QueueItemComments] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [QueueItemId] integer NOT NULL,
@@ -471,7 +471,7 @@ CREATE TABLE [Robots] (
     [CreatorUserId] integer
 );
 CREATE UNIQUE INDEX [IX_Key_Robots] ON [Robots] ([Key]);
-CREATE UNIQUE INDEX [IX_Name_Robots] ON [Robots] ([Name], [TenantId], [DeletionTime], [OrganizationUnitId]);
+CREATE UNIQUE INDEX [IX_Name_Robots] ON [Robots] ([Name], [TenantId], [OrganizationUnitId]) WHERE [DeletionTime] IS NULL;
 CREATE TABLE [RobotsXEnvironments] (
     [EnvironmentId] integer NOT NULL,
     [RobotId] integer NOT NULL,
@@ -560,7 +560,7 @@ CREATE TABLE [Tenants] (
     [CreatorUserId] integer
 );
 CREATE INDEX [IX_EditionId_Tenants] ON [Tenants] ([EditionId]);
-CREATE UNIQUE INDEX [IX_UniqueTenancyName_Tenants] ON [Tenants] ([TenancyName], [DeletionTime]);
+CREATE UNIQUE INDEX [IX_UniqueTenancyName_Tenants] ON [Tenants] ([TenancyName]) WHERE [DeletionTime] IS NULL;
 CREATE INDEX [IX_DeleterUserId_Tenants] ON [Tenants] ([DeleterUserId]);
 CREATE INDEX [IX_LastModifierUserId_Tenants] ON [Tenants] ([LastModifierUserId]);
 CREATE INDEX [IX_CreatorUserId_Tenants] ON [Tenants] ([CreatorUserId]);

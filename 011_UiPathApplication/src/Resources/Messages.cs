@@ -9,9 +9,9 @@ namespace UiPath.Application.Resources
 
         public static string AssetCannotBeDeletedChanged => "Asset cannot be deleted changed.";
 
-        public static string AssetNameNotValid => "Asset name not valid.";
+        public static string AssetNameNotValid => "Asset name not valid: {0}";
 
-        public static string AssetNotAvailableForRobot => "Asset not available for robot.";
+        public static string AssetNotAvailableForRobot => "Asset not available for robot: {0}";
 
         public static string BulkUpdateFailedGenericError => "Bulk update failed generic error.";
 
@@ -29,11 +29,11 @@ namespace UiPath.Application.Resources
 
         public static string EditRobotUserNotAllowed => "Edit robot user not allowed.";
 
-        public static string EntityDoesNotExist => "The entity does not exist.";
+        public static string EntityDoesNotExist => "The entity does not exist: {0}";
 
         public static string IncorrectPassword => "Incorrect password.";
 
-        public static string InvalidArgument => "Invalid argument.";
+        public static string InvalidArgument => "Invalid argument: {0}";
 
         public static string InvalidParameters => "Invalid parameters.";
 
@@ -49,13 +49,13 @@ namespace UiPath.Application.Resources
 
         public static string LicenseExpired => "License expired.";
 
-        public static string MaxRobotsAlreadyProvisioned => "Max robots already provisioned.";
+        public static string MaxRobotsAlreadyProvisioned => "The maximum number of {0} robots is already provisioned.";
 
         public static string NewStatusNotApplicableUpdateError => "New status not applicable update error.";
 
         public static string NonExistentRobots => "These robots do not exist:";
 
-        public static string OnlySomeExtensionsAllowed => "Only some extensions allowed.";
+        public static string OnlySomeExtensionsAllowed => "Only {0} files are allowed.";
 
         public static string OptimisticConcurrencyUpdateError => "The item was changed by someone else. Reload it and try again.";
 
@@ -73,7 +73,7 @@ namespace UiPath.Application.Resources
 
         public static string UnregisteredError => "Unregistered error.";
 
-        public static string UserWithPermissionNotExists => "User with permission not exists.";
+        public static string UserWithPermissionNotExists => "No user has the permission {0}.";
 
         public static string UsernameRequiredIfPassSet => "The user name is required when a password is set.";
 

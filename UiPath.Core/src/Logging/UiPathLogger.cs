@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Abp.Dependency;
 using Abp.Domain.Repositories;
 using Abp.Domain.Uow;
@@ -15,6 +16,14 @@ namespace UiPath.Core.Logging
     /// </summary>
     public class UiPathLogger : ConsoleLogger, IUiPathLogger
     {
+        /// <summary>
+        /// The robot's level names that are not the stored level's own.
+        /// </summary>
+        private static readonly Dictionary<string, LogLevel> RobotLevels = new Dictionary<string, LogLevel>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Verbose"] = LogLevel.Trace, ["Information"] = LogLevel.Info, ["Warning"] = LogLevel.Warn, ["Critical"] = LogLevel.Fatal
+        };
+
         private readonly IIocResolver _iocResolver;
 
         public UiPathLogger(IIocResolver iocResolver)
@@ -35,7 +44,7 @@ namespace UiPath.Core.Logging
 
         public void WriteLog(LogContextData context, string level, string message, DateTime? timeStamp)
         {
-            if (!Enum.TryParse(level, true, out LogLevel logLevel))
+            if (!RobotLevels.TryGetValue(level ?? string.Empty, out var logLevel) && !Enum.TryParse(level, true, out logLevel))
             {
                 logLevel = LogLevel.Info;
             }

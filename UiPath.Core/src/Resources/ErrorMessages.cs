@@ -17,9 +17,9 @@ namespace UiPath.Core.Resources
 
         public static string Auth_UserNotFound => "User not found.";
 
-        public static string EntityDoesNotExist => "The entity does not exist.";
+        public static string EntityDoesNotExist => "The entity does not exist: {0}";
 
-        public static string ForbiddenResource => "Forbidden resource.";
+        public static string ForbiddenResource => "Forbidden resource: {0}";
 
         public static string NoAvailableLicense => "No available license.";
 

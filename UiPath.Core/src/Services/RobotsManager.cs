@@ -27,6 +27,15 @@ namespace UiPath.Core.Services
         }
 
         /// <summary>
+        /// Always tracked: the robot's DTO maps its environments, whose robots lazy loading cannot
+        /// load into untracked entities.
+        /// </summary>
+        public override Task<UiRobot> GetInstanceAsync(long id, string[] expandProperties = null, bool asNoTracking = true, bool changeTracking = false)
+        {
+            return base.GetInstanceAsync(id, expandProperties, false, true);
+        }
+
+        /// <summary>
         /// The robot with the key in any tenant and organization unit, or null.
         /// </summary>
         public async Task<UiRobot> GetByKeyAsync(string robotKey)

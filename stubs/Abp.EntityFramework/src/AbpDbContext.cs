@@ -116,6 +116,7 @@ namespace Abp.EntityFramework
                         changeReport.ChangedEntities.Add(new EntityChangeEntry(entry.Entity, EntityChangeType.Created));
                         break;
                     case EntityState.Modified:
+                        if (entry.Entity is IHasCreationTime) entry.Property(nameof(IHasCreationTime.CreationTime)).IsModified = false;
                         SetModificationAuditProperties(entry.Entity, userId);
                         if (entry.Entity is ISoftDelete softDelete && softDelete.IsDeleted)
                         {

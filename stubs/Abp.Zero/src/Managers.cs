@@ -212,7 +212,7 @@ namespace Abp.Authorization.Users
 
         public override async Task<IdentityResult> DeleteAsync(TUser user)
         {
-            if (user.UserName == AbpUserBase.AdminUserName) return IdentityResult.Failed($"Can not delete admin user: {AbpUserBase.AdminUserName}");
+            if (user.UserName == AbpUserBase.AdminUserName) throw new UserFriendlyException($"Can not delete admin user: {AbpUserBase.AdminUserName}");
             return await base.DeleteAsync(user);
         }
 

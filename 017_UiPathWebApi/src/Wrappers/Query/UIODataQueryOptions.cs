@@ -117,7 +117,7 @@ namespace UiPath.WebApi.Wrappers.Query
 
         /// <summary>
         /// When stable ordering is on, OData adds ordering by key. This makes paging repeatable
-        /// across requests.
+        /// across requests. $select is always ignored, so the cast succeeds.
         /// </summary>
         public IQueryable<TEntity> ApplyTo(
             IQueryable<TEntity> query,
@@ -127,7 +127,7 @@ namespace UiPath.WebApi.Wrappers.Query
             return (IQueryable<TEntity>)_inner.ApplyTo(
                 query,
                 new ODataQuerySettings { EnsureStableOrdering = ensureStableOrdering }, 
-                ignoredQueryOptions
+                ignoredQueryOptions | AllowedQueryOptions.Select
             );
         }
 

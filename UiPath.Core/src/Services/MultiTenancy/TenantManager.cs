@@ -1,5 +1,7 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Abp.Domain.Repositories;
+using UiPath.Core.Exceptions;
 using UiPath.Core.Interfaces.Repositories;
 using Abp.MultiTenancy;
 using UiPath.Core.Model.MultiTenancy;
@@ -21,6 +23,11 @@ namespace UiPath.Core.Services.MultiTenancy
         }
 
         public IQueryable<UiTenant> GetAll() => Tenants;
+
+        /// <summary>
+        /// An unknown id is a NotFoundException.
+        /// </summary>
+        public override async Task<UiTenant> GetByIdAsync(int id) => await FindByIdAsync(id) ?? throw new NotFoundException(typeof(UiTenant));
 
         /// <summary>
         /// Gives a new tenant the static roles with their permissions.
