@@ -32,16 +32,19 @@ namespace UiPath.Application.Tests
         }
 
         [Fact]
-        public async Task AnUpdateKeepsTheCreationTime()
+        public async Task AnEditedCommentKeepsItsCreationTime()
         {
-            var queues = _fixture.Resolve<IQueueDefinitionsService>();
-            var created = await _fixture.Call(() => queues.CreateAsync(new QueueDefinitionDto { Name = "Payments" }));
-            var stored = (QueueDefinitionDto)await _fixture.Call(() => queues.GetInstanceAsync(created.Id));
-            await _fixture.Call(() => queues.UpdateAsync(new QueueDefinitionDto { Id = created.Id, Name = "Payments", Description = "out" }));
+            var comments = _fixture.Resolve<IQueueItemCommentsService>();
+            await _fixture.Call(() => _fixture.Resolve<IQueueDefinitionsService>().CreateAsync(new QueueDefinitionDto { Name = "Claims" }));
+            var item = await _fixture.Call(() => _fixture.Resolve<IQueueItemsService>().CreateNextItem(new QueueItemDataDto { Name = "Claims" }));
+            var created = await _fixture.Call(() => comments.CreateAsync(new QueueItemCommentDto { QueueItemId = item.Id, Text = "check" }));
+            var all = new AllQuery<QueueItemCommentDto, long>();
+            var stored = (await _fixture.Call(() => comments.FindRecursiveAsync(item.Id, all, CancellationToken.None))).Data.Single();
 
-            var updated = (QueueDefinitionDto)await _fixture.Call(() => queues.GetInstanceAsync(created.Id));
-            Assert.Equal("out", updated.Description);
-            Assert.Equal(stored.CreationTime, updated.CreationTime);
+            await _fixture.Call(() => comments.UpdateAsync(new QueueItemCommentDto { Id = created.Id, QueueItemId = item.Id, Text = "checked" }));
+            var edited = (await _fixture.Call(() => comments.FindRecursiveAsync(item.Id, all, CancellationToken.None))).Data.Single();
+            Assert.Equal("checked", edited.Text);
+            Assert.Equal(stored.CreationTime, edited.CreationTime);
         }
     }
 }
