@@ -90,7 +90,7 @@ namespace UiPath.Models
 
         /// <summary>
         /// Starts UiRobot.exe --service from this assembly's folder, unless the one started before
-        /// is still running.
+        /// is still running. Its output is read and dropped, so it holds none of this process's.
         /// </summary>
         public void StartService()
         {
@@ -105,11 +105,13 @@ namespace UiPath.Models
                 Trace.TraceInformation("Starting local service: " + uiRobot + " --service");
                 var process = new Process
                 {
-                    StartInfo = new ProcessStartInfo(uiRobot, "--service") { UseShellExecute = false, CreateNoWindow = true },
+                    StartInfo = new ProcessStartInfo(uiRobot, "--service") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true },
                     EnableRaisingEvents = true
                 };
                 process.Exited += (sender, args) => OnServiceClosed?.Invoke(new Exception($"UiPath Robot service has stopped (exit code {process.ExitCode})."));
                 process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 _localService = process;
             }
         }

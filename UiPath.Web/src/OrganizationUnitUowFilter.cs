@@ -14,7 +14,8 @@ namespace UiPath.Web
     /// <summary>
     /// Scopes the action's unit of work to the organization unit the request works in (the one the
     /// organization unit validation chose for the caller); a unit of work's unit is what the data
-    /// layer reads while one is active.
+    /// layer reads while one is active. A call without a signed-in user (the robots' calls) sees
+    /// every unit's rows, as the data context means for no user.
     /// </summary>
     public class OrganizationUnitUowFilter : IActionFilter, ITransientDependency
     {
@@ -32,7 +33,7 @@ namespace UiPath.Web
         public async Task<HttpResponseMessage> ExecuteActionFilterAsync(HttpActionContext actionContext, CancellationToken cancellationToken, Func<Task<HttpResponseMessage>> continuation)
         {
             var organizationUnitId = _session.GetOrganizationUnitId();
-            if (_unitOfWorkManager.Current == null || !organizationUnitId.HasValue) return await continuation();
+            if (_unitOfWorkManager.Current == null || !organizationUnitId.HasValue && _session.UserId.HasValue) return await continuation();
 
             using (_unitOfWorkManager.Current.SetOrganizationUnitId(organizationUnitId))
             {

@@ -39,7 +39,12 @@ namespace UiPath.Robot.ArgCommands
             {
                 if (string.IsNullOrEmpty(argCommand.JobFile))
                 {
-                    DoAction_WriteMessage(JsonParser.SerializeObject(Client.QueryJob(argCommand.InstanceId)));
+                    // a malformed id fails as the service's own parse does; the proxy answers a
+                    // failed query JobMissing and the service a job it does not know NotStarted
+                    var status = Client.QueryJob(Guid.Parse(argCommand.InstanceId).ToString());
+                    if (status.ExecutionStatus == ExecutionStatus.JobMissing || status.ExecutionStatus == ExecutionStatus.NotStarted)
+                        throw new InvalidOperationException(UiPath.Service.Properties.Resources.Robot_CantFindJob);
+                    DoAction_WriteMessage(JsonParser.SerializeObject(status));
                     return true;
                 }
 
@@ -57,7 +62,9 @@ namespace UiPath.Robot.ArgCommands
                 completed.Wait();
                 if (error != null)
                 {
-                    DoAction_WriteMessage("Job failed: " + error.Message);
+                    // a job that ends without a result (killed, or its executor gone) sends none: its state tells
+                    var status = Client.QueryJob(jobId.ToString());
+                    DoAction_WriteMessage(status.CompletedResult == null ? $"Job {status.ExecutionStatus}: {status.AdditionalInfo}" : "Job failed: " + error.Message);
                     return false;
                 }
                 if (output != null && output.Count > 0)
@@ -183,7 +190,8 @@ namespace UiPath.Robot.ArgCommands
         }
 
         /// <summary>
-        /// A failure, such as a robot service that cannot be reached, is written as the error.
+        /// A failure, such as a robot service that cannot be reached, is written as the error; a
+        /// fault the service answered is written as its own message.
         /// </summary>
         private bool Run(Func<bool> action)
         {
@@ -196,7 +204,7 @@ namespace UiPath.Robot.ArgCommands
                 Trace.TraceError(ex.ToString());
                 // retries end in an AggregateException of every try: the last one tells
                 var error = (ex is AggregateException retries ? retries.Flatten().InnerExceptions.Last() : ex).GetBaseException();
-                DoAction_WriteMessage(error is SocketException || error is CommunicationException
+                DoAction_WriteMessage(error is SocketException || error is CommunicationException && !(error is FaultException)
                     ? $"Error: cannot reach the UiPath Robot service at {ServiceFactory.ServiceUrl} ({error.Message})"
                     : "Error: " + error.Message);
                 return false;

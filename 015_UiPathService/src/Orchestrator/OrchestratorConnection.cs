@@ -47,6 +47,16 @@ namespace UiPath.Service.Orchestrator
             _settings = settings;
             _logQueuePath = logQueuePath;
             dispatcher.RegisterHandler(this);
+
+            // the connection the settings keep (OnConnect stores it, Disconnect clears it) is made again
+            var info = !string.IsNullOrEmpty(settings.ConnectionString) ? new ConnectionInfoConnectionString(settings.ConnectionString)
+                : !string.IsNullOrEmpty(settings.UiPathServerUrl) && !string.IsNullOrEmpty(settings.RobotKey) ? new ConnectionInfoLicenceKey(settings.RobotKey, settings.UiPathServerUrl)
+                : (IConnectionInfo)null;
+            if (info != null)
+            {
+                dispatcher.DispatchMessage(new ConnectToServerMsg(info, null)).ContinueWith(
+                    t => Trace.TraceWarning("Connecting to " + settings.UiPathServerUrl + " failed: " + t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
+            }
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace UiPath.Core.Enums
         Disconnected = 2,
         Unknown = 3,
         NotResponding = 4,
-        Executing = 5,
+        Executing = Busy,
         Idle = 6,
         Stopped = 7
     }
@@ -20,8 +20,8 @@ namespace UiPath.Core.Enums
         Terminating = 3,
         Faulted = 4,
         Successful = 5,
-        Stopped = 6,
-        Canceled = 7
+        Canceled = 6,
+        Stopped = 7
     }
 
     public enum RobotType

@@ -44,12 +44,14 @@ namespace UiPath.Core.Settings
     }
 
     /// <summary>
-    /// Settings a robot receives: where its packages, notifications and logs go.
+    /// Settings a robot receives: where its packages, notifications and logs go and the server's
+    /// addresses it calls.
     /// </summary>
     public class RobotSettingsCollection : SettingsCollection
     {
         public RobotSettingsCollection()
-            : base(UiPathSettingNames.DeploymentUrl, UiPathSettingNames.NuGetPackagesApiKey, UiPathSettingNames.NotificationHubUrl, UiPathSettingNames.LoggingIndex)
+            : base(UiPathSettingNames.DeploymentUrl, UiPathSettingNames.NuGetPackagesApiKey, UiPathSettingNames.NotificationHubUrl, UiPathSettingNames.LoggingIndex,
+                   UiPathSettingNames.ConfigurationUrl, UiPathSettingNames.MonitoringUrl, UiPathSettingNames.LoggingUrl, UiPathSettingNames.QueuesSvcUrl)
         {
         }
     }
@@ -84,7 +86,8 @@ namespace UiPath.Core.Settings
     public class ConfigurationSettingsCollection : SettingsCollection
     {
         public ConfigurationSettingsCollection()
-            : base(UiPathSettingNames.DeploymentUrl, UiPathSettingNames.NotificationHubUrl)
+            : base(UiPathSettingNames.DeploymentUrl, UiPathSettingNames.NotificationHubUrl, UiPathSettingNames.ConfigurationUrl,
+                   UiPathSettingNames.MonitoringUrl, UiPathSettingNames.LoggingUrl, UiPathSettingNames.QueuesSvcUrl)
         {
         }
     }

@@ -9,6 +9,10 @@ namespace UiPath.Core.Settings
         public const string DeploymentUrl = "DeploymentUrl";
         public const string NuGetPackagesApiKey = "NuGet.Packages.ApiKey";
         public const string NotificationHubUrl = "NotificationHubUrl";
+        public const string ConfigurationUrl = "ConfigurationUrl";
+        public const string MonitoringUrl = "MonitoringUrl";
+        public const string LoggingUrl = "LoggingUrl";
+        public const string QueuesSvcUrl = "QueuesSvcUrl";
         public const string LoggingIndex = "LoggingIndex";
         public const string CustomTitle = "CustomTitle";
         public const string TenantRegistrationEnabled = "Tenant.Registration.Enabled";

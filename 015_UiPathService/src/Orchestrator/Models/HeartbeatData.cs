@@ -23,11 +23,15 @@ namespace UiPath.Service.Orchestrator.Models
                     return JobState.Running;
                 case ExecutionStatus.Stopping:
                     return JobState.Stopping;
+                // The executor ends a finished workflow as Stopped, a cancelled or killed one as Killed.
                 case ExecutionStatus.Canceled:
+                case ExecutionStatus.Killed:
                     return JobState.Canceled;
                 case ExecutionStatus.Faulted:
                     return JobState.Faulted;
                 case ExecutionStatus.Successful:
+                case ExecutionStatus.Stopped:
+                case ExecutionStatus.Completed:
                     return JobState.Successful;
                 default:
                     // Any unmapped status throws, so callers building a HeartbeatData must expect

@@ -27,9 +27,9 @@ namespace UiPath.Core.Model.Commands
 
     public enum RobotActionType
     {
-        None = 0,
-        StartProcess = 1,
-        StopProcess = 2
+        StartProcess = 0,
+        StopProcess = 1,
+        None = 2
     }
 
     /// <summary>
