@@ -23,12 +23,15 @@ namespace UiPath.WebApi.Tests
 
         public HttpClient Client { get; } = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
 
+        /// <summary>The server's data folder (App_Data): its database is uipath.db.</summary>
+        public string Data { get; }
+
         public ServerFixture()
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "UiPath.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             var configuration = AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
-            var data = Path.Combine(Path.GetTempPath(), "uipath-webapi-tests-" + Guid.NewGuid().ToString("N"));
+            var data = Data = Path.Combine(Path.GetTempPath(), "uipath-webapi-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(data);
             var port = FreePort();
 
