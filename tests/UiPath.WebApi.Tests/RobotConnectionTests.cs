@@ -59,7 +59,7 @@ namespace UiPath.WebApi.Tests
         /// </summary>
         private void WriteRobot(string robotKey, string licenseKey)
         {
-            using (var connection = new SQLiteConnection($"Data Source={Path.Combine(_server.Data, "uipath.db")};Default Timeout=30"))
+            using (var connection = new SQLiteConnection($"Data Source={Path.Combine(_server.DataFolder, "uipath.db")};Default Timeout=30"))
             using (var command = new SQLiteCommand(@"INSERT INTO Robots ([Key], LicenseKey, Name, MachineName, UserName, Type, TenantId, OrganizationUnitId, IsDeleted, CreationTime)
                 SELECT @key, @licenseKey, @name, @machine, 'robot', 2, t.Id, ou.Id, 0, @now FROM Tenants t JOIN OrganizationUnits ou ON ou.TenantId = t.Id WHERE t.TenancyName = 'Default'", connection))
             {
