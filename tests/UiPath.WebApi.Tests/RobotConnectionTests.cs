@@ -17,6 +17,7 @@ using UiPath.Models.Service.Models;
 using UiPath.Service;
 using UiPath.Service.Core;
 using UiPath.Service.Orchestrator;
+using UiPath.Service.Orchestrator.Clients;
 using UiPath.Service.Orchestrator.Interfaces;
 using UiPath.Service.Orchestrator.Models;
 using UiPath.Service.Settings;
@@ -54,19 +55,27 @@ namespace UiPath.WebApi.Tests
         public RobotConnectionTests(ServerFixture server) { _server = server; }
 
         /// <summary>
-        /// A robot row as the server keeps one (no licence lets the server create it), in the
-        /// default tenant's unit, for this machine.
+        /// A robot as the robots service makes it (no licence lets the server create one): its row
+        /// for this machine in the default unit, and its user (role Robot) whose external login is
+        /// the robot's key.
         /// </summary>
-        private void WriteRobot(string robotKey, string licenseKey)
+        private async Task WriteRobotAsync(string robotKey, string licenseKey)
         {
+            var name = "r" + robotKey.Substring(0, 8);
+            var (status, user) = await _server.PostAsync("odata/Users", new
+            {
+                Name = name, Surname = "robot", UserName = name, EmailAddress = name + "@example.com", Password = "Passw0rd1",
+                IsActive = true, RolesList = new[] { "Robot" }, OrganizationUnits = new[] { new { Id = 1, DisplayName = "Default" } }
+            }, await _server.LogInAsync());
+            Assert.Equal(HttpStatusCode.Created, status);
             using (var connection = new SQLiteConnection($"Data Source={Path.Combine(_server.DataFolder, "uipath.db")};Default Timeout=30"))
-            using (var command = new SQLiteCommand(@"INSERT INTO Robots ([Key], LicenseKey, Name, MachineName, UserName, Type, TenantId, OrganizationUnitId, IsDeleted, CreationTime)
-                SELECT @key, @licenseKey, @name, @machine, 'robot', 2, t.Id, ou.Id, 0, @now FROM Tenants t JOIN OrganizationUnits ou ON ou.TenantId = t.Id WHERE t.TenancyName = 'Default'", connection))
+            using (var command = new SQLiteCommand("INSERT INTO Robots ([Key], LicenseKey, Name, MachineName, UserName, Type, TenantId, OrganizationUnitId, IsDeleted, CreationTime) VALUES (@key, @licenseKey, @name, @machine, @name, 2, 1, 1, 0, @now);" +
+                "INSERT INTO UserLogins (TenantId, UserId, LoginProvider, ProviderKey) VALUES (1, @user, 'Robot', @key)", connection))
             {
                 connection.Open();
-                foreach (var (name, value) in new (string, object)[] { ("@key", robotKey), ("@licenseKey", licenseKey), ("@name", "r" + robotKey.Substring(0, 6)), ("@machine", Environment.MachineName), ("@now", DateTime.UtcNow) })
-                    command.Parameters.AddWithValue(name, value);
-                Assert.Equal(1, command.ExecuteNonQuery());
+                foreach (var (parameter, value) in new (string, object)[] { ("@key", robotKey), ("@licenseKey", licenseKey), ("@name", name), ("@machine", Environment.MachineName), ("@user", (long)user["Id"]), ("@now", DateTime.UtcNow) })
+                    command.Parameters.AddWithValue(parameter, value);
+                command.ExecuteNonQuery();
             }
         }
 
@@ -80,10 +89,10 @@ namespace UiPath.WebApi.Tests
         }
 
         [Fact]
-        public async Task The_robot_service_connects_with_the_robots_key_is_mapped_and_heartbeats()
+        public async Task The_robot_service_connects_with_the_robots_key_is_mapped_heartbeats_and_its_logs_are_listed()
         {
             string robotKey = Guid.NewGuid().ToString(), licenseKey = Guid.NewGuid().ToString();
-            WriteRobot(robotKey, licenseKey);
+            await WriteRobotAsync(robotKey, licenseKey);
 
             var folder = Path.Combine(Path.GetTempPath(), "robot-e2e-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -105,6 +114,15 @@ namespace UiPath.WebApi.Tests
                 Assert.True(answers.Commands.TryTake(out var answer, TimeSpan.FromSeconds(30)), "no heartbeat answer");
                 Assert.Equal((Guid.Parse(robotKey), false), (answer.RobotKey, ((RobotCommand)answer).HasLicense));
                 Assert.Null(answer.ToIMessage());
+
+                // a log line sent by the robot's client, as the service's log queue sends them (Authorization: UiRobot {key})
+                var url = _server.Client.BaseAddress.ToString();
+                var client = await OrchestratorClientFactory.GetClientAsync(url, CancellationToken.None);
+                await client.GetSettingsAsync(url, licenseKey, CancellationToken.None);
+                var message = "Robot log " + robotKey;
+                await client.SubmitBatchLogs(new[] { JsonConvert.SerializeObject(new { message, level = "Info" }) }, Guid.Parse(robotKey), CancellationToken.None);
+                var (_, logs) = await _server.GetAsync("odata/RobotLogs", await _server.LogInAsync());
+                Assert.Contains(logs["value"], l => (string)l["Message"] == message);
             }
             finally
             {
