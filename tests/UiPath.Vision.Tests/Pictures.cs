@@ -19,6 +19,21 @@ namespace UiPath.Vision.Tests
             return bitmap;
         }
 
+        /// <summary>Five black lines, 200 px long, turned by 4 degrees on a white 300x200 image.</summary>
+        public static Bitmap TiltedLines()
+        {
+            var bitmap = new Bitmap(300, 200);
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.White);
+                g.TranslateTransform(150, 100);
+                g.RotateTransform(4);
+                for (int y = -60; y <= 60; y += 30)
+                    g.FillRectangle(Brushes.Black, -100, y, 200, 4);
+            }
+            return bitmap;
+        }
+
         /// <summary>A 60x40 button with a frame, a label and a dot.</summary>
         public static Bitmap Button()
         {

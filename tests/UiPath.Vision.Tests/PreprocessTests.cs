@@ -39,18 +39,8 @@ namespace UiPath.Vision.Tests
         {
             await Task.Run(() =>
             {
-                var tilted = new Bitmap(300, 200);
-                using (var g = Graphics.FromImage(tilted))
-                {
-                    g.Clear(Color.White);
-                    g.TranslateTransform(150, 100);
-                    g.RotateTransform(4);
-                    for (int y = -60; y <= 60; y += 30)
-                        g.FillRectangle(Brushes.Black, -100, y, 200, 4);
-                }
-
                 var processor = ImageEngine.Legacy.GetProcessor();
-                processor.Attach(tilted);
+                processor.Attach(Pictures.TiltedLines());
                 processor.Apply(new IAlgorithm[] { new GenericAlgorithm(AlgorithmType.Grayscale) });
                 var before = processor.Detach();
                 Assert.InRange(LongestDarkRow(before), 0, 120);
@@ -68,16 +58,7 @@ namespace UiPath.Vision.Tests
             await Task.Run(() =>
             {
                 var processor = ImageProcessorProvider.Default.GetProcessor();
-                var tilted = new Bitmap(300, 200);
-                using (var g = Graphics.FromImage(tilted))
-                {
-                    g.Clear(Color.White);
-                    g.TranslateTransform(150, 100);
-                    g.RotateTransform(4);
-                    for (int y = -60; y <= 60; y += 30)
-                        g.FillRectangle(Brushes.Black, -100, y, 200, 4);
-                }
-                processor.Attach(tilted);
+                processor.Attach(Pictures.TiltedLines());
                 processor.Apply(new GenericAlgorithm(AlgorithmType.Deskew));
                 using (var straight = processor.Detach())
                     Assert.InRange(LongestDarkRow(straight), 190, 210);
