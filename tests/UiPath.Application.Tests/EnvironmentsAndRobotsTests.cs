@@ -27,6 +27,12 @@ namespace UiPath.Application.Tests
             Assert.Equal(new[] { robot.Id }, await _fixture.Call(() => environments.GetRobotIdsForEnvironment(env.Id)));
             var listed = await _fixture.Call(() => Task.FromResult(environments.GetRobotsForEnvironment(env.Id, new AllQuery<RobotDto, long>())));
             Assert.Equal("R1", listed.Data.First().Name);
+
+            // A robot in an environment is read and renamed.
+            robot.Name = "R1b";
+            await _fixture.Call(() => robots.UpdateAsync(robot));
+            var read = await _fixture.Call(() => robots.GetInstanceAsync(robot.Id));
+            Assert.Equal(("R1b", "Finance"), (read.Name, read.RobotEnvironments));
         }
     }
 }
