@@ -65,7 +65,7 @@ namespace UiPath.WebApi.Tests
             var (userId, name) = await CreateUserAsync("Robot");
             var key = Guid.NewGuid().ToString();
             // The robot as the robots service makes it: its row, and its user's external login by its key.
-            using (var connection = new SQLiteConnection($"Data Source={Path.Combine(_server.Data, "uipath.db")}"))
+            using (var connection = new SQLiteConnection($"Enlist=False;Data Source={Path.Combine(_server.Data, "uipath.db")}"))
             {
                 connection.Open();
                 var command = new SQLiteCommand("INSERT INTO Robots ([Key], Name, MachineName, Type, TenantId, OrganizationUnitId, IsDeleted, CreationTime) VALUES (@key, @name, 'm1', 0, 1, 1, 0, @now);" +

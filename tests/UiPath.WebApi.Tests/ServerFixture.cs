@@ -86,10 +86,14 @@ namespace UiPath.WebApi.Tests
 
         public Task<(HttpStatusCode Status, JToken Body)> PostAsync(string url, object body, string token = null) => SendAsync(HttpMethod.Post, url, body, token);
 
-        /// <summary>The first value of a query on a SQLite file of the server's data folder.</summary>
+        /// <summary>
+        /// The first value of a query on a SQLite file of the server's data folder. Not enlisted: Mono's
+        /// net.tcp channels leave an ambient transaction on the thread that opens them (the robot
+        /// service's test), and an enlisted connection would keep the database's write lock with it.
+        /// </summary>
         public object QueryData(string file, string sql, object parameter)
         {
-            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(Data, file)))
+            using (var connection = new SQLiteConnection("Enlist=False;Data Source=" + Path.Combine(Data, file)))
             using (var command = new SQLiteCommand(sql, connection))
             {
                 connection.Open();
