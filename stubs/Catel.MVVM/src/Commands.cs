@@ -38,33 +38,22 @@ namespace Catel.MVVM
     /// <summary>
     /// Application-wide commands by name: each one runs every command registered to it (when it
     /// can) and can run while any of them can. A command's key gesture runs it from the main
-    /// window, which is bound once the application is activated with one.
+    /// window: whichever window is the application's main window when the key is pressed.
     /// </summary>
     public class CommandManager : ICommandManager
     {
         private readonly Dictionary<string, CompositeCommand> _commands = new Dictionary<string, CompositeCommand>();
-        private Window _mainWindow;
 
         public CommandManager()
         {
             if (Application.Current != null)
-                Application.Current.Activated += OnApplicationActivated;
-        }
-
-        private void OnApplicationActivated(object sender, EventArgs e)
-        {
-            var mainWindow = Application.Current.MainWindow;
-            if (mainWindow == _mainWindow)
-                return;
-            if (_mainWindow != null)
-                _mainWindow.KeyDown -= OnKeyDown;
-            _mainWindow = mainWindow;
-            if (_mainWindow != null)
-                _mainWindow.KeyDown += OnKeyDown;
+                EventManager.RegisterClassHandler(typeof(Window), UIElement.KeyDownEvent, new KeyEventHandler(OnKeyDown));
         }
 
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
+            if (sender != Application.Current.MainWindow)
+                return;
             var key = e.Key == Key.System ? e.SystemKey : e.Key;
             CompositeCommand[] commands;
             lock (_commands)
