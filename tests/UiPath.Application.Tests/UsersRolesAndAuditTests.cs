@@ -47,6 +47,12 @@ namespace UiPath.Application.Tests
             Assert.True(await _fixture.Call(() => userManager.IsGrantedAsync(user.Id, "Robots.View")));
             Assert.False(await _fixture.Call(() => userManager.IsGrantedAsync(user.Id, "Robots.Delete")));
 
+            var resetToken = await _fixture.Call(() => userManager.GeneratePasswordResetTokenAsync(user.Id));
+            await Assert.ThrowsAsync<Abp.UI.UserFriendlyException>(() => _fixture.Call(() => users.ConfirmEmailAsync(user.Id, resetToken)));
+            var code = await _fixture.Call(() => userManager.GenerateEmailConfirmationTokenAsync(user.Id));
+            await _fixture.Call(() => users.ConfirmEmailAsync(user.Id, code));
+            Assert.True(await _fixture.Call(() => userManager.IsEmailConfirmedAsync(user.Id)));
+
             await Assert.ThrowsAsync<BadRequestException>(() => _fixture.Call(() => users.CreateAsync(new UserDto { UserName = "noroles" })));
         }
 

@@ -10,6 +10,8 @@ using Abp.Net.Mail;
 using Abp.Threading;
 using Abp.UI;
 using Microsoft.AspNet.Identity;
+using Microsoft.AspNet.Identity.Owin;
+using Microsoft.Owin.Security.DataProtection;
 using UiPath.Core.Enums;
 using UiPath.Core.Extensions;
 using Abp.Authorization.Users;
@@ -47,6 +49,7 @@ namespace UiPath.Core.Services.Users
             _rolePermissionRepository = rolePermissionRepository;
             _userPermissionRepository = userPermissionRepository;
             PasswordValidator = new PasswordValidator { RequiredLength = 8, RequireDigit = true, RequireLowercase = true };
+            UserTokenProvider = new DataProtectorTokenProvider<UiUser, long>(new AesDataProtector("ASP.NET Identity"));
         }
 
         private readonly IRepository<UserRole, long> _userRoleRepository;
