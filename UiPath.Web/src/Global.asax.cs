@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data.SQLite;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web;
 using Abp.Dependency;
 using Abp.Web;
 using UiPath.Abp.Quartz;
@@ -26,10 +27,14 @@ namespace UiPath.Web
             new UiPathDbContextFactory().InitializeDatabase();
         }
 
-        /// <summary>The request's audited action (its auditor lives in the request's items) is stored as the request ends.</summary>
+        /// <summary>
+        /// The request's audited action (its auditor lives in the request's items) is stored as the request ends,
+        /// unless the request was refused: its work is then not kept.
+        /// </summary>
         protected void Application_EndRequest(object sender, EventArgs e)
         {
-            IocManager.Instance.Resolve<IAuditorProvider>().Current?.Commit();
+            if (HttpContext.Current.Response.StatusCode < 400)
+                IocManager.Instance.Resolve<IAuditorProvider>().Current?.Commit();
         }
 
         /// <summary>

@@ -60,6 +60,34 @@ namespace UiPath.WebApi.Tests
         }
 
         [Fact]
+        public async Task AnAssetsCreationIsWordedWithItsNameAndId()
+        {
+            var token = await _server.LogInAsync();
+            var name = "Worded" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var (_, asset) = await _server.PostAsync("odata/Assets", new { Name = name, ValueScope = "Global", ValueType = "Text", StringValue = "abc" }, token);
+
+            var (_, logs) = await _server.GetAsync("odata/AuditLogs", token);
+            var log = logs["value"].Single(l => ((string)l["Parameters"]).Contains(name));
+            Assert.Equal("admin created asset " + name, (string)log["OperationText"]);
+            Assert.Equal((long)asset["Id"], (long)log["EntityId"]);
+        }
+
+        [Fact]
+        public async Task ARefusedCreateLeavesNoRowInTheTrail()
+        {
+            var token = await _server.LogInAsync();
+            var name = "u" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var (status, _) = await _server.PostAsync("odata/Users", new
+            {
+                Name = name, Surname = "s", UserName = name, EmailAddress = name + "@example.com", Password = "Passw0rd1", IsActive = true, RolesList = new string[0]
+            }, token);
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+
+            var (_, logs) = await _server.GetAsync("odata/AuditLogs", token);
+            Assert.DoesNotContain(logs["value"], l => ((string)l["Parameters"]).Contains(name));
+        }
+
+        [Fact]
         public async Task ARobotsLogSentWithItsKeyIsStoredAndAnUnknownKeyIs401()
         {
             var (userId, name) = await CreateUserAsync("Robot");

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -33,16 +34,7 @@ namespace UiPath.WebApi.Tests
         {
             var token = await _server.LogInAsync();
             var id = "Nightly" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            var package = new MemoryStream();
-            using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
-            using (var writer = new StreamWriter(zip.CreateEntry(id + ".nuspec").Open(), Encoding.UTF8))
-                writer.Write($"<?xml version=\"1.0\"?><package><metadata><id>{id}</id><version>1.0.0</version><description>d</description></metadata></package>");
-            using (var request = new HttpRequestMessage(HttpMethod.Post, "odata/Processes/UiPath.Server.Configuration.OData.UploadPackage"))
-            {
-                request.Content = new MultipartFormDataContent { { new ByteArrayContent(package.ToArray()), "file", id + ".1.0.0.nupkg" } };
-                request.Headers.Add("Authorization", "Bearer " + token);
-                Assert.Equal(HttpStatusCode.OK, (await _server.Client.SendAsync(request)).StatusCode);
-            }
+            await UploadPackageAsync(id, token);
             Assert.True(File.Exists(Path.Combine(_server.Data, "NuGetPackages", id + ".1.0.0.nupkg")));
 
             var (_, environment) = await _server.PostAsync("odata/Environments", new { Name = id, Type = "Prod" }, token);
@@ -59,6 +51,47 @@ namespace UiPath.WebApi.Tests
             var listed = list["value"].Single(s => (string)s["Name"] == id);
             Assert.Equal(environment["Id"].ToString(), (string)listed["EnvironmentId"]);
             Assert.Equal(id, (string)listed["EnvironmentName"]);
+        }
+
+        [Fact]
+        public async Task AJobListedWithItsReleaseShowsTheReleasesVersion()
+        {
+            var token = await _server.LogInAsync();
+            var id = "Versioned" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await UploadPackageAsync(id, token);
+            var (_, environment) = await _server.PostAsync("odata/Environments", new { Name = id, Type = "Prod" }, token);
+            var (_, release) = await _server.PostAsync("odata/Releases", new { Name = id, ProcessKey = id, ProcessVersion = "1.0.0", EnvironmentId = (long)environment["Id"] }, token);
+            // Jobs start only on a licensed robot, which this build has none of: the robot's row and its job's are written.
+            using (var connection = new SQLiteConnection($"Enlist=False;Data Source={Path.Combine(_server.Data, "uipath.db")}"))
+            {
+                connection.Open();
+                var command = new SQLiteCommand("INSERT INTO Robots ([Key], LicenseKey, Name, MachineName, UserName, Type, TenantId, OrganizationUnitId, IsDeleted, CreationTime) VALUES (@key, @key, @name, 'm1', 'robot', 2, 1, 1, 0, @now);" +
+                    "INSERT INTO Jobs ([Key], State, RobotId, ReleaseId, TenantId, OrganizationUnitId, IsDeleted, CreationTime) VALUES (@key, 0, last_insert_rowid(), @release, 1, 1, 0, @now)", connection);
+                command.Parameters.AddWithValue("@key", Guid.NewGuid().ToString());
+                command.Parameters.AddWithValue("@name", id);
+                command.Parameters.AddWithValue("@release", (long)release["Id"]);
+                command.Parameters.AddWithValue("@now", DateTime.UtcNow);
+                command.ExecuteNonQuery();
+            }
+
+            var (status, jobs) = await _server.GetAsync("odata/Jobs?$expand=Release", token);
+            Assert.True(status == HttpStatusCode.OK, jobs.ToString());
+            Assert.Equal("1.0.0", (string)jobs["value"].Single(j => (string)j["Release"]["Name"] == id)["Release"]["ProcessVersion"]);
+        }
+
+        /// <summary>Uploads the package of the id, version 1.0.0, as the studio publishes one.</summary>
+        private async Task UploadPackageAsync(string id, string token)
+        {
+            var package = new MemoryStream();
+            using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(zip.CreateEntry(id + ".nuspec").Open(), Encoding.UTF8))
+                writer.Write($"<?xml version=\"1.0\"?><package><metadata><id>{id}</id><version>1.0.0</version><description>d</description></metadata></package>");
+            using (var request = new HttpRequestMessage(HttpMethod.Post, "odata/Processes/UiPath.Server.Configuration.OData.UploadPackage"))
+            {
+                request.Content = new MultipartFormDataContent { { new ByteArrayContent(package.ToArray()), "file", id + ".1.0.0.nupkg" } };
+                request.Headers.Add("Authorization", "Bearer " + token);
+                Assert.Equal(HttpStatusCode.OK, (await _server.Client.SendAsync(request)).StatusCode);
+            }
         }
     }
 }

@@ -55,6 +55,20 @@ namespace UiPath.WebApi.Tests
             Assert.Contains(assets["value"], a => (string)a["Name"] == "Key" + name && (string)a["StringValue"] == "abc");
         }
 
+        [Fact]
+        public async Task AQueueItemsEventsCarryTheirTime()
+        {
+            var token = await _server.LogInAsync();
+            var name = "Timed" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await _server.PostAsync("odata/QueueDefinitions", new { Name = name, MaxNumberOfRetries = 1, AcceptAutomaticallyRetry = true }, token);
+            var (status, item) = await _server.PostAsync("odata/Queues/UiPathODataSvc.AddQueueItem", new { itemData = new { Name = name, Priority = "High" } }, token);
+            Assert.True(status == HttpStatusCode.Created, item.ToString());
+
+            var (_, events) = await _server.GetAsync($"odata/QueueItemEvents?$filter=QueueItemId eq {item["Id"]}", token);
+            var created = events["value"].Single();
+            Assert.InRange((DateTime)created["Timestamp"] - (DateTime)created["CreationTime"], TimeSpan.FromSeconds(-5), TimeSpan.FromSeconds(5));
+        }
+
         [Theory]
         [InlineData("odata/Robots")]
         [InlineData("odata/Processes")]

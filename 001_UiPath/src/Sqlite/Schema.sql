@@ -319,6 +319,7 @@ CREATE INDEX [IX_CreatorUserId_QueueItemComments] ON [QueueItemComments] ([Creat
 CREATE TABLE [QueueItemEvents] (
     [Id] INTEGER PRIMARY KEY AUTOINCREMENT,
     [QueueItemId] integer NOT NULL,
+    [Timestamp] datetime NOT NULL,
     [Action] nvarchar,
     [Data] nvarchar,
     [Status] int NOT NULL,

@@ -228,6 +228,8 @@ namespace UiPath.Application.Audit
             var actionText = string.Empty;
             switch (item.Action)
             {
+                // Some controllers name their operations by the data layer's entry actions.
+                case AuditAction.Added:
                 case AuditAction.Create:
                     actionText = Resources.ResourcesCommon.Audit_UserCreated;
                     break;
@@ -236,6 +238,7 @@ namespace UiPath.Application.Audit
                     actionText = Resources.ResourcesCommon.Audit_UserUpdated;
                     break;
 
+                case AuditAction.Deleted:
                 case AuditAction.Delete:
                     // Deleting a package is worded as removing versions rather than deleting.
                     if (item.Component == AuditComponent.Package)

@@ -7,7 +7,7 @@ namespace UiPath.Application.Resources
     {
         public static string ActiveJobsRunning => "Active jobs running.";
 
-        public static string AssetCannotBeDeletedChanged => "Asset cannot be deleted changed.";
+        public static string AssetCannotBeDeletedChanged => "Asset cannot be deleted or changed.";
 
         public static string AssetNameNotValid => "Asset name not valid: {0}";
 
@@ -15,7 +15,7 @@ namespace UiPath.Application.Resources
 
         public static string BulkUpdateFailedGenericError => "Bulk update failed generic error.";
 
-        public static string CannotDeleteAStaticRole => "Cannot delete astatic role.";
+        public static string CannotDeleteAStaticRole => "Cannot delete a static role.";
 
         public static string CannotDeleteBusyRobot => "Cannot delete busy robot.";
 

@@ -73,7 +73,8 @@ namespace UiPath.Core.Enums
 
     /// <summary>
     /// Holds the names of every part that audits: the entry actions the data layer records
-    /// (Added, Modified, Deleted, Unchanged) and the operations the web API names.
+    /// (Added, Modified, Deleted, Unchanged) and the operations, one value under each name the
+    /// parts give it.
     /// </summary>
     public enum AuditAction
     {
@@ -85,64 +86,67 @@ namespace UiPath.Core.Enums
         Create,
         Update,
         Delete,
-        Add,
-        Insert,
-        Edit,
-        Created,
-        Updated,
-        AddedRemoved,
         Associate,
         ChangePassword,
-        PasswordChanged,
         ChangeStatus,
-        StatusChanged,
-        Execute,
         Start,
         Stop,
         Import,
-        Imported,
         Upload,
-        Uploaded,
         RegisterTenant,
-        RemoveUsersFromRole,
-        SettingSchedulesEnabled,
-        UsersUpdated
+        // The web API's names of the same operations.
+        Add = Create,
+        Insert = Create,
+        Created = Create,
+        Edit = Update,
+        Updated = Update,
+        AddedRemoved = Associate,
+        RemoveUsersFromRole = Associate,
+        UsersUpdated = Associate,
+        PasswordChanged = ChangePassword,
+        StatusChanged = ChangeStatus,
+        SettingSchedulesEnabled = ChangeStatus,
+        Execute = Start,
+        Imported = Import,
+        Uploaded = Upload
     }
 
     public enum AuditComponent
     {
         None = 0,
         Asset,
-        Assets,
         Comment,
-        Config,
         Environment,
-        Environments,
         Job,
-        Jobs,
         License,
         OrganizationUnit,
         Package,
         Process,
-        Processes,
-        ProcessSchedule,
-        ProcessSchedules,
         Queue,
-        QueueTransaction,
-        Releases,
         Robot,
-        Robots,
         Role,
-        Roles,
         Schedule,
         Settings,
         Tenant,
-        Tenants,
         User,
-        Users,
         UserOrganizationUnit,
-        UserOu,
-        UserRole
+        UserRole,
+        // Other names of the same components: the web API's releases are processes, its processes
+        // packages, and queue item comments are audited as the queue transaction.
+        Assets = Asset,
+        QueueTransaction = Comment,
+        Config = Settings,
+        Environments = Environment,
+        Jobs = Job,
+        Processes = Package,
+        Releases = Process,
+        Robots = Robot,
+        Roles = Role,
+        ProcessSchedule = Schedule,
+        ProcessSchedules = Schedule,
+        Tenants = Tenant,
+        Users = User,
+        UserOu = UserOrganizationUnit
     }
 
     public enum AuditVersion

@@ -27,7 +27,7 @@ namespace UiPath.Core.Resources
 
         public static string SendMailFailure => "Send mail failure.";
 
-        public static string UserOUsAreRequired => "User ous are required.";
+        public static string UserOUsAreRequired => "User organization units are required.";
 
         public static string UserRolesAreRequired => "User roles are required.";
     }

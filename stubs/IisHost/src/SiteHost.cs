@@ -169,9 +169,11 @@ namespace IisHost
                 // here it flows with the logical call context of the request.
                 CallContext.LogicalSetData("c", httpContext);
                 await _pipeline(environment);
+                // As on IIS, the request's response carries the OWIN response's status by EndRequest.
+                var owinResponse = new OwinContext(environment).Response;
+                httpContext.Response.StatusCode = owinResponse.StatusCode;
                 if (_application != null) Invoke(_application, "Application_EndRequest");
 
-                var owinResponse = new OwinContext(environment).Response;
                 response.StatusCode = owinResponse.StatusCode;
                 if (owinResponse.ReasonPhrase != null) response.StatusDescription = owinResponse.ReasonPhrase;
                 foreach (var header in owinResponse.Headers)

@@ -569,10 +569,13 @@ namespace UiPath.Application.Dto.Mappings
             this.CreateMap<ReleaseVersionDto, UiReleaseVersion>(MemberList.None);
 
             // The current version is computed from the loaded versions, which LINQ to Entities
-            // cannot project: its members are mapped in memory, projected only when expanded.
+            // cannot project: its members are mapped in memory, projected only when expanded. Its
+            // number is the newest version's, taken as the Max of one so that a projection (a job's
+            // release) carries it too: the SQLite provider has no APPLY for FirstOrDefault.
             this.CreateMap<UiRelease, ReleaseDto>(MemberList.None)
                 .ForMember(dto => dto.ProcessVersion, 
-                    opt => { opt.MapFrom(pco => pco.CurrentVersion.VersionNumber); opt.ExplicitExpansion(); })
+                    opt => opt.MapFrom(pco => pco.Versions.Where(v => !v.IsDeleted).OrderByDescending(v => v.CreationTime)
+                        .ThenByDescending(v => v.Id).Take(1).Max(v => v.VersionNumber)))
                 .ForMember(dto => dto.IsLatestVersion, 
                     opt => { opt.MapFrom(pco => pco.CurrentVersion.IsLatestVersion); opt.ExplicitExpansion(); })
                 .ForMember(dto => dto.Environment, 

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Abp.Domain.Entities;
@@ -29,6 +30,11 @@ namespace UiPath.Core.Model.Queues
     public class UiQueueItemEvent : CreationAuditedEntity<long>, IMustHaveTenant, IMustHaveOrganizationUnit
     {
         public long QueueItemId { get; set; }
+
+        /// <summary>
+        /// When the event happened.
+        /// </summary>
+        public DateTime Timestamp { get; set; }
 
         public string Action { get; set; }
 

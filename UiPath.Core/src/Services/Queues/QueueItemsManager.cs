@@ -3,6 +3,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using Abp.Runtime.Session;
+using Abp.Timing;
 using UiPath.Core.Exceptions;
 using UiPath.Core.Interfaces.Repositories;
 using UiPath.Core.Model;
@@ -77,6 +78,7 @@ namespace UiPath.Core.Services.Queues
             return _queueItemEventsRepository.InsertAsync(new UiQueueItemEvent
             {
                 QueueItemId = item.Id,
+                Timestamp = Clock.Now,
                 Action = action,
                 Status = item.Status,
                 ReviewStatus = item.ReviewStatus,
