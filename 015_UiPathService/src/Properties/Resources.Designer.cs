@@ -147,7 +147,7 @@ namespace UiPath.Service.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The job object hasn&apos;t beed found in the jobs collection..
+        ///   Looks up a localized string similar to The job object hasn&apos;t been found in the jobs collection..
         /// </summary>
         public static string Robot_CantFindJob {
             get {
