@@ -4,6 +4,7 @@ using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Threading;
+using System.Xml;
 using UiPath.Vision.Hosting;
 using UiPath.Vision.Hosting.Service;
 using ServiceConfig = UiPath.Vision.Hosting.ServiceConfig;
@@ -33,7 +34,7 @@ namespace UiPath.Vision.Host.Service
             var serviceHost = new ServiceHost(implementationType);
 
             serviceHost.AddServiceEndpoint(contractType,
-                new NetTcpBinding(SecurityMode.None) { MaxBufferSize = Int32.MaxValue, MaxReceivedMessageSize = Int32.MaxValue }, endPointAddress);
+                new NetTcpBinding(SecurityMode.None) { MaxBufferSize = Int32.MaxValue, MaxReceivedMessageSize = Int32.MaxValue, ReaderQuotas = XmlDictionaryReaderQuotas.Max }, endPointAddress);
 
             var smb = serviceHost.Description.Behaviors.Find<ServiceMetadataBehavior>() ?? new ServiceMetadataBehavior();
             serviceHost.Description.Behaviors.Add(smb);

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Threading;
 using UiPath.Vision.Core.OCR;
@@ -66,6 +67,41 @@ namespace UiPath.Vision.Tests
                     }
                     Assert.True(host.WaitForExit(20000), "the host did not exit on Shutdown");
                     Assert.False(File.Exists(ServiceConfig.GetSyncFilePath(pid)));
+                }
+                finally
+                {
+                    if (!host.HasExited) host.Kill();
+                }
+            });
+        }
+
+        [Fact(Timeout = 300000)]
+        public async Task HostReadsAFullPageOfText()
+        {
+            await Task.Run(() =>
+            {
+                var pid = new HostClient().StartHostService(30000);
+                var host = Process.GetProcessById(pid);
+                try
+                {
+                    // A screenshot of more than 16 KB in, a text of more than 8192 characters back.
+                    using (var proxy = new HostServiceProxy(ServiceConfig.GetServiceHostEndPointAddress(typeof(IHostService), pid)))
+                    using (var page = new Bitmap(1400, 3040))
+                    {
+                        using (var g = Graphics.FromImage(page))
+                        using (var font = new Font("DejaVu Sans", 14))
+                        {
+                            g.Clear(Color.White);
+                            for (int i = 0; i < 100; i++)
+                                g.DrawString($"Line {i} the quick brown fox jumps over the lazy dog again and again 0123456789 words", font, Brushes.Black, 10, 10 + 30 * i);
+                        }
+                        var code = proxy.Scrape(new OCRInput(page), new OCROptions { Engine = OCR.Engines.TesseractLegacy }, out var output);
+                        Assert.Equal(OCRResultCode.Success, code);
+                        Assert.True(output.Text.Length > 8192, output.Text.Length.ToString());
+                        Assert.Contains("Line 99 the quick brown fox", output.Text);
+                        proxy.Shutdown();
+                    }
+                    Assert.True(host.WaitForExit(20000), "the host did not exit on Shutdown");
                 }
                 finally
                 {

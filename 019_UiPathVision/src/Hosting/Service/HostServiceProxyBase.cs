@@ -27,7 +27,10 @@ namespace UiPath.Vision.Hosting.Service
             var binding = new NetTcpBinding(SecurityMode.None)
             {
                 ReceiveTimeout = ServiceConfig.CommunicationTimeout,
-                SendTimeout = ServiceConfig.CommunicationTimeout
+                SendTimeout = ServiceConfig.CommunicationTimeout,
+                MaxBufferSize = Int32.MaxValue,
+                MaxReceivedMessageSize = Int32.MaxValue,
+                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
             };
 
             var address = new EndpointAddress(EndpointName);
