@@ -16,11 +16,10 @@ namespace UiPath.NeuralNet
         private readonly bool _keepAspectRatio;
 
         /// <summary>
-        /// Labels come out in the dictionary's enumeration order, not sorted by their integer keys.
+        /// Labels in the order of their integer keys, the network's output indexes.
         /// </summary>
-        public string[] Labels => _labels.Values.Select((item, index) => new {item, index})
-            .OrderBy(item => item.index)
-            .Select(item => item.item).ToArray();
+        public string[] Labels => _labels.OrderBy(item => item.Key)
+            .Select(item => item.Value).ToArray();
 
         public NeuralNetControlDetector(string modelFilePath, NeuralNetModelType modelType, NeuralNetMetaInfo metaInfo)
         {

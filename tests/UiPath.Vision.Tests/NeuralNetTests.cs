@@ -60,7 +60,7 @@ namespace UiPath.Vision.Tests
                 Directory.CreateDirectory(folder);
                 var model = Path.Combine(folder, "model.dnn");
                 File.WriteAllLines(model, new[] { "3 32 32", "3" });
-                var meta = new NeuralNetMetaInfo { Labels = new Dictionary<int, string> { { 0, "button" }, { 1, "text" }, { 2, NeuralNetMetaInfo.NegativeClassName } } };
+                var meta = new NeuralNetMetaInfo { Labels = new Dictionary<int, string> { { 2, NeuralNetMetaInfo.NegativeClassName }, { 0, "button" }, { 1, "text" } } };
                 try
                 {
                     var detector = new NeuralNetControlDetector(model, NeuralNetModelType.CntkConvNet, meta);
