@@ -88,11 +88,11 @@ namespace UiPath.SelectorEditor.Models
 
         public void UpdateTargetAndAnchor(UiElement target, UiElement anchor)
         {
-            // Without an anchor the selector is set from the target, then still rebuilt from the
-            // tag hierarchy below, which overwrites it.
+            // Without an anchor the selector is the target's own, as in the text editor.
             if (anchor == null)
             {
                 UpdateSelector(target?.Selector);
+                return;
             }
 
             // Uses the service locator's factory, not the one given to the constructor.
