@@ -271,7 +271,7 @@ namespace UiPath.Vision.OCR.Preprocess
                     // later set bit closes it.
                     if ((i - previousSet - 1) >= 80)
                     {
-                        for (int n = previousSet + 1; n < i; ++n)
+                        for (int n = previousSet + 1; n <= i; ++n)
                         {
                             bits.SetBit(offset + n);
                         }
