@@ -57,6 +57,7 @@ namespace UiPath.WebApi.Tests
 
             var (_, csv) = await _server.GetAsync("odata/AuditLogs/UiPath.Server.Configuration.OData.Reports()", token);
             Assert.Contains(name, (string)csv);
+            Assert.DoesNotContain("System.Collections", (string)csv);
         }
 
         [Fact]

@@ -69,6 +69,38 @@ namespace UiPath.WebApi.Tests
             Assert.InRange((DateTime)created["Timestamp"] - (DateTime)created["CreationTime"], TimeSpan.FromSeconds(-5), TimeSpan.FromSeconds(5));
         }
 
+        [Fact]
+        public async Task AQueuesReportHoldsItsItems()
+        {
+            var token = await _server.LogInAsync();
+            var name = "Reported" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var (_, queue) = await _server.PostAsync("odata/QueueDefinitions", new { Name = name, MaxNumberOfRetries = 1 }, token);
+            await _server.PostAsync("odata/Queues/UiPathODataSvc.AddQueueItem", new { itemData = new { Name = name, Priority = "High", Reference = name } }, token);
+
+            var (_, csv) = await _server.GetAsync($"odata/QueueDefinitions({queue["Id"]})/UiPathODataSvc.Reports()", token);
+            Assert.Contains("," + name + ",", (string)csv);
+        }
+
+        [Fact]
+        public async Task AFailedItemsRetryHasARowVersionAndItsCreatedEvent()
+        {
+            var token = await _server.LogInAsync();
+            var name = "Retried" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await _server.PostAsync("odata/QueueDefinitions", new { Name = name, MaxNumberOfRetries = 1, AcceptAutomaticallyRetry = true }, token);
+            var (_, item) = await _server.PostAsync("odata/Queues/UiPathODataSvc.AddQueueItem", new { itemData = new { Name = name, Priority = "High" } }, token);
+            // A robot takes an item through SQL Server's next-item query: here the item is put in progress.
+            _server.QueryData("uipath.db", "UPDATE QueueItems SET Status = 1, StartProcessing = datetime('now') WHERE Id = @p", (long)item["Id"]);
+            var (status, body) = await _server.PostAsync($"odata/Queues({item["Id"]})/UiPathODataSvc.SetTransactionResult",
+                new { transactionResult = new { IsSuccessful = false, ProcessingException = new { Reason = "timeout", Type = "ApplicationException" } } }, token);
+            Assert.True(status == HttpStatusCode.OK, body.ToString());
+
+            var (_, retries) = await _server.GetAsync($"odata/QueueItems?$filter=AncestorId eq {item["Id"]}", token);
+            var retry = retries["value"].Single();
+            Assert.False(string.IsNullOrEmpty((string)retry["RowVersion"]));
+            var (_, events) = await _server.GetAsync($"odata/QueueItemEvents?$filter=QueueItemId eq {retry["Id"]}", token);
+            Assert.Equal("Created", (string)events["value"].Single()["Action"]);
+        }
+
         [Theory]
         [InlineData("odata/Robots")]
         [InlineData("odata/Processes")]

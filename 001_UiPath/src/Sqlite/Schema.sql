@@ -373,6 +373,9 @@ CREATE TABLE [QueueItems] (
     [CreatorUserId] integer
 );
 CREATE INDEX [IX_QueueDefinitionId_QueueItems] ON [QueueItems] ([QueueDefinitionId]);
+-- SQL Server gives every row its row version; an item inserted without one (a retry) gets one here.
+CREATE TRIGGER [TR_QueueItems_RowVersion] AFTER INSERT ON [QueueItems] WHEN NEW.[RowVersion] IS NULL
+BEGIN UPDATE [QueueItems] SET [RowVersion] = randomblob(16) WHERE [Id] = NEW.[Id]; END;
 CREATE INDEX [IX_ReviewerUserId_QueueItems] ON [QueueItems] ([ReviewerUserId]);
 CREATE INDEX [IX_RobotId_QueueItems] ON [QueueItems] ([RobotId]);
 CREATE TABLE [QueueProcessingRecords] (

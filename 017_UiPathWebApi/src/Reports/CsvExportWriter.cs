@@ -12,13 +12,15 @@ namespace UiPath.Application.Reports
 {
     /// <summary>
     /// Writes DTOs as CSV (UTF-8): a header row of the public property names, then one row per DTO;
-    /// a column mapped with For takes its value from the given function.
+    /// a column mapped with For takes its value from the given function. Collections (an audit
+    /// entry's entities) are no column.
     /// </summary>
     public class CsvExportWriter<TDto> : IExportWriter<TDto>
         where TDto : EntityDto<long>
     {
         private readonly PropertyInfo[] _properties = typeof(TDto).GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.GetIndexParameters().Length == 0).ToArray();
+            .Where(p => p.GetIndexParameters().Length == 0
+                        && (p.PropertyType == typeof(string) || !typeof(System.Collections.IEnumerable).IsAssignableFrom(p.PropertyType))).ToArray();
         private readonly Dictionary<string, Func<TDto, object>> _mappings = new Dictionary<string, Func<TDto, object>>();
         private StreamWriter _writer;
 

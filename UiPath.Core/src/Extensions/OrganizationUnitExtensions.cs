@@ -23,14 +23,20 @@ namespace UiPath.Core.Extensions
         }
 
         /// <summary>
-        /// Null when the filter is off or has no value.
+        /// Null when the filter is off; a unit of work begun without a value (one of its own, or
+        /// the work after the action's, as an export) has the request's unit.
         /// </summary>
         public static long? GetOrganizationUnitId(this IActiveUnitOfWork unitOfWork)
         {
             var filter = unitOfWork.Filters.FirstOrDefault(f => f.FilterName == FilterName);
-            if (filter == null || !filter.IsEnabled || !filter.FilterParameters.TryGetValue(ParameterName, out var value))
+            if (filter == null || !filter.IsEnabled)
             {
                 return null;
+            }
+
+            if (!filter.FilterParameters.TryGetValue(ParameterName, out var value))
+            {
+                return HttpContext.Current?.Items[RequestItemKey] as long?;
             }
 
             return value == null ? (long?)null : Convert.ToInt64(value);

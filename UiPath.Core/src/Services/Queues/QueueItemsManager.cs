@@ -95,11 +95,13 @@ namespace UiPath.Core.Services.Queues
         }
 
         /// <summary>
-        /// Adds a new item that retries the given one.
+        /// Adds a new item that retries the given one, with its event.
         /// </summary>
-        public Task<UiQueueItem> ResubmitItem(UiQueueItem item, long? jobId)
+        public async Task<UiQueueItem> ResubmitItem(UiQueueItem item, long? jobId)
         {
-            return _queueItemsRepository.ResubmitItem(item, jobId);
+            var retry = await _queueItemsRepository.ResubmitItem(item, jobId);
+            await AddEventAsync(retry, "Created");
+            return retry;
         }
 
         public Task<IQueryable<UiQueueItem>> GetAncestorsAsync(long queueItemId)
