@@ -116,6 +116,33 @@ namespace UiPath.Robot.Tests
         }
 
         /// <summary>
+        /// A job from a .xaml with JSON input reaches the robot service, and ends at its licence check.
+        /// </summary>
+        [Fact]
+        public void JobWithJsonInput_ReachesTheServiceLicenceCheck()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, $"net.tcp://127.0.0.1:{port}/");
+            var service = new UiPath.Service.RobotService();
+            service.Start();
+            try
+            {
+                var (exitCode, output) = Run("-file", Path.Combine(Path.GetTempPath(), "Main.xaml"), "-input", "{\"in_Name\": \"robot\"}");
+
+                Assert.Equal(1, exitCode);
+                Assert.StartsWith("Error: The robot license does not grant the ReceivesBackground permission.", output);
+            }
+            finally
+            {
+                service.Stop();
+                Environment.SetEnvironmentVariable(ServiceFactory.ServiceUrlSetting, null);
+            }
+        }
+
+        /// <summary>
         /// The address answers but is no robot service: the client starts the local service (which
         /// cannot listen there), retries, and reports that the service cannot be reached.
         /// </summary>

@@ -84,7 +84,7 @@ namespace Topshelf.HostConfigurators
         }
 
         /// <summary>
-        /// Splits on white space; double quotes group and are removed.
+        /// Splits on white space; double quotes group and are removed, an escaped one (\") is kept.
         /// </summary>
         private static List<string> Tokenize(string commandLine)
         {
@@ -93,7 +93,8 @@ namespace Topshelf.HostConfigurators
             bool quoted = false, any = false;
             foreach (var c in commandLine)
             {
-                if (c == '"') { quoted = !quoted; any = true; }
+                if (c == '"' && current.Length > 0 && current[current.Length - 1] == '\\') current[current.Length - 1] = c;
+                else if (c == '"') { quoted = !quoted; any = true; }
                 else if (char.IsWhiteSpace(c) && !quoted)
                 {
                     if (any) tokens.Add(current.ToString());
