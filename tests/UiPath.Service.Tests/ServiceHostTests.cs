@@ -51,6 +51,9 @@ namespace UiPath.Service.Tests
             Service = new RobotService(new RobotSettings(SettingsPath), Licenses, null);
             Service.Start();
             Proxy = ServiceFactory.Instance.GetDuplexProxy();
+            // Mono's duplex channel connects when created, and the service accepts no other
+            // connection (the tests' plain channels) until that one has sent its first call.
+            Proxy.IsAlive();
         }
 
         /// <summary>
