@@ -55,6 +55,8 @@ namespace UiPath.Application.Tests
         public async Task PackagesAreListedAndDeployedToTheEnvironmentsRobots()
         {
             var (robot, release, package) = await Deploy("Deploy");
+            var found = await _fixture.Call(() => Task.FromResult(_fixture.Resolve<IReleasesService>().FindAll("Deploy", null, true, 0, 10)));
+            Assert.Equal(release.Id, found.Data.Single().Id);
 
             var processes = _fixture.Resolve<IProcessesService>().FindFiltered(package, null, true, 0, 10);
             Assert.Equal("1.0.1", processes.Data.Single().Version);

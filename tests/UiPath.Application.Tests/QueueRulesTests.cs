@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using UiPath.Application.Dto.Queues;
 using UiPath.Application.Interfaces;
 using UiPath.Core.Exceptions;
+using UiPath.Core.Model.Queues;
+using UiPath.Core.Services.Queues;
 using Xunit;
 
 namespace UiPath.Application.Tests
@@ -29,6 +31,26 @@ namespace UiPath.Application.Tests
             var events = await _fixture.Call(() => _fixture.Resolve<IQueueItemEventsService>().FindRecursiveAsync(item.Id, new AllQuery<QueueItemEventDto, long>(), CancellationToken.None));
             Assert.Equal("New Deleted", string.Join(" ", events.Data.OrderBy(e => e.Id).Select(e => e.Status)));
             Assert.All(events.Data, e => Assert.Equal(_fixture.AdminUserId, e.UserId));
+        }
+
+        [Fact]
+        public async Task AllQueuesStatisticsAddUpEachQueuesRemainingItems()
+        {
+            var time = Abp.Timing.Clock.Now.AddMinutes(-10);
+            foreach (var (name, remaining) in new[] { ("StatsA", 3), ("StatsB", 4) })
+            {
+                var queue = await _fixture.Call(() => _fixture.Resolve<IQueueDefinitionsService>().CreateAsync(new QueueDefinitionDto { Name = name }));
+                await _fixture.Call(() => _fixture.Resolve<QueueProcessingRecordsManager>().CreateAsync(new UiQueueProcessingRecord
+                {
+                    QueueDefinitionId = queue.Id, ProcessingTime = time, ReportType = ReportingUnit.Hour, NumberOfRemainingTransactions = remaining,
+                    NumberOfSuccessfulTransactions = 1, TenantId = _fixture.TenantId, OrganizationUnitId = _fixture.OrganizationUnitId
+                }));
+            }
+
+            var stats = await _fixture.Call(() => Task.FromResult(_fixture.Resolve<IQueueProcessingDataService>().GetLastHourStats().ToList()));
+            var all = stats.Single(s => s.ProcessingTime == time);
+            Assert.Equal(7, all.NumberOfRemainingTransactions);
+            Assert.Equal(2, all.NumberOfSuccessfulTransactions);
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace UiPath.Application.Services
                         var businessExceptionMean = totalBusinessException == 0 ? 0 : g.Sum(qpr => qpr.NumberOfBusinessExceptions / (decimal)totalBusinessException * qpr.BusinessExceptionsProcessingTime);
                         return new QueueProcessingRecordDto
                         {
-                            NumberOfRemainingTransactions = totalSuccessful,
+                            NumberOfRemainingTransactions = g.Sum(qpr => qpr.NumberOfRemainingTransactions),
                             ApplicationExceptionsProcessingTime = Convert.ToInt32(applicationExceptionMean),
                             BusinessExceptionsProcessingTime = Convert.ToInt32(businessExceptionMean),
                             SuccessfulTransactionsProcessingTime = Convert.ToInt32(successfulMean),

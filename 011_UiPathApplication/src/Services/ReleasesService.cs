@@ -127,12 +127,11 @@ namespace UiPath.Application.Services
             {
                 return query;
             }
+            filter = filter.ToLower();
             // The environment name is searched only when environments are loaded; a null expand
             // list also takes this branch.
             if (expandItems == null || expandItems.Contains("Environment"))
             {
-                // The filter is not lowercased here, so it matches only when the caller already
-                // passed it in lower case.
                 query = query.Where(rel => rel.Name.ToLower().Contains(filter) ||
                                            rel.Description.ToLower().Contains(filter) ||
                                            rel.Environment.Name.ToLower().Contains(filter) ||
