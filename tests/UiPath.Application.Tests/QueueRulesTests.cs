@@ -34,7 +34,7 @@ namespace UiPath.Application.Tests
         }
 
         [Fact]
-        public async Task AllQueuesStatisticsAddUpEachQueuesRemainingItems()
+        public async Task AllQueuesStatisticsAddUpEachQueuesRemainingAndInProgressItems()
         {
             var time = Abp.Timing.Clock.Now.AddMinutes(-10);
             foreach (var (name, remaining) in new[] { ("StatsA", 3), ("StatsB", 4) })
@@ -43,13 +43,14 @@ namespace UiPath.Application.Tests
                 await _fixture.Call(() => _fixture.Resolve<QueueProcessingRecordsManager>().CreateAsync(new UiQueueProcessingRecord
                 {
                     QueueDefinitionId = queue.Id, ProcessingTime = time, ReportType = ReportingUnit.Hour, NumberOfRemainingTransactions = remaining,
-                    NumberOfSuccessfulTransactions = 1, TenantId = _fixture.TenantId, OrganizationUnitId = _fixture.OrganizationUnitId
+                    NumberOfInProgressTransactions = 1, NumberOfSuccessfulTransactions = 1, TenantId = _fixture.TenantId, OrganizationUnitId = _fixture.OrganizationUnitId
                 }));
             }
 
             var stats = await _fixture.Call(() => Task.FromResult(_fixture.Resolve<IQueueProcessingDataService>().GetLastHourStats().ToList()));
             var all = stats.Single(s => s.ProcessingTime == time);
             Assert.Equal(7, all.NumberOfRemainingTransactions);
+            Assert.Equal(2, all.NumberOfInProgressTransactions);
             Assert.Equal(2, all.NumberOfSuccessfulTransactions);
         }
 

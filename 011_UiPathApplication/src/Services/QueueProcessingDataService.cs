@@ -96,6 +96,7 @@ namespace UiPath.Application.Services
                         return new QueueProcessingRecordDto
                         {
                             NumberOfRemainingTransactions = g.Sum(qpr => qpr.NumberOfRemainingTransactions),
+                            NumberOfInProgressTransactions = g.Sum(qpr => qpr.NumberOfInProgressTransactions),
                             ApplicationExceptionsProcessingTime = Convert.ToInt32(applicationExceptionMean),
                             BusinessExceptionsProcessingTime = Convert.ToInt32(businessExceptionMean),
                             SuccessfulTransactionsProcessingTime = Convert.ToInt32(successfulMean),
