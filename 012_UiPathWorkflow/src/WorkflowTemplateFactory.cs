@@ -139,7 +139,7 @@ namespace UiPath.Workflow
 
         /// <summary>
         /// Turns a name or path into an identifier, for example "1my-flow.v2.xaml" becomes
-        /// "_my_flow_v2" and "--.xaml" becomes "UiWorkflow".
+        /// "_1my_flow_v2" and "--.xaml" becomes "UiWorkflow".
         /// </summary>
         private static string GetWorkflowDisplayName(string workflowName)
         {
@@ -152,9 +152,7 @@ namespace UiPath.Workflow
 
             if (charArrWorkflowName.Length > 0 && Char.IsDigit(charArrWorkflowName[0]))
             {
-                // The leading digit is overwritten rather than prefixed, so the length of the name
-                // stays the same.
-                charArrWorkflowName[0] = '_';
+                charArrWorkflowName = ("_" + new string(charArrWorkflowName)).ToCharArray();
             }
 
             string processedWorkflowName = new string(charArrWorkflowName);
