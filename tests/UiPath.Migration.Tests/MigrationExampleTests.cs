@@ -68,6 +68,21 @@ namespace UiPath.Migration.Tests
 		}
 
 		[Fact]
+		public void EncryptionKeyIsKeptWhenTheSecureSectionIsAlreadyDeclared()
+		{
+			var doc = new XmlDocument();
+			doc.Load(WebConfig);
+			var section = doc.CreateElement("section");
+			section.SetAttribute("name", "secureAppSettings");
+			doc.SelectSingleNode("/configuration/configSections").AppendChild(section);
+			doc.Save(WebConfig);
+
+			Assert.Equal(0, Run());
+
+			Assert.Equal("SAMPLE-ENCRYPTION-KEY", Read("//add[@key='EncryptionKey']/@value"));
+		}
+
+		[Fact]
 		public void SecondRunAppliesNothing()
 		{
 			Assert.Equal(0, Run());

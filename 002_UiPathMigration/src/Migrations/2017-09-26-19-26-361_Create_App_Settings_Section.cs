@@ -26,18 +26,17 @@ namespace UiPath.Migration.Migrations
             XmlNode configSections = configurationNode?.SelectSingleNode("configSections");
             XmlNode oldGlobalAppSettings = configurationNode?.SelectSingleNode("appSettings");
             XmlNode encryptionKey = oldGlobalAppSettings?.SelectSingleNode("add[@key='EncryptionKey']");
-            // The key is detached from appSettings before the early return, so it is removed even
-            // when the section already exists and the key is not re-added.
-            encryptionKey?.ParentNode?.RemoveChild(encryptionKey);
 
             XmlNode sectionzAlreadyPresentOfAppSettings = configSections?.SelectSingleNode("section[@name='secureAppSettings']");
             // If the section is already declared, no second declaration or element is created, so
-            // running again does not duplicate it.
+            // running again does not duplicate it; the key then stays in appSettings.
             if (sectionzAlreadyPresentOfAppSettings != null)
             {
                 webConfigDoc.Save(environmentParameters.Website.WebConfigPath);
                 return;
             }
+
+            encryptionKey?.ParentNode?.RemoveChild(encryptionKey);
 
             XmlElement section = webConfigDoc.CreateElement("section");
             section.SetAttribute("name", "secureAppSettings");
