@@ -43,6 +43,9 @@ namespace UiPath.Project
                 case SvnStatus.Replaced:
                 case SvnStatus.Modified:
                     return Status.Modified;
+                // An unchanged versioned item is checked in.
+                case SvnStatus.Normal:
+                    return Status.CheckedIn;
                 // Unversioned, ignored and external items carry no pending change.
                 case SvnStatus.NotVersioned:
                 case SvnStatus.Ignored:

@@ -50,6 +50,7 @@ namespace UiPath.Project.Tests
         {
             Status Of(SharpSvn.SvnStatus status) => new SVNChange("a", status).Status;
 
+            Assert.Equal(Status.CheckedIn, Of(SharpSvn.SvnStatus.Normal));
             Assert.Equal(Status.Deleted, Of(SharpSvn.SvnStatus.Missing));
             Assert.Equal(Status.Conflicted, Of(SharpSvn.SvnStatus.Merged));
             Assert.Equal(Status.Modified, Of(SharpSvn.SvnStatus.Replaced));
