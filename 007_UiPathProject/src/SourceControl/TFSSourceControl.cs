@@ -671,9 +671,6 @@ namespace UiPath.Project.SourceControl
                 if (WorkspaceItems == null)
                     return false;
 
-                // Paths are compared with IsPathEqual here, but GetItemStatus compares them with
-                // plain string equality, so a path that differs only in form is found here and
-                // still gives no status there.
                 return WorkspaceItems.Any(item => path.IsPathEqual(item.LocalItem));
             }
             catch (Exception ex)
@@ -693,7 +690,7 @@ namespace UiPath.Project.SourceControl
                 if (!ContainsItem(path) || WorkspaceItems == null)
                     return Status.None;
 
-                var item = WorkspaceItems.FirstOrDefault(i => i.LocalItem == path);
+                var item = WorkspaceItems.FirstOrDefault(i => path.IsPathEqual(i.LocalItem));
 
                 if (item != null)
                     return item.GetStatus();
