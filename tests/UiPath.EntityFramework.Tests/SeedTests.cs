@@ -51,5 +51,26 @@ namespace UiPath.EntityFramework.Tests
                 uow.Complete();
             }
         }
+
+        [Fact]
+        public void DefaultRolesRunAgainAddOnlyMissingPermissions()
+        {
+            using (var uow = _fixture.Begin())
+            using (_fixture.CurrentUnitOfWork.DisableFilter(AbpDataFilters.MayHaveTenant, AbpDataFilters.MustHaveTenant))
+            {
+                var context = _fixture.Context;
+                var adminRole = context.Roles.Single(r => r.TenantId == _fixture.TenantId && r.Name == "Administrator");
+                int Count(string name) => context.Permissions.OfType<RolePermissionSetting>().Count(p => p.RoleId == adminRole.Id && p.Name == name);
+                context.Permissions.Remove(context.Permissions.OfType<RolePermissionSetting>().Single(p => p.RoleId == adminRole.Id && p.Name == "Assets"));
+                context.SaveChanges();
+
+                new UiPath.Migrations.SeedData.RolesCreator(context, _fixture.TenantId).CreateDefaultRoles();
+                context.SaveChanges();
+
+                Assert.Equal(1, Count("Assets"));
+                Assert.Equal(1, Count("Assets.View"));
+                uow.Complete();
+            }
+        }
     }
 }

@@ -67,7 +67,7 @@ namespace UiPath.Migrations.SeedData
                     {
                         // Existing rows are never updated, so a changed default only reaches new
                         // databases or rows that are missing.
-                        if (PermissionExists(permissionName, roleId))
+                        if (PermissionExists(string.Format("{0}.{1}", groupName, permissionName), roleId))
                             continue;
 
                         // set granted if this permission type is granted and a property inside groupPermissions
