@@ -54,6 +54,20 @@ namespace UiPath.WebApi.Tests
         }
 
         [Fact]
+        public async Task AScheduleWithAStopTimeButNoStopActionIsRefusedWith400()
+        {
+            var token = await _server.LogInAsync();
+            var id = "Stopped" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await UploadPackageAsync(id, token);
+            var (_, environment) = await _server.PostAsync("odata/Environments", new { Name = id, Type = "Prod" }, token);
+            var (_, release) = await _server.PostAsync("odata/Releases", new { Name = id, ProcessKey = id, ProcessVersion = "1.0.0", EnvironmentId = (long)environment["Id"] }, token);
+            var (status, body) = await _server.PostAsync("odata/ProcessSchedules", new { Name = id, ReleaseId = (long)release["Id"], StartProcessCron = "0 0/1 * * * ?",
+                StartProcessCronDetails = "{}", StartStrategy = 0, TimeZoneId = "UTC", StopProcessExpression = "3600" }, token);
+            Assert.True(status == HttpStatusCode.BadRequest, body.ToString());
+            Assert.Equal("The stop action cannot be empty.", (string)body["message"]);
+        }
+
+        [Fact]
         public async Task AJobListedWithItsReleaseShowsTheReleasesVersion()
         {
             var token = await _server.LogInAsync();

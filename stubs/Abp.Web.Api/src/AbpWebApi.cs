@@ -81,6 +81,7 @@ namespace Abp.WebApi
             httpConfiguration.Services.Replace(typeof(IHttpControllerActivator), new AbpApiControllerActivator(IocManager));
             httpConfiguration.Filters.Add(IocManager.Resolve<AbpApiAuthorizeFilter>());
             httpConfiguration.Filters.Add(IocManager.Resolve<AbpApiExceptionFilterAttribute>());
+            httpConfiguration.Filters.Add(IocManager.Resolve<Validation.AbpApiValidationFilter>());
             httpConfiguration.Filters.Add(IocManager.Resolve<Uow.AbpApiUowFilter>());
         }
     }
