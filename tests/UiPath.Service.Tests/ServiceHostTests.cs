@@ -166,6 +166,47 @@ namespace UiPath.Service.Tests
             Assert.Equal("robot", (string)result["Output"]["in_Name"]);
         }
 
+        private class LogCallback : UiPath.Service.Core.IRemoteCallback
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<string> Logs = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            public string ClientFriendlyName => "test";
+            public void OnJobStatusUpdate(Guid jobKey, Guid releaseKey, bool topLevel, JobStatus jobStatus) { }
+            public bool OnTrackReceived(Guid jobKey, string trackRecord) => false;
+            public void OnLog(Guid jobKey, Guid robotKey, string logMessage) => Logs.Enqueue(logMessage);
+            public void OnPackagesUpdated() { }
+        }
+
+        /// <summary>
+        /// What the executor logs reaches the job's clients (and through them the server, whose log
+        /// service reads each entry's "message") as log records.
+        /// </summary>
+        [Fact]
+        public void A_job_logs_reach_its_clients_as_log_records()
+        {
+            _host.Licenses.Behind = true;
+            var callback = new LogCallback();
+            var probe = new Probe(new Dictionary<Type, Func<UiPath.Service.Core.IMessage, Task>>
+            {
+                { typeof(Messages.Execution.PrepareJobForExecutionMsg), m => { ((Messages.Execution.PrepareJobForExecutionMsg)m).AddCallback(callback); return Task.FromResult(0); } }
+            });
+            _host.Service.Dispatcher.RegisterHandler(probe);
+            try
+            {
+                var service = Plain();
+                var id = service.StartJob(JsonParser.SerializeObjectToStream(SampleJob()));
+                WaitFor(service, id, ExecutionStatus.Stopped);
+                var deadline = DateTime.Now + Timeout;
+                while (callback.Logs.Count < 2 && DateTime.Now < deadline)
+                    Thread.Sleep(50);
+                Assert.Equal(2, callback.Logs.Count);
+                Assert.Equal("Sample execution started", (string)Newtonsoft.Json.Linq.JObject.Parse(callback.Logs.First())["message"]);
+            }
+            finally
+            {
+                _host.Service.Dispatcher.RemoveHandler(probe);
+            }
+        }
+
         /// <summary>
         /// A debug job waits at its first tracking record, so it can be listed, queried and
         /// cancelled while it runs.

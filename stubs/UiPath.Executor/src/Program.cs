@@ -1,8 +1,8 @@
 // Stands in for the robot's workflow executor, a separate program that runs a job's workflow with
 // Windows Workflow Foundation (not in the repository, and WF4 is absent from Mono). Started by the
 // service with the executor id on its command line, it connects back through ExecutorService,
-// reads its job, reports one tracking record (where a debug job waits to be resumed or stopped)
-// and the job's completion. It cannot run the
+// reads its job, logs its start and end (as log records), reports one tracking record (where a
+// debug job waits to be resumed or stopped) and the job's completion. It cannot run the
 // workflow: a job whose workflow file (or installed package folder) is missing faults, any other completes and hands its input
 // arguments back as its output.
 using System;
@@ -12,6 +12,7 @@ using System.IO;
 using System.ServiceModel;
 using System.Threading;
 using UiPath.Models;
+using UiPath.Models.Logging;
 using UiPath.Shared;
 
 namespace UiPath.Executor
@@ -33,6 +34,12 @@ namespace UiPath.Executor
 
     internal static class Program
     {
+        /// <summary>
+        /// A log line as the executor's trace listener writes it: the JSON record its clients and the
+        /// server read.
+        /// </summary>
+        private static string Record(string text) => new JsonLogFormatter().Format(new JsonLogProcessor().ProcessLog(text, TraceEventType.Information, null));
+
         private static int Main(string[] args)
         {
             if (args.Length == 0 || !Guid.TryParse(args[0], out var executorId))
@@ -55,7 +62,7 @@ namespace UiPath.Executor
                 }
 
                 var file = job.WorkflowFile?.FullPath ?? job.WorkflowFile?.Directory;
-                service.OnLogMessage(executorId, $"{job.ProjectName ?? Path.GetFileNameWithoutExtension(file)} execution started");
+                service.OnLogMessage(executorId, Record($"{job.ProjectName ?? Path.GetFileNameWithoutExtension(file)} execution started"));
                 var result = new InvokeCompletedArgs { Token = executorId, WorkflowFile = file, ProcessName = job.ProjectName };
                 if (file != null && !File.Exists(file) && !Directory.Exists(file))
                 {
@@ -82,7 +89,7 @@ namespace UiPath.Executor
                     result.Output = result.State == ActivityInstanceState.Closed ? job.InputArguments : null;
                 }
 
-                service.OnLogMessage(executorId, $"{job.ProjectName ?? Path.GetFileNameWithoutExtension(file)} execution ended: {result.State}");
+                service.OnLogMessage(executorId, Record($"{job.ProjectName ?? Path.GetFileNameWithoutExtension(file)} execution ended: {result.State}"));
                 service.JobCompleted(JsonParser.SerializeObject(result));
                 // Closing a duplex session waits for the service on Mono; the process ends anyway.
                 ((ICommunicationObject)service).Abort();
