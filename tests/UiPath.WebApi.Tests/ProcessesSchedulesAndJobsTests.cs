@@ -54,6 +54,24 @@ namespace UiPath.WebApi.Tests
         }
 
         [Fact]
+        public async Task EnablingAScheduleWhosePackageIsGoneSkipsItAndAnswersFalse()
+        {
+            var token = await _server.LogInAsync();
+            var id = "Gone" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await UploadPackageAsync(id, token);
+            var (_, environment) = await _server.PostAsync("odata/Environments", new { Name = id, Type = "Prod" }, token);
+            var (_, release) = await _server.PostAsync("odata/Releases", new { Name = id, ProcessKey = id, ProcessVersion = "1.0.0", EnvironmentId = (long)environment["Id"] }, token);
+            var (_, schedule) = await _server.PostAsync("odata/ProcessSchedules",
+                new { Name = id, ReleaseId = (long)release["Id"], StartProcessCron = "0 0/1 * * * ?", StartProcessCronDetails = "{}", StartStrategy = 0, TimeZoneId = "UTC" }, token);
+            File.Delete(Path.Combine(_server.Data, "NuGetPackages", id + ".1.0.0.nupkg"));
+
+            var (status, result) = await _server.PostAsync("odata/ProcessSchedules/UiPath.Server.Configuration.OData.SetEnabled",
+                new { scheduleIds = new[] { (long)schedule["Id"] }, enabled = true }, token);
+            Assert.True(status == HttpStatusCode.OK, result.ToString());
+            Assert.False((bool)result["value"]);
+        }
+
+        [Fact]
         public async Task AJobListedWithItsReleaseShowsTheReleasesVersion()
         {
             var token = await _server.LogInAsync();

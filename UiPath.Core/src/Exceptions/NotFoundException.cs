@@ -1,5 +1,5 @@
 using System;
-using Abp;
+using Abp.UI;
 
 namespace UiPath.Core.Exceptions
 {
@@ -7,7 +7,7 @@ namespace UiPath.Core.Exceptions
     /// No entity of the type has the id that was asked for.
     /// </summary>
     [Serializable]
-    public class NotFoundException : AbpException
+    public class NotFoundException : UserFriendlyException
     {
         public Type EntityType { get; }
 
