@@ -54,10 +54,10 @@ namespace UiPath.WebApi.Tests
         }
 
         [Fact]
-        public async Task AScheduleWithAStopTimeButNoStopActionIsRefusedWith400()
+        public async Task ASchedulesStopTimeNeedsAStopActionAndEnablingSkipsOneWhosePackageIsGone()
         {
             var token = await _server.LogInAsync();
-            var id = "Stopped" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var id = "Gone" + Guid.NewGuid().ToString("N").Substring(0, 6);
             await UploadPackageAsync(id, token);
             var (_, environment) = await _server.PostAsync("odata/Environments", new { Name = id, Type = "Prod" }, token);
             var (_, release) = await _server.PostAsync("odata/Releases", new { Name = id, ProcessKey = id, ProcessVersion = "1.0.0", EnvironmentId = (long)environment["Id"] }, token);
@@ -65,6 +65,15 @@ namespace UiPath.WebApi.Tests
                 StartProcessCronDetails = "{}", StartStrategy = 0, TimeZoneId = "UTC", StopProcessExpression = "3600" }, token);
             Assert.True(status == HttpStatusCode.BadRequest, body.ToString());
             Assert.Equal("The stop action cannot be empty.", (string)body["message"]);
+
+            var (_, schedule) = await _server.PostAsync("odata/ProcessSchedules",
+                new { Name = id, ReleaseId = (long)release["Id"], StartProcessCron = "0 0/1 * * * ?", StartProcessCronDetails = "{}", StartStrategy = 0, TimeZoneId = "UTC" }, token);
+            File.Delete(Path.Combine(_server.Data, "NuGetPackages", id + ".1.0.0.nupkg"));
+
+            var (status2, result) = await _server.PostAsync("odata/ProcessSchedules/UiPath.Server.Configuration.OData.SetEnabled",
+                new { scheduleIds = new[] { (long)schedule["Id"] }, enabled = true }, token);
+            Assert.True(status2 == HttpStatusCode.OK, result.ToString());
+            Assert.False((bool)result["value"]);
         }
 
         [Fact]
