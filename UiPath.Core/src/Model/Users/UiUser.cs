@@ -7,7 +7,8 @@ namespace UiPath.Core.Model.Users
 {
     public class UiUser : AbpUser<UiUser>
     {
-        public DateTime LastPasswordChangeDate { get; set; }
+        /// <summary>A new user's password is set as the user is made.</summary>
+        public DateTime LastPasswordChangeDate { get; set; } = Clock.Now;
 
         /// <summary>
         /// A person, or the account a robot works under.
