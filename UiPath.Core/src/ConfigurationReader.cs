@@ -19,7 +19,7 @@ namespace UiPath.Core
 
         public static bool IsOrganizationUnitEnabled => ReadBool("OrganizationUnit.Enabled", false);
 
-        public static bool AreHDRobotsEnabled => ReadBool("HDRobots.Enabled", false);
+        public static bool AreHDRobotsEnabled => ReadBool("Robots.HighDensity.Enabled", false);
 
         public static string HelpUrl => ReadKey("HelpUrl");
 
