@@ -17,10 +17,9 @@ namespace UiPath.Core.Extensions
         public const string ParameterName = "organizationUnitId";
         public const string RequestItemKey = "organizationUnitId";
 
-        public static long? GetOrganizationUnitId(this IAbpSession session)
-        {
-            return HttpContext.Current?.Items[RequestItemKey] as long?;
-        }
+        public static long? GetOrganizationUnitId(this IAbpSession session) => RequestOrganizationUnitId;
+
+        private static long? RequestOrganizationUnitId => HttpContext.Current?.Items[RequestItemKey] as long?;
 
         /// <summary>
         /// Null when the filter is off; a unit of work begun without a value (one of its own, or
@@ -36,7 +35,7 @@ namespace UiPath.Core.Extensions
 
             if (!filter.FilterParameters.TryGetValue(ParameterName, out var value))
             {
-                return HttpContext.Current?.Items[RequestItemKey] as long?;
+                return RequestOrganizationUnitId;
             }
 
             return value == null ? (long?)null : Convert.ToInt64(value);
