@@ -7,6 +7,10 @@ using Microsoft.TeamFoundation.VersionControl.Client;
 using UiPath.Project.SourceControl;
 using Xunit;
 
+// One test at a time: the test host crashed now and then with the source control tests beside the
+// project file system's watcher tests.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace UiPath.Project.Tests
 {
     /// <summary>
