@@ -39,7 +39,7 @@ namespace UiPath.Abp.Quartz.Tests
             try
             {
                 Assert.Equal("recurring", key);
-                Assert.Equal(1L, _fixture.Execute("SELECT COUNT(*) FROM QRTZ_JOB_DETAILS j JOIN QRTZ_TRIGGERS t ON t.JOB_NAME = j.JOB_NAME JOIN QRTZ_CRON_TRIGGERS c ON c.TRIGGER_NAME = t.TRIGGER_NAME WHERE j.JOB_NAME = 'recurring' AND j.IS_DURABLE = 1", true));
+                Assert.Equal(1L, _fixture.Execute("SELECT COUNT(*) FROM QRTZ_JOB_DETAILS j JOIN QRTZ_TRIGGERS t ON t.JOB_NAME = j.JOB_NAME JOIN QRTZ_CRON_TRIGGERS c ON c.TRIGGER_NAME = t.TRIGGER_NAME WHERE j.JOB_NAME = 'recurring' AND j.IS_DURABLE = 1", true, _fixture.QuartzConnectionString));
                 Assert.Equal(7L, RecordingJob.Next());
                 Assert.True(SchedulerFixture.Log.Has("Trigger of job recurring (every second) fired"));
             }

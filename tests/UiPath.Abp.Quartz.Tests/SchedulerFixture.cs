@@ -23,8 +23,8 @@ using Xunit;
 namespace UiPath.Abp.Quartz.Tests
 {
     /// <summary>
-    /// Boots the scheduler module with the data module as the server does: Quartz's ADO job store on
-    /// the same SQLite database, its tables made from the module's own create_database.sql.
+    /// Boots the scheduler module with the data module as the server does: Quartz's ADO job store in
+    /// a SQLite database of its own, its tables made from the module's own create_database.sql.
     /// </summary>
     public sealed class SchedulerFixture : IDisposable
     {
@@ -34,24 +34,27 @@ namespace UiPath.Abp.Quartz.Tests
 
         public string ConnectionString { get; }
 
+        public string QuartzConnectionString { get; }
+
         public SchedulerFixture()
         {
             var directory = Path.Combine(Path.GetTempPath(), "uipath-quartz-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
             AppDomain.CurrentDomain.SetData("DataDirectory", directory);
             ConnectionString = $"Data Source={directory}/uipath.db";
+            QuartzConnectionString = $"Data Source={directory}/quartz.db";
             var script = ResourceUtils.GetTextEmbeddedResource("UiPath.Abp.Quartz.Database.create_database.sql", typeof(UiPathAbpQuartzModule).Assembly);
             foreach (var batch in Regex.Split(script, "^GO", RegexOptions.Multiline).Where(b => b.Trim().Length > 0))
-                Execute(batch);
+                Execute(batch, false, QuartzConnectionString);
 
             Bootstrapper = AbpBootstrapper.Create<TestSchedulerModule>();
             Bootstrapper.Initialize();
             new UiPathDbContextFactory().InitializeDatabase();
         }
 
-        public object Execute(string sql, bool scalar = false)
+        public object Execute(string sql, bool scalar = false, string connectionString = null)
         {
-            using (var connection = new SQLiteConnection(ConnectionString))
+            using (var connection = new SQLiteConnection(connectionString ?? ConnectionString))
             using (var command = new SQLiteCommand(sql, connection))
             {
                 connection.Open();
