@@ -239,7 +239,7 @@ namespace UiPath.EntityFramework.Repositories
 	                    ,COUNT(AncestorId) AS NumberOfRetriedItems
 	
 	                    FROM QueueItems
-	                    WHERE QueueDefinitionId = QueueDefinitions.Id AND StartProcessing between GetDates.StartTime AND DATEADD(SECOND, -1, DATEADD({reportingUnit},1,GetDates.StartTime))
+	                    WHERE QueueDefinitionId = QueueDefinitions.Id AND StartProcessing >= GetDates.StartTime AND StartProcessing < DATEADD({reportingUnit},1,GetDates.StartTime)
                     ) r
                     WHERE QueueDefinitions.IsDeleted = 0
                     OPTION (MAXRECURSION 0);
