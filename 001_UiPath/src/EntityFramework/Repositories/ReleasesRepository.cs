@@ -73,7 +73,7 @@ namespace UiPath.EntityFramework.Repositories
             var removedChildren = new List<T>();
             foreach (var dbChild in dbCollection)
             {
-                if (!newCollection.Any(r => r.Id == dbChild.Id))
+                if (newCollection != null && !newCollection.Any(r => r.Id == dbChild.Id))
                 {
                     removedChildren.Add(dbChild);
                 }
