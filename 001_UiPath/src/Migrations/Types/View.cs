@@ -45,16 +45,14 @@ namespace UiPath.Migrations.Types
         public string Schema { get; private set; }
 
         /// <summary>
-        /// This throws if either side is null, because it reads Name from both sides without a
-        /// check.
+        /// Two views are equal when both are null or when their names match.
         /// </summary>
-        public static bool operator ==(View left, View right) => left.Name == right.Name;
+        public static bool operator ==(View left, View right) => ReferenceEquals(left, right) || (!ReferenceEquals(left, null) && !ReferenceEquals(right, null) && left.Name == right.Name);
         public static bool operator !=(View left, View right) => !(left == right);
         public override bool Equals(object obj)
         {
-            // Equality compares hash codes, so two different names with colliding hashes would
-            // count as equal.
-            return obj is View && this.GetHashCode() == (obj as View).GetHashCode();
+            // Equality compares names, matching operator ==.
+            return obj is View && this.Name == (obj as View).Name;
         }
         public override int GetHashCode() => Name.GetHashCode();
         public override string ToString() => Name;
