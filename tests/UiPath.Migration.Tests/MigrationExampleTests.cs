@@ -116,6 +116,14 @@ namespace UiPath.Migration.Tests
 		}
 
 		[Fact]
+		public void SetsParametersWithoutAParametersFile()
+		{
+			File.Delete(Path.Combine(_dir, "parameters.xml"));
+			Assert.Equal(0, Run("set", "{\"Redis\":{\"Server\":\"127.0.0.1\"}}"));
+			Assert.Equal("127.0.0.1", Read("//add[@key='LoadBalancer.Redis.Server']/@value"));
+		}
+
+		[Fact]
 		public void StepsInTheHistoryAreSkippedInEveryStageAndOnlyNewOnesRecorded()
 		{
 			Assert.Equal(0, Run());

@@ -157,7 +157,7 @@ namespace UiPath.Migration.Parameters
                 // A deployment parameter takes precedence over direct entries; when it is used,
                 // the app setting, connection string and XPath attributes of that property are not
                 // written.
-                if (parameterAttribute != null && !ignoreWDDefinitions)
+                if (parameterAttribute != null && !ignoreWDDefinitions && _wdParametersDocument != null)
                 {
                     // Only the first parameter name is written, although reading tries every name
                     // in order.
