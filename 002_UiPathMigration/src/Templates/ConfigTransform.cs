@@ -13,10 +13,10 @@ namespace UiPath.Migration.Templates {
         /// Create the template output
         /// </summary>
         public virtual string TransformText() {
-            // The leading line break comes before the XML declaration, which an XML parser rejects
-            // unless it is the first thing in the document; the emitted configuration element is
+            // The XML declaration is written first, as an XML parser requires it to be the first
+            // thing in the document; the emitted configuration element is
             // empty and declares only the xdt namespace for transforms.
-            this.Write("\r\n<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n\r\n<configuration xmlns:xdt=\"http://sche" +
+            this.Write("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n\r\n<configuration xmlns:xdt=\"http://sche" +
                     "mas.microsoft.com/XML-Document-Transform\">\r\n\r\n</configuration>\r\n");
             return this.GenerationEnvironment.ToString();
         }
