@@ -108,9 +108,9 @@ namespace UiPath.SelectorEditor
 
             // Builds a one-tag selector with the tag of this element's last selector part, or
             // "wnd" when there is no element. For example, attribute "name" and value "OK" under
-            // tag "wnd" give <wnd name='OK'/>. The value is inserted unescaped.
+            // tag "wnd" give <wnd name='OK'/>. Apostrophes in the value are written as &apos;.
             var parentNodeTagName = (Element == null) ? "wnd" : Element.Selector.GetTags().Last().TagName;
-            var query = "<" + parentNodeTagName + " " + attribute + "='" + attributeValue + "'/>";
+            var query = "<" + parentNodeTagName + " " + attribute + "='" + attributeValue.Replace("'", "&apos;") + "'/>";
             return new List<string> { query };
         }
 

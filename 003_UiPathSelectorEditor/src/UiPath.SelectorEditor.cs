@@ -698,9 +698,10 @@ namespace UiPath.SelectorEditor
 
             // Non-selector, non-app filters also try html tags, both without an app and scoped to
             // chrome.exe and firefox.exe.
-            result.Add("<html " + attribute + "='" + attributeValue + "'/>");
-            result.Add("<html " + attribute + "='" + attributeValue + "' app='chrome.exe'/>");
-            result.Add("<html " + attribute + "='" + attributeValue + "' app='firefox.exe'/>");
+            var escapedValue = attributeValue.Replace("'", "&apos;");
+            result.Add("<html " + attribute + "='" + escapedValue + "'/>");
+            result.Add("<html " + attribute + "='" + escapedValue + "' app='chrome.exe'/>");
+            result.Add("<html " + attribute + "='" + escapedValue + "' app='firefox.exe'/>");
             return result;
         }
 
