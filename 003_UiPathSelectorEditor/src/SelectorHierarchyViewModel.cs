@@ -709,9 +709,9 @@ namespace UiPath.SelectorEditor
             }
             else
             {
-                // Going from Invalid back to Valid reloads the hierarchy so tags reconnect to live
-                // elements.
-                if (prevStatus == SelectorStatus.Invalid)
+                // Going from any other status back to Valid reloads the hierarchy of a top-level
+                // selector so tags reconnect to live elements; partial text alone does not resolve.
+                if (prevStatus != SelectorStatus.Valid && selector.IsTopLevel())
                 {
                     UpdateSelectorText(GetSelectorText());
                 }
