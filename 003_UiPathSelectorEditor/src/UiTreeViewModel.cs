@@ -272,7 +272,10 @@ namespace UiPath.SelectorEditor
                 {
                     Mouse.OverrideCursor = null;
                 }
-                RelativeElementNode.IsSelected = true;
+                if (RelativeElementNode != null)
+                {
+                    RelativeElementNode.IsSelected = true;
+                }
             }
             else
             {
@@ -799,10 +802,10 @@ namespace UiPath.SelectorEditor
                     var backupNode = _crntNode.InitChildrenFromElement(roleElement, _emptyTree);
                     if (backupNode != null)
                     {
-                        _crntNode = backupNode;
-                        _childNode = _crntNode.InitChildrenFromElement(hierarchyElement, _emptyTree);
+                        _childNode = backupNode.InitChildrenFromElement(hierarchyElement, _emptyTree);
                         if (_childNode != null)
                         {
+                            _crntNode = backupNode;
                             _nodeHierarchy.Add(backupNode);
                             return true;
                         }
