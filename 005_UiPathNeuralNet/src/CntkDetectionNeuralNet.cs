@@ -17,9 +17,9 @@ namespace UiPath.NeuralNet
 
             var inputShape = _model.Arguments.Single().Shape;
 
-            // The model input shape is read as channels, height, width, so index 2 is the width
+            // The model input shape is read as width, height, channels, so index 0 is the width
             // and index 1 the height.
-            Width = inputShape[2];
+            Width = inputShape[0];
             Height = inputShape[1];
 
             // The model expects crops in Bgr channel order, and this choice decides which color

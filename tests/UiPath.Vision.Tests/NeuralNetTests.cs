@@ -59,7 +59,7 @@ namespace UiPath.Vision.Tests
                 var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                 Directory.CreateDirectory(folder);
                 var model = Path.Combine(folder, "model.dnn");
-                File.WriteAllLines(model, new[] { "3 32 32", "3" });
+                File.WriteAllLines(model, new[] { "32 32 3", "3" });
                 var meta = new NeuralNetMetaInfo { Labels = new Dictionary<int, string> { { 2, NeuralNetMetaInfo.NegativeClassName }, { 0, "button" }, { 1, "text" } } };
                 try
                 {

@@ -1,5 +1,5 @@
 // Plain stand-in for CNTK 2.x (Cntk.Core.Managed): no neural-net runtime is had here. A "model" is a text file
-// whose first line is the input shape (channels height width) and whose second line is the number of outputs;
+// whose first line is the input shape (width height channels, CNTK's order) and whose second line is the number of outputs;
 // evaluating it gives every sample the same score for every output (1 / outputs).
 using System;
 using System.Collections.Generic;
