@@ -274,14 +274,14 @@ namespace UiPath.Project.SourceControl
             var result = SVNClientAction(() => { return _svnClient.Update(path, updateArgs); });
             _svnClient.Notify -= SvnClient_Notify;
 
-            // File.GetAttributes throws if the path no longer exists after the update.
-            if (result && File.GetAttributes(path).HasFlag(FileAttributes.Directory))
+            // A path the update removed is no longer there to be refreshed.
+            if (result && Directory.Exists(path))
             {
                 ProjectUpdated(this, new ProjectItemsEventArgs(OperationType.Connect));
             }
 
-            // After every update the whole workspace is resolved with merged content, whether or
-            // not the update succeeded.
+            // After every update the workspace root itself (depth Empty) is resolved with merged
+            // content, whether or not the update succeeded.
             SVNClientAction(() => { return _svnClient.Resolve(_workspacePath, SvnAccept.Merged); });
             return result;
         }       
