@@ -100,7 +100,7 @@ namespace UiPath.Project.SourceControl
                             // GetWorkspace throws when no workspace has that name and owner, and
                             // the catch treats any failure as "missing" and creates a server
                             // workspace instead.
-                            _workspace = _versionControl.GetWorkspace(s_workspaceName, _versionControl.AuthorizedUser);
+                            _workspace = _versionControl.GetWorkspace(localWorkspaceInfo.Name, localWorkspaceInfo.OwnerName);
                         }
                         catch
                         {
@@ -760,10 +760,9 @@ namespace UiPath.Project.SourceControl
                 // NoActionNeeded together with a zero NumFiles counts as "nothing received", so
                 // the return value is false when the workspace was already up to date.
                 bool serverFilesReceived = !result.NoActionNeeded && result.NumFiles > 0;
-                // ServerFiles is raised only when path is a directory. A get on a single file
-                // returns the flag but sends no event, and File.GetAttributes throws if the path
-                // no longer exists locally.
-                if (serverFilesReceived && File.GetAttributes(path).HasFlag(FileAttributes.Directory))
+                // ServerFiles is raised only when path is a directory. A get on a single file, or
+                // on a path the get removed, returns the flag but sends no event.
+                if (serverFilesReceived && Directory.Exists(path))
                 {
                     ProjectUpdated.Invoke(this, new ProjectItemsEventArgs(path, OperationType.ServerFiles));
                 }

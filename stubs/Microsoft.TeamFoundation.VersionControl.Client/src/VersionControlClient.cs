@@ -72,7 +72,12 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public TfsTeamProjectCollection TeamProjectCollection { get; set; }
     }
 
-    public class WorkspaceInfo { public Uri ServerUri { get; set; } }
+    public class WorkspaceInfo
+    {
+        public Uri ServerUri { get; set; }
+        public string Name { get; set; }
+        public string OwnerName { get; set; }
+    }
 
     public class Workstation
     {
