@@ -60,9 +60,13 @@ namespace UiPath.Application.Audit
                     // changed deleted entity audit status to deleted
                     if (entry.Action == AuditAction.Delete)
                     {
-                        // Delete overrides any earlier action; other actions never replace the
-                        // existing one.
+                        // Delete overrides any earlier action; other actions replace the existing
+                        // one only when it is None.
                         existing.Action = AuditAction.Delete;
+                    }
+                    else if (existing.Action == AuditAction.None)
+                    {
+                        existing.Action = entry.Action;
                     }
                     // add changed tracked properties
                     foreach (var key in entry.Values.Keys)
