@@ -32,6 +32,8 @@ namespace UiPath.Application.Tests
             var robot = await _fixture.Call(() => _fixture.Resolve<IRobotsService>().CreateAsync(new RobotDto { Name = "AssetBot", MachineName = "MA", LicenseKey = "LKA", Type = RobotType.Unattended, Username = "corp\\a" }));
             var robotKey = await _fixture.Call(() => Task.FromResult(_fixture.Resolve<RobotsManager>().FindAll().Single(r => r.Id == robot.Id).Key));
             await _fixture.Call(() => assets.CreateAsync(new AssetDto { Name = "Greeting", ValueScope = AssetValueScope.Global, ValueType = AssetValueType.Text, StringValue = "hello" }));
+            var count = await _fixture.Call(() => assets.CreateAsync(new AssetDto { Name = "Count", ValueScope = AssetValueScope.Global, ValueType = AssetValueType.Text, StringValue = "x" }));
+            await _fixture.Call(() => assets.UpdateAsync(new AssetDto { Id = count.Id, Name = "Count", ValueScope = AssetValueScope.Global, ValueType = AssetValueType.Integer, IntValue = 7 }));
             await _fixture.Call(() => assets.CreateAsync(new AssetDto
             {
                 Name = "Login", ValueScope = AssetValueScope.PerRobot, ValueType = AssetValueType.Text,
@@ -41,6 +43,7 @@ namespace UiPath.Application.Tests
             Assert.Equal("hello", (await _fixture.Call(() => Task.FromResult(assets.GetAssetByNameForRobot("Greeting", robotKey)))).StringValue);
             var login = await _fixture.Call(() => Task.FromResult(assets.GetAssetByNameForRobot("Login", robotKey)));
             Assert.Equal("svc", login.StringValue);
+            Assert.Equal(7, (await _fixture.Call(() => Task.FromResult(assets.GetAssetByNameForRobot("Count", robotKey)))).IntValue);
 
             await Assert.ThrowsAsync<NotFoundException>(() => _fixture.Call(() => Task.FromResult(assets.GetAssetByNameForRobot("Login", Guid.NewGuid().ToString()))));
             await Assert.ThrowsAsync<BadRequestException>(() => _fixture.Call(() => assets.CreateAsync(new AssetDto

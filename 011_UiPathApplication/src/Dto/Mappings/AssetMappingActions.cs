@@ -69,6 +69,7 @@ namespace UiPath.Application.Dto.Mappings
                         };
                         poco.AssetValues.Add(value);
                     }
+                    value.ValueType = dto.ValueType;
                     MapMultiTypeValueToStringValue(dto, value);
                     break;
                 case AssetValueScope.PerRobot:
