@@ -88,6 +88,7 @@ namespace UiPath.Application.Services
             {
                 Logger.Error("Failed getting data from database for export.", e);
                 cancellationTokenSource.Cancel();
+                throw;
             }
         }
 
@@ -113,11 +114,14 @@ namespace UiPath.Application.Services
                     ExportWriter.Append(query.ToList());
                     stream.Flush();
                 }
+
+                cancellationTokenSource.Token.ThrowIfCancellationRequested();
             }
             catch (Exception e)
             {
                 Logger.Error("Exporting CSV failed.", e);
                 cancellationTokenSource.Cancel();
+                throw;
             }
             finally
             {

@@ -26,18 +26,22 @@ namespace UiPath.Application.Reports
 
         public Stream OutputStream { get; private set; }
 
-        public async Task Initialize(Stream stream)
+        // Written before returning: the export builder calls these without awaiting them, and a
+        // failed write then throws to it.
+        public Task Initialize(Stream stream)
         {
             OutputStream = stream;
             _writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, true);
-            await WriteRow(_properties.Select(p => p.Name));
+            WriteRow(_properties.Select(p => p.Name));
+            return Task.CompletedTask;
         }
 
-        public async Task Append(IEnumerable<TDto> data)
+        public Task Append(IEnumerable<TDto> data)
         {
             foreach (var dto in data)
-                await WriteRow(_properties.Select(p => Format(_mappings.TryGetValue(p.Name, out var map) ? map(dto) : p.GetValue(dto))));
-            await _writer.FlushAsync();
+                WriteRow(_properties.Select(p => Format(_mappings.TryGetValue(p.Name, out var map) ? map(dto) : p.GetValue(dto))));
+            _writer.Flush();
+            return Task.CompletedTask;
         }
 
         public IExportWriter<TDto> For(Expression<Func<TDto, object>> expression, Func<TDto, object> func)
@@ -47,8 +51,8 @@ namespace UiPath.Application.Reports
             return this;
         }
 
-        private Task WriteRow(IEnumerable<string> values)
-            => _writer.WriteLineAsync(string.Join(",", values.Select(Escape)));
+        private void WriteRow(IEnumerable<string> values)
+            => _writer.WriteLine(string.Join(",", values.Select(Escape)));
 
         private static string Format(object value)
             => value is DateTime date ? date.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
