@@ -93,6 +93,10 @@ namespace UiPath.Application.Tests
             var listed = await _fixture.Call(() => Task.FromResult(settings.FindAll(new AllQuery<SettingsDto, string>())));
             Assert.DoesNotContain(listed.Data, s => s.Value == "key-123");
 
+            await _fixture.Call(() => settings.UpdateAsync(new SettingsDto { Name = UiPathSettingNames.CustomTitle, Value = "Data Source=db;password=s3cret" }));
+            listed = await _fixture.Call(() => Task.FromResult(settings.FindAll(new AllQuery<SettingsDto, string>())));
+            Assert.DoesNotContain(listed.Data, s => s.Value != null && s.Value.Contains("s3cret"));
+
             await Assert.ThrowsAnyAsync<Abp.AbpException>(() => _fixture.Call(() => settings.UpdateAsync(new SettingsDto { Name = "No.Such.Setting", Value = "x" })));
         }
     }

@@ -56,7 +56,7 @@ namespace UiPath.Application.Services
         /// comma. Group 1 keeps the key, and the value is quoted or runs to the next separator,
         /// e.g. "Server=x;Password=abc;" becomes "Server=x;Password=&lt;placeholder&gt;;".
         /// </summary>
-        private static readonly Regex s_passwordRemover = new Regex("((^|[ ;,])(Pwd|Password)=)('.*?'|\".*?\"|[^;,'\"]*)");
+        private static readonly Regex s_passwordRemover = new Regex("((^|[ ;,])(Pwd|Password)=)('.*?'|\".*?\"|[^;,'\"]*)", RegexOptions.IgnoreCase);
 
         public SettingsService(
             SettingManager settingManager, RobotsManager robotsManager, INuGetRepositoryManager nuGetRepositoryManager, IPermissionChecker permissionChecker)
