@@ -86,7 +86,7 @@ namespace UiPath.Workflow
             {
                 // Strips the top-level segment. The rest, ending with the item name, is resolved
                 // inside that category. Nothing is removed when the top-level category is absent.
-                result = result.Substring(strings[0].Length).TrimStart('.');
+                result = string.Join(".", strings, 1, strings.Length - 1);
 
                 rootCategory.RemoveActivity(result, activityType);
             }

@@ -122,7 +122,7 @@ namespace UiPath.Workflow
                 var subcategory = this.Children.FirstOrDefault(x => { return x.DisplayName == subcategoryName && (x as CategoryViewModel) != null; }) as CategoryViewModel;
                 if (subcategory != null)
                 {
-                    activityPath = activityPath.Substring(s[0].Length).TrimStart('.');
+                    activityPath = string.Join(".", s, 1, s.Length - 1);
                     subcategory.RemoveActivity(activityPath, activityType);
                     if (!subcategory.HasChildren)
                     {
