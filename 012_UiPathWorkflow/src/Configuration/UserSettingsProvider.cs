@@ -123,14 +123,14 @@ namespace UiPath.Workflow.Configuration
             XmlNode settingNode = settingsNode.SelectSingleNode(string.Format("setting[@name='{0}']", propertyValue.Name));
             
             if (settingNode != null)
-                settingNode.InnerText = propertyValue.SerializedValue.ToString();
+                settingNode.InnerText = propertyValue.SerializedValue?.ToString() ?? string.Empty;
             else
             {
                 settingNode = _rootDocument.CreateElement("setting");
                 XmlAttribute attribute = _rootDocument.CreateAttribute("name");
                 attribute.Value = propertyValue.Name;
                 settingNode.Attributes.Append(attribute);
-                settingNode.InnerText = propertyValue.SerializedValue.ToString();
+                settingNode.InnerText = propertyValue.SerializedValue?.ToString() ?? string.Empty;
                 settingsNode.AppendChild(settingNode);
             }
         }
