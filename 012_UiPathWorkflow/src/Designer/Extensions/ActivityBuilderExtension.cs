@@ -452,6 +452,11 @@ namespace UiPath.Workflow.Designer.Extensions
                                 || property.PropertyType.BaseType.Equals(typeof(ActivityWithResult))))
                             {
                                 var value = property.Value;
+                                if (value == null)
+                                {
+                                    continue;
+                                }
+
                                 // For argument properties, the real expression sits under
                                 // "Expression". A property that is an ActivityWithResult is
                                 // already the expression itself.
@@ -607,7 +612,7 @@ namespace UiPath.Workflow.Designer.Extensions
             var allItems = this.GetWorkflowActivities();
 
             // search for the exact activity
-            var selectedModel = allItems.Where(x => (x.GetCurrentValue() as Activity).Id == activityId).FirstOrDefault();
+            var selectedModel = allItems.Where(x => x.GetCurrentValue() is Activity && (x.GetCurrentValue() as Activity).Id == activityId).FirstOrDefault();
             if (selectedModel == null)
             {
                 // search for the parent of the activity - e.g. Assign node in Sequence
@@ -616,7 +621,7 @@ namespace UiPath.Workflow.Designer.Extensions
                     // Fallback lookup: finds the activity whose Id is a dotted prefix of the
                     // requested Id. Example: "1.2" matches a request for "1.2.5". The Id check
                     // rules out null Ids being used as a prefix.
-                    selectedModel = allItems.FirstOrDefault(x => (x.GetCurrentValue() as Activity).Id != null && activityId.StartsWith((x.GetCurrentValue() as Activity).Id + "."));
+                    selectedModel = allItems.FirstOrDefault(x => x.GetCurrentValue() is Activity && (x.GetCurrentValue() as Activity).Id != null && activityId.StartsWith((x.GetCurrentValue() as Activity).Id + "."));
                 }
                 catch
                 {
@@ -876,7 +881,7 @@ namespace UiPath.Workflow.Designer.Extensions
                     // the old name are replaced. Example: with "count" renamed to "count2",
                     // "count+countMax" becomes "count2+countMax", and "countMax" is left
                     // untouched.
-                    var args = Regex.Split(value, @"(\.)|(=)|(\+)|(-)|(\*)|(<)|(>)|(=)|(&)|(\s)|(\()|(\))");
+                    var args = Regex.Split(value, @"(\.)|(=)|(\+)|(-)|(\*)|(<)|(>)|(=)|(&)|(\s)|(\()|(\))|(,)|(/)");
                     string temp = string.Empty;
                     foreach (var arg in args)
                     {
