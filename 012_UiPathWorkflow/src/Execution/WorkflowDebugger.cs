@@ -107,10 +107,17 @@ namespace UiPath.Workflow.Execution
         {
             _switchTimer.Stop();
 
-            // if debugging switched, continue immediatelly
-            if (!TrackReceived(_currentRecord) && !Options.IsByStep && !Options.IsStepOver)
+            // if debugging switched, continue immediatelly; step-over resumes and keeps its mode
+            if (!TrackReceived(_currentRecord) && !Options.IsByStep)
             {
-                Continue();
+                if (Options.IsStepOver)
+                {
+                    Proxy.ResumeJob(WorkflowId.ToString());
+                }
+                else
+                {
+                    Continue();
+                }
             }
         }
 
@@ -279,6 +286,11 @@ namespace UiPath.Workflow.Execution
 
         public void Dispose()
         {
+            Proxy.TrackReceived -= Proxy_OnTrackReceived;
+            Proxy.JobCompleted -= Proxy_OnInvokeCompleted;
+            Proxy.LogReceived -= EmitLogEvent;
+            ServiceFactory.Instance.OnServiceClosed -= OnServiceError;
+
             if (_switchTimer != null)
             {
                 _switchTimer.Stop();
