@@ -80,6 +80,7 @@ namespace UiPath.Workflow.ExpressionEditor
             {
                 return;
             }
+            _canCreate = false;
             NameCommited.Invoke(sender, new TextCommitEventArgs(NameInput.Text));
         }
 
