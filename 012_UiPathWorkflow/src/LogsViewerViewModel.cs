@@ -274,7 +274,10 @@ namespace UiPath.Workflow
 
         private void OnIgnoreCatelLoggingChanged()
         {
-            _logListener.IgnoreCatelLogging = IgnoreCatelLogging;
+            if (_logListener != null)
+            {
+                _logListener.IgnoreCatelLogging = IgnoreCatelLogging;
+            }
         }
 
         private void OnLogListenerTypeChanged()
