@@ -10,17 +10,18 @@ namespace UiPath.Workflow.Search
             if (potentialResult == null || searchText == null)
                 return false;
 
-            // Without MatchCase both sides are lowercased, which also applies to a regex pattern.
+            // Without MatchCase both sides are lowercased; a regex pattern is kept as is and matched ignoring case.
             if ((option & SearchOptions.MatchCase) == SearchOptions.None)
             {
-                searchText = searchText.ToLower();
+                if ((option & SearchOptions.UseRegularExpression) == SearchOptions.None)
+                    searchText = searchText.ToLower();
                 potentialResult = potentialResult.ToLower();
             }
 
             if ((option & SearchOptions.UseRegularExpression) > 0)
             {
                 // An invalid pattern throws ArgumentException to the caller.
-                var regex = new Regex(searchText);
+                var regex = new Regex(searchText, (option & SearchOptions.MatchCase) == SearchOptions.None ? RegexOptions.IgnoreCase : RegexOptions.None);
 
                 return regex.IsMatch(potentialResult);
             }
