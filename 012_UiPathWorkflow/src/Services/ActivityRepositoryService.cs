@@ -171,92 +171,96 @@ namespace UiPath.Workflow.Services
         public async Task LoadActivitiesAsync()
         {
             IsBusy = true;
-
-            // Metadata is registered before types are loaded.
-            await ActivityPackageManager.Instance.RegisterMetadata();
-
-            // Save previously installed types
-            var initialTypes = new List<Type>();
-
-            // Clear activities cache
-            lock (_activitiesCache)
+            try
             {
-                initialTypes.AddRange(_activitiesCache);
-                // The cache is emptied so each callback below rebuilds it; readers may see a
-                // partial list while loading runs.
-                _activitiesCache.Clear();
-            }
+                // Metadata is registered before types are loaded.
+                await ActivityPackageManager.Instance.RegisterMetadata();
 
-            // Update activities
-            await ActivityPackageManager.Instance.LoadActivityTypesAsync(collection =>
-            {
-                // Each callback is assumed to hold types of a single assembly, identified by its
-                // first item.
-                if (!collection.Any())
+                // Save previously installed types
+                var initialTypes = new List<Type>();
+
+                // Clear activities cache
+                lock (_activitiesCache)
                 {
-                    return;
+                    initialTypes.AddRange(_activitiesCache);
+                    // The cache is emptied so each callback below rebuilds it; readers may see a
+                    // partial list while loading runs.
+                    _activitiesCache.Clear();
                 }
 
-                var oldAndNewTypes = new List<Type>();
-                var newOnlyTypes = new List<Type>();
-
-                // Do not assume that all we got is new, maybe it was just updated, use old ones if also present
-                oldAndNewTypes.AddRange(initialTypes);
-
-                var existingTypesForAssembly = oldAndNewTypes.GroupBy(p => p.Assembly.FullName).Where(group => collection.First().Assembly.FullName == group.Key).FirstOrDefault();
-
-                if (existingTypesForAssembly != null)
+                // Update activities
+                await ActivityPackageManager.Instance.LoadActivityTypesAsync(collection =>
                 {
-                    // Delete all old entires (compare just the name because the code can be changed), ignore all other changes, ex: property, constructor etc, just take the old type as is
-                    var typesToUseFromDiskForAnAssembly = collection.Where(newType => existingTypesForAssembly.Any(oldType => oldType.FullName == newType.FullName));
+                    // Each callback is assumed to hold types of a single assembly, identified by its
+                    // first item.
+                    if (!collection.Any())
+                    {
+                        return;
+                    }
 
-                    // Get new types not present in the file system description
-                    var newTypesThatCameForAnExistingAssembly = collection.Except(typesToUseFromDiskForAnAssembly);
+                    var oldAndNewTypes = new List<Type>();
+                    var newOnlyTypes = new List<Type>();
 
-                    newOnlyTypes.AddRange(newTypesThatCameForAnExistingAssembly);
-                }
-                else
-                {
-                    // Get all new types because there are none in the file system description
-                    newOnlyTypes.AddRange(collection);
-                }
+                    // Do not assume that all we got is new, maybe it was just updated, use old ones if also present
+                    oldAndNewTypes.AddRange(initialTypes);
+
+                    var existingTypesForAssembly = oldAndNewTypes.GroupBy(p => p.Assembly.FullName).Where(group => collection.First().Assembly.FullName == group.Key).FirstOrDefault();
+
+                    if (existingTypesForAssembly != null)
+                    {
+                        // Delete all old entires (compare just the name because the code can be changed), ignore all other changes, ex: property, constructor etc, just take the old type as is
+                        var typesToUseFromDiskForAnAssembly = collection.Where(newType => existingTypesForAssembly.Any(oldType => oldType.FullName == newType.FullName));
+
+                        // Get new types not present in the file system description
+                        var newTypesThatCameForAnExistingAssembly = collection.Except(typesToUseFromDiskForAnAssembly);
+
+                        newOnlyTypes.AddRange(newTypesThatCameForAnExistingAssembly);
+                    }
+                    else
+                    {
+                        // Get all new types because there are none in the file system description
+                        newOnlyTypes.AddRange(collection);
+                    }
+
+                    lock (_activitiesCache)
+                    {
+                        // Every received type goes into the cache; only the ones not seen before are
+                        // announced as added.
+                        _activitiesCache.AddRange(collection);
+                    }
+
+                    if (newOnlyTypes.Any())
+                    {
+                        ActivitiesChanged?.Invoke(this, new ActivitiesChangedArgs(
+                            newOnlyTypes,
+                            NotifyCollectionChangedAction.Add));
+                    }
+                });
+
+                // Determine whether activities are removed and notify
+                IEnumerable<Type> removedTypes = null;
 
                 lock (_activitiesCache)
                 {
-                    // Every received type goes into the cache; only the ones not seen before are
-                    // announced as added.
-                    _activitiesCache.AddRange(collection);
+                    // A type counts as removed only if no loaded type has both the same full name and
+                    // assembly name; for example an assembly moving from version 1.0 to 2.0 removes
+                    // all its old types here while adding none, since added types compare by name
+                    // only.
+                    removedTypes = initialTypes.Where(
+                        oldType => !_activitiesCache.Any(
+                            newType => ((newType.FullName == oldType.FullName) && (newType.Assembly.FullName == oldType.Assembly.FullName)))).ToList();
                 }
-
-                if (newOnlyTypes.Any())
+                // Evaluated inside the lock above; initialTypes is local so only the
+                // cache read needs care.
+                if (removedTypes != null && removedTypes.Any())
                 {
-                    ActivitiesChanged?.Invoke(this, new ActivitiesChangedArgs(
-                        newOnlyTypes,
-                        NotifyCollectionChangedAction.Add));
+                    ActivitiesChanged?.Invoke(this, new ActivitiesChangedArgs(removedTypes, NotifyCollectionChangedAction.Remove));
                 }
-            });
-
-            // Determine whether activities are removed and notify
-            IEnumerable<Type> removedTypes = null;
-
-            lock (_activitiesCache)
-            {
-                // A type counts as removed only if no loaded type has both the same full name and
-                // assembly name; for example an assembly moving from version 1.0 to 2.0 removes
-                // all its old types here while adding none, since added types compare by name
-                // only.
-                removedTypes = initialTypes.Where(
-                    oldType => !_activitiesCache.Any(
-                        newType => ((newType.FullName == oldType.FullName) && (newType.Assembly.FullName == oldType.Assembly.FullName))));
             }
-            // Evaluated inside this check, outside the lock; initialTypes is local so only the
-            // cache read needs care.
-            if (removedTypes != null && removedTypes.Any())
+            finally
             {
-                ActivitiesChanged?.Invoke(this, new ActivitiesChangedArgs(removedTypes, NotifyCollectionChangedAction.Remove));
+                IsBusy = false;
             }
-
-            IsBusy = false;
         }
 
         private async Task RunStartupSequence()
