@@ -312,6 +312,22 @@ namespace UiPath.Workflow.Tests
         }
 
         [Fact]
+        public void A_recovered_backup_is_written_beside_its_workflow_and_overwrites_no_other_file()
+        {
+            var flow = Path.Combine(_dir, "Invoice.Process.xaml");
+            var other = Path.Combine(_dir, "Invoice.xaml");
+            File.WriteAllText(flow, "saved");
+            File.WriteAllText(other, "other");
+            File.WriteAllText(Recovery.GetBackupFilePath(flow), "backup");
+
+            var promoted = Recovery.PromoteBackupFile(flow);
+
+            Assert.Equal(Path.Combine(_dir, "Invoice.Process(Autosaved).xaml"), promoted);
+            Assert.Equal("backup", File.ReadAllText(promoted));
+            Assert.Equal("other", File.ReadAllText(other));
+        }
+
+        [Fact]
         public void Publishing_pushes_the_project_into_the_folder_feed_of_the_robot_settings() => WithRobotService(() =>
         {
             var feed = Path.Combine(_dir, "feed");

@@ -69,7 +69,7 @@ namespace UiPath.Workflow.Services
 			var extension = Path.GetExtension(filePath);
 			// For C:\p\Main.xaml this gives C:\p\Main(Autosaved).xaml; an existing file of that
 			// name is overwritten.
-			var promotedPath = Path.Combine(Path.GetDirectoryName(filePath), Path.ChangeExtension(Path.GetFileNameWithoutExtension(filePath) + "(Autosaved)", extension));
+			var promotedPath = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + "(Autosaved)" + extension);
 
 			File.WriteAllText(promotedPath, File.ReadAllText(backupFilePath));
 			File.SetAttributes(promotedPath, FileAttributes.Temporary);
