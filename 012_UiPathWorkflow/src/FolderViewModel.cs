@@ -136,7 +136,7 @@ namespace UiPath.Workflow
 			var windows = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
 			var explorer = System.IO.Path.Combine(windows, "explorer.exe");
 
-			Process.Start(explorer, Path);
+			Process.Start(explorer, $"\"{Path}\"");
 		}
 
 		private IEnumerable<string> GetFiles()

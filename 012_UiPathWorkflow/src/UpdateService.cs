@@ -164,7 +164,7 @@ namespace UiPath.Workflow
                 Registry.CurrentUser.CreateSubKey(@"Software\Classes\.xaml").SetValue("", "UiPathStudio.xaml", RegistryValueKind.String);
                 // The launcher in the root folder is used, so the association still works after
                 // updates change the version folder.
-                Registry.CurrentUser.CreateSubKey(@"Software\Classes\UiPathStudio.xaml\shell\open\command").SetValue("", $"{launcherPath} \"%1\"", RegistryValueKind.String);
+                Registry.CurrentUser.CreateSubKey(@"Software\Classes\UiPathStudio.xaml\shell\open\command").SetValue("", $"\"{launcherPath}\" \"%1\"", RegistryValueKind.String);
             }
             catch (Exception e)
             {
