@@ -25,15 +25,15 @@ namespace UiPath.Workflow.Utilities
                 return false;
             }
 
-            var remainder = x.Remove(x.IndexOf(y), y.Length);
-            // An exact match returned earlier, so the remainder is non-empty here; only the first
-            // and last characters are checked.
-            return !char.IsLetterOrDigit(remainder, 0) || !char.IsLetterOrDigit(remainder, remainder.Length - 1);
+            var index = x.IndexOf(y);
+            // An exact match returned earlier, so at least one character sits beside the match; only the
+            // characters directly before and after the match are checked.
+            return (index > 0 && !char.IsLetterOrDigit(x, index - 1)) || (index + y.Length < x.Length && !char.IsLetterOrDigit(x, index + y.Length));
         }
 
         public override int GetHashCode(string obj)
         {
-            return obj.GetHashCode();
+            return 0;
         }
     }
 }
