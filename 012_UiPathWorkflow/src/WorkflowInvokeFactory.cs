@@ -2,6 +2,7 @@ using System;
 using System.Activities;
 using System.Activities.Presentation;
 using System.IO;
+using UiPath.Project;
 
 namespace UiPath.Workflow
 {
@@ -13,11 +14,11 @@ namespace UiPath.Workflow
         {
             try
             {
-                // The trailing separator makes the current directory a base folder, so relative
+                // The trailing separator makes the project folder a base folder, so relative
                 // paths resolve inside it and not next to it.
-                var dir = new Uri(Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar);
+                var dir = new Uri(ProjectManager.CurrentProject.ProjectDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
                 var uri = new Uri(Path.GetFullPath(FilePath));
-                // For example, current dir C:\p and file C:\p\sub\a b.xaml give "sub\a b.xaml":
+                // For example, project folder C:\p and file C:\p\sub\a b.xaml give "sub\a b.xaml":
                 // unescaped, with backslashes.
                 return ActivityHelper.GetInvokeActivity(Uri.UnescapeDataString(dir.MakeRelativeUri(uri).ToString()).Replace('/', Path.DirectorySeparatorChar));
             }

@@ -617,9 +617,8 @@ namespace UiPath.Workflow.ViewModels
 
         /// <summary>
         /// The same command starts a debug session or, once one is paused, continues it, as
-        /// CanDebugWorkflow's Debug/Continue label shows. Step mode is set right after Run starts,
-        /// so the first record is seen with the requested mode only if Run returns before execution
-        /// reaches it.
+        /// CanDebugWorkflow's Debug/Continue label shows. Step mode is set before Run starts, so
+        /// the first record is already seen with the requested mode.
         /// </summary>
         private void DebugWorkflow(bool isByStep = false)
         {
@@ -634,8 +633,8 @@ namespace UiPath.Workflow.ViewModels
                         return;
                     }
 
-                    _workflowDebugger.Run(ActiveWorkflow.FilePath, ProjectManager.CurrentProject.Name);
                     _workflowDebugger.Options.IsByStep = isByStep;
+                    _workflowDebugger.Run(ActiveWorkflow.FilePath, ProjectManager.CurrentProject.Name);
                 }
                 finally
                 {
@@ -1969,7 +1968,7 @@ namespace UiPath.Workflow.ViewModels
             try
             {
                 if (!Path.IsPathRooted(path))
-                    path = Path.GetFullPath(path);
+                    path = Path.GetFullPath(Path.Combine(ProjectManager.CurrentProject.ProjectDirectory, path));
 
                 if (!File.Exists(path))
                     throw new FileNotFoundException();
