@@ -412,12 +412,12 @@ namespace UiPath.Workflow.ViewModels
                     //check if the workspace is new - we want to delete the temporary files used
                     if (_fullFilePath == null)
                     {
-                        // A null _fullFilePath means the document has no saved path yet.
-                        File.Delete(FilePath);
+                        // A null _fullFilePath means the document has no saved path yet, so
+                        // there is no file on disk to delete.
                     }
                     // Temporary-flagged files are dropped from the recent list and deleted when
                     // closing without saving.
-                    if (File.GetAttributes(FilePath).HasFlag(FileAttributes.Temporary)) //other legacy or invalid projects
+                    else if (File.GetAttributes(FilePath).HasFlag(FileAttributes.Temporary)) //other legacy or invalid projects
                     {
                         RecentWorkflowProjectsAdapter.Instance.RemoveProjectFromRecent(FilePath);
                         File.Delete(FilePath);
