@@ -542,9 +542,13 @@ namespace UiPath.Workflow
                         }
                         break;
                     }
-                // Deletes do not change the tree here, since no refresh is done for them.
+                // Deletes refresh the content of the parent folder so removed items disappear.
                 case OperationType.AfterDelete:
-                    break;
+                    {
+                        var parentPath = GetParentDirectory(itemArgs.AffectedItems);
+                        RefreshFolderContent(parentPath);
+                        break;
+                    }
                 case OperationType.AfterUndoChanges:
                 case OperationType.AfterRemove:
                 default:
