@@ -51,7 +51,7 @@ namespace UiPath.Models
                 case ".json":
                     return;
                 case ".nupkg":
-                    matchIndex = Regex.Match(FileName, @"(\.([0-9])+){4}(\.nupkg)").Index;
+                    matchIndex = Regex.Match(FileName, @"(\.([0-9])+){3,4}(-[0-9A-Za-z.-]+)?(\.nupkg)$").Index;
                     if (matchIndex < 1)
                     {
                         throw new ArgumentException("Invalid package name ~ " + FileName);

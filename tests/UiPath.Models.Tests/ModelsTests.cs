@@ -38,6 +38,15 @@ namespace UiPath.Models.Tests
         }
 
         [Fact]
+        public void PackageFile_WithTheServersThreePartVersionIsNamedByIt()
+        {
+            var file = new WorkflowFileInfo("/packages/Invoices.1.0.2.nupkg");
+
+            Assert.Equal("Invoices", file.PackageId);
+            Assert.Equal("1.0.2", file.PackageVersion);
+        }
+
+        [Fact]
         public void ConnectionInfo_IsReadBackAsItsOwnKind()
         {
             var key = ConnectionInfo.FromJsonValue(JsonParser.SerializeObject(new ConnectionInfoLicenceKey("robot-key", "https://server.local/")));
