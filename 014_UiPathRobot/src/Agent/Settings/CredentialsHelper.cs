@@ -19,7 +19,7 @@ namespace UiPath.Robot.Agent.Settings
         public static UiPath.Service.Utils.CredentialWrapper RequestCredential(string title,
                                                                                string mainInstruction, string specificUser, System.Windows.Window owner = null)
         {
-            if (specificUser.StartsWith(Environment.MachineName))
+            if (specificUser != null && specificUser.StartsWith(Environment.MachineName))
             {
                 specificUser = specificUser.Replace(Environment.MachineName + "\\", "");
             }
