@@ -47,8 +47,11 @@ namespace UiPath.Service.Impl
         {
             // The folder setting can hold per-user environment variables, so it is expanded
             // against the caller's Windows identity and not the service account's.
-            return _expandedPackagesInstallationFolders.GetOrAdd(identity.UserIdentity,
-                _ => FileUtils.ExpandEnvironmentVariablesForUser(identity.WindowsIdentity, _robotSettings.UnexpandedPackagesInstallationFolder));
+            lock (_expandedPackagesInstallationFolders)
+            {
+                return _expandedPackagesInstallationFolders.GetOrAdd(identity.UserIdentity,
+                    _ => FileUtils.ExpandEnvironmentVariablesForUser(identity.WindowsIdentity, _robotSettings.UnexpandedPackagesInstallationFolder));
+            }
         }
 
         public override async Task<ProjectItems> InstallProcess(PublishedProcess process, ImpersonableIdentity identity, IRobot robot = null, CancellationToken ct = default)
