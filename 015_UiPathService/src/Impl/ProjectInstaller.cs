@@ -47,7 +47,7 @@ namespace UiPath.Service.Impl
             InstallPackagesResult installResult;
             // Installs are serialised per parent folder, keyed in lower case so paths that differ
             // only in case share one lock.
-            using (await _keyLocker.LockAsync(Path.GetDirectoryName(destinationFolderName).ToLower(), installCommand.CancellationToken))
+            using (await _keyLocker.LockAsync(Path.GetDirectoryName(destinationFolderName).ToLower()))
             {
                 installResult = await Task.Run(() => InstallWithTelemetry(installCommand));
             }
