@@ -18,17 +18,22 @@ namespace UiPath.Service.Impl
         public Task<IDisposable> LockAsync(string key)
         {
             SingleThreadedLock stLock;
-            if (!_locks.TryGetValue(key, out stLock))
+            Task waitTask;
+            lock (_locks)
             {
-                stLock = new SingleThreadedLock();
-                _locks.Add(key, stLock);
+                if (!_locks.TryGetValue(key, out stLock))
+                {
+                    stLock = new SingleThreadedLock();
+                    _locks.Add(key, stLock);
+                }
+                waitTask = stLock.WaitAsync();
             }
 
             Releaser releaser = new Releaser(this, stLock, key);
 
             // The continuation hands back the releaser once the key's semaphore is acquired;
             // disposing it releases the key.
-            return stLock.WaitAsync().ContinueWith(
+            return waitTask.ContinueWith(
                 (_, state) => (IDisposable)state,
                 releaser,
                 CancellationToken.None,
@@ -62,10 +67,13 @@ namespace UiPath.Service.Impl
             {
                 // Release returns true only when no one else is waiting, so the entry is dropped
                 // while still unheld.
-                if (_toRelease.Release())
+                lock (_keyLocker._locks)
                 {
-                    // last waiter to be removed, remove it from locks
-                    _keyLocker._locks.Remove(_key);
+                    if (_toRelease.Release())
+                    {
+                        // last waiter to be removed, remove it from locks
+                        _keyLocker._locks.Remove(_key);
+                    }
                 }
             }
         }
