@@ -17,6 +17,7 @@ using UiPath.Service.Orchestrator.Impl;
 using UiPath.Service.Orchestrator.Interfaces;
 using UiPath.Service.Orchestrator.Logging;
 using UiPath.Service.Orchestrator.Models;
+using UiPath.Service.Orchestrator.Notifications;
 using UiPath.Service.Settings;
 using UiPath.Service.Utils;
 using Xunit;
@@ -159,6 +160,65 @@ namespace UiPath.Service.Tests
                 dispatcher.Stop();
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// A server that cannot be reached for the first job state report, then records what it is sent.
+        /// </summary>
+        private class JobStateServer : IOrchestratorClient
+        {
+            public readonly ConcurrentQueue<HeartbeatData> Received = new ConcurrentQueue<HeartbeatData>();
+            public int Calls;
+
+            public Task SubmitJobStateAsync(IEnumerable<HeartbeatData> hbtsData, CancellationToken ct)
+            {
+                if (Interlocked.Increment(ref Calls) == 1)
+                    throw new System.Net.Http.HttpRequestException("server unreachable");
+                foreach (var data in hbtsData)
+                    Received.Enqueue(data);
+                return Task.FromResult(0);
+            }
+
+            public Task<IEnumerable<IRobotCommand>> SubmitHeartbeatAsync(IEnumerable<HeartbeatData> hbtsData, CancellationToken ct) => throw new NotSupportedException();
+            public Task<IEnumerable<RobotDetails>> ConnectAsync(string licenseKey, CancellationToken ct) => throw new NotSupportedException();
+            public Task DisconnectAsync(IEnumerable<HeartbeatData> robotsStatus, CancellationToken ct) => throw new NotSupportedException();
+            public Task<List<PublishedProcess>> GetAssociatedProcesses(string robotKey, CancellationToken ct) => throw new NotSupportedException();
+            public Task<IOrchestratorSettings> GetSettingsAsync(string configurationUrl, string licenseKey, CancellationToken ct) => throw new NotSupportedException();
+            public Task SubmitLogEvents(string message, Guid robotKey, CancellationToken ct) => throw new NotSupportedException();
+            public Task SubmitBatchLogs(IEnumerable<string> messages, Guid robotKey, CancellationToken ct) => throw new NotSupportedException();
+            public Task AcquireLicense(Guid robotKey, CancellationToken ct) => throw new NotSupportedException();
+            public Task ReleaseLicense(Guid robotKey, CancellationToken ct) => throw new NotSupportedException();
+            public IOrchestratorVersion VersionManager => null;
+            public bool SucceededLastConnection => true;
+        }
+
+        /// <summary>
+        /// A job's final state that the server could not take is sent again on the next wake.
+        /// </summary>
+        [Fact]
+        public async Task A_final_job_state_the_server_missed_is_sent_again()
+        {
+            var dispatcher = new MessageDispatcher();
+            dispatcher.Run();
+            dispatcher.RegisterHandler(new Probe(new Dictionary<Type, Func<IMessage, Task>> { { typeof(CheckLicenseForReleaseMsg), m => Task.FromResult(0) } }));
+            var server = new JobStateServer();
+            var generator = new HeartbeatGenerator(dispatcher, server);
+            await generator.Init();
+            try
+            {
+                var job = Guid.NewGuid();
+                await generator.UpdateJobState(job, Guid.NewGuid(), new JobStatus { ExecutionStatus = ExecutionStatus.Successful });
+                WaitUntil(() => server.Calls == 1);
+                generator.SignalStatusUpdate();
+
+                WaitUntil(() => server.Received.Any());
+                Assert.Equal((job, JobState.Successful), (server.Received.Single().JobKey, server.Received.Single().JobState));
+            }
+            finally
+            {
+                await generator.Shutdown();
+                dispatcher.Stop();
             }
         }
 

@@ -40,6 +40,10 @@ namespace UiPath.Service.Orchestrator.Notifications
         /// </summary>
         private readonly ConcurrentQueue<HeartbeatData> _jobsStateQueue = new ConcurrentQueue<HeartbeatData>();
         /// <summary>
+        /// Drained job state updates kept until a submission succeeds; used only by the polling loop.
+        /// </summary>
+        private readonly Dictionary<Guid, HeartbeatData> _unsentJobStates = new Dictionary<Guid, HeartbeatData>();
+        /// <summary>
         /// Keys of jobs that reached a final state; later non-final updates for them are dropped so
         /// a late report cannot revive a finished job. The set only grows.
         /// </summary>
@@ -128,7 +132,7 @@ namespace UiPath.Service.Orchestrator.Notifications
             try
             {
                 // remove old status updates by job key ( perform state update )
-                var remove = new Dictionary<Guid, HeartbeatData>();
+                var remove = _unsentJobStates;
                 // Later entries overwrite earlier ones, so only the last queued state per job is
                 // sent; e.g. Running then Successful for one job sends just Successful.
                 while (_jobsStateQueue.TryDequeue(out var jobUpdate))
@@ -140,6 +144,7 @@ namespace UiPath.Service.Orchestrator.Notifications
 
                 // submit
                 await _clientApi.SubmitJobStateAsync(remove.Values, _cts.Token);
+                remove.Clear();
             }
             catch (Exception err)
             {
@@ -203,7 +208,7 @@ namespace UiPath.Service.Orchestrator.Notifications
                             break;
 
                         // submit job state
-                        if (signal == Array.IndexOf(waitHandles, _signalJobStateEvent))
+                        if (signal == Array.IndexOf(waitHandles, _signalJobStateEvent) || _unsentJobStates.Count > 0)
                             await SubmitJobStateAsync();
 
 
