@@ -223,6 +223,43 @@ namespace UiPath.Service.Tests
         }
 
         /// <summary>
+        /// A package whose framework groups list the same dependency installs, and the dependency
+        /// is given with its lower bound.
+        /// </summary>
+        [Fact]
+        public async Task A_package_with_a_dependency_in_several_framework_groups_installs()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "feed-" + Guid.NewGuid().ToString("N"));
+            var feed = Path.Combine(folder, "feed");
+            Directory.CreateDirectory(feed);
+            File.WriteAllText(Path.Combine(folder, "readme.txt"), "dep");
+            try
+            {
+                void Pack(string id, params string[] frameworks)
+                {
+                    var builder = new NuGet.PackageBuilder { Id = id, Version = new NuGet.SemanticVersion("1.0.0"), Description = id };
+                    builder.Authors.Add("robot");
+                    builder.Files.Add(new NuGet.PhysicalPackageFile { SourcePath = Path.Combine(folder, "readme.txt"), TargetPath = "content/readme.txt" });
+                    foreach (var framework in frameworks)
+                        builder.DependencySets.Add(new NuGet.PackageDependencySet(new System.Runtime.Versioning.FrameworkName(framework),
+                            new[] { new NuGet.PackageDependency("Dep", NuGet.VersionUtility.ParseVersionSpec("1.0.0")) }));
+                    using (var stream = File.Create(Path.Combine(feed, id + ".1.0.0.nupkg")))
+                        builder.Save(stream);
+                }
+                Pack("Dep");
+                Pack("Main", ".NETFramework,Version=v4.5", ".NETFramework,Version=v4.6");
+
+                var dependencies = await new UiPath.Project.Deploy.NugetManager(feed).Install(Path.Combine(folder, "packages"), "Main", "1.0.0");
+
+                Assert.Equal(new Version(1, 0, 0, 0), dependencies["Dep"]);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
         /// Logs are sent from the disk queue in per-robot batches of at most the batch size, in order,
         /// and a batch the server refuses stays queued and is sent again.
         /// </summary>

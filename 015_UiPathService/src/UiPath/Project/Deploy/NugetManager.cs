@@ -59,11 +59,12 @@ namespace UiPath.Project.Deploy
                 nugetPackageManager.InstallPackage(name, semanticVersion, ignoreDependencies, false);
             });
             // Dependencies are read from the locally installed copy. Only the lower bound of each
-            // range is kept. ToDictionary throws if the same id appears in more than one
-            // dependency set.
+            // range is kept. If the same id appears in more than one dependency set, the highest
+            // lower bound is kept; a dependency with no lower bound maps to null.
             var package = nugetPackageManager.LocalRepository.FindPackage(name, semanticVersion);
             return package.DependencySets.SelectMany(ds => ds.Dependencies).
-                ToDictionary(d => d.Id, d => d.VersionSpec.MinVersion.Version);
+                GroupBy(d => d.Id).
+                ToDictionary(g => g.Key, g => g.Select(d => d.VersionSpec?.MinVersion?.Version).Max());
         }
 
         /// <summary>
