@@ -60,11 +60,11 @@ namespace UiPath.WebApi.Extensions
             }
 
             // Only the first order-by clause is read; any later sort keys are ignored.
-            if (query.OrderBy != null)
+            if (query.OrderBy != null && query.OrderBy.OrderByClause.Expression is SingleValuePropertyAccessNode)
             {
                 var listOfEdmNames = new List<string>();
-                // The cast throws if the sort key is not a plain property access, for example a
-                // function call.
+                // The sort key was checked above to be a plain property access, so the cast holds;
+                // other sort keys, for example a function call, leave the sort unset.
                 var firstOrderBy = (SingleValuePropertyAccessNode) query.OrderBy.OrderByClause.Expression;
 
                 listOfEdmNames.Add(firstOrderBy.Property.Name);
