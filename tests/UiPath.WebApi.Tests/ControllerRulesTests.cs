@@ -39,6 +39,10 @@ namespace UiPath.WebApi.Tests
             await _server.PostAsync("api/logs", new { message = "disk low", level = "Warning", robotName = "LogBot" }, token);
             var (_, logs) = await _server.GetAsync("odata/RobotLogs?$filter=Message eq 'disk low'", token);
             Assert.Equal("Warn", (string)logs["value"].Single()["Level"]);
+
+            await _server.PostAsync("api/logs", new { message = "R&D disk low", level = "Warning", robotName = "LogBot" }, token);
+            (_, logs) = await _server.GetAsync("odata/RobotLogs?$filter=Message eq 'R%26D disk low'", token);
+            Assert.Single(logs["value"]);
         }
 
         [Fact]
