@@ -145,11 +145,6 @@ namespace UiPath.WebApi.OData.Configuration
                 .Collection
                 .Action("UpdateBulk")
                 .CollectionParameter<SettingsDto>("settings");
-
-            builder.EntityType<SettingsDto>()
-                .Collection
-                .Action("UpdateBulk")
-                .CollectionParameter<SettingsDto>("settings");
         }
 
         [CLSCompliant(false)]
