@@ -161,8 +161,8 @@ namespace UiPath.WebApi.OData.Controllers
         {
             // Both lists are optional; with no parameters or a missing key they arrive at the
             // service as null, so it must treat null as "no change".
-            IEnumerable<long> addedRobotIds = (IEnumerable<long>)setRobotsParameters?["addedRobotIds"];
-            IEnumerable<long> removedRobotIds = (IEnumerable<long>)setRobotsParameters?["removedRobotIds"];
+            IEnumerable<long> addedRobotIds = (IEnumerable<long>)(setRobotsParameters != null && setRobotsParameters.ContainsKey("addedRobotIds") ? setRobotsParameters["addedRobotIds"] : null);
+            IEnumerable<long> removedRobotIds = (IEnumerable<long>)(setRobotsParameters != null && setRobotsParameters.ContainsKey("removedRobotIds") ? setRobotsParameters["removedRobotIds"] : null);
 
             // Additions and removals go in one call so the membership change is applied and
             // audited as one operation.

@@ -99,12 +99,11 @@ namespace UiPath.WebApi.OData.Controllers
         [UiAudit(Component = AuditComponent.Tenant, Action = AuditAction.RemoveUsersFromRole)]
         public async Task<IHttpActionResult> SetUsers([FromODataUri] int key, ODataActionParameters setUsersParameters)
         {
-            // With no parameters both lists are null; a missing name in the dictionary fails the
-            // indexer rather than giving null.
-            var addedUserIds = (IEnumerable<long>)setUsersParameters?["addedUserIds"];
+            // With no parameters or a missing name, a list is null.
+            var addedUserIds = (IEnumerable<long>)(setUsersParameters != null && setUsersParameters.ContainsKey("addedUserIds") ? setUsersParameters["addedUserIds"] : null);
             // Each list is cast to IEnumerable<long>, so the bound values must already be of that
             // type.
-            var removedUserIds = (IEnumerable<long>)setUsersParameters?["removedUserIds"];
+            var removedUserIds = (IEnumerable<long>)(setUsersParameters != null && setUsersParameters.ContainsKey("removedUserIds") ? setUsersParameters["removedUserIds"] : null);
             await _userService.SetUsersToOrganizationUnit(key, addedUserIds, removedUserIds);
 
             // Answers 204 with no body whatever the service changed.

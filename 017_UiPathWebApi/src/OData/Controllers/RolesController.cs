@@ -118,8 +118,8 @@ namespace UiPath.WebApi.OData.Controllers
         [UiAudit(Component = AuditComponent.Roles, Action = AuditAction.UsersUpdated)]
         public async Task<IHttpActionResult> SetUsers([FromODataUri] int key, ODataActionParameters setUsersParameters)
         {
-            var addedUserIds = (IEnumerable<long>)setUsersParameters?["addedUserIds"];
-            var removedUserIds = (IEnumerable<long>)setUsersParameters?["removedUserIds"];
+            var addedUserIds = (IEnumerable<long>)(setUsersParameters != null && setUsersParameters.ContainsKey("addedUserIds") ? setUsersParameters["addedUserIds"] : null);
+            var removedUserIds = (IEnumerable<long>)(setUsersParameters != null && setUsersParameters.ContainsKey("removedUserIds") ? setUsersParameters["removedUserIds"] : null);
 
             //Update role for each user
             await _userService.SetUsersToRole(key, addedUserIds, removedUserIds);
