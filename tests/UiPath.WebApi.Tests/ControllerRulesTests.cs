@@ -46,6 +46,17 @@ namespace UiPath.WebApi.Tests
         }
 
         [Fact]
+        public async Task UsersListedByTheServicesFunctionsAreExpanded()
+        {
+            var token = await _server.LogInAsync();
+            var (status, _) = await _server.GetAsync($"odata/QueueItems/{Ns}GetReviewers()?$expand=OrganizationUnits", token);
+            Assert.Equal(HttpStatusCode.OK, status);
+            var (_, roles) = await _server.GetAsync("odata/Roles?$filter=Name eq 'Administrator'", token);
+            (status, _) = await _server.GetAsync($"odata/Roles/{Ns}GetUsersForRole(key={roles["value"].Single()["Id"]})?$expand=OrganizationUnits", token);
+            Assert.Equal(HttpStatusCode.OK, status);
+        }
+
+        [Fact]
         public async Task RobotServiceMessagesNameTheArgument()
         {
             var (status, body) = await _server.GetAsync("api/robotsservice/GetRobotMappings?licenseKey=''&machineName='m1'");

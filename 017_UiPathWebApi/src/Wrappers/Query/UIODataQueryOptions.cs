@@ -52,7 +52,8 @@ namespace UiPath.WebApi.Wrappers.Query
                 AllowedQueryOptions.Expand | AllowedQueryOptions.Select :
                 AllowedQueryOptions.Select;
 
-            return _inner.ApplyTo(query, ignoredQueryOptions) as IQueryable<TEntity>;
+            var result = _inner.ApplyTo(query, ignoredQueryOptions) as IQueryable<TEntity>;
+            return result ?? (IQueryable<TEntity>)_inner.ApplyTo(query, AllowedQueryOptions.Expand | AllowedQueryOptions.Select);
         }
 
         public List<TEntity> GetList(IQueryable<TEntity> query, bool? ensureStableOrdering = null)
@@ -117,7 +118,8 @@ namespace UiPath.WebApi.Wrappers.Query
 
         /// <summary>
         /// When stable ordering is on, OData adds ordering by key. This makes paging repeatable
-        /// across requests. $select is always ignored, so the cast succeeds.
+        /// across requests. $select and $expand are always ignored (the serializer applies
+        /// $expand), so the cast succeeds.
         /// </summary>
         public IQueryable<TEntity> ApplyTo(
             IQueryable<TEntity> query,
@@ -127,7 +129,7 @@ namespace UiPath.WebApi.Wrappers.Query
             return (IQueryable<TEntity>)_inner.ApplyTo(
                 query,
                 new ODataQuerySettings { EnsureStableOrdering = ensureStableOrdering }, 
-                ignoredQueryOptions | AllowedQueryOptions.Select
+                ignoredQueryOptions | AllowedQueryOptions.Select | AllowedQueryOptions.Expand
             );
         }
 
