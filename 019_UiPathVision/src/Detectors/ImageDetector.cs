@@ -186,7 +186,9 @@ namespace UiPath.Vision.Detectors
                     // results or when the best score falls below accuracy.
                     while (maxVal >= accuracy && templateMatches.Count < maxMatches)
                     {
-                        Rectangle templateRectangleInMatchingMap = new Rectangle(maxLoc, templateSize);
+                        Rectangle templateRectangleInMatchingMap = new Rectangle(
+                            new Point(maxLoc.X - templateSize.Width / 2, maxLoc.Y - templateSize.Height / 2),
+                            templateSize);
                         // The width and height use scaleGlobal, which stays 1 unless the scaled
                         // search ran, because the coarse passes shrink the template and the
                         // screenshot together.
@@ -197,7 +199,7 @@ namespace UiPath.Vision.Detectors
                             (int)(template.Height * scaleGlobal));
 
                         // we found one occurrence of the template; We remove the location of this occurrence and seek again
-                        matching.Draw(templateRectangleInMatchingMap, new Gray(0), 3);
+                        matching.Draw(templateRectangleInMatchingMap, new Gray(0), -1);
 
                         templateMatches.Add(rectangleInSourceImage);
 
