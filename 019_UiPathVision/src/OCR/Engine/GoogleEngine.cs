@@ -136,7 +136,7 @@ namespace UiPath.Vision.OCR.Engine
                         foreach (var ch in characters)
                         {
                             // A blank character closes the current word, while blanks between
-                            // words are skipped because the buffer is empty.
+                            // words are skipped and never appended.
                             if ((string.IsNullOrEmpty(ch.Text) || string.IsNullOrWhiteSpace(ch.Text)) && sb.Length > 0)
                             {
                                 // Word confidence is the mean cost per appended text element:
@@ -146,7 +146,7 @@ namespace UiPath.Vision.OCR.Engine
                                 word = Rectangle.Empty;
                                 cost = 0.0d;
                             }
-                            else
+                            else if (!string.IsNullOrWhiteSpace(ch.Text))
                             {
                                 sb.Append(ch.Text);
                                 cost += ch.Cost;
