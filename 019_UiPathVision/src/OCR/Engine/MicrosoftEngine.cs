@@ -124,10 +124,10 @@ namespace UiPath.Vision.OCR.Engine
 
                 // Scaling divides by the factor used to enlarge the image: at scale 2.0 a box from
                 // 100 to 140 becomes 50 to 70, and the cast truncates.
-                if (Options.Scale.HasValue && Output.TextInfo != null)
+                if (Options.Scale.HasValue && ocrResult != null)
                 {
                     double scale = Options.Scale ?? 1.0;
-                    foreach (var ti in Output.TextInfo)
+                    foreach (var ti in ocrResult)
                     {
                         ti.Rectangle = Rectangle.FromLTRB(
                             (int) (ti.Rectangle.Left / scale),
@@ -167,10 +167,10 @@ namespace UiPath.Vision.OCR.Engine
                 }
 
                 // Format textual result
-                Output.Text = OCRHelper.FormatText(_ocrResult);
+                Output.Text = OCRHelper.FormatText(ocrResult);
 
                 // Average confidence
-                var nonEmptyResult = Output.TextInfo.Where(word => !string.IsNullOrEmpty(word.Text)).ToArray();
+                var nonEmptyResult = ocrResult.Where(word => !string.IsNullOrEmpty(word.Text)).ToArray();
 
                 // When no word has text, confidence is 0 rather than the exception that averaging
                 // an empty sequence would throw.
@@ -180,8 +180,7 @@ namespace UiPath.Vision.OCR.Engine
 
                 // Store text info
                 Output.TextInfo.Clear();
-                // TextInfo is cleared and refilled from the filtered list, so the confidence
-                // average above must run before this step.
+                // TextInfo is cleared and refilled from the filtered list.
                 foreach (var ti in ocrResult)
                 {
                     Output.TextInfo.Add(ti);
