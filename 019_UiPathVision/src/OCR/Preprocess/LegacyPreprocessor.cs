@@ -289,7 +289,7 @@ namespace UiPath.Vision.OCR.Preprocess
         public override void Scale(double scale)
         {
             int BPP = System.Drawing.Image.GetPixelFormatSize(Image.PixelFormat);
-            if (!this.IsValid() || BPP == 1)
+            if (!this.IsValid() || BPP != 8)
             {
                 throw new Exception("Invalid image format");
             }
