@@ -26,13 +26,13 @@ namespace UiPath.Vision.OCR
             }
 
             // When the larger value is zero the other is negative, so the smaller one becomes the
-            // divisor; with one value negative the ratio is negative and passes.
+            // divisor; the divisor's magnitude is used so the ratio is never negative.
             var max = Math.Max(value1, value2);
             if (max.Equals(0))
             {
                 max = Math.Min(value1, value2);
             }
-            return Math.Abs(value1 - value2) / max <= epsilon;
+            return Math.Abs(value1 - value2) / Math.Abs(max) <= epsilon;
         }
     }
 }
