@@ -63,9 +63,8 @@ namespace UiPath.Vision.Shapes
                 return false;
             }
 
-            // Equality here compares hash codes, so two different circles whose radius XOR center
-            // hash collide compare equal, unlike operator ==.
-            return circle.GetHashCode() == this.GetHashCode();
+            // Equality here compares center and radius, matching operator ==.
+            return circle.Center == this.Center && circle.Radius == this.Radius;
         }
 
         public override int GetHashCode() => Radius ^ Center.GetHashCode();
