@@ -27,10 +27,10 @@ namespace UiPath.Migration.Migrations
             XmlNode oldGlobalAppSettings = configurationNode?.SelectSingleNode("appSettings");
             XmlNode encryptionKey = oldGlobalAppSettings?.SelectSingleNode("add[@key='EncryptionKey']");
 
-            XmlNode sectionzAlreadyPresentOfAppSettings = configSections?.SelectSingleNode("section[@name='secureAppSettings']");
+            XmlNode secureAppSettingsSection = configSections?.SelectSingleNode("section[@name='secureAppSettings']");
             // If the section is already declared, no second declaration or element is created, so
             // running again does not duplicate it; the key then stays in appSettings.
-            if (sectionzAlreadyPresentOfAppSettings != null)
+            if (secureAppSettingsSection != null)
             {
                 webConfigDoc.Save(environmentParameters.Website.WebConfigPath);
                 return;
@@ -45,16 +45,16 @@ namespace UiPath.Migration.Migrations
             section.SetAttribute("type", "System.Configuration.AppSettingsSection, System.Configuration, Version=2.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
 
             configSections?.AppendChild(section);
-            XmlElement elementToBeAppededAfter = webConfigDoc.CreateElement("secureAppSettings");
+            XmlElement secureAppSettingsElement = webConfigDoc.CreateElement("secureAppSettings");
             // The new element goes directly after appSettings; if appSettings is missing,
             // InsertAfter with a null reference puts it first under configuration.
-            configurationNode?.InsertAfter(elementToBeAppededAfter, oldGlobalAppSettings);
+            configurationNode?.InsertAfter(secureAppSettingsElement, oldGlobalAppSettings);
 
-            if (encryptionKey != null && elementToBeAppededAfter != null)
+            if (encryptionKey != null && secureAppSettingsElement != null)
             {
                 // Appending the detached node keeps its key and value attributes unchanged under
                 // the new section.
-                elementToBeAppededAfter.AppendChild(encryptionKey);
+                secureAppSettingsElement.AppendChild(encryptionKey);
             }
 
             // Saving rewrites web.config in place; every earlier edit exists only in memory until

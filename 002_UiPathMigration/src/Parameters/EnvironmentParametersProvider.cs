@@ -431,14 +431,14 @@ namespace UiPath.Migration.Parameters
             // result, even when its value is the default.
             foreach (string parameterName in parameterNames)
             {
-                foreach (XmlElement parameterkvp in entriesForWebConfig)
+                foreach (XmlElement parameterEntry in entriesForWebConfig)
                 {
-                    XmlElement parameter = parameterkvp.ParentNode as XmlElement;
+                    XmlElement parameter = parameterEntry.ParentNode as XmlElement;
                     string currentParameterName = parameter.GetAttribute("name");
 
                     if (currentParameterName == parameterName)
                     {
-                        string match = parameterkvp.GetAttribute("match");
+                        string match = parameterEntry.GetAttribute("match");
                         string defaultValue = parameter.GetAttribute("defaultValue");
                         string value = GetWebConfigValue(match);
                         // An empty or missing value in the configuration file falls back to the
@@ -456,14 +456,14 @@ namespace UiPath.Migration.Parameters
             XmlNodeList entriesForWebConfig = _wdParametersDocument.SelectNodes("//parameters/parameter/parameterEntry[@kind='XmlFile' and @scope='obj\\\\Release\\\\Package\\\\PackageTmp\\\\Web\\.config$']");
             Dictionary<string, string> values = new Dictionary<string, string>();
 
-            foreach (XmlElement parameterkvp in entriesForWebConfig)
+            foreach (XmlElement parameterEntry in entriesForWebConfig)
             {
-                XmlElement parameter = parameterkvp.ParentNode as XmlElement;
+                XmlElement parameter = parameterEntry.ParentNode as XmlElement;
                 string currentName = parameter.GetAttribute("name");
 
                 if (currentName == name)
                 {
-                    string match = parameterkvp.GetAttribute("match");
+                    string match = parameterEntry.GetAttribute("match");
                     string defaultValue = parameter.GetAttribute("defaultValue");
                     // An empty value is written as the parameter's default rather than as blank.
                     // Two entries with the same match would make Add throw.

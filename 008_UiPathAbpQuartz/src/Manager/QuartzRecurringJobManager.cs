@@ -141,11 +141,11 @@ namespace UiPath.Abp.Quartz.Manager
         }
         public Task DeleteRecurringJobAsync(string jobKey)
         {
-            var triggerKey = new JobKey(jobKey);
+            var quartzJobKey = new JobKey(jobKey);
             // A missing job counts as already deleted, so deleting twice does not throw.
-            if (_scheduler.CheckExists(triggerKey).GetAwaiter().GetResult())
+            if (_scheduler.CheckExists(quartzJobKey).GetAwaiter().GetResult())
             {
-                bool success = _scheduler.DeleteJob(triggerKey).GetAwaiter().GetResult();
+                bool success = _scheduler.DeleteJob(quartzJobKey).GetAwaiter().GetResult();
                 if (!success)
                 {
                     throw new UserFriendlyException("Could not delete Quartz job");
@@ -158,9 +158,9 @@ namespace UiPath.Abp.Quartz.Manager
         {
             // Keys are filtered to existing jobs first, so an unknown key does not make DeleteJobs
             // report failure. An empty list reaches DeleteJobs too.
-            var triggers = strJobKeys.Where(j => _scheduler.CheckExists(new JobKey(j)).GetAwaiter().GetResult())
+            var quartzJobKeys = strJobKeys.Where(j => _scheduler.CheckExists(new JobKey(j)).GetAwaiter().GetResult())
                 .Select(j => new JobKey(j)).ToList();
-            bool success = _scheduler.DeleteJobs(triggers).GetAwaiter().GetResult();
+            bool success = _scheduler.DeleteJobs(quartzJobKeys).GetAwaiter().GetResult();
             if (!success)
             {
                 throw new UserFriendlyException("Could not delete Quartz job");

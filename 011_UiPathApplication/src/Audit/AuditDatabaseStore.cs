@@ -54,9 +54,9 @@ namespace UiPath.Application.Audit
             {
                 // Each entry is linked to the audit log row identified by infoId, which InsertInfo
                 // returns.
-                var entityLis = entries.Select(x => UiAuditLogEntity.CreateFromAuditorEntry(x, infoId));
+                var entities = entries.Select(x => UiAuditLogEntity.CreateFromAuditorEntry(x, infoId));
 
-                _auditLogEntitiesManager.BulkInsert(entityLis);
+                _auditLogEntitiesManager.BulkInsert(entities);
             }
         }
 

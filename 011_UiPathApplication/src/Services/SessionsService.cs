@@ -87,7 +87,7 @@ namespace UiPath.Application.Services
             // A session that has not reported in the last two minutes is left out of the per-state
             // counts unless its stored state is already NotResponding.
             var notRespondingLimit = Clock.Now.AddMinutes(-2);
-            var totalUnresponsiveSessions = _sessionsManager.FindAll().Count();
+            var totalSessions = _sessionsManager.FindAll().Count();
             var groupedSessions =
                 _sessionsManager.FindAll()
                     .Where(s => s.ReportingTime > notRespondingLimit || s.State == RobotState.NotResponding)
@@ -111,7 +111,7 @@ namespace UiPath.Application.Services
 
             // Total minus the per-state counts, so every session is counted exactly once across
             // all keys.
-            int totalUnresponsive = totalUnresponsiveSessions - result.Sum(x => x.Value);
+            int totalUnresponsive = totalSessions - result.Sum(x => x.Value);
             result["Unresponsive"] = totalUnresponsive;
 
             return result;

@@ -92,7 +92,7 @@ namespace UiPath.WebApi.Filters
 
                 case AuthorizationException ex:
                     // return 401 so it fires off error messages
-                    if (((UserFriendlyException)ex).Code == 1400)
+                    if (ex.Code == 1400)
                     {
                         return BuildHttpMessage(context, HttpStatusCode.Unauthorized, ex, ex.Message);
                     }
@@ -108,7 +108,7 @@ namespace UiPath.WebApi.Filters
 
         private static HttpResponseMessage GetResponseForErrorHandlingAttribute(HttpActionExecutedContext context)
         {
-            HttpStatusCode? httpResponseMessage = null;
+            HttpStatusCode? statusCode = null;
 
             var errorHandlingAttributes = context
                 .Request
@@ -123,14 +123,14 @@ namespace UiPath.WebApi.Filters
                 if (errorHandlingAttribute.ExceptionType.IsAssignableFrom(currentExceptionType) &&
                     exceptionAssignableType.IsAssignableFrom(errorHandlingAttribute.ExceptionType))
                 {
-                    httpResponseMessage = errorHandlingAttribute.StatusCode;
+                    statusCode = errorHandlingAttribute.StatusCode;
                     exceptionAssignableType = errorHandlingAttribute.ExceptionType;
                 }
             }
 
-            return httpResponseMessage == null
+            return statusCode == null
                 ? null
-                : BuildHttpMessage(context, httpResponseMessage.Value, context.Exception);
+                : BuildHttpMessage(context, statusCode.Value, context.Exception);
         }
 
         private static HttpResponseMessage BuildHttpMessage(HttpActionExecutedContext context,

@@ -47,13 +47,13 @@ namespace UiPath.WebApi.Helpers
 
             private static string ParseInternetExplorer(string ua)
             {
-                string ngrgVersion = null;
+                string version = null;
                 // Only the major number from "rv:" is kept, e.g. "rv:11.0" gives "11".
                 var match = Regex.Match(ua, @"rv:(\d+)\.(\d+)");
 
                 if (match.Success)
                 {
-                    ngrgVersion = match.Groups[1].Value;
+                    version = match.Groups[1].Value;
                 }
                 else
                 {
@@ -63,16 +63,16 @@ namespace UiPath.WebApi.Helpers
                         // With no "rv:", the Trident major plus 4 is taken, e.g. "Trident/7.0"
                         // gives "Internet Explorer 11".
                         innerVersion = innerVersion + 4;
-                        ngrgVersion = innerVersion.ToString(@"d");
+                        version = innerVersion.ToString(@"d");
                     }
                 }
 
-                if (ngrgVersion == null)
+                if (version == null)
                 {
                     return @"Internet Explorer";
                 }
 
-                return $"{@"Internet Explorer"} {ngrgVersion}";
+                return $"{@"Internet Explorer"} {version}";
             }
 
             private static string ParseGeneric(string userAgent, string browserName, string browserIdentifier = null)

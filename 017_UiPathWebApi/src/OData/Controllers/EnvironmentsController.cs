@@ -45,9 +45,8 @@ namespace UiPath.WebApi.OData.Controllers
         [ResponseType(typeof(EnvironmentDto))]
         public async Task<IHttpActionResult> Get([FromODataUri] long key)
         {
-            // Fetched through the audited-service interface; if the result is not an
-            // EnvironmentDto, the cast gives null and Ok(null) is returned.
-            var result = await ((IAuditedService<long>)_environmentsService).GetInstanceAsync(key) as EnvironmentDto;
+            // If the result is not an EnvironmentDto, the cast gives null and Ok(null) is returned.
+            var result = await _environmentsService.GetInstanceAsync(key) as EnvironmentDto;
 
             return Ok(result);
         }

@@ -87,17 +87,17 @@ namespace UiPath.WebApi.OData.Controllers
             // sanitised so header-unsafe characters are removed.
             var fileName = string.Format("{0}-items.csv", queueDefinition.Name).SanitizeFileName();
 
-            var content = new System.Net.Http.HttpResponseMessage
+            var response = new System.Net.Http.HttpResponseMessage
             {
                 Content = new PushStreamContent((stream, c, t) => _queueItemsService.Export(csvWriter, new UIODataQueryOptions<QueueItemReportableDto, long>(queryOptions), stream, cancellationToken))
             };
             // The "attachment" disposition makes browsers save the CSV instead of showing it.
-            content.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
+            response.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment")
             {
                 FileName = fileName,
             };
 
-            return content;
+            return response;
         }
 
         [UiPathApiAuthorize(new[] { "Queues.Edit" })]

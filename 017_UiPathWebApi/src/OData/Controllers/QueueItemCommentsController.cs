@@ -68,8 +68,8 @@ namespace UiPath.WebApi.OData.Controllers
         {
             // The "as" cast yields null when the service returns another type, and Ok(null) then
             // answers with an empty body.
-            var externalApplication = await _queueItemCommentsService.GetInstanceAsync(key) as QueueItemCommentDto;
-            return Ok(externalApplication);
+            var queueItemComment = await _queueItemCommentsService.GetInstanceAsync(key) as QueueItemCommentDto;
+            return Ok(queueItemComment);
         }
 
         /// <summary>

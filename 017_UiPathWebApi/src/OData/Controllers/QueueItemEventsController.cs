@@ -63,8 +63,8 @@ namespace UiPath.WebApi.OData.Controllers
         {
             // A result of another type becomes null through the "as" cast and is returned as an
             // empty OK.
-            var externalApplication = await _queueItemEventsService.GetInstanceAsync(key) as QueueItemEventDto;
-            return Ok(externalApplication);
+            var queueItemEvent = await _queueItemEventsService.GetInstanceAsync(key) as QueueItemEventDto;
+            return Ok(queueItemEvent);
         }
     }
 }

@@ -52,8 +52,8 @@ namespace UiPath.WebApi.OData.Controllers
         public async Task<IHttpActionResult> Get([FromODataUri] long key)
         {
             // Machine session data is hidden from callers who cannot edit robots.
-            var hideMachineSessionsProperty = !_permissionChecker.IsGranted("Robots.Edit");
-            var robot = await _robotsService.GetInstanceAsync(key, hideMachineSessionsProperty);
+            var maskKey = !_permissionChecker.IsGranted("Robots.Edit");
+            var robot = await _robotsService.GetInstanceAsync(key, maskKey);
             return Ok(robot);
         }
 

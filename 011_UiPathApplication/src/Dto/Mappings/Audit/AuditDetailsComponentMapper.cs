@@ -21,20 +21,20 @@ namespace UiPath.Application.Dto.Mappings.Audit
     public class AuditDetailsComponentMapper : DomainServiceBase
     {
         private readonly IRepository<UiUser, long> _userRepository;
-        private readonly IRepository<UiRole> _roleManager;
+        private readonly IRepository<UiRole> _roleRepository;
         private readonly IOrganizationUnitsRepository _organizationUnitsRepository;
         private readonly IReleasesRepository _releasesRepo;
         private readonly AuditDetailsAssetMapper _auditDetailsAssetMapper;
 
         public AuditDetailsComponentMapper(
             IRepository<UiUser, long> userRepository,
-            IRepository<UiRole> roleManager,
+            IRepository<UiRole> roleRepository,
             IOrganizationUnitsRepository organizationUnitsRepository,
             IReleasesRepository releasesRepo,
             AuditDetailsAssetMapper auditDetailsAssetMapper)
         {
             _userRepository = userRepository;
-            _roleManager = roleManager;
+            _roleRepository = roleRepository;
             _organizationUnitsRepository = organizationUnitsRepository;
             _releasesRepo = releasesRepo;
             _auditDetailsAssetMapper = auditDetailsAssetMapper;
@@ -221,12 +221,12 @@ namespace UiPath.Application.Dto.Mappings.Audit
 
                 // Only current values are set; user to organization unit links are shown without
                 // an old version.
-                var userRoleViewModel = new AuditDetailsViewModel<UserOrganizationUnitDto>
+                var userOrganizationUnitViewModel = new AuditDetailsViewModel<UserOrganizationUnitDto>
                 {
                     Values = userOrganizationUnitDto
                 };
 
-                auditLogEntity.CustomData = userRoleViewModel.Serialize();
+                auditLogEntity.CustomData = userOrganizationUnitViewModel.Serialize();
             }
 
             return currentList;
@@ -299,7 +299,7 @@ namespace UiPath.Application.Dto.Mappings.Audit
         {
             using (UnitOfWorkManager.Current.DisableFilter(AbpDataFilters.SoftDelete, AbpDataFilters.MayHaveTenant))  // When this page is opened both filters are disabled but we disable them anyway, for safety and for figuring this out in the future
             {
-                return _roleManager.GetAll()
+                return _roleRepository.GetAll()
                     .Where(x => rolesSet.Contains(x.Id)).Select(x => new { x.Id, x.Name })
                     .ToDictionary(pair => pair.Id, pair => pair.Name);
             }
