@@ -168,8 +168,8 @@ namespace UiPath.SelectorEditor
             {
                 // True when only the placeholder is present, meaning real children were never
                 // loaded.
-                bool hasLoadedChildren = this.Children.Count == 1 && this.Children.Contains(s_dummy);
-                if (resetChildren || hasLoadedChildren)
+                bool childrenNotLoaded = this.Children.Count == 1 && this.Children.Contains(s_dummy);
+                if (resetChildren || childrenNotLoaded)
                 {
                     var tags = SelectorConstants.GetChildrenSelectorByParentTag(parentTagName);
                     this.Children.Clear();

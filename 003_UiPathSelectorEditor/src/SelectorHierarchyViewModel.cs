@@ -575,11 +575,11 @@ namespace UiPath.SelectorEditor
 
             for (var i = pos + 1; i < TagHierarchy.Count; i++)
             {
-                var parent = TagHierarchy.ElementAt(i);
+                var next = TagHierarchy.ElementAt(i);
 
-                if (parent.IsChecked)
+                if (next.IsChecked)
                 {
-                    return parent;
+                    return next;
                 }
             }
 
@@ -594,11 +594,11 @@ namespace UiPath.SelectorEditor
         {
             for (var i = pos - 1; i >= 0; i--)
             {
-                var parent = TagHierarchy.ElementAt(i);
+                var next = TagHierarchy.ElementAt(i);
 
-                if (parent.IsChecked)
+                if (next.IsChecked)
                 {
-                    return parent;
+                    return next;
                 }
             }
 

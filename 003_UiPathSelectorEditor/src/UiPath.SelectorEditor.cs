@@ -192,10 +192,10 @@ namespace UiPath.SelectorEditor
                 while (true)
                 {
                     bool foundElementInHierarchy = false;
-                    var dequedHierarchyElement = hierarchyElements.Peek();
+                    var queueHead = hierarchyElements.Peek();
                     for (var x = 0; x < pathToParentsCount; x++)
                     {
-                        if (pathToParents[x].Selector.IsEqual(dequedHierarchyElement.Item1.Selector))
+                        if (pathToParents[x].Selector.IsEqual(queueHead.Item1.Selector))
                         {
                             foundElementInHierarchy = true;
                             break;

@@ -690,7 +690,7 @@ namespace UiPath.SelectorEditor
             private List<UiElement> _elemHierarchy;
 
             //Lineage pointers with built nodes
-            private NodeViewModel _crntNode;
+            private NodeViewModel _currentNode;
             private NodeViewModel _childNode;
             private bool _emptyTree;
             //used to skip some addition cycles in case we found a serious inconsistency in desktop hierarchy
@@ -712,7 +712,7 @@ namespace UiPath.SelectorEditor
 
             public TreeBuildingContext(NodeViewModel root, UiElement selectedElem, UiElement topElement, bool emptyTree)
             {
-                _crntNode = root;
+                _currentNode = root;
                 _emptyTree = emptyTree;
                 _nodeHierarchy = new List<NodeViewModel> { root };
                 _elemHierarchy = UiElementHelper.GetAncestorHierarchy(selectedElem, topElement);
@@ -727,7 +727,7 @@ namespace UiPath.SelectorEditor
             {
                 foreach (var hierarchyElement in _elemHierarchy)
                 {
-                    _childNode = _crntNode.InitChildrenFromElement(hierarchyElement, _emptyTree);
+                    _childNode = _currentNode.InitChildrenFromElement(hierarchyElement, _emptyTree);
                     if (_childNode == null)
                     {
                         ResolveUnfoundChildNode(hierarchyElement);
@@ -736,8 +736,8 @@ namespace UiPath.SelectorEditor
                     {
                         return false;
                     }
-                    _crntNode = _childNode;
-                    _nodeHierarchy.Add(_crntNode);
+                    _currentNode = _childNode;
+                    _nodeHierarchy.Add(_currentNode);
                 }
                 return true;
             }
@@ -754,23 +754,23 @@ namespace UiPath.SelectorEditor
             private void ResolveUnfoundChildNode(UiElement hierarchyElement)
             {
                 bool failed = true;
-                var crtSubsys = UiElementHelper.GetSubsystem(_crntNode.Element);
-                if (UiElementHelper.GetSubsystem(hierarchyElement) == "aa" && crtSubsys == "win32")
+                var currentSubsystem = UiElementHelper.GetSubsystem(_currentNode.Element);
+                if (UiElementHelper.GetSubsystem(hierarchyElement) == "aa" && currentSubsystem == "win32")
                 {
                     //Known issue affecting Win32 internal dialogs that are unaccessible for Microsoft UIA 
                     //Make one quick attempt to discover elements declared with getCrtDialog func, but use a smaller timeout than the regular time set for indicating
-                    int initTimeout = _crntNode.Element.Timeout;
-                    _crntNode.Element.Timeout = 100;
+                    int initTimeout = _currentNode.Element.Timeout;
+                    _currentNode.Element.Timeout = 100;
                     // The window role is only tried when no dialog child led to the target,
                     // because && stops at the first success.
                     failed = !DiscoverChildWithRole("dialog", hierarchyElement) && !DiscoverChildWithRole("window", hierarchyElement);
-                    _crntNode.Element.Timeout = initTimeout;
+                    _currentNode.Element.Timeout = initTimeout;
                 }
                 if (failed)
                 {
                     //We STILL could not find the child not listed as embedded in parent, ignore the issue
                     Trace.TraceError("Child node not found, try ignoring the error: " + hierarchyElement.GetFriendlyName());
-                    _childNode = _crntNode.InitChildrenFromElement(hierarchyElement, _emptyTree, true);
+                    _childNode = _currentNode.InitChildrenFromElement(hierarchyElement, _emptyTree, true);
                     if (_childNode == null)
                     {
                         Trace.TraceError("Child node not found: " + hierarchyElement.GetFriendlyName());
@@ -780,7 +780,7 @@ namespace UiPath.SelectorEditor
             }
 
             /// <summary>
-            /// On success, the role node becomes _crntNode and is added to _nodeHierarchy, and
+            /// On success, the role node becomes _currentNode and is added to _nodeHierarchy, and
             /// _childNode holds the target child. BuildTree then moves on from that child, so the
             /// extra level stays in the expanded path.
             /// </summary>
@@ -791,7 +791,7 @@ namespace UiPath.SelectorEditor
                 {
                     // Lookup failures are swallowed, so a missing role child only makes this
                     // return false.
-                    roleElement = _crntNode.Element.FindFirst(FindScope.Children, new Selector(string.Format("<ctrl role='{0}'/>", role)));
+                    roleElement = _currentNode.Element.FindFirst(FindScope.Children, new Selector(string.Format("<ctrl role='{0}'/>", role)));
                 }
                 catch
                 {
@@ -799,14 +799,14 @@ namespace UiPath.SelectorEditor
                 }
                 if (roleElement != null)
                 {
-                    var backupNode = _crntNode.InitChildrenFromElement(roleElement, _emptyTree);
-                    if (backupNode != null)
+                    var roleNode = _currentNode.InitChildrenFromElement(roleElement, _emptyTree);
+                    if (roleNode != null)
                     {
-                        _childNode = backupNode.InitChildrenFromElement(hierarchyElement, _emptyTree);
+                        _childNode = roleNode.InitChildrenFromElement(hierarchyElement, _emptyTree);
                         if (_childNode != null)
                         {
-                            _crntNode = backupNode;
-                            _nodeHierarchy.Add(backupNode);
+                            _currentNode = roleNode;
+                            _nodeHierarchy.Add(roleNode);
                             return true;
                         }
                     }

@@ -1,12 +1,12 @@
 using SharpSvn;
-using TFSStatus = Microsoft.TeamFoundation.VersionControl.Client.PendingChange;
+using Microsoft.TeamFoundation.VersionControl.Client;
 using UiPath.Project.SourceControl;
 
 namespace UiPath.Project
 {
     internal static class StatusConverter
     {
-        public static Status ConvertFrom(TFSStatus change)
+        public static Status ConvertFrom(PendingChange change)
         {
             // Checks run in this order, so a change that is both an add and a rename reports
             // Added.

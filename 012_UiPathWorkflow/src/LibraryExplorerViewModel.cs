@@ -160,10 +160,10 @@ namespace UiPath.Workflow
         public static void MouseRightButtonDown(object source)
         {
             // Selects the right-clicked item so context-menu commands act on it.
-            var tView = source as WorkspaceTreeItem;
-            if (tView != null)
+            var treeItem = source as WorkspaceTreeItem;
+            if (treeItem != null)
             {
-                tView.IsSelected = true;
+                treeItem.IsSelected = true;
             }
         }
 
@@ -254,7 +254,7 @@ namespace UiPath.Workflow
                 parent.SearchControl.ClearSearchText();
                 if (!parent.IsVisible)
                 {
-                    var wnd = (((parent.Parent as ContentControl).Parent as ToolWindow) as DockingWindow);
+                    var wnd = (parent.Parent as ContentControl).Parent as ToolWindow;
                     (wnd.ParentContainer as ToolWindowContainer).Dock();
                     wnd.Activate(false);
                 }

@@ -753,7 +753,7 @@ namespace UiPath.Workflow
                 {
                     // This assumes the view sits inside a ContentControl hosted by an Actipro
                     // ToolWindow; any other layout throws and the catch swallows it.
-                    ActiproSoftware.Windows.Controls.Docking.DockingWindow window = (ActiproSoftware.Windows.Controls.Docking.DockingWindow)(((ContentControl)view.Parent).Parent as ActiproSoftware.Windows.Controls.Docking.ToolWindow);
+                    ActiproSoftware.Windows.Controls.Docking.DockingWindow window = ((ContentControl)view.Parent).Parent as ActiproSoftware.Windows.Controls.Docking.ToolWindow;
 
                     ((ActiproSoftware.Windows.Controls.Docking.ToolWindowContainer)window.ParentContainer).Dock();
                     window.Activate();

@@ -116,9 +116,9 @@ namespace UiPath.Workflow
 
         public static void MouseRightButtonDown(object item)
         {
-            if (item is WorkspaceTreeItem wIT)
+            if (item is WorkspaceTreeItem treeItem)
             {
-                wIT.IsSelected = true;
+                treeItem.IsSelected = true;
             }
         }
 
@@ -326,7 +326,7 @@ namespace UiPath.Workflow
                 if (view != null && !view.IsVisible)
                 {
                     // Navigate upwards through the tree to find the parent Toolwindow (projecttoolwindow) and the container it's in
-                    var dockingWindow = (DockingWindow)((view.Parent as ContentControl).Parent as ToolWindow);
+                    var dockingWindow = (view.Parent as ContentControl).Parent as ToolWindow;
                     (dockingWindow.ParentContainer as ToolWindowContainer).Dock();
                     dockingWindow.Activate(false);
                 }

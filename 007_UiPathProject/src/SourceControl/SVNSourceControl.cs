@@ -501,7 +501,7 @@ namespace UiPath.Project.SourceControl
         {
             // Connection-level failures, including authentication errors and a session that cannot
             // be created, tear down the whole connection. All errors are traced.
-            if ((int)e.Exception.SvnErrorCategory == 19 || (int)e.Exception.AprErrorCode == 120112 ||
+            if (e.Exception.SvnErrorCategory == SvnErrorCategory.Authentication || e.Exception.AprErrorCode == SvnAprErrorCode.SERF_ERROR_CONNECTION_TIMEDOUT ||
                 e.Exception.SvnErrorCode == SvnErrorCode.SVN_ERR_RA_CANNOT_CREATE_SESSION || e.Exception is SvnAuthenticationException)
             {
                 Disconnect();

@@ -488,7 +488,7 @@ namespace UiPath.Workflow.Designer
         /// </summary>
         private void SetModelItemProperties(ModelItem modelItem, ModelItem parentContainer, string wizardName, bool setAsStart)
         {
-            var prop = modelItem;
+            var activityItem = modelItem;
             if (parentContainer.IsFlowchart() && modelItem.IsFlowStep())
             {
                 if (setAsStart)
@@ -497,17 +497,17 @@ namespace UiPath.Workflow.Designer
                 }
 
                 SetFlowchartNodePosition(parentContainer, modelItem);
-                prop = modelItem.Properties["Action"].Value;
+                activityItem = modelItem.Properties["Action"].Value;
             }
 
             if (!string.IsNullOrWhiteSpace(wizardName))
             {
                 // For example, a wizard name "ReadExcelFile" is humanized into the words "Read
                 // excel file".
-                prop.Properties["DisplayName"].SetValue(wizardName.Humanize());
+                activityItem.Properties["DisplayName"].SetValue(wizardName.Humanize());
             }
 
-            prop.Focus();
+            activityItem.Focus();
         }
 
         public object SelectedActivity()

@@ -65,7 +65,7 @@ namespace UiPath.Workflow.ExpressionEditor
                 try
                 {
                     AmbientAssemblyRepositoryProvider.Repository = new FileBasedAssemblyRepository(UserConfiguration.CacheFolder);
-                    ((ICodeDocument)new ActiproSoftware.Windows.Controls.SyntaxEditor.SyntaxEditor().Document).Language = new VBExpressionEditorSyntaxLanguage();
+                    new ActiproSoftware.Windows.Controls.SyntaxEditor.SyntaxEditor().Document.Language = new VBExpressionEditorSyntaxLanguage();
                 }
                 catch
                 {

@@ -59,9 +59,9 @@ namespace UiPath.Workflow.Utilities
                 screenshots = imgIds.Select(id => Path.Combine(srcScreenshotDir, id) + ".png");
                 screenshots = allScreenshots.Intersect(screenshots);
             }
-            catch (Exception tx)
+            catch (Exception ex)
             {
-                ExceptionHelper.ShowError(new Exception(Resources.ParseForScreenshotsError, tx), "UiPath Studio Error", false);
+                ExceptionHelper.ShowError(new Exception(Resources.ParseForScreenshotsError, ex), "UiPath Studio Error", false);
                 screenshots = allScreenshots;
             }
 

@@ -952,7 +952,7 @@ namespace UiPath.Workflow.ViewModels
                     // Locals are replaced rather than merged, so the panel always shows only the
                     // variables of the latest record.
                     _runningWorkflow.DebugLocals.Clear();
-                    var locals = (Dictionary<string, object>)record.Locals;
+                    var locals = record.Locals;
                     if (locals != null)
                     {
                         foreach (var local in locals)
@@ -1268,8 +1268,8 @@ namespace UiPath.Workflow.ViewModels
                 {
                     if (ActiveWorkflow.SaveAs())
                     {
-                        var modified = !ProjectManager.IsFromProject(ActiveWorkflow.FilePath);
-                        SetReadOnly(ActiveWorkflow, modified);
+                        var isOutsideProject = !ProjectManager.IsFromProject(ActiveWorkflow.FilePath);
+                        SetReadOnly(ActiveWorkflow, isOutsideProject);
                     }
                 }, param => ActiveWorkflow != null));
             }

@@ -102,9 +102,9 @@ namespace UiPath.Project.Deploy
             }
             try
             {
-                using (var packKey = File.Open(packageFileName, FileMode.OpenOrCreate))
+                using (var packageStream = File.Open(packageFileName, FileMode.OpenOrCreate))
                 {
-                    objPackageBuilder.Save(packKey);
+                    objPackageBuilder.Save(packageStream);
                 }
             }
             catch

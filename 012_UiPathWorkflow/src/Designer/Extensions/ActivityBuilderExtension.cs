@@ -357,9 +357,9 @@ namespace UiPath.Workflow.Designer.Extensions
             // find all variables in the selected activity that will be moved
             var variables = (this._workflowModel ?? selectedActivity.GetEditingContext().Services.GetService<ModelService>()).Find(selectedActivity, typeof(Variable));
 
-            foreach (ModelItem var in variables)
+            foreach (ModelItem variable in variables)
             {
-                var variableName = var.Properties["Name"].ComputedValue.ToString();
+                var variableName = variable.Properties["Name"].ComputedValue.ToString();
                 // Stripping the trailing digits gives the base name used for renumbering. Example:
                 // "item12" becomes "item". A name made only of digits becomes the empty string.
                 var variableRoot = variableName.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
@@ -390,12 +390,12 @@ namespace UiPath.Workflow.Designer.Extensions
                     variableNewName = $"{variableRoot}{index}";
 
                     // change the variable name
-                    var.Properties["Name"].SetValue(variableNewName);
+                    variable.Properties["Name"].SetValue(variableNewName);
                 }
 
                 // remove the variable from the old place
-                var scopeModelItem = var.Parent.Parent.GetVariableCollection();
-                scopeModelItem?.Remove(var);
+                var oldVariableCollection = variable.Parent.Parent.GetVariableCollection();
+                oldVariableCollection?.Remove(variable);
 
                 // rename the usage of the variable in the expressions
                 if (variableNewName != variableName)
@@ -407,7 +407,7 @@ namespace UiPath.Workflow.Designer.Extensions
                 }
 
                 // add the variable to the new place (the root activity variable collection)
-                rootVariables.Add(var);
+                rootVariables.Add(variable);
             }
 
             RefreshVariablesView();
@@ -804,8 +804,8 @@ namespace UiPath.Workflow.Designer.Extensions
                             // The Switch is looked for four levels up the model tree from the
                             // Value property. Any failure along that chain means the property is
                             // not treated as special.
-                            var value = property.Parent.Parent.Parent.Parent;
-                            return value.ItemType.IsGenericType && value.ItemType.GetGenericTypeDefinition().Equals(typeof(Switch<>));
+                            var switchItem = property.Parent.Parent.Parent.Parent;
+                            return switchItem.ItemType.IsGenericType && switchItem.ItemType.GetGenericTypeDefinition().Equals(typeof(Switch<>));
                         }
                         catch
                         {
@@ -864,8 +864,8 @@ namespace UiPath.Workflow.Designer.Extensions
 
             foreach (var activity in activitiesInScope)
             {
-                var abc = activity.Properties["ExpressionText"];
-                if (abc == null || abc.Value == null)
+                var expressionTextProperty = activity.Properties["ExpressionText"];
+                if (expressionTextProperty == null || expressionTextProperty.Value == null)
                 {
                     continue;
                 }
@@ -1045,8 +1045,8 @@ namespace UiPath.Workflow.Designer.Extensions
 
         internal static void ExtractAsWorkflow(ModelItem selectedActivityModel, string workflowName)
         {
-            var newModelItem = ActivityHelper.GetInvokeActivity(workflowName);
-            MorphHelper.MorphObject(selectedActivityModel, ModelFactory.CreateItem(selectedActivityModel.GetEditingContext(), newModelItem));
+            var invokeActivity = ActivityHelper.GetInvokeActivity(workflowName);
+            MorphHelper.MorphObject(selectedActivityModel, ModelFactory.CreateItem(selectedActivityModel.GetEditingContext(), invokeActivity));
         }
 
         internal static string GetInvokedWorkflow(ModelItem selectedActivityModel)

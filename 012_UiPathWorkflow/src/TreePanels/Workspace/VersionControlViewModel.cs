@@ -154,9 +154,9 @@ namespace UiPath.Workflow.TreePanels.Workspace
             {
                 VersionControl.Refresh(); // this operation may throw an exception if something is broken on the versioNcontrol side
             }
-            catch (Exception tx)
+            catch (Exception ex)
             {
-                Trace.TraceWarning(tx.ToString());
+                Trace.TraceWarning(ex.ToString());
             }
             NotifyOfPropertyChange(() => IsSourceControlConnected);
             if (IsSourceControlConnected != oldStatus)
@@ -215,9 +215,9 @@ namespace UiPath.Workflow.TreePanels.Workspace
                 // catch turns into false.
                 return (File.GetAttributes(path) & FileAttributes.Directory) == FileAttributes.Directory || !VersionControl.ContainsItem(path);
             }
-            catch (Exception tx)
+            catch (Exception ex)
             {
-                Trace.TraceWarning(tx.ToString());
+                Trace.TraceWarning(ex.ToString());
 
                 return false;
             }
