@@ -32,7 +32,7 @@ namespace UiPath.Robot
             // the command line as typed: a value with spaces in quotes, as in -file:"C:\My Project\Main.xaml",
             // and its own quotes escaped, as in -input "{\"inArg\":\"value\"}"
             var commandLine = string.Join(" ", args.Select(arg => arg.Replace("\"", "\\\"")).Select(arg => arg.Any(char.IsWhiteSpace) ? Regex.Replace(arg, "^([-/]+\\w+[:=])?(.*)$", "$1\"$2\"") : arg));
-            if (!TopSelfToBootstrap.ConfigureCommandLine(bootstrapManager, new HostConfiguratorImpl(), commandLine))
+            if (!TopshelfToBootstrap.ConfigureCommandLine(bootstrapManager, new HostConfiguratorImpl(), commandLine))
             {
                 return 1;
             }

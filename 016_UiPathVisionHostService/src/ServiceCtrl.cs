@@ -14,7 +14,7 @@ namespace UiPath.Vision.Host.Service
     internal static class ServiceCtrl
     {
         private static ServiceHost _serviceHost;
-        private static FileStream _sMutexSync;
+        private static FileStream _sSyncFile;
 
         public static void Start()
         {
@@ -24,7 +24,7 @@ namespace UiPath.Vision.Host.Service
             _serviceHost = CreateServiceHost(typeof(IHostService), typeof(HostService), endPointAddress);
             _serviceHost.Open();
 
-            _sMutexSync = new FileStream(ServiceConfig.GetSyncFilePath(processId), FileMode.Create, FileAccess.Write,
+            _sSyncFile = new FileStream(ServiceConfig.GetSyncFilePath(processId), FileMode.Create, FileAccess.Write,
                 FileShare.Read | FileShare.Delete, 1, FileOptions.DeleteOnClose);
         }
 
@@ -48,7 +48,7 @@ namespace UiPath.Vision.Host.Service
         public static void Stop()
         {
             _serviceHost?.Close();
-            _sMutexSync?.Close();
+            _sSyncFile?.Close();
         }
     }
 }

@@ -193,7 +193,7 @@ namespace DorriVia
             {
                 // Messages from the desktop side are pushed to the browser; the browser's reply is
                 // not used.
-                var response = await _edgeConnection.SendMessageAsync(args.Request.Message);
+                await _edgeConnection.SendMessageAsync(args.Request.Message);
             }
             finally
             {

@@ -50,7 +50,7 @@ namespace UiPath.Vision.Tests
             await Task.Run(() =>
             {
                 var client = new HostClient();
-                var pid = client.StartHostService(30000);
+                var pid = client.StartHostService(ServiceConfig.DefaultStartTimeoutMs);
                 var host = Process.GetProcessById(pid);
                 try
                 {
@@ -80,7 +80,7 @@ namespace UiPath.Vision.Tests
         {
             await Task.Run(() =>
             {
-                var pid = new HostClient().StartHostService(30000);
+                var pid = new HostClient().StartHostService(ServiceConfig.DefaultStartTimeoutMs);
                 var host = Process.GetProcessById(pid);
                 try
                 {

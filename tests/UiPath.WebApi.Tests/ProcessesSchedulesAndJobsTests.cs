@@ -70,9 +70,9 @@ namespace UiPath.WebApi.Tests
                 new { Name = id, ReleaseId = (long)release["Id"], StartProcessCron = "0 0/1 * * * ?", StartProcessCronDetails = "{}", StartStrategy = 0, TimeZoneId = "UTC" }, token);
             File.Delete(Path.Combine(_server.Data, "NuGetPackages", id + ".1.0.0.nupkg"));
 
-            var (status2, result) = await _server.PostAsync("odata/ProcessSchedules/UiPath.Server.Configuration.OData.SetEnabled",
+            var (enableStatus, result) = await _server.PostAsync("odata/ProcessSchedules/UiPath.Server.Configuration.OData.SetEnabled",
                 new { scheduleIds = new[] { (long)schedule["Id"] }, enabled = true }, token);
-            Assert.True(status2 == HttpStatusCode.OK, result.ToString());
+            Assert.True(enableStatus == HttpStatusCode.OK, result.ToString());
             Assert.False((bool)result["value"]);
         }
 

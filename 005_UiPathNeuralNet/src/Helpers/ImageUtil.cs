@@ -25,8 +25,8 @@ namespace UiPath.NeuralNet.Helpers
             var resizedHeight = initialHeight;
             var resizedWidth = initialWidth;
 
-            var xDivider = 0;
-            var yDivider = 0;
+            var topOffset = 0;
+            var leftOffset = 0;
 
             // For a 200 by 50 crop into 64 by 64, the input ratio 4 beats 1, so it resizes to 64
             // by 16 with 24 rows above.
@@ -35,10 +35,8 @@ namespace UiPath.NeuralNet.Helpers
 
             if (initialWidth <= width && initialHeight <= height && onlyPadding)
             {
-                // xDivider is the vertical offset and yDivider the horizontal one, as their use in
-                // the rectangle shows.
-                xDivider = Convert.ToInt32((height - resizedHeight) / 2);
-                yDivider = Convert.ToInt32((width - resizedWidth) / 2);
+                topOffset = Convert.ToInt32((height - resizedHeight) / 2);
+                leftOffset = Convert.ToInt32((width - resizedWidth) / 2);
             }
             else if (inputImageRatio > targetRatio)
             {
@@ -50,8 +48,8 @@ namespace UiPath.NeuralNet.Helpers
 
                     // Rounding up keeps at least one pixel of height for very wide images.
                     resizedHeight = Convert.ToInt32(Math.Ceiling(width * initialHeight / (initialWidth * 1.0)));
-                    xDivider = Convert.ToInt32((height - resizedHeight) / 2);
-                    yDivider = 0;
+                    topOffset = Convert.ToInt32((height - resizedHeight) / 2);
+                    leftOffset = 0;
                 }
             }
             else if (inputImageRatio <= targetRatio)
@@ -60,12 +58,12 @@ namespace UiPath.NeuralNet.Helpers
                 {
                     resizedHeight = height;
                     resizedWidth = Convert.ToInt32(Math.Ceiling(height * initialWidth / (initialHeight * 1.0)));
-                    yDivider = Convert.ToInt32((width - resizedWidth) / 2);
-                    xDivider = 0;
+                    leftOffset = Convert.ToInt32((width - resizedWidth) / 2);
+                    topOffset = 0;
                 }
             }
 
-            var imageRect = new Rectangle(yDivider, xDivider, resizedWidth, resizedHeight);
+            var imageRect = new Rectangle(leftOffset, topOffset, resizedWidth, resizedHeight);
             // The ROI restricts the copy to the centered rectangle inside the zero-filled result.
             var result = new Image<TColor, TDepth>(new Size() { Height = height, Width = width}) { ROI = imageRect };
             using (var imageResized = image.Resize(resizedWidth, resizedHeight, Inter.Cubic))

@@ -76,7 +76,6 @@ namespace UiPath.DiagTool.InfoProviders
 
         private static string GetDefaultBrowser(Dictionary<string, string> browserCommands)
         {
-            string defaultBrowser = null;
             try
             {
                 var openBaseKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
@@ -84,17 +83,17 @@ namespace UiPath.DiagTool.InfoProviders
                 // The http UserChoice ProgId names the class whose open command is the default
                 // browser.
                 var userChoiceValue = openSubKey.GetValue("Progid").ToString();
-                var openSubKey1 = Registry.ClassesRoot.OpenSubKey(userChoiceValue + @"\shell\open\command");
-                var openSubKeyValue = openSubKey1.GetValue(null).ToString();
+                var commandKey = Registry.ClassesRoot.OpenSubKey(userChoiceValue + @"\shell\open\command");
+                var defaultCommand = commandKey.GetValue(null).ToString();
                 foreach (var name in browserCommands.Keys)
-                    if (openSubKeyValue.Contains(browserCommands[name]))
+                    if (defaultCommand.Contains(browserCommands[name]))
                         return name;
             }
             catch { }
 
             // Null when any registry step fails or no command matches, so no row is marked
             // default.
-            return defaultBrowser;
+            return null;
         }
     }
 }

@@ -85,7 +85,6 @@ namespace UiPath.DiagTool.Writers
             // --- Underline ---
             foreach (var col in table.Columns)
             {
-                var column = (System.Data.DataColumn)col;
                 // One separator cell per column; markdown needs this row for the header to form a
                 // table.
                 str += "-|";

@@ -17,7 +17,7 @@ namespace UiPath.Models.Logging
             var messageObj = new JObject();
 
             // NOTE: activity logs + all string messages must be sent as is, other messages need to be serialized with JsonNET
-            var finalEntry = (object)logEntry;
+            var finalEntry = logEntry;
             // Only strings pass through unchanged. Anything else must serialize to a JSON object,
             // because JObject.FromObject throws for values like arrays or plain numbers.
             if (!(logEntry is string))
@@ -25,13 +25,13 @@ namespace UiPath.Models.Logging
 
             // Only these two sources make a record "User". Any other source, including null from
             // Write and WriteLine, gives "Default".
-            var isusercontrolledlog = source == TraceSourceNames.WorkflowUser || source == TraceSourceNames.ConsoleOutput;
+            var isUserControlledLog = source == TraceSourceNames.WorkflowUser || source == TraceSourceNames.ConsoleOutput;
 
             messageObj.Add(new JProperty(SharedResources.MessageKey, finalEntry));
             // Critical is written as "Fatal". Every other level keeps its enum name, for example
             // "Warning".
             messageObj.Add(new JProperty(SharedResources.LevelKey, traceType == TraceEventType.Critical ? "Fatal" : traceType.ToString()));
-            messageObj.Add(new JProperty(SharedResources.LogTypeKey, isusercontrolledlog ? "User" : "Default"));
+            messageObj.Add(new JProperty(SharedResources.LogTypeKey, isUserControlledLog ? "User" : "Default"));
             // This is local machine time, not UTC.
             messageObj.Add(new JProperty(SharedResources.TimeStampKey, DateTime.Now));
             // A new Guid is made per record, so two identical messages still get different

@@ -17,7 +17,7 @@ namespace UiPath.Robot.Agent
         public BaseViewModel(ServiceInstanceManager serviceManager)
         {
             _serviceManager = serviceManager;
-            _serviceManager.Pooling_StateChanged += Pooling_StateChanged;
+            _serviceManager.Polling_StateChanged += Polling_StateChanged;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -32,7 +32,7 @@ namespace UiPath.Robot.Agent
         /// <summary>
         /// Errors from a subclass handler are logged, so they never reach the polling loop.
         /// </summary>
-        private void Pooling_StateChanged(object sender, ServiceStateModel serviceStateModel)
+        private void Polling_StateChanged(object sender, ServiceStateModel serviceStateModel)
         {
             try
             {
@@ -48,7 +48,7 @@ namespace UiPath.Robot.Agent
         {
             if (_serviceManager != null)
             {
-                _serviceManager.Pooling_StateChanged -= Pooling_StateChanged;
+                _serviceManager.Polling_StateChanged -= Polling_StateChanged;
             }
         }
     }

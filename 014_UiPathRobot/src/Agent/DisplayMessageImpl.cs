@@ -23,7 +23,7 @@ namespace UiPath.Robot.Agent
                 _ownerWindow = new Window
                 {
                     AllowsTransparency = true,
-                    Background = (Brush) Brushes.Transparent,
+                    Background = Brushes.Transparent,
                     WindowStyle = WindowStyle.None,
                     ShowInTaskbar = false
                 };

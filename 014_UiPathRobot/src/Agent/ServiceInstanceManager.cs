@@ -9,18 +9,18 @@ namespace UiPath.Robot.Agent
 {
     /// <summary>
     /// Process-wide singleton that polls the service state every 5 seconds, raises
-    /// Pooling_StateChanged on change and acquires the server license once per connection.
+    /// Polling_StateChanged on change and acquires the server license once per connection.
     /// </summary>
     public class ServiceInstanceManager
     {
         private BrokerClient _brokerClient;
-        private CancellationTokenSource _ctsStopPooling;
+        private CancellationTokenSource _ctsStopPolling;
         private CancellationTokenSource _ctsForceRefresh;
         private Task _taskPolling;
         private bool _shouldAcquireLicense;
         private static ServiceInstanceManager s_instance;
 
-        public event EventHandler<ServiceStateModel> Pooling_StateChanged;
+        public event EventHandler<ServiceStateModel> Polling_StateChanged;
 
         private ServiceStateModel _serviceStateModel = new ServiceStateModel();
 
@@ -83,11 +83,11 @@ namespace UiPath.Robot.Agent
                 return;
             }
 
-            _ctsStopPooling = new CancellationTokenSource();
+            _ctsStopPolling = new CancellationTokenSource();
             _ctsForceRefresh = new CancellationTokenSource();
             // The delay below ends on either source: a stop cancels the loop, a forced refresh
             // only ends the current wait.
-            var ct = CancellationTokenSource.CreateLinkedTokenSource(_ctsStopPooling.Token, _ctsForceRefresh.Token).Token;
+            var ct = CancellationTokenSource.CreateLinkedTokenSource(_ctsStopPolling.Token, _ctsForceRefresh.Token).Token;
             _taskPolling = Task.Run(async () =>
             {
                 for (; ; )
@@ -114,18 +114,18 @@ namespace UiPath.Robot.Agent
                     {
                         // A forced refresh spends its token source, so a new one and a new linked
                         // token are needed or every later delay would be cancelled at once.
-                        if(_ctsStopPooling.IsCancellationRequested)
+                        if(_ctsStopPolling.IsCancellationRequested)
                         {
                             break;
                         }
                         else
                         {
                             _ctsForceRefresh = new CancellationTokenSource();
-                            ct = CancellationTokenSource.CreateLinkedTokenSource(_ctsStopPooling.Token, _ctsForceRefresh.Token).Token;
+                            ct = CancellationTokenSource.CreateLinkedTokenSource(_ctsStopPolling.Token, _ctsForceRefresh.Token).Token;
                         }
                     }
                 }
-            }, _ctsStopPooling.Token);
+            }, _ctsStopPolling.Token);
         }
 
         public void StopPolling()
@@ -135,7 +135,7 @@ namespace UiPath.Robot.Agent
                 return;
             }
 
-            _ctsStopPooling?.Cancel();
+            _ctsStopPolling?.Cancel();
             // Blocks until the loop exits; calling this from a thread the loop waits on would
             // deadlock.
             _taskPolling.Wait();
@@ -171,7 +171,7 @@ namespace UiPath.Robot.Agent
                 if (!_serviceStateModel.IsSameState(serviceStateModel))
                 {
                     _serviceStateModel = serviceStateModel;
-                    Pooling_StateChanged?.Invoke(this, _serviceStateModel);
+                    Polling_StateChanged?.Invoke(this, _serviceStateModel);
                 }
 
                 await UpdateAcquireLicense(_serviceStateModel.StateService.ConnectionState);
@@ -207,7 +207,7 @@ namespace UiPath.Robot.Agent
                 await Task.Run(() =>
                 {
                     Client.AcquireServerLicense(true);
-                }, _ctsStopPooling.Token);
+                }, _ctsStopPolling.Token);
                 // Cleared only on success; a failure leaves it set so the next poll tries again.
                 _shouldAcquireLicense = false;
             }

@@ -22,7 +22,7 @@ namespace UiPath.Service.Core
         /// </summary>
         void SetTargetEventHandler(IExecutorEvents target);
         void Start(ExecutionInfo info);
-        void Stop(StopStrategy stratey);
+        void Stop(StopStrategy strategy);
         Task Resume(CancellationToken ct);
     }
 

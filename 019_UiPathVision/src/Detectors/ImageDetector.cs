@@ -260,18 +260,18 @@ namespace UiPath.Vision.Detectors
             double bestScale = 0;
             Rectangle bestRectangle = new Rectangle(0, 0, 0, 0);
 
-            using (Image<Gray, byte> templateImg1 = new Image<Gray, byte>(template))
+            using (Image<Gray, byte> fullTemplateImg = new Image<Gray, byte>(template))
             {
-                var placementTmpl = new Rectangle(0, 0, templateImg1.Width, templateImg1.Height);
+                var placementTmpl = new Rectangle(0, 0, fullTemplateImg.Width, fullTemplateImg.Height);
                 // Templates larger than 10x10 lose a one-pixel border, which usually holds an edge
                 // or frame that differs from the screenshot.
-                if (templateImg1.Width > 10 && templateImg1.Height > 10)
+                if (fullTemplateImg.Width > 10 && fullTemplateImg.Height > 10)
                 {
-                    placementTmpl = new Rectangle(1, 1, templateImg1.Width - 2,
-                        templateImg1.Height - 2);
+                    placementTmpl = new Rectangle(1, 1, fullTemplateImg.Width - 2,
+                        fullTemplateImg.Height - 2);
                 }
 
-                using (Image<Gray, byte> templateImg = templateImg1.Copy(placementTmpl))
+                using (Image<Gray, byte> templateImg = fullTemplateImg.Copy(placementTmpl))
                 {
                     var rho0 = _bwSource.Height;
                     var gamma0 = _bwSource.Width;
@@ -336,7 +336,7 @@ namespace UiPath.Vision.Detectors
                                                         y1 = Math.Max((int)(maxLoc.Y - templateResizedHeight * overscan), 0)
                                                     };
 
-                                    var temp = new
+                                    var placementEnd = new
                                                {
                                                    x2 = Math.Min(placement.x1 + (int)(templateResizedWidth * (1 + 2 * overscan)), sourceResizedWidth),
                                                    y2 = Math.Min(placement.y1 + (int)(templateResizedHeight * (1 + 2 * overscan)), sourceResizedHeight)
@@ -344,10 +344,10 @@ namespace UiPath.Vision.Detectors
                                                };
 
                                     // scan scales of loc
-                                    using (var img = sourceResized.Copy(new Rectangle(placement.x1, placement.y1, temp.x2 - placement.x1, temp.y2 - placement.y1)))
+                                    using (var img = sourceResized.Copy(new Rectangle(placement.x1, placement.y1, placementEnd.x2 - placement.x1, placementEnd.y2 - placement.y1)))
                                     {
-                                        var h = temp.y2 - placement.y1;
-                                        var w = temp.x2 - placement.x1;
+                                        var h = placementEnd.y2 - placement.y1;
+                                        var w = placementEnd.x2 - placement.x1;
 
                                         foreach (var temp_scale in scaleTpl)
                                         {

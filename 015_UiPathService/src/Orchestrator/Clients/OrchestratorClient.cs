@@ -96,16 +96,16 @@ namespace UiPath.Service.Orchestrator.Clients
         private const string _authRobotHeaderName = "Authorization";
         private static readonly HttpClient s_httpClient;
         protected OrchestratorSettings _settings;
-        protected IOrchestratorVersion _versionManger;
+        protected IOrchestratorVersion _versionManager;
 
         /// <summary>
         /// Starts true and is changed only by heartbeat calls.
         /// </summary>
         private bool _succeededLastConnection = true;
 
-        public OrchestratorClient(IOrchestratorVersion versionManger)
+        public OrchestratorClient(IOrchestratorVersion versionManager)
         {
-            _versionManger = versionManger;
+            _versionManager = versionManager;
         }
         /// <summary>
         /// One shared client for all instances, so the default timeout and Accept header apply to
@@ -119,14 +119,14 @@ namespace UiPath.Service.Orchestrator.Clients
                 s_httpClient.DefaultRequestHeaders.Accept.Add(MediaTypeWithQualityHeaderValue.Parse(OrchestratorResourceStrings.MediaType));
             }
         }
-        public IOrchestratorVersion VersionManager => _versionManger;
+        public IOrchestratorVersion VersionManager => _versionManager;
         public bool SucceededLastConnection => _succeededLastConnection;
 
         public async Task<IEnumerable<IRobotCommand>> SubmitHeartbeatAsync(IEnumerable<HeartbeatData> robotsStatus, CancellationToken ct)
         {
             // The heartbeat response may carry commands for the robots; an empty body returns
             // null, not an empty list.
-            var content = new StringContent(JsonParser.SerializeObject(robotsStatus).ToString(), Encoding.UTF8, OrchestratorResourceStrings.MediaType);
+            var content = new StringContent(JsonParser.SerializeObject(robotsStatus), Encoding.UTF8, OrchestratorResourceStrings.MediaType);
             var uri = OrchestratorSettings.GetUri(_settings.MonitoringUrl, _submitHeartbeatUrl);
             try
             {

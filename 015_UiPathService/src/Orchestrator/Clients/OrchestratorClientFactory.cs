@@ -32,12 +32,12 @@ namespace UiPath.Service.Orchestrator.Clients
             // Short-lived client with its own short timeout, disposed after the version check.
             using (var client = new HttpClient(new HttpLoggingHandler()) { Timeout = TimeSpan.FromMilliseconds(MachineConfiguration.ShortDefaultTimeout) })
             using (var requestMessage = new HttpRequestMessage(HttpMethod.Get, new Uri(versionUrl)))
-            using (var responseMesaage = await client.SendAsync(requestMessage, ct))
+            using (var responseMessage = await client.SendAsync(requestMessage, ct))
             {
-                await responseMesaage.OrchestratorEnsureStatusCode();
+                await responseMessage.OrchestratorEnsureStatusCode();
 
                 var orchVersion = new OrchestratorVersion();
-                orchVersion.Init(responseMesaage.Headers);
+                orchVersion.Init(responseMessage.Headers);
                 return orchVersion;
             }
         }

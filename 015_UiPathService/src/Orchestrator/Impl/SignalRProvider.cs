@@ -20,14 +20,14 @@ namespace UiPath.Service.Orchestrator.Impl
             // Either one channel per robot key, or a single channel named by the license key.
             if (versionManager.SignalRClientPerRobot)
             {
-                return new SignaRProvider(dispatcher, settings,
+                return new SignalRProvider(dispatcher, settings,
                     robots.Select(v => v.RobotKey.ToString()));
             }
 
-            return new SignaRProvider(dispatcher, settings, new[] {settings.LicenseKey});
+            return new SignalRProvider(dispatcher, settings, new[] {settings.LicenseKey});
         }
     }
-    internal class SignaRProvider : ISignalRProvider
+    internal class SignalRProvider : ISignalRProvider
     {
         private readonly IMessageDispatcher _dispatcher;
 
@@ -39,7 +39,7 @@ namespace UiPath.Service.Orchestrator.Impl
 
         private readonly List<SignalRClient> _signalRClients = new List<SignalRClient>();
 
-        public SignaRProvider(IMessageDispatcher dispatcher, IOrchestratorSettings settings, IEnumerable<string> channels)
+        public SignalRProvider(IMessageDispatcher dispatcher, IOrchestratorSettings settings, IEnumerable<string> channels)
         {
             _dispatcher = dispatcher;
             _signalRHubUrl = settings.SignalRHubUrl;

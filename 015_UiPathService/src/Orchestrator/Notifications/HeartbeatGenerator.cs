@@ -132,19 +132,18 @@ namespace UiPath.Service.Orchestrator.Notifications
             try
             {
                 // remove old status updates by job key ( perform state update )
-                var remove = _unsentJobStates;
                 // Later entries overwrite earlier ones, so only the last queued state per job is
                 // sent; e.g. Running then Successful for one job sends just Successful.
                 while (_jobsStateQueue.TryDequeue(out var jobUpdate))
-                    remove[jobUpdate.JobKey] = jobUpdate;
+                    _unsentJobStates[jobUpdate.JobKey] = jobUpdate;
 
                 // Nothing queued, so no request is made.
-                if (remove.Count == 0)
+                if (_unsentJobStates.Count == 0)
                     return;
 
                 // submit
-                await _clientApi.SubmitJobStateAsync(remove.Values, _cts.Token);
-                remove.Clear();
+                await _clientApi.SubmitJobStateAsync(_unsentJobStates.Values, _cts.Token);
+                _unsentJobStates.Clear();
             }
             catch (Exception err)
             {

@@ -364,11 +364,11 @@ namespace UiPath.Broker
         /// <summary>
         /// Swallows every exception and returns defVal, which is the type's default when not given.
         /// </summary>
-        private TReturn SafeInvoke<TReturn>(Func<TReturn> foo, TReturn defVal = default)
+        private TReturn SafeInvoke<TReturn>(Func<TReturn> func, TReturn defVal = default)
         {
             try
             {
-                return foo();
+                return func();
             }
             catch (Exception)
             {

@@ -9,9 +9,9 @@ namespace UiPath.Vision.OCR.Preprocess
     {
         private const double HighPassFilterLambda = 2.0;
 
-        private const double GRAYSCALE_RED_FACTOR = 0.11;
+        private const double GRAYSCALE_BLUE_FACTOR = 0.11;
         private const double GRAYSCALE_GREEN_FACTOR = 0.59;
-        private const double GRAYSCALE_BLUE_FACTOR = 0.30;
+        private const double GRAYSCALE_RED_FACTOR = 0.30;
 
         /// <summary>
         /// The minimum acceptable scale factor for images used with tesseract 
@@ -185,9 +185,9 @@ namespace UiPath.Vision.OCR.Preprocess
                     index = (x * BPP) + (y * source.Stride);
                     // Reads bytes in memory order B, G, R for 24/32-bit formats, weighting them
                     // 0.11, 0.59 and 0.30. Alpha is ignored.
-                    grayscale[grayIndex] = (byte)((GRAYSCALE_RED_FACTOR * pixels[index]) +
+                    grayscale[grayIndex] = (byte)((GRAYSCALE_BLUE_FACTOR * pixels[index]) +
                             (GRAYSCALE_GREEN_FACTOR * pixels[index + 1]) +
-                            (GRAYSCALE_BLUE_FACTOR * pixels[index + 2]));
+                            (GRAYSCALE_RED_FACTOR * pixels[index + 2]));
                 }
             }
 

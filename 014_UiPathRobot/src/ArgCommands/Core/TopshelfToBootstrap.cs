@@ -11,7 +11,7 @@ namespace UiPath.Robot.ArgCommands.Core
     /// Registers every command option with the Topshelf host configurator and forwards the matched
     /// values to the BootstrapManager.
     /// </summary>
-    public static class TopSelfToBootstrap
+    public static class TopshelfToBootstrap
     {
         private static void AddCommandLine(BootstrapManager bootstrapManager, HostConfigurator hostConfig, System.Type argCommandClass)
         {
