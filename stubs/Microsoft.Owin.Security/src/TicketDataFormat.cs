@@ -47,8 +47,18 @@ namespace Microsoft.Owin.Security.DataProtection
         byte[] Unprotect(byte[] protectedData);
     }
 
+    /// <summary>Katana's DPAPI provider: here its protectors are the process key's, for the application's name and the purposes.</summary>
+    public class DpapiDataProtectionProvider
+    {
+        private readonly string _appName;
+
+        public DpapiDataProtectionProvider(string appName) { _appName = appName; }
+
+        public IDataProtector Create(params string[] purposes) => new AesDataProtector(new[] { _appName }.Concat(purposes).ToArray());
+    }
+
     /// <summary>AES-256-CBC then HMAC-SHA256 with keys derived from the process key and the purposes.</summary>
-    public class AesDataProtector : IDataProtector
+    internal class AesDataProtector : IDataProtector
     {
         private static readonly byte[] ProcessKey = NewKey();
         private readonly byte[] _encryptionKey;

@@ -49,7 +49,7 @@ namespace UiPath.Core.Services.Users
             _rolePermissionRepository = rolePermissionRepository;
             _userPermissionRepository = userPermissionRepository;
             PasswordValidator = new PasswordValidator { RequiredLength = 8, RequireDigit = true, RequireLowercase = true };
-            UserTokenProvider = new DataProtectorTokenProvider<UiUser, long>(new AesDataProtector("ASP.NET Identity"));
+            UserTokenProvider = new DataProtectorTokenProvider<UiUser, long>(new DpapiDataProtectionProvider("UiPath").Create("ASP.NET Identity"));
         }
 
         private readonly IRepository<UserRole, long> _userRoleRepository;
