@@ -127,8 +127,6 @@ namespace UiPath.Application.Services
 
             context.TenantId = this.AbpSession.TenantId;
             context.OrganizationUnitId = this.AbpSession.GetOrganizationUnitId();
-            // Host sessions have no tenant and read the setting for tenant 0.
-            context["indexName"] = this.SettingManager.GetSettingValue("LoggingIndex", this.AbpSession.TenantId.GetValueOrDefault());
 
             string level = null;
             DateTime? timeStamp = null;
@@ -155,8 +153,8 @@ namespace UiPath.Application.Services
 
                     if (property.Value is JValue value)
                     {
-                        // Any earlier value under the same key, including indexName, is
-                        // overwritten by the message's own property.
+                        // Any earlier value under the same key is overwritten by the message's
+                        // own property.
                         context[property.Key] = value.Value; // keep value type as is for Kibana filtering to work
                     }
                     else
@@ -170,6 +168,10 @@ namespace UiPath.Application.Services
                     this.Logger.Warn(ex);
                 }
             }
+
+            // Set after the message's properties, so none of them can change the tenant's index.
+            // Host sessions have no tenant and read the setting for tenant 0.
+            context["indexName"] = this.SettingManager.GetSettingValue("LoggingIndex", this.AbpSession.TenantId.GetValueOrDefault());
 
             // The whole original message is kept alongside the extracted fields.
             context["rawMessage"] = message.ToString();
