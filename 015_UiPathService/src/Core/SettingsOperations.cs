@@ -13,8 +13,8 @@ using UiPath.Service.Settings;
 namespace UiPath.Service.Core
 {
     /// <summary>
-    /// Connection and logging operations; those that change connection state or log level need
-    /// admin rights.
+    /// Connection and logging operations; those that change connection state, log level or
+    /// tracing need admin rights.
     /// </summary>
     public class SettingsOperations : ISettingsOperations
     {
@@ -92,11 +92,9 @@ namespace UiPath.Service.Core
 
         public async Task<LogLevel> GetLogLevel() => _robotSettings.LogLevel;
 
-        /// <summary>
-        /// This setter does not check admin rights.
-        /// </summary>
-        public async Task<bool> SetLowLevelTracing(bool value)
+        public async Task<bool> SetLowLevelTracing(bool value, Message message = null)
         {
+            CheckAdminRights(message);
             _robotSettings.LowLevelTracing = value;
             return true;
         }
