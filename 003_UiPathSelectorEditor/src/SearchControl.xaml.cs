@@ -121,9 +121,9 @@ namespace UiPath.SelectorEditor
                 return;
             }
 
-            // When descendant search is turned off, DescendantsAndSelf is always used and
+            // When descendant search is turned off, ChildrenAndSelf is always used and
             // SearchOnlyChildren is ignored.
-            var scope = FindScope.DescendantsAndSelf;
+            var scope = FindScope.ChildrenAndSelf;
             if (CanSearchDescendands)
             {
                 scope = SearchOnlyChildren ? FindScope.ChildrenAndSelf : FindScope.DescendantsOrSelf;
