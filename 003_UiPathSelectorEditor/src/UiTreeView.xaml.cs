@@ -42,8 +42,8 @@ namespace UiPath.SelectorEditor
         /// </summary>
         private void SelectButton_OnClick(object sender, RoutedEventArgs e)
         {
-            Close();
             DialogResult = true;
+            Close();
         }
 
         #endregion Events handlers can only access the code-behind
