@@ -88,6 +88,8 @@ namespace UiPath.Abp.Quartz.Tests
             try
             {
                 Assert.Equal("Could not create Quartz job", (await Assert.ThrowsAsync<UserFriendlyException>(() => AddAsync("taken"))).Message);
+                await Assert.ThrowsAsync<BadRequestException>(() =>
+                    Manager.UpdateRecurringJobAsync<RecordingJob, ScheduledStartProcessArgs>("taken", new ScheduledStartProcessArgs(), "every day", TimeZoneInfo.Utc, "x"));
                 Assert.Equal("daily", Trigger("taken").Description);
             }
             finally

@@ -96,15 +96,16 @@ namespace UiPath.Abp.Quartz.Manager
         public Task UpdateRecurringJobAsync<TJob, TArgs>(string jobKey, TArgs args, string cronExpression, TimeZoneInfo timeZone, string description)
             where TJob : IBackgroundJob<TArgs>
         {
-            // Delete and re-add is not atomic. If AddJob then fails, the old job is already gone
-            // and the key is left unscheduled.
+            // The trigger is built first, so an invalid cron expression leaves the old job in
+            // place. Delete and re-add is not atomic: if AddJob then fails, the old job is already
+            // gone and the key is left unscheduled.
+            var trigger = BuildCronTrigger(cronExpression, timeZone, description);
             bool success = _scheduler.DeleteJob(new JobKey(jobKey)).GetAwaiter().GetResult();
             if (!success)
             {
                 throw new UserFriendlyException("Could not update Quartz job");
             }
 
-            var trigger = BuildCronTrigger(cronExpression, timeZone, description);
             var newKey = AddJob<TJob, TArgs>(args, trigger, jobKey, true);
             if (newKey == null)
             {
