@@ -539,8 +539,9 @@ namespace UiPath.Workflow
 
         private void ActivityRepositoryService_BusyChanged(object sender, EventArgs e)
         {
-            // Unlike ActivitiesChanged, this runs on the raising thread.
-            UpdateLoadingStatus(_activityRepositoryService.IsBusy);
+            // Queued on the UI dispatcher like ActivitiesChanged, so the tree is tidied after the
+            // activities queued before it are added.
+            Application.Current.Dispatcher.BeginInvoke(new Action<bool>(UpdateLoadingStatus), _activityRepositoryService.IsBusy);
         }
 
         private void ActivityRepositoryService_PackagesUpdated(object sender, EventArgs e)
