@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Drawing;
 using System.IO;
@@ -49,7 +50,7 @@ namespace UiPath.Vision.Host.Service
         {
             using (new RefContext())
             {
-                Bitmap bitmap;
+                IEnumerable<RectanglePrediction> predictions;
 
                 var image = imageData.Image;
                 if (imageData.ImageFile != null && File.Exists(imageData.ImageFile))
@@ -57,12 +58,13 @@ namespace UiPath.Vision.Host.Service
                     image = File.ReadAllBytes(imageData.ImageFile);
                 }
 
+                // The stream stays open while the bitmap is read, and the bitmap is released after
+                // detection.
                 using (var memStream = new MemoryStream(image))
+                using (var bitmap = new Bitmap(memStream))
                 {
-                    bitmap = new Bitmap(memStream);
+                    predictions = _neuralNetDetector.Value.DetectControls(bitmap, location, false);
                 }
-
-                var predictions = _neuralNetDetector.Value.DetectControls(bitmap, location, false);
 
                 var result = new FindControlsResponse
                     { Labels = _neuralNetDetector.Value.Labels };

@@ -25,10 +25,8 @@ namespace UiPath.Vision.Core.OCR
 
         public Bitmap GetBitmap()
         {
-            using (var ms = new MemoryStream(Image))
-            {
-                return new Bitmap(ms);
-            }
+            // The stream is left open: a bitmap reads from its stream for as long as it lives.
+            return new Bitmap(new MemoryStream(Image));
         }
     }
 }
