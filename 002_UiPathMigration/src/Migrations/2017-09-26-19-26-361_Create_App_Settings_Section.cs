@@ -46,9 +46,9 @@ namespace UiPath.Migration.Migrations
 
             configSections?.AppendChild(section);
             XmlElement secureAppSettingsElement = webConfigDoc.CreateElement("secureAppSettings");
-            // The new element goes directly after appSettings; if appSettings is missing,
-            // InsertAfter with a null reference puts it first under configuration.
-            configurationNode?.InsertAfter(secureAppSettingsElement, oldGlobalAppSettings);
+            // The new element goes directly after appSettings; if appSettings is missing, after
+            // configSections, which must stay the first child of configuration.
+            configurationNode?.InsertAfter(secureAppSettingsElement, oldGlobalAppSettings ?? configSections);
 
             if (encryptionKey != null && secureAppSettingsElement != null)
             {
