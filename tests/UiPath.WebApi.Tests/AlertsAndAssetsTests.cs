@@ -31,6 +31,8 @@ namespace UiPath.WebApi.Tests
             Assert.Equal("Unread", (string)alert["State"]);
 
             var (_, unread) = await _server.GetAsync("odata/Alerts/" + Namespace + "GetUnreadCount()", token);
+            var (_, metadata) = await _server.GetAsync("odata/$metadata", token);
+            Assert.Contains("<Function Name=\"GetUnreadCount\" IsBound=\"true\"><Parameter Name=\"bindingParameter\" Type=\"Collection(UiPath.Application.Dto.Alerts.AlertDto)\" /><ReturnType Type=\"Edm.Int64\"", (string)metadata);
             var (readStatus, afterRead) = await _server.PostAsync("odata/Alerts/" + Namespace + "MarkAsRead", new { ids = new[] { (string)alert["Id"] } }, token);
             Assert.True(readStatus == HttpStatusCode.OK, afterRead.ToString());
             Assert.Equal((long)unread["value"] - 1, (long)afterRead["value"]);

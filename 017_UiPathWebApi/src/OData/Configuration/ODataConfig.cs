@@ -571,7 +571,7 @@ namespace UiPath.WebApi.OData.Configuration
 
             alertsConfiguration.EntityType.Collection
                 .Function("GetUnreadCount")
-                .ReturnsFromEntitySet<UserDto>("Users");
+                .Returns<long>();
 
             // ids are Guids, which matches the alert key type. The long result is returned to the
             // caller.
