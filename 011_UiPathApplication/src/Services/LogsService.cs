@@ -153,8 +153,6 @@ namespace UiPath.Application.Services
 
                     if (property.Value is JValue value)
                     {
-                        // Any earlier value under the same key is overwritten by the message's
-                        // own property.
                         context[property.Key] = value.Value; // keep value type as is for Kibana filtering to work
                     }
                     else
